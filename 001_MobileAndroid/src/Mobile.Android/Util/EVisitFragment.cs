@@ -1,0 +1,8 @@
+namespace Mobile.Android
+{
+    public interface IHierarchicalElement
+    {
+        int Number { get; }
+        bool Added { get; set; }
+    }
+}
