@@ -21,7 +21,6 @@ using Mobile.Util.Common.Logging;
 using AndroidX.AppCompat.App;
 using AndroidX.Fragment.App;
 using Google.Android.Material.TextField;
-using Java.Interop;
 using Mobile.Util.Common.Localization;
 
 

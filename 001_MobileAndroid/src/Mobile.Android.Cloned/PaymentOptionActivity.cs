@@ -6,7 +6,7 @@ using AndroidX.AppCompat.Widget;
 using Mobile.BLL.Common.BusinessObjects;
 using AndroidX.Fragment.App;
 using Newtonsoft.Json;
-using ApplicationSession = Mobile.Android.SessionManager.ApplicationSession;
+using ApplicationSession = Mobile.Android.ApplicationSession;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

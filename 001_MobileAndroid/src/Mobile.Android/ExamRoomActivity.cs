@@ -289,7 +289,7 @@ namespace Mobile.Android {
 
 						if (!_currentVideoState.IsInitialized && _permissionRequestFinished) {	// Don't initialize now unless we are waiting for permissions to become available again
 							InitializeVideo();
-						} else if (_currentVideoState.IsInitialized && _currentVideoState.IsConnected && DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.PAUSED) {
+						} else if (_currentVideoState.IsInitialized && _currentVideoState.IsConnected && DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.Paused) {
 							DORVINIX.Mobile.Core.VideoManager.Instance.Resume(_currentVideoState.IsVideoPublished);
 						} else if (!_firstTimeInitialization && NetworkConnectionManager.GetNetworkConnected(this)) {
 							Logger.Instance.Info("OnResume ({0}) - Connecting Session...", _waitingRoomLayout.Visibility != ViewStates.Visible ? "Exam Room" : "Waiting Room");
@@ -302,7 +302,7 @@ namespace Mobile.Android {
 
 					_firstTimeInitialization = false;
 
-					if (!_droppedByModerator && !NetworkConnectionManager.GetNetworkConnected(this) && DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.CONNECTED) {
+					if (!_droppedByModerator && !NetworkConnectionManager.GetNetworkConnected(this) && DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.Connected) {
 						Logger.Instance.Info("ExamRoomActivity:OnResume - StartNetworkStatusMonitor");
 						StartNetworkStatusMonitor();
 					}
@@ -735,7 +735,7 @@ namespace Mobile.Android {
 						ServiceResponse resp;
 						using (new ProgressView(this, GetString(Resource.String.AlertMessageCancelVisit),
 							GetString(Resource.String.TextPleaseWait))) {
-							resp = await Visit.CancelVisit(_visit.PatientVisit.PatientVisitIdEncrypted);
+							resp = await Visit.CancelVisit(_visit.PatientVisit.PatientVisitIdEncrypted, _visit.IsScheduledVisit);
 						}
 						if (resp.Successful) {
 							Logger.Instance.Info("Visit canceled from waiting room.");
@@ -1571,7 +1571,7 @@ namespace Mobile.Android {
 				Logger.Instance.Info("ExamRoomActivity::OnNetworkStatusChanged Connected!");
 				if (_patientExamRoom != null && ZenraTiaApplication.IsExamRoomActive) {
 					Logger.Instance.Info("ExamRoomActivity::OnNetworkStatusChanged - In the foreground");
-					if (DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.CONNECTED) {
+					if (DORVINIX.Mobile.Core.VideoManager.Instance.VideoState == DORVINIX.Mobile.Core.VideoState.Connected) {
 						// In the foreground and we have a session already, connect to the video session again.
 						Logger.Instance.Info("ExamRoomActivity::OnNetworkStatusChanged - In the foreground, connecting to session!");
 						_patientExamRoom.LogGenericVideoEvent("ExamRoomActivity::OnNetworkStatusChanged - In the foreground, connecting to session!");

@@ -1,7 +1,6 @@
 using System;
 using Android.App;
 using Android.Widget;
-using Mobile.SAL.Services;
 
 namespace Mobile.Android.UIUtilities
 {

@@ -126,7 +126,7 @@ namespace Mobile.Android.UIUtilities
             return alert;
         }
 
-        public static Alert ShowAlertYesNo(Activity activity, string title, string msg, Action onYes, Action onNo)
+        public static Alert ShowAlertYesNo(Activity activity, string title, string msg, Action onYes, Action onNo = null)
         {
             var alert = new Alert(activity, title, msg);
 

@@ -3,7 +3,6 @@ using Mobile.Util.Common.Logging;
 using System;
 using System.Text;
 using Android.Content;
-using Mobile.SAL.Services;
 
 namespace Mobile.Android.UIUtilities
 {

@@ -77,7 +77,7 @@ namespace Mobile.Android
                 string poString = JsonConvert.SerializeObject(po);
 
                 global::Android.Content.Intent poIntent = new global::Android.Content.Intent(ApplicationContext, typeof(PaymentOptionActivity));
-                poIntent.PutExtra(Mobile.Util.Common.ApplicationSession.EXTRA_PAYMENT_OPTION, poString);
+                poIntent.PutExtra(ApplicationSession.EXTRA_PAYMENT_OPTION, poString);
 
                 this.StartActivityForResult(poIntent, PAYMENT_OPTION_UPDATE_REQUEST_CODE);
 
@@ -163,7 +163,7 @@ namespace Mobile.Android
                     // Refresh the rows
                     try
                     {
-                        List<PaymentOption> pol = JsonConvert.DeserializeObject<List<PaymentOption>>(data.GetStringExtra(Mobile.Util.Common.ApplicationSession.EXTRA_PAYMENT_OPTION_LIST));
+                        List<PaymentOption> pol = JsonConvert.DeserializeObject<List<PaymentOption>>(data.GetStringExtra(ApplicationSession.EXTRA_PAYMENT_OPTION_LIST));
                         InitializePaymentOptions(pol);
                     }
                     catch (Exception ex)

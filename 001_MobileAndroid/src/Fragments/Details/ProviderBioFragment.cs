@@ -8,7 +8,6 @@ namespace Mobile.Android
 
 	using AndroidX.Fragment.App;
 
-	using Mobile.BLL.Client;
 	using Mobile.BLL.Common.BusinessObjects;
 	using Mobile.DOL.Common;
 	using Mobile.Util.Common;

@@ -16,17 +16,14 @@ using AndroidX.Fragment.App;
 using FFImageLoading;
 
 using Mobile.Android.Adapters;
-using Mobile.Android.Dialogs;
 using Mobile.Android.UIUtilities;
 using Mobile.BLL.Common.BusinessObjects;
-using Mobile.DAL.Android;
 using Mobile.DOL.Common;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.Util.Android;
 using Mobile.Util.Android.Cloned;
 using Mobile.Util.Common.Localization;
 using Mobile.Util.Common.Logging;
-using Mobile.VAL.Android;
 
 using Newtonsoft.Json;
 
@@ -763,7 +760,7 @@ namespace Mobile.Android
 							{
 								usingNewInsurance = await reg.UseSavedOrNewInsurance(
 									 _visit.PatientVisit.PatientVisitIdEncrypted,
-									 updateResult.PatientInsuranceId);
+									 updateResult.PatientInsuranceId, null, null, null, null, null, null, null, null, null, null, null);
 							}
 
 							if (usingNewInsurance.Successful)

@@ -9,23 +9,11 @@ using AndroidX.RecyclerView.Widget;
 using Android.Views;
 using Android.Widget;
 
-using Mobile.Android.Activities.Patient;
-using Mobile.Android.Activities.Channels.Dialog;
 using Mobile.Android.Adapters.AdapterObjects;
 using Mobile.BLL.Common.BusinessObjects;
-using Mobile.BLL.Common.Prompts;
-using Mobile.BLL.Common.Workflow;
 using Mobile.DOL.Common;
-using Mobile.SAL.Common.Services;
 using Mobile.Util.Common;
-using Mobile.Util.Common.Configuration;
 using Mobile.Util.Common.Localization;
-using Mobile.VAL.Common.Encounter;
-using Mobile.VAL.Common.Encounter.Display;
-using Mobile.VAL.Common.States;
-using Mobile.VAL.Common.States.Patient;
-using Mobile.VAL.Common.States.Survey;
-using Mobile.VAL.Common.States.Visit;
 using AndroidX.AppCompat.App;
 
 namespace Mobile.Android.Adapters

@@ -124,7 +124,7 @@ namespace Mobile.Android.CutomUI
 
 			switch (type)
 			{
-				case VideoNetworkErrorType.None:
+				case VideoNetworkErrorType.Good:
 					_networkError.Visibility = ViewStates.Gone;
 					break;
 
@@ -134,7 +134,7 @@ namespace Mobile.Android.CutomUI
 					_networkError.SetBackgroundResource(Resource.Color.media_issue_yellow);
 					break;
 
-				case VideoNetworkErrorType.Critical:
+				case VideoNetworkErrorType.Error:
 					_networkError.Visibility = ViewStates.Visible;
 					_networkError.Text = Localize.ExamRoomMediaIssueVideoDisabled.t(Context);
 					_networkError.SetBackgroundResource(Resource.Color.media_issue_red);

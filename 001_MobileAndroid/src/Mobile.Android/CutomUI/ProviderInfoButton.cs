@@ -4,7 +4,6 @@ using Android.Util;
 using Android.Widget;
 using AndroidX.Core.Content;
 using Mobile.DOL.Common;
-using Mobile.VAL.ParticipantManagement;
 using System;
 
 namespace Mobile.Android.CutomUI

@@ -2,8 +2,6 @@ using Android.Content;
 using Android.Views;
 using Android.Util;
 using Android.Widget;
-using Mobile.Android.ViewModels;
-using SAL = Mobile.SAL.Endpoints;
 
 namespace Mobile.Android.CutomUI
 {

@@ -6,9 +6,6 @@ using System.Collections.Generic;
 using Android.App;
 using Android.OS;
 using Mobile.DOL.Common;
-using Mobile.Android.ViewModels.Visits;
-using Mobile.BLL.Common.Utility;
-using SAL = Mobile.SAL.Endpoints;
 using Mobile.Util.Common.Localization;
 
 namespace Mobile.Android.CutomUI

@@ -8,16 +8,9 @@ namespace Mobile.Android
 	using Mobile.BLL.Common.BusinessObjects;
 	using Mobile.Util.Common.Logging;
 	using Mobile.Android.Adapters;
-	using Mobile.DOL.Common.AmwellEnums;
-	using Mobile.DOL.Common.AppEnums;
 	using Mobile.SAL.Common;
-	using Mobile.Util.Common.Language;
-	using Mobile.Util.Common.Language.Dictionarys;
-	using static global::Android.Renderscripts.Sampler;
-	using Mobile.BLL.Common.FileTransfer;
 	using Mobile.Util.Common;
 	using AndroidX.Fragment.App;
-	using AndroidX.AppCompat.Content.Res;
 	using AndroidX.AppCompat.Widget;
 	using AndroidX.SwipeRefreshLayout.Widget;
 	using AndroidX.RecyclerView.Widget;
@@ -85,7 +78,7 @@ namespace Mobile.Android
 		{
 			// look at the model and check for necessary data.
 
-			switch (FragmentNumber)
+			switch ((int)GetType().GetProperty("Number").GetValue(this))
 			{
 				case 1:						// Symptoms page
 					return _visit.CurrentPatient != null && _visit.CurrentState != null;

@@ -224,7 +224,7 @@ namespace Mobile.Android
             {
                 string[] items = new string[] { Resources.GetString(Resource.String.TextSelectPhotofromGallery), Resources.GetString(Resource.String.TextTakePhotoWithCamera) };
                 var alert = new UIUtilities.Alert(Activity, GetString(Resource.String.ActionSheetUploadPhotoTitle));
-                alert.SetPositiveButton(GetString(Resource.String.Ok), (EventHandler<DialogClickEventArgs>)null);
+                alert.SetPositiveButton(GetString(Resource.String.Ok), (Action)null);
                 alert.SetItems(items, OnImageUploadTypeSelected);
                 alert.Show();
             }

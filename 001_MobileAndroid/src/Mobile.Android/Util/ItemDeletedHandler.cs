@@ -5,7 +5,6 @@ using Android.App;
 using AndroidX.RecyclerView.Widget;
 using Android.Runtime;
 using Mobile.BLL.Common;
-using Android.Views.Animations;
 using Android.Graphics;
 using FFImageLoading.Views;
 

@@ -2,19 +2,12 @@ using Android.Content;
 using Android.Graphics;
 using Android.Runtime;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Widget;
 
-using Mobile.VAL.Common;
-using Mobile.DOL.Interfaces;
-using Question = Mobile.DOL.Common.Question;
 using Mobile.Android.Manager;
-using Mobile.BLL.Common.BusinessObjects.Encounters;
 using Mobile.DOL;
 using Android.Media;
 using Mobile.BLL.Common;
-using Mobile.BLL.Common.BusinessObjects.Patients;
-using Mobile.BLL.Service;
 
 namespace Mobile.Android.CutomUI
 {

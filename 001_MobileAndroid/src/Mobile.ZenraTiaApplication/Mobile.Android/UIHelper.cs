@@ -11,7 +11,7 @@ using static AndroidX.Core.Content.ContextCompat;
 using Android.Views.InputMethods;
 using Android.Views;
 using Mobile.BLL.Common.Validation;
-using SHS.Mobile.Core;
+using DORVINIX.Mobile.Core;
 using Mobile.Android.UIUtilities;
 using Newtonsoft.Json;
 using Android.App;
@@ -20,7 +20,6 @@ using Mobile.Util.Common.Localization;
 using Android.Widget;
 using Android.Graphics;
 using Mobile.SAL.Common;
-using Mobile.DOL.Common.Enums;
 using Mobile.BLL.Common.GoogleCloud;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 
@@ -106,7 +105,7 @@ namespace Mobile.Android
             context.StartActivity(intent);
         }
 
-        public static bool VerifyProviderIsLicensedForStates(Activity activity, Visit visit, State state, bool ignoreStateLicense, Action onReschedule, Action onDismiss)
+        public static bool VerifyProviderIsLicensedForStates(Activity activity, Visit visit, State state, bool ignoreStateLicense, Action onReschedule, Action onDismiss = null)
         {
             bool isValid = true;
 
@@ -575,7 +574,7 @@ namespace Mobile.Android
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(totalHeightInInches))
             {
-                vc.Add(ValidationMessageType.Error, "validation_patient_height_required");
+                vc.Add(ValidationMessageType.ERROR, "validation_patient_height_required");
             }
             else
             {
@@ -603,7 +602,7 @@ namespace Mobile.Android
             return vc;
         }
 
-        public static bool CheckPushNotificationsEnabled(Activity context, string messageString, Action cancelAction)
+        public static bool CheckPushNotificationsEnabled(Activity context, string messageString, Action cancelAction = null)
         {
             bool enabled = NotificationManagerCompat.From(context).AreNotificationsEnabled();
 

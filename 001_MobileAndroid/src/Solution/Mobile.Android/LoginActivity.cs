@@ -11,7 +11,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using Card.IO.Android.Core;
 using FFImageLoading;
 using FFImageLoading.Config;
 using IO.Fabric.Sdk.Android;
@@ -302,6 +301,7 @@ namespace Mobile.Android
             Logger.Instance.Debug("LoginActivity::OnNewIntent");
             base.OnNewIntent(intent);
             Intent = intent;
+            _branchLinkJoinScheduledVisitToken = Intent.GetStringExtra(ApplicationSession.SCHEDULED_VISIT_TOKEN);
             HandleIntent();
         }
 
@@ -781,7 +781,7 @@ namespace Mobile.Android
         {
             try
             {
-                Intent createAccountActivity = new Intent(ApplicationContext, typeof(CreateAccountActivity));
+                Intent createAccountActivity = new Intent(ApplicationContext, typeof(RegistrationActivity));
                 if (regStart != null)
                 {
                     createAccountActivity.PutExtra(ApplicationSession.EXTRA_REGISTRATION_START, JsonConvert.SerializeObject(regStart));

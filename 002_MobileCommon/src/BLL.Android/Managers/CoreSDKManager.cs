@@ -1,7 +1,6 @@
 using Android.Runtime;
 using Android.Content;
 using Android.OS;
-using Java.Interop;
 using Java.Lang;
 using MobileSDK;
 using MobileSDK.Consult;
@@ -22,6 +21,7 @@ using Exception = System.Exception;
 
 namespace Mobile.BLL.Common.BusinessObjects
 {
+    using MobileSDK = global::MobileSDK.MobileSDK;
     // Used to handle deserializing consult json from the SDK
     class SDKConsult
     {
@@ -630,7 +630,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
         }
 
-        public void LogSDKError(string error, string severity, Dictionary<string, string> errorValues, Exception ex)
+        public void LogSDKError(string error, string severity, Dictionary<string, string> errorValues, Exception ex = null)
         {
             try
             {

@@ -393,7 +393,7 @@ namespace Mobile.Android
 					Logger.Instance.Debug ("Notif visit ID: {0}", _notifVisitIdEncrypted);
 					Logger.Instance.Debug ("Notif type: {0}", _notifType);
 
-					if (_notifType != NotificationType.NotSet && !String.IsNullOrEmpty(_notifVisitIdEncrypted) ) {
+					if (_notifType != NotificationType.None && !String.IsNullOrEmpty(_notifVisitIdEncrypted) ) {
 						launchFromNotification = true;
 					}
 				}

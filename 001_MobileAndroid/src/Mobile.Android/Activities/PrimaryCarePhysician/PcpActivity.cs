@@ -14,7 +14,6 @@ using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.Util.Common.Localization;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json;
-using static Android.Provider.UserDictionary;
 
 namespace Mobile.Android
 {

@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using Xamarin.Media;
 using Mobile.Util.Common.Logging;
 using Mobile.Util.Common.Localization;
-using Mobile.Util.Common.Utilities;
 using Mobile.Util.Android.Cloned;
 using Mobile.Android.UIUtilities;
 using Mobile.Android.HelperUtilities;
@@ -27,7 +26,6 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.BLL.Common.Validation;
 using Mobile.DOL.Common;
 using Mobile.SAL.Common.DataTransferObjects.Response;
-using Mobile.VAL.Common.ApplicationSessions;
 
 namespace Mobile.Android
 {

@@ -16,7 +16,6 @@ namespace Mobile.Android
     using Mobile.BLL.Common.BusinessObjects;
     using Mobile.BLL.Common.GoogleCloud;
     using Mobile.DOL.Common;
-    using Mobile.SAL.Common.BusinessObjects;
     using Mobile.SAL.Common.DataTransferObjects.Response;
     using Mobile.Util.Common.Localization;
     using Mobile.Util.Common.Logging;
@@ -287,7 +286,7 @@ namespace Mobile.Android
 
             switch(paymentType)
             {
-                case PaymentOption.CreditCardProvider.Amex:
+                case PaymentOption.CreditCardProvider.AmericanExpress:
                     resImg = Resource.Drawable.ic_amex;
                     break;
                 case PaymentOption.CreditCardProvider.MasterCard:
@@ -354,7 +353,7 @@ namespace Mobile.Android
                 _txtNoPhotos.Visibility = ViewStates.Gone;
 
                 int imgSize = (Resources.DisplayMetrics.WidthPixels - (_btnAddPhotos.Width + CONST_GRID_MARGINS)) / CONST_GRID_COLUMNS;
-                _addedPhotosAdapter = new VisitAddPhotosAdapter(Activity, _uriVisitImages, _patientVisitImages, imgSize);
+                _addedPhotosAdapter = new VisitAddPhotosAdapter(Activity, _uriVisitImages, _patientVisitImages, imgSize, false);
                 _rcvAddedPictures.SetAdapter(_addedPhotosAdapter);
                 _rcvAddedPictures.SetLayoutManager(new GridLayoutManager(Context, CONST_GRID_COLUMNS));
             }

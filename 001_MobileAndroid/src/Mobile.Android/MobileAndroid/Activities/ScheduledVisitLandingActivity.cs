@@ -67,7 +67,7 @@ namespace Mobile.Android
             }
             else
             {
-                var intentCreateAccount = new Intent(this, typeof(CreateAccountActivity));
+                var intentCreateAccount = new Intent(this, typeof(RegistrationActivity));
                 intentCreateAccount.PutExtra(ApplicationSession.EXTRA_REGISTRATION, JsonConvert.SerializeObject(this._registration));
                 intentCreateAccount.PutExtra(ApplicationSession.EXTRA_FROM_SCHEDULED_VISIT_LANDING_PAGE, true);
                 StartActivity(intentCreateAccount);

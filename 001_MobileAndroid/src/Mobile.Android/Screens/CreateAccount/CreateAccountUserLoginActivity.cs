@@ -17,7 +17,6 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.Util.Common.Analytics;
 using Mobile.Android.UIUtilities;
-using Mobile.Util.Common.Icons;
 using Mobile.Util.Common.Logging;
 using Mobile.Util.Common.Validation;
 

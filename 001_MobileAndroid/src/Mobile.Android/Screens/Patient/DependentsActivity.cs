@@ -214,7 +214,7 @@ namespace Mobile.Android
             ServiceResponse sr;
             using (new ProgressView(this, LocalizationExtensions.t(Localize.AlertTitleGettingDependentInfo, this)))
             {
-                srDependents = await regSvc.GetDependentsInfo(User.Instance.UserIdEncrypted);
+                srDependents = await regSvc.GetDependentsInfo(User.Instance.PatientIdEncrypted);
                 sr = await regSvc.GetUnRegisteredDependents();
             }
 

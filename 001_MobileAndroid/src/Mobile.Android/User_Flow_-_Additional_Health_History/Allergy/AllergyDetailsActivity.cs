@@ -3,15 +3,12 @@ namespace Mobile.Android
 	using System;
 	using System.Collections.Generic;
 
-	using Mobile.Android.SupportingClasses;
 	using Mobile.Android.UIUtilities;
 	using Mobile.Android.Adapters;
 	using Mobile.DOL.Common;
-	using Mobile.DOL.Common.AppEnums;
 
 	using Newtonsoft.Json;
 
-	using global::Android.Animation;
 	using global::Android.App;
 	using global::Android.OS;
 	using global::Android.Util;
@@ -19,11 +16,8 @@ namespace Mobile.Android
 	using global::Android.Content;
 	using global::Android.Text;
 
-	using Mobile.Util.Common.Language;
-	using Mobile.Util.Common.Language.Dictionarys;
 	using global::Android.Graphics;
 	using Mobile.Util.Common;
-	using static global::Android.Renderscripts.Sampler;
 
     using Util.Common.Logging;
 	using Util.Common.Validation;

@@ -3,41 +3,26 @@ namespace Mobile.Android
     using System;
     using System.Collections.Generic;
 
-    using Mobile.Android.SupportingClasses;
     using Mobile.Android.UIUtilities;
     using Mobile.Android.Adapters;
-    using Mobile.BLL.Client;
-    using Mobile.BLL.Discounts;
     using Mobile.BLL.Common.BusinessObjects;
-    using Mobile.BLL.Common.Exceptions;
-    using Mobile.BLL.Common.FileTransfer;
-    using Mobile.BLL.Common.Operand;
-    using Mobile.VAL.Common.Session;
-    using Mobile.VAL.Common.Session.UserSession;
     using Mobile.Util.Common;
     using Mobile.Util.Common.Logging;
     using Mobile.Util.Common.Localization;
     using Mobile.Util.Common.Validation;
     using Mobile.DOL.Common;
-    using Mobile.DOL.Common.AmwellEnums;
-    using Mobile.DOL.Common.AppEnums;
-    using Mobile.DOL.Common.WebServiceEnums;
     using Mobile.DAL.Common;
     using Mobile.SAL.Common;
 
-    using global::Android.Animation;
     using global::Android.App;
     using global::Android.OS;
     using global::Android.Webkit;
     using global::Android.Util;
     using global::Android.Widget;
-    using global::Android.Transitions;
     using global::Android.Content;
 
     using Newtonsoft.Json;
 
-    using Mobile.Util.Common.Language;
-    using Mobile.Util.Common.Language.Dictionarys;
     using global::Android.Graphics;
     using Mobile.BLL.Common.Validation;
 	using AndroidX.AppCompat.Widget;

@@ -6,11 +6,7 @@ namespace Mobile.Android
 
     using Mobile.Android.UIUtilities;
     using Mobile.BLL.Common.BusinessObjects;
-	using Mobile.BLL.Common.Language;
 	using Mobile.DOL.Common;
-	using Mobile.DOL.Common.AppEnums;
-	using Mobile.DOL.Common.AmwellEnums;
-	using Mobile.DOL.Common.WebServiceEnums;
 	using Mobile.SAL.Common;
 	using Mobile.Util.Common;
 	using Mobile.Util.Common.Logging;
@@ -21,8 +17,6 @@ namespace Mobile.Android
     using global::Android.Widget;
     using global::Android.Content.Res;
     using global::Android.Util;
-    using Mobile.Util.Common.Language;
-    using Mobile.Util.Common.Language.Dictionarys;
     using global::Android.Graphics;
     using AndroidX.Core.Content;
 

@@ -39,7 +39,7 @@ namespace Mobile.Android.Adapters
 
             ItemViewHolder viewHolder = holder as ItemViewHolder;
 
-            var orderType = order.Type == DiagnosticType.Lab
+            var orderType = order.Type == DiagnosticOrderTypes.Lab
                 ? Localize.TextLab.t(this._context)
                 : Localize.TextRadiology.t(this._context);
 

@@ -2,7 +2,7 @@ using Android.App;
 using Android.Views;
 using Android.Widget;
 using System.Collections.Generic;
-using Mobile.SAL.Common.ServiceAccess.PharmacyService;
+using static Mobile.SAL.Common.ServiceAccess.PharmacyService;
 
 namespace Mobile.Android.Adapters
 {

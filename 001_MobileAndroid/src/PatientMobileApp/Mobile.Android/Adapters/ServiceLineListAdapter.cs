@@ -4,7 +4,6 @@ using Android.Graphics;
 using Android.Views;
 using Android.Widget;
 using Mobile.DOL.Common;
-using Mobile.Util.Droid;
 using Mobile.Util.Common.Localization;
 
 namespace Mobile.Android.Adapters

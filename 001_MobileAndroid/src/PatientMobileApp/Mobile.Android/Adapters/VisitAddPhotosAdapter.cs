@@ -6,13 +6,11 @@ using Android.Graphics;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
-using DOL.WebAPI.Helpers;
 using FFImageLoading;
 using FFImageLoading.Cache;
 using FFImageLoading.Transformations;
 using FFImageLoading.Views;
 using Mobile.DOL.Common;
-using Mobile.Util.Droid;
 
 namespace Mobile.Android.Adapters
 {

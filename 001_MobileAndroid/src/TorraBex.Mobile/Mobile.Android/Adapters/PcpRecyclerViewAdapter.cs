@@ -4,7 +4,6 @@ using Android.Graphics.Drawables;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
-using Mobile.BLL.Common.BusinessObjects.Encounters;
 using Mobile.DOL.Common;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using Android.Graphics.Drawables;
 using Android.Util;
 using Android.Views;
 using AndroidX.Core.Content;
-using AndroidX.Core.View;
 using Java.Lang;
 using String = System.String;
 using AndroidX.ViewPager.Widget;

@@ -1,11 +1,7 @@
 using Android.Media;
 using Mobile.BLL.Common;
 using Mobile.BLL.Common.BusinessObjects;
-using Mobile.BLL.Helpers;
-using Mobile.DAL.Cache;
 using Mobile.DOL;
-using Mobile.DOL.Enums;
-using Mobile.VAL.Common;
 
 
 namespace Mobile.Android.CutomUI

@@ -11,12 +11,10 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.Util.Common.Localization;
 using Mobile.Util.Common.Logging;
 using Debug = System.Diagnostics.Debug;
-using Android.Text.Method;
 using Android.OS;
 using Android.Widget;
 using Mobile.Android.UIUtilities;
 using Mobile.SAL.Common.DataTransferObjects.Response;
-using Mobile.BLL.Common.Updates;
 
 namespace Mobile.Android
 {

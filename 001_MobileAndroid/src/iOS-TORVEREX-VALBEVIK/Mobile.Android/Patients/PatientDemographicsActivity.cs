@@ -20,7 +20,6 @@ using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.Util.Common.Logging;
 using AndroidX.Fragment.App;
 using Mobile.Util.Common.Localization;
-using Android.Text.Format;
 
 
 namespace Mobile.Android

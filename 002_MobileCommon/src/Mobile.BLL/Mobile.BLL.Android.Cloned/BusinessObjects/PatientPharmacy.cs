@@ -240,14 +240,14 @@ namespace Mobile.BLL.Common.BusinessObjects {
 			{
 				switch (type._type)
 				{
-					case PharmacyService.PHARMACY_FILTER_BY_TYPE.RETAIL:
+					case PharmacyService.PHARMACY_FILTER_BY_TYPE.Retail:
 						// If restricting to state, include MailOrder pharm. Validated later in the selection process.
 						if (String.IsNullOrEmpty(this.RestrictToState)) 
 						{
 							this.SearchResults.RemoveAll(x => x.Types != null && x.Types.Contains("MailOrder"));
 						}
 						break;
-					case PharmacyService.PHARMACY_FILTER_BY_TYPE.MAIL_ORDER:
+					case PharmacyService.PHARMACY_FILTER_BY_TYPE.MailOrder:
 						this.SearchResults.RemoveAll(x => x.Types != null && !x.Types.Contains("MailOrder"));
 						break;
 				}

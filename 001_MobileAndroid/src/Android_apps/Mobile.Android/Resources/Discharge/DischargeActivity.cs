@@ -18,12 +18,10 @@ using Mobile.Android.UIUtilities;
 using Mobile.DAL.Common;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Localization;
-using Mobile.Util.Common.Security;
 using Mobile.Util.Android;
 using Mobile.Util.Android.Cloned;
 using static Mobile.Util.Common.Localization.Localize;
 using Mobile.Android.CutomUI;
-using Mobile.VAL.Common;
 using Java.IO;
 using File = Java.IO.File;
 

@@ -5,7 +5,6 @@ using Android.Widget;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Core.Content;
 using Mobile.BLL.Common.BusinessObjects;
-using Mobile.Android.Checkmarx;
 using Mobile.Android.UIUtilities;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Localization;

@@ -8,7 +8,6 @@ using Android.Widget;
 using FFImageLoading;
 using FFImageLoading.Transformations;
 using Mobile.DOL.Common;
-using Mobile.DOL.Common.Enums;
 
 namespace Mobile.Android
 {

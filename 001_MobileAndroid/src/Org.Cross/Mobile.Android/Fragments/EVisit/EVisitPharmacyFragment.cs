@@ -13,10 +13,8 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.Android.Adapters;
 using Mobile.Android.Adapters.AdapterObjects;
 using Mobile.Android.UIUtilities;
-using Mobile.Android.Utilities;
 using Mobile.Util.Android.Cloned;
 using Mobile.Util.Common.Logging;
-using Mobile.Android.Application;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 
 namespace Mobile.Android

@@ -20,8 +20,7 @@ namespace Mobile.Android
     using Mobile.Util.Common.Logging;
     using Mobile.Util.Common.Validation;
     using Newtonsoft.Json;
-    using SAL.Common.Requests;
-    using SAL.Common.ServiceAccess.PharmacyService;
+    using static SAL.Common.ServiceAccess.PharmacyService;
     using System;
     using System.Collections.Generic;
     using System.Threading.Tasks;

@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Mobile.Android.Models;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android

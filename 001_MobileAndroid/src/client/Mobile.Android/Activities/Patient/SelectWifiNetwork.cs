@@ -11,7 +11,6 @@ using Mobile.Util.Common.Logging;
 using Mobile.Util.Common.Localization;
 using System;
 using System.Collections.Generic;
-using Mobile.Android.Models;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android

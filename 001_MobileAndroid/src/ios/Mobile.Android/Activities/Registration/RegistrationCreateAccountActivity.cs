@@ -13,7 +13,6 @@ using Mobile.Android.Adapters;
 using Mobile.Util.Common.Logging;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.DOL.Common;
-using Mobile.BLL.Common.ResponseJsonDataObjects;
 using System.Threading.Tasks;
 using Mobile.Util.Common.Validation;
 using Java.Util;

@@ -392,7 +392,7 @@ namespace Mobile.BLL.Common.BusinessObjects
       return await patientVisitService.SendReminder(visitIdEncrypted);
     }
 
-    public async Task<ServiceResponse> Initialize(string patientVisitIdEncrypted)
+    public async Task<ServiceResponse> Initialize(string patientVisitIdEncrypted = null)
     {
       User user = User.Instance;
       var patientVisitService = new PatientVisitService(user.UserName, user.Password);
@@ -541,7 +541,7 @@ namespace Mobile.BLL.Common.BusinessObjects
       }
     }
     public async Task<ServiceResponse> EnterWaitingRoom(string patientVisitIdEncrypted, string notifToken, string videoPlatformVersion, bool videoCapable, bool micCapable,
-                                                        bool speakerCapable, string stationId = null)
+                                                        bool speakerCapable = true, string stationId = null)
     {
       User user = User.Instance;
       PatientVisitService patientVisitService = new PatientVisitService(user.UserName, user.Password);

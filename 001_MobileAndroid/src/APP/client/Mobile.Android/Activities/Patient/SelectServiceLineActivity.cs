@@ -11,7 +11,6 @@ using Mobile.DOL.Common;
 using Mobile.Util.Common.Logging;
 using System;
 using System.Collections.Generic;
-using Mobile.Android.Models;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android

@@ -37,7 +37,7 @@ namespace Mobile.BLL.Common.BusinessObjects
         private IDictionary<string, DORVINIX.Mobile.Core.BaseVideoView> _participantVideoViews = new Dictionary<string, DORVINIX.Mobile.Core.BaseVideoView>();
         private System.Collections.Generic.Stack<DORVINIX.Mobile.Core.BaseVideoView> _invitedParticipantVideoViews = new Stack<DORVINIX.Mobile.Core.BaseVideoView>(2);
 
-        private Android.App.Activity _context;
+        private global::Android.App.Activity _context;
 
         private LinearLayout _thumbnailLayout;
 
@@ -250,9 +250,9 @@ namespace Mobile.BLL.Common.BusinessObjects
 
                 if (pv != _viewRemoteVideo && pv != _viewLocalVideo && pv != _thumbnailSelfVideo)
                 {
-                    Android.Views.GestureDetector gt = new Android.Views.GestureDetector(_context, new GestureListener());
+                    global::Android.Views.GestureDetector gt = new global::Android.Views.GestureDetector(_context, new GestureListener());
 
-                    gt.DoubleTap += (object sender, Android.Views.GestureDetector.DoubleTapEventArgs e) =>
+                    gt.DoubleTap += (object sender, global::Android.Views.GestureDetector.DoubleTapEventArgs e) =>
                     {
                         SwapVideo(pv);
                     };
@@ -1271,7 +1271,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             // No UI work right now - handled by RemoteVideoStopped
         }
 
-        private void HandleOnMediaIssueNetworkProblem(object sender, MediaIssueEventArgs e)
+        private void HandleOnMediaIssueNetworkProblem(object sender, DORVINIX.Mobile.Core.MediaIssueEventArgs e)
         {
             HandleMediaIssue(e, Localize.TextVideoStatusNetwork.t(_context), "Network Problem");
         }
@@ -1309,7 +1309,7 @@ namespace Mobile.BLL.Common.BusinessObjects
         //  Event Delegates
         //
         //--------------------------------------------------
-        private void HandleMediaIssue(MediaIssueEventArgs e, string localMessage, string eventType)
+        private void HandleMediaIssue(DORVINIX.Mobile.Core.MediaIssueEventArgs e, string localMessage, string eventType)
         {
             BaseVideoView pvv = null;
             if (e.RemotePartyVideoData.userId != null && _participantVideoViews.ContainsKey(e.RemotePartyVideoData.userId))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mobile.BLL.Common.Resources;
 using Mobile.DAL.Common;
 using Mobile.DOL.Common;
 using Mobile.SAL.Common;
@@ -8,7 +7,6 @@ using Mobile.SAL.Common.DataTransferObjects.Request;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.SAL.Common.ServiceAccess;
 using Mobile.Util.Common.Logging;
-using Mobile.Util.Common.Json;
 using Mobile.Util.Common.Validation;
 
 namespace Mobile.BLL.Common.BusinessObjects
@@ -20,7 +18,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 		public const string LOG_GENERIC_EVENT_SEVERITY_INFO = "info";
 		public const string LOG_GENERIC_EVENT_SEVERITY_ERROR = "error";
 		public const string LOG_GENERIC_EVENT_SEVERITY_FATAL = "fatal";
-        public async System.Threading.Tasks.Task<ServiceResponse> LogIn(string userName, string password, string appVersion, bool ssoLogin, string branchLinkJoinScheduledVisitToken)
+        public async System.Threading.Tasks.Task<ServiceResponse> LogIn(string userName, string password, string appVersion, bool ssoLogin = false, string branchLinkJoinScheduledVisitToken = null)
         {
             try
             {
@@ -610,7 +608,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(userNameEmail))
             {
-                vc.Add(ValidationMessageType.Error, "validation_email_username_empty");
+                vc.Add(ValidationMessageType.ERROR, "validation_email_username_empty");
             }
             return vc;
         }
@@ -620,7 +618,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(userName))
             {
-                vc.Add(ValidationMessageType.Error, "validation_username_or_password_empty");
+                vc.Add(ValidationMessageType.ERROR, "validation_username_or_password_empty");
             }
             return vc;
         }
@@ -630,7 +628,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(password))
             {
-                vc.Add(ValidationMessageType.Error, "validation_username_or_password_empty");
+                vc.Add(ValidationMessageType.ERROR, "validation_username_or_password_empty");
             }
             return vc;
         }
@@ -640,7 +638,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(mfaCode))
             {
-                vc.Add(ValidationMessageType.Error, "validation_verification_code_empty");
+                vc.Add(ValidationMessageType.ERROR, "validation_verification_code_empty");
             }
             return vc;
         }
@@ -650,7 +648,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(password))
             {
-                vc.Add(ValidationMessageType.Error, "validation_current_password_empty");
+                vc.Add(ValidationMessageType.ERROR, "validation_current_password_empty");
             }
             return vc;
         }

@@ -1,0 +1,69 @@
+using Android.Views;
+using Android.Widget;
+using AndroidX.AppCompat.App;
+using Mobile.Android.UIUtilities;
+using Mobile.BLL.Common.BusinessObjects;
+using Mobile.Util.Common.Validation;
+
+namespace Mobile.Android
+{
+    // Base of the app's screens: back and toolbar "up" navigation, the inactivity timer, field validation.
+    public class BaseActivity : AppCompatActivity
+    {
+        protected override void OnResume()
+        {
+            base.OnResume();
+            if (User.Instance.IsLoggedIn)
+            {
+                HelperUtilities.ActivityManager.Instance.ResetInactivityTimer(this);
+            }
+        }
+
+        public override void OnUserInteraction()
+        {
+            base.OnUserInteraction();
+            if (User.Instance.IsLoggedIn)
+            {
+                HelperUtilities.ActivityManager.Instance.ResetInactivityTimer(this);
+            }
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            if (item.ItemId == global::Android.Resource.Id.Home)
+            {
+                GoBackRequested();
+                return true;
+            }
+            return base.OnOptionsItemSelected(item);
+        }
+
+        public override void OnBackPressed()
+        {
+            GoBackRequested();
+        }
+
+        // Back (hardware or toolbar "up") asks to leave the screen; screens with unsaved work override it.
+        protected virtual void GoBackRequested()
+        {
+            Finish();
+        }
+
+        // Shows the first validation error on the field itself; true when the field is valid.
+        public bool DisplayValidationErrorForEditText(TextView editText, ValidationContainer vc)
+        {
+            if (vc != null && vc.HasErrors())
+            {
+                var messages = vc.GetErrorMessages();
+                if (messages != null && messages.Count > 0)
+                {
+                    editText.Error = new CodeMessageManager().GetDisplayText(messages[0].Message);
+                    editText.RequestFocus();
+                    return false;
+                }
+            }
+            editText.Error = null;
+            return true;
+        }
+    }
+}

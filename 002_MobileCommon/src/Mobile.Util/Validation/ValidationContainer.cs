@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Mobile.Util.Common.Validation
+{
+    public enum ValidationMessageType
+    {
+        ERROR,
+        Warning,
+        Info,
+        Success
+    }
+
+    // One finding: its kind, the message (a string resource name or a text) and the field it is about.
+    public class ValidationMessage
+    {
+        public ValidationMessage(ValidationMessageType type, string message, string field = null)
+        {
+            Type = type;
+            Message = message;
+            Field = field;
+        }
+
+        public ValidationMessageType Type { get; set; }
+        public string Message { get; set; }
+        public string Field { get; set; }
+
+        public override string ToString() { return Type + ": " + Message; }
+    }
+
+    // The findings of a validation; valid while it holds no error.
+    public class ValidationContainer
+    {
+        readonly List<ValidationMessage> _messages = new List<ValidationMessage>();
+
+        public List<ValidationMessage> ValidationMessages { get { return _messages; } }
+
+        public bool IsValid { get { return !HasErrors(); } }
+
+        public ValidationContainer Add(ValidationMessageType type, string message, string field = null)
+        {
+            _messages.Add(new ValidationMessage(type, message, field));
+            return this;
+        }
+
+        public ValidationContainer Add(ValidationMessage message)
+        {
+            if (message != null) _messages.Add(message);
+            return this;
+        }
+
+        public ValidationContainer Merge(ValidationContainer other)
+        {
+            if (other != null && other != this) _messages.AddRange(other._messages);
+            return this;
+        }
+
+        public bool HasErrors() { return Has(ValidationMessageType.ERROR); }
+        public bool HasWarnings() { return Has(ValidationMessageType.Warning); }
+        public bool HasInfo() { return Has(ValidationMessageType.Info); }
+        public bool HasSuccess() { return Has(ValidationMessageType.Success); }
+
+        public List<ValidationMessage> GetErrorMessages() { return Get(ValidationMessageType.ERROR); }
+        public List<ValidationMessage> GetWarningMessages() { return Get(ValidationMessageType.Warning); }
+        public List<ValidationMessage> GetInfoMessages() { return Get(ValidationMessageType.Info); }
+
+        public List<ValidationMessage> GetMessagesForField(string field)
+        {
+            return _messages.Where(m => m.Field == field).ToList();
+        }
+
+        bool Has(ValidationMessageType type) { return _messages.Any(m => m.Type == type); }
+
+        List<ValidationMessage> Get(ValidationMessageType type) { return _messages.Where(m => m.Type == type).ToList(); }
+    }
+}

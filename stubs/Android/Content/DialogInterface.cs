@@ -1,0 +1,23 @@
+// Stand-in for Android's android.content.DialogInterface and its listeners.
+using System;
+
+namespace Android.Content
+{
+    public enum DialogButtonType { Positive = -1, Negative = -2, Neutral = -3 }
+
+    public interface IDialogInterface : Android.Runtime.IJavaObject, IDisposable
+    {
+        void Cancel();
+        void Dismiss();
+    }
+    public interface IDialogInterfaceOnClickListener : Android.Runtime.IJavaObject, IDisposable { void OnClick(IDialogInterface dialog, int which); }
+    public interface IDialogInterfaceOnDismissListener : Android.Runtime.IJavaObject, IDisposable { void OnDismiss(IDialogInterface dialog); }
+    public interface IDialogInterfaceOnCancelListener : Android.Runtime.IJavaObject, IDisposable { void OnCancel(IDialogInterface dialog); }
+    public interface IDialogInterfaceOnShowListener : Android.Runtime.IJavaObject, IDisposable { void OnShow(IDialogInterface dialog); }
+
+    public class DialogClickEventArgs : EventArgs
+    {
+        public DialogClickEventArgs(int which) { Which = which; }
+        public int Which { get; }
+    }
+}

@@ -1,0 +1,103 @@
+// Stand-in for Android's notifications (NotificationManager, PendingIntent) and AndroidX.Core's NotificationCompat: kept by the host.
+using System.Collections.Generic;
+using Android.Content;
+
+namespace Android.App
+{
+    public class Notification : Java.Lang.Object
+    {
+        public string Title { get; internal set; }
+        public string Text { get; internal set; }
+        public PendingIntent ContentIntent { get; internal set; }
+        public bool Ongoing { get; internal set; }
+        public override string ToString() => Title + ": " + Text;
+    }
+
+    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4, Max = 5 }
+
+    public class NotificationChannel : Java.Lang.Object
+    {
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; Importance = importance; }
+        public string Id { get; }
+        public string Name { get; }
+        public NotificationImportance Importance { get; }
+        public string Description { get; set; }
+    }
+
+    public class NotificationManager : Java.Lang.Object
+    {
+        /// <summary>The notifications showing, by id.</summary>
+        public static readonly Dictionary<int, Notification> Active = new Dictionary<int, Notification>();
+        public void Notify(int id, Notification notification) { lock (Active) Active[id] = notification; }
+        public void Cancel(int id) { lock (Active) Active.Remove(id); }
+        public void CancelAll() { lock (Active) Active.Clear(); }
+        public void CreateNotificationChannel(NotificationChannel channel) { }
+        public bool AreNotificationsEnabled() => true;
+    }
+
+    [System.Flags] public enum PendingIntentFlags { OneShot = 0x40000000, NoCreate = 0x20000000, CancelCurrent = 0x10000000, UpdateCurrent = 0x08000000, Immutable = 0x04000000, Mutable = 0x02000000 }
+
+    public class PendingIntent : Java.Lang.Object
+    {
+        PendingIntent(Context context, Intent intent) { Context = context; Intent = intent; }
+        public Context Context { get; }
+        public Intent Intent { get; }
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
+        public void Send() => Context.StartActivity(Intent);
+    }
+}
+
+namespace AndroidX.Core.App
+{
+    using Android.App;
+
+    public class NotificationCompat : Java.Lang.Object
+    {
+        public const int PriorityDefault = 0, PriorityHigh = 1, PriorityLow = -1;
+
+        public class Builder : Java.Lang.Object
+        {
+            readonly Notification _n = new Notification();
+            public Builder(Context context) { }
+            public Builder(Context context, string channelId) { }
+            public Builder SetContentTitle(string title) { _n.Title = title; return this; }
+            public Builder SetContentText(string text) { _n.Text = text; return this; }
+            public Builder SetContentIntent(PendingIntent intent) { _n.ContentIntent = intent; return this; }
+            public Builder SetOngoing(bool ongoing) { _n.Ongoing = ongoing; return this; }
+            public Builder SetAutoCancel(bool autoCancel) => this;
+            public Builder SetSmallIcon(int icon) => this;
+            public Builder SetLights(int argb, int onMs, int offMs) => this;
+            public Builder SetChannelId(string channelId) => this;
+            public Builder SetPriority(int priority) => this;
+            public Notification Build() => _n;
+        }
+    }
+
+    public class NotificationManagerCompat : Java.Lang.Object
+    {
+        public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat();
+        public bool AreNotificationsEnabled() => true;
+        public void Notify(int id, Notification n) => new NotificationManager().Notify(id, n);
+        public void Cancel(int id) => new NotificationManager().Cancel(id);
+    }
+
+    public static class ActivityCompat
+    {
+        public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => activity.RequestPermissions(permissions, requestCode);
+        public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission) => false;
+        public static void FinishAffinity(Activity activity) => activity.FinishAffinity();
+    }
+}
+
+namespace AndroidX.Core.Content
+{
+    public static class ContextCompat
+    {
+        public static int GetColor(Context context, int id) => Android.Content.Res.Resources.Instance.GetColor(id).ToArgb();
+        public static Android.Graphics.Drawables.Drawable GetDrawable(Context context, int id) => Android.Content.Res.Resources.Instance.GetDrawable(id);
+        public static Android.Content.Res.ColorStateList GetColorStateList(Context context, int id) => Android.Content.Res.ColorStateList.ValueOf(Android.Content.Res.Resources.Instance.GetColor(id));
+        public static Android.Content.PM.Permission CheckSelfPermission(Context context, string permission) => Android.Content.PM.Permission.Granted;
+        public static void StartActivity(Context context, Intent intent, Android.OS.Bundle options) => context.StartActivity(intent);
+    }
+}

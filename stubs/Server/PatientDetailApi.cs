@@ -1,0 +1,296 @@
+// Stand-in for the backend's patient-detail services (profile, dependents, insurance, PCP, medical information).
+using System;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace Server
+{
+    public partial class Api
+    {
+        JsonObject Patient(Req r) => PatientOf(r, r.S("PatientIdEncrypted"));
+
+        JsonArray Dependents(JsonObject user) => PatientsOf(user);
+
+        JsonObject NewPatient(JsonObject user, string first, string last, string dob, string gender, long? relationshipId)
+        {
+            if (string.IsNullOrWhiteSpace(first) || string.IsNullOrWhiteSpace(last)) throw new ApiError("validation_name_empty", "First and last name are required.");
+            if (!DateTime.TryParse(dob, out var date) || date > DateTime.Today) throw new ApiError("validation_dob_invalid", "Please enter a valid date of birth.");
+            var rel = _store.Find("Relationships", "Id", relationshipId?.ToString());
+            string id = "P" + _store.NextId();
+            var p = _store.Add("Patients", new JsonObject
+            {
+                ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last, ["DisplayName"] = first + " " + last,
+                ["DateOfBirth"] = date.ToString("yyyy-MM-ddT00:00:00"), ["Gender"] = gender, ["Relationship"] = Json.S(rel, "Name") ?? "Self",
+                ["RelationshipTypeId"] = relationshipId ?? 1, ["IsPrimary"] = relationshipId == null || relationshipId == 1,
+                ["Contact"] = new JsonObject { ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last, ["Gender"] = gender },
+                ["HasPrimaryCarePhysician"] = false, ["Insurances"] = new JsonArray(), ["PharmacyIds"] = new JsonArray(),
+                ["Medications"] = new JsonArray(), ["Allergies"] = new JsonArray(), ["MedicalConditions"] = new JsonArray(), ["SocialHistory"] = new JsonArray()
+            });
+            (user["PatientIds"] as JsonArray).Add(id);
+            return p;
+        }
+
+        void Unlink(JsonObject user, string patientIdEncrypted)
+        {
+            if (patientIdEncrypted == Json.S(user, "PatientIdEncrypted")) throw new ApiError("dependent_self", "You can't remove yourself from your account.");
+            var ids = user["PatientIds"] as JsonArray;
+            var node = ids.FirstOrDefault(i => (string)i == patientIdEncrypted) ?? throw new ApiError("patient_notfound", "That patient is not on this account.", 404);
+            ids.Remove(node);
+        }
+
+        JsonObject Insurance(JsonObject patient, string patientInsuranceId) =>
+            (patient["Insurances"] as JsonArray).OfType<JsonObject>().FirstOrDefault(i => Json.S(i, "PatientInsuranceId") == patientInsuranceId)
+            ?? throw new ApiError("insurance_notfound", "That insurance is not on file.", 404);
+
+        // Fills an insurance record from the request; the payer must be known and the subscriber id given.
+        JsonObject FillInsurance(Req r, JsonObject ins)
+        {
+            var payer = r.Need("InsurancePayers", "InsuranceId", r.S("InsuranceId"), "Insurance plan");
+            if (string.IsNullOrWhiteSpace(r.S("SubscriberId"))) throw new ApiError("elig_invalidsubscriberid", "Please enter the subscriber id on your card.");
+            ins["InsuranceId"] = r.S("InsuranceId");
+            ins["InsuranceName"] = Json.B(payer, "IsOther") ? r.S("AlternateInsuranceName") : Json.S(payer, "Name");
+            foreach (var f in new[] { "SubscriberId", "SubscriberFirstName", "SubscriberLastName", "SubscriberDateOfBirth", "SubscriberGroupNumber", "RelationshipId" })
+                ins[f] = r.Body[f]?.DeepClone();
+            if (r.B("IsInsuranceCardImageDeleted")) { ins.Remove("CardFront"); ins.Remove("CardBack"); }
+            if (r.S("InsuranceCardImageDataFront") != null) ins["CardFront"] = r.S("InsuranceCardImageDataFront");
+            if (r.S("InsuranceCardImageDataBack") != null) ins["CardBack"] = r.S("InsuranceCardImageDataBack");
+            return ins;
+        }
+
+        void AddPatientDetail()
+        {
+            On("PatientDetail/GetPatientSettings", true, r => new JsonObject { ["PatientSettings"] = r.User["PatientSettings"]?.DeepClone() ?? new JsonObject() });
+            On("PatientDetail/GetEligibilityAccounts", true, r => new JsonObject { ["SubscriberIdPrompt"] = "Member ID", ["EligibilityAccount"] = _store.Arr("EligibilityAccounts").DeepClone() });
+            On("PatientDetail/GetLanguages", true, r => new JsonObject { ["Languages"] = _store.Arr("Languages").DeepClone() });
+            On("PatientDetail/GetPatientRelationships", true, r => new JsonObject { ["Relationships"] = _store.Arr("Relationships").DeepClone() });
+            On("PatientDetail/VerifyCoreServices", true, r => new JsonObject { ["DorvoraCoreServices"] = _store.Obj("CoreServices").DeepClone() });
+
+            // Dependents
+            On("PatientDetail/GetDependentInfo", true, r => new JsonObject { ["PlanInfo"] = _store.Obj("Plan").DeepClone(), ["Patients"] = Dependents(r.User) });
+            On("PatientDetail/GetUnRegisteredDependents", true, r => new JsonObject
+            {
+                ["Patients"] = Json.Array(_store.Arr("UnregisteredDependents").OfType<JsonObject>().Where(p => Json.S(p, "UserName") == Json.S(r.User, "UserName")).Select(p => Json.Copy(p, "UserName"))),
+                ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone()
+            });
+            On("PatientDetail/AddUnRegisteredDependents", true, r =>
+            {
+                foreach (var p in r.A("Patients").OfType<JsonObject>())
+                {
+                    var pending = _store.Find("UnregisteredDependents", "PatientIdEncrypted", Json.S(p, "PatientIdEncrypted"));
+                    if (pending == null || Json.S(pending, "UserName") != Json.S(r.User, "UserName")) throw new ApiError("patient_notfound", "That dependent is not waiting to be added.", 404);
+                    _store.Remove("UnregisteredDependents", pending);
+                    var added = NewPatient(r.User, Json.S(pending, "FirstName"), Json.S(pending, "LastName"), Json.S(pending, "DateOfBirth"), Json.S(pending, "Gender"), Json.L(pending, "RelationshipTypeId"));
+                    added["PatientIdEncrypted"] = Json.S(pending, "PatientIdEncrypted");
+                    var ids = r.User["PatientIds"] as JsonArray;
+                    ids.RemoveAt(ids.Count - 1);
+                    ids.Add(Json.S(pending, "PatientIdEncrypted"));
+                }
+                return new JsonObject { ["Patients"] = Dependents(r.User) };
+            });
+            On("PatientDetail/AddDependent", true, r =>
+            {
+                NewPatient(r.User, r.S("FirstName"), r.S("LastName"), r.S("DateOfBirth"), r.S("Gender"), r.L("RelationshipTypeId"));
+                return new JsonObject { ["Patients"] = Dependents(r.User) };
+            });
+            On("PatientDetail/DeleteDependent", true, r => { Unlink(r.User, r.S("PatientIdEncrypted")); return new JsonObject { ["Patients"] = Dependents(r.User) }; });
+            On("PatientDetail/RemoveAssociation", true, r => { Unlink(r.User, r.S("PatientIdEncrypted")); return new JsonObject { ["Patients"] = Dependents(r.User) }; });
+            On("PatientDetail/InviteAdultDependent", true, r =>
+            {
+                var p = Patient(r);
+                string email = r.S("Email");
+                if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) throw new ApiError("validation_email_invalid", "Please enter a valid e-mail address.");
+                var invite = _store.Add("Invites", new JsonObject { ["Token"] = _store.NewToken(), ["Email"] = email, ["PatientIdEncrypted"] = Json.S(p, "PatientIdEncrypted"),
+                    ["EligibilityInformation"] = new JsonObject { ["FirstName"] = Json.S(p, "FirstName"), ["LastName"] = Json.S(p, "LastName"), ["DateOfBirth"] = Json.S(p, "DateOfBirth"), ["EmailAddress"] = email } });
+                _store.Add("Outbox", new JsonObject { ["To"] = email, ["Subject"] = "You're invited", ["Token"] = Json.S(invite, "Token") });
+                return null;
+            });
+            On("PatientDetail/AddServiceCode", true, r =>
+            {
+                var p = Patient(r);
+                var account = _store.Arr("ServiceCodes").OfType<JsonObject>().FirstOrDefault(c => string.Equals(Json.S(c, "Code"), r.S("Code")?.Trim(), StringComparison.OrdinalIgnoreCase))
+                    ?? throw new ApiError("elig_invalidregcode", "That service code is not valid.");
+                var services = p["Services"] as JsonArray ?? (JsonArray)(p["Services"] = new JsonArray());
+                if (services.Any(s => (string)s == Json.S(account, "Code"))) throw new ApiError("elig_regcodeused", "This service has already been added.");
+                services.Add(Json.S(account, "Code"));
+                return null;
+            });
+
+            // Contact info and profile
+            On("PatientDetail/ContactInfo", true, r => new JsonObject { ["PatientContact"] = Patient(r)["Contact"]?.DeepClone() });
+            On("PatientDetail/UpdateContactInfo", true, r =>
+            {
+                var contact = r.O("PatientContact") ?? throw new ApiError("validation_contact_empty", "Contact information is missing.");
+                var p = PatientOf(r, Json.S(contact, "PatientIdEncrypted"));
+                string email = Json.S(contact, "EmailAddress");
+                if (!string.IsNullOrEmpty(email) && _store.Arr("Patients").OfType<JsonObject>().Any(o => o != p && string.Equals(Json.S(o["Contact"], "EmailAddress"), email, StringComparison.OrdinalIgnoreCase)))
+                    throw new ApiError("registration_emailexists", "That e-mail address is already in use.");
+                p["Contact"] = contact.DeepClone();
+                foreach (var f in new[] { "FirstName", "LastName", "Gender" }) if (contact[f] != null) p[f] = contact[f].DeepClone();
+                p["DisplayName"] = Json.S(p, "FirstName") + " " + Json.S(p, "LastName");
+                p["LastProfileUpdate"] = DateTime.UtcNow.ToString("o");
+                return new JsonObject { ["PatientContact"] = contact.DeepClone() };
+            });
+            On("PatientDetail/LastProfileUpdate", true, r => new JsonObject { ["LastProfileUpdate"] = Patient(r)["LastProfileUpdate"]?.DeepClone() });
+            On("PatientDetail/SaveProfilePicture", true, r =>
+            {
+                var p = Patient(r);
+                if (string.IsNullOrEmpty(r.S("ImageData"))) throw new ApiError("validation_image_empty", "No picture was sent.");
+                p["ProfilePicture"] = r.S("ImageData");
+                p["ProfilePictureUrl"] = "api/PatientDetail/ProfilePicture/" + Json.S(p, "PatientIdEncrypted") + "/" + r.S("FileName");
+                return new JsonObject { ["Path"] = Json.S(p, "ProfilePictureUrl") };
+            });
+            On("PatientDetail/ClearProfilePicture", true, r => { var p = Patient(r); p.Remove("ProfilePicture"); p["ProfilePictureUrl"] = null; return new JsonObject { ["Path"] = null }; });
+            On("PatientDetail/GetCustomDemographics", true, r => new JsonObject
+            {
+                ["Questions"] = _store.Arr("DemographicQuestions").DeepClone(),
+                ["Answers"] = Patient(r)["DemographicAnswers"]?.DeepClone() ?? new JsonArray()
+            });
+            On("PatientDetail/UpdateCustomDemographics", true, r =>
+            {
+                var p = Patient(r);
+                foreach (var a in r.A("Answers").OfType<JsonObject>())
+                    if (_store.Find("DemographicQuestions", "Id", Json.S(a, "QuestionId") ?? Json.S(a, "Id")) == null) throw new ApiError("demographics_unknown", "Unknown demographic question.");
+                p["DemographicAnswers"] = r.A("Answers").DeepClone();
+                return new JsonObject { ["Questions"] = _store.Arr("DemographicQuestions").DeepClone(), ["Answers"] = p["DemographicAnswers"].DeepClone() };
+            });
+
+            // Primary care physician
+            On("PatientDetail/GetPcp", true, r => { var p = Patient(r); return new JsonObject { ["HasPrimaryCarePhysician"] = p["HasPrimaryCarePhysician"]?.DeepClone(), ["Pcp"] = p["Pcp"]?.DeepClone() }; });
+            On("PatientDetail/SavePcpFromManual", true, r =>
+            {
+                var p = Patient(r);
+                var pcp = r.O("Pcp");
+                if (r.B("HasPcp") && pcp != null && string.IsNullOrWhiteSpace(Json.S(pcp, "LastName"))) throw new ApiError("validation_pcp_name_empty", "Please enter the physician's name.");
+                p["HasPrimaryCarePhysician"] = r.B("HasPcp");
+                p["Pcp"] = r.B("HasPcp") ? pcp?.DeepClone() : null;
+                return new JsonObject { ["HasPrimaryCarePhysician"] = r.B("HasPcp"), ["Pcp"] = p["Pcp"]?.DeepClone() };
+            });
+            On("PatientDetail/SavePcpFromSearch", true, r =>
+            {
+                var p = Patient(r);
+                p["HasPrimaryCarePhysician"] = true;
+                p["Pcp"] = (r.O("Pcp") ?? throw new ApiError("validation_pcp_empty", "Please choose a physician.")).DeepClone();
+                return new JsonObject { ["HasPrimaryCarePhysician"] = true, ["Pcp"] = p["Pcp"].DeepClone() };
+            });
+
+            // Medical information
+            On("PatientDetail/Details", true, r =>
+            {
+                var p = Patient(r);
+                return new JsonObject
+                {
+                    ["HasPatientMedications"] = p["HasPatientMedications"]?.DeepClone(), ["HasPatientAllergies"] = p["HasPatientAllergies"]?.DeepClone(),
+                    ["HasPatientMedicalConditions"] = p["HasPatientMedicalConditions"]?.DeepClone(),
+                    ["Allergies"] = _store.Arr("Allergies").DeepClone(), ["MedicalConditions"] = _store.Arr("MedicalConditions").DeepClone(),
+                    ["MedicationFrequencies"] = _store.Arr("MedicationFrequencies").DeepClone(),
+                    ["PatientMedications"] = p["Medications"]?.DeepClone(), ["PatientAllergies"] = p["Allergies"]?.DeepClone(),
+                    ["PatientMedicalConditions"] = p["MedicalConditions"]?.DeepClone(),
+                    ["SocialHistory"] = new JsonObject { ["Questions"] = p["SocialHistory"]?.DeepClone() ?? new JsonArray() }
+                };
+            });
+            On("PatientDetail/Update", true, r =>
+            {
+                var p = Patient(r);
+                var meds = new JsonArray();
+                foreach (var m in r.A("PatientMedications").OfType<JsonObject>())
+                {
+                    var copy = Json.Copy(m);
+                    if (Json.L(copy, "PatientMedicationId") == null) copy["PatientMedicationId"] = _store.NextId();
+                    meds.Add(copy);
+                }
+                p["HasPatientMedications"] = r.B("HasPatientMedications");
+                p["HasPatientAllergies"] = r.B("HasPatientAllergies");
+                p["HasPatientMedicalConditions"] = r.B("HasPatientMedicalConditions");
+                p["Medications"] = r.B("HasPatientMedications") ? meds : new JsonArray();
+                p["Allergies"] = r.B("HasPatientAllergies") ? r.A("PatientAllergies").DeepClone() : new JsonArray();
+                p["MedicalConditions"] = r.B("HasPatientMedicalConditions") ? r.A("PatientMedicalConditions").DeepClone() : new JsonArray();
+                if (r.Body["SocialHistory"] is JsonArray sh) p["SocialHistory"] = sh.DeepClone();
+                return null;
+            });
+
+            // Insurance
+            On("PatientDetail/GetInsuranceInfo", true, r => new JsonObject
+            {
+                ["RetailInsuranceInfo"] = _store.Arr("InsurancePayers").DeepClone(), ["InsuranceNameLabel"] = "Insurance name", ["SubscriberIdLabel"] = "Subscriber ID",
+                ["SubscriberGroupNumberLabel"] = "Group number", ["SubscriberFirstNameLabel"] = "Subscriber first name", ["SubscriberLastNameLabel"] = "Subscriber last name",
+                ["SubscriberDOBLabel"] = "Subscriber date of birth", ["InsuranceRelationshipToSubscriberLabel"] = "Relationship to subscriber",
+                ["InsuranceSaveForFutureVisitsDefaultValue"] = true
+            });
+            On("PatientDetail/GetPatientInsuranceInfo", true, r => new JsonObject { ["PatientRetailInsuranceInfo"] = Patient(r)["Insurances"]?.DeepClone() ?? new JsonArray() });
+            On("PatientDetail/AddPatientInsuranceInfo", true, r =>
+            {
+                var ins = FillInsurance(r, new JsonObject { ["PatientInsuranceId"] = "I" + _store.NextId(), ["isRTE"] = false });
+                (Patient(r)["Insurances"] as JsonArray).Add(ins);
+                return new JsonObject { ["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId"), ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack") };
+            });
+            On("PatientDetail/UpdatePatientInsuranceInfo", true, r =>
+            {
+                var ins = FillInsurance(r, Insurance(Patient(r), r.S("PatientInsuranceId")));
+                return new JsonObject { ["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId"), ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack") };
+            });
+            On("PatientDetail/DeletePatientInsuranceInfo", true, r =>
+            {
+                var p = Patient(r);
+                (p["Insurances"] as JsonArray).Remove(Insurance(p, r.S("PatientInsuranceId")));
+                return null;
+            });
+            On("PatientDetail/SendInsuranceCardToEhr", true, r =>
+            {
+                var ins = UserPatients(r.User).SelectMany(p => (p["Insurances"] as JsonArray).OfType<JsonObject>()).FirstOrDefault(i => Json.S(i, "PatientInsuranceId") == r.S("PatientInsuranceId"))
+                    ?? throw new ApiError("insurance_notfound", "That insurance is not on file.", 404);
+                if (ins["CardFront"] == null) throw new ApiError("insurance_nocard", "No card photo has been saved for this insurance.");
+                ins["SentToEhr"] = true;
+                return null;
+            });
+            On("PatientDetail/UseSavedOrNewInsurance", true, r =>
+            {
+                var visit = VisitOf(r, r.S("VisitIdEncrypted"));
+                var p = PatientOf(r, Json.S(visit, "PatientIdEncrypted"));
+                var ins = r.S("PatientInsuranceId") != null ? Insurance(p, r.S("PatientInsuranceId")) : FillInsurance(r, new JsonObject { ["PatientInsuranceId"] = "I" + _store.NextId(), ["isRTE"] = false });
+                if (r.S("PatientInsuranceId") == null && r.B("SaveInsurance")) (p["Insurances"] as JsonArray).Add(ins);
+                visit["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId");
+                decimal fee = VisitFee(visit);
+                return new JsonObject { ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack"), ["Copay"] = fee };
+            });
+
+            // Tyto connected device
+            On("PatientDetail/GetTytoTermsInfo", true, r =>
+            {
+                if (!Json.B(_store.Obj("Plan"), "HasTytoDeviceService")) throw new ApiError("tyto_notavailable", "Your plan does not include a connected device.");
+                return Json.Copy(_store.Obj("Tyto"));
+            });
+            On("PatientDetail/GetTytoPairingInfo", true, r => Pairing(r, Json.S(Patient(r), "PatientIdEncrypted")));
+            On("PatientDetail/GetTytoStationPairingInfo", true, r => Pairing(r, r.S("StationId") ?? throw new ApiError("tyto_nostation", "No station was given.")));
+
+            // Adding a patient (registration options for the add-patient screens)
+            On("PatientDetail/GetRegistrationOptions", true, r => new JsonObject
+            {
+                ["Accounts"] = _store.Arr("EligibilityAccounts").DeepClone(), ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone(),
+                ["ConfigurableFields"] = new JsonArray(), ["Eligibility"] = new JsonObject { ["Label"] = "How are you covered?", ["Types"] = new JsonArray() },
+                ["Genders"] = _store.Arr("Genders").DeepClone(), ["Languages"] = _store.Arr("Languages").DeepClone(),
+                ["Relationships"] = Json.Array(_store.Arr("Relationships").OfType<JsonObject>().Where(x => Json.L(x, "Id") != 1)),
+                ["Settings"] = new JsonObject { ["MinAgeForSelfRegistration"] = 18 }
+            });
+            On("PatientDetail/AddPatient", true, r =>
+            {
+                var d = r.O("Demographics") ?? throw new ApiError("validation_demographics_empty", "Patient details are missing.");
+                bool myself = r.B("RegisteringMyself");
+                if (myself && Json.S(r.User, "PatientIdEncrypted") != null) throw new ApiError("registration_selfexists", "You are already registered as a patient.");
+                var dob = DateTime.TryParse(Json.S(d, "DateOfBirth"), out var b) ? b : DateTime.MinValue;
+                if (!myself && dob > DateTime.Today.AddYears(-18) && !r.B("CareAuthorizationAccepted")) throw new ApiError("registration_careauthorization", "Please accept the care authorization for a minor.");
+                var gender = _store.Find("Genders", "Id", Json.S(d, "GenderId"));
+                var p = NewPatient(r.User, Json.S(d, "FirstName"), Json.S(d, "LastName"), Json.S(d, "DateOfBirth"), Json.S(gender, "Code") ?? Json.S(d, "Gender"), myself ? 1 : r.L("RelationshipId"));
+                if (myself) r.User["PatientIdEncrypted"] = Json.S(p, "PatientIdEncrypted");
+                return new JsonObject { ["PatientIdEncryped"] = Json.S(p, "PatientIdEncrypted"), ["Patients"] = Dependents(r.User) };
+            });
+        }
+
+        JsonObject Pairing(Req r, string subject)
+        {
+            if (!Json.B(_store.Obj("Plan"), "HasTytoDeviceService")) throw new ApiError("tyto_notavailable", "Your plan does not include a connected device.");
+            if (string.IsNullOrWhiteSpace(r.S("Ssid"))) throw new ApiError("tyto_nossid", "Please choose a Wi-Fi network.");
+            string code = Math.Abs((subject + "|" + r.S("Ssid") + "|" + r.S("SsidPassword")).GetHashCode() % 1000000).ToString("D6");
+            return new JsonObject { ["PairingCode"] = code, ["QrCode"] = "TYTO:" + r.S("Ssid") + ":" + code };
+        }
+    }
+}
