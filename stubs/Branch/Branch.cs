@@ -33,7 +33,7 @@ namespace BranchXamarinSDK
             {
                 foreach (var kv in LinkParameters) data[kv.Key] = kv.Value;
                 data["+clicked_branch_link"] = true;
-                if (!data.ContainsKey("+click_timestamp")) data["+click_timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                if (!data.ContainsKey("+click_timestamp")) data["+click_timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             }
             else data["+clicked_branch_link"] = false;
             Branch.GetInstance().LastReferringParams = data;

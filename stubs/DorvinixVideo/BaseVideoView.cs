@@ -130,5 +130,14 @@ namespace DORVINIX.Mobile.Core
         public ParticipantStatus CurrentStatus { get; private set; }
 
         protected virtual void SetName(string name) { }
+
+        // For the host's screen picture: whose video this is and what it shows.
+        internal override string DumpState()
+        {
+            if (_visitParticipant == null) return null;
+            return "video=[" + (ParticipantName ?? UserId) + (VideoConnectionStatus == ParticipantConnectionStatus.Connected ? " connected" : " not connected")
+                + (_publishingVideo ? " video" : "") + (_publishingAudio ? " audio" : "")
+                + (_videoNetworkErrorStatus != VideoNetworkErrorType.Good ? " network=" + _videoNetworkErrorStatus : "") + "]";
+        }
     }
 }

@@ -132,6 +132,7 @@ namespace DORVINIX.Mobile.Core
             VideoState = VideoState.Uninitialized;
             PublishingAudio = PublishingVideo = false;
             _views.Clear();
+            _remoteParties.Clear();
             _localUserId = null;
             SessionId = null;
             Post(() => completionHandler?.Invoke());

@@ -7,8 +7,10 @@ namespace Server
 {
     public partial class Api
     {
-        static readonly string[] PatientPrivate = { "Contact", "Pcp", "HasPrimaryCarePhysician", "Insurances", "PharmacyIds", "Medications", "Allergies",
-            "MedicalConditions", "SocialHistory", "DemographicAnswers", "HasPatientMedications", "HasPatientAllergies", "HasPatientMedicalConditions" };
+        static readonly string[] PatientPrivate = { "Contact", "HasPrimaryCarePhysician", "Insurances", "PharmacyIds", "Medications", "Allergies",
+            "MedicalConditions", "SocialHistory", "DemographicAnswers", "ProfilePicture", "Services", "LastProfileUpdate", "UserName" };
+
+        static string FullName(JsonNode p) => (Json.S(p, "FirstName") + " " + Json.S(p, "LastName")).Trim();
 
         JsonArray PatientsOf(JsonObject user) => Json.Array(UserPatients(user).Select(p => Json.Copy(p, PatientPrivate)));
 
@@ -70,12 +72,13 @@ namespace Server
                     ["Login"] = new JsonObject { ["UserName"] = Json.S(user, "UserName") },
                     ["UserInfo"] = new JsonObject
                     {
-                        ["UserFullName"] = Json.S(user, "UserFullName"), ["UserIdEncrypted"] = Json.S(user, "UserIdEncrypted"),
-                        ["PatientIdEncrypted"] = Json.S(user, "PatientIdEncrypted"), ["Email"] = Json.S(user, "Email")
+                        ["UserIdEncrypted"] = Json.S(user, "UserIdEncrypted"), ["PatientIdEncrypted"] = Json.S(user, "PatientIdEncrypted"),
+                        ["UserName"] = Json.S(user, "UserName"), ["FirstName"] = Json.S(user, "UserFirstName"), ["LastName"] = Json.S(user, "UserLastName"),
+                        ["Email"] = Json.S(user, "Email")
                     },
                     ["PlanInfo"] = _store.Obj("Plan").DeepClone(),
                     ["Patients"] = PatientsOf(user),
-                    ["ActiveVisists"] = Json.Array(VisitsOf(user).Where(IsActiveVisit)),
+                    ["ActiveVisists"] = Json.Array(VisitsOf(user).Where(IsActiveVisit).Select(VisitView)),
                     ["LoginSettings"] = user["LoginSettings"]?.DeepClone()
                 };
                 if (Json.B(user, "TemporaryPassword"))
@@ -99,7 +102,7 @@ namespace Server
             On("Login/DiscoverServiceConfigurationForEpic", false, r =>
             {
                 string authority = r.S("AuthorityUrl")?.TrimEnd('/');
-                var idps = (KnownPlatformFor("Android")["IdentityProviders"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+                var idps = (_store.Obj("AppVersions")["Android"]?["IdentityProviders"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
                 if (string.IsNullOrEmpty(authority) || !idps.Any(i => Json.S(i, "AuthorityUrl")?.TrimEnd('/') == authority))
                     throw new ApiError("idp_unknown", "Unknown identity provider.");
                 return new JsonObject { ["AuthorizeUrl"] = authority + "/oauth2/authorize", ["TokenUrl"] = authority + "/oauth2/token" };
@@ -180,8 +183,6 @@ namespace Server
                 return null;
             });
         }
-
-        JsonObject KnownPlatformFor(string platform) => _store.Obj("AppVersions")[platform] as JsonObject ?? new JsonObject();
 
         (JsonObject user, JsonObject reset) Reset(Req r)
         {

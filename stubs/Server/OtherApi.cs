@@ -14,15 +14,17 @@ namespace Server
         {
             string number = new string((Json.S(c, "CardNumber") ?? "").Where(char.IsDigit).ToArray());
             if (number.Length < 13 || number.Length > 19) throw new ApiError("billing_invalidcard", "Please enter a valid card number.");
-            int month = (int)(Json.L(c, "ExpirationMonth") ?? Json.L(c, "ExpirationDateMonth") ?? 0), year = (int)(Json.L(c, "ExpirationYear") ?? Json.L(c, "ExpirationDateYear") ?? 0);
+            int month = (int)(Json.L(c, "ExpirationDateMonth") ?? Json.L(c, "ExpirationMonth") ?? 0), year = (int)(Json.L(c, "ExpirationDateYear") ?? Json.L(c, "ExpirationYear") ?? 0);
             if (year < 100) year += 2000;
             if (month < 1 || month > 12 || new DateTime(year, month, 1).AddMonths(1) <= DateTime.Today) throw new ApiError("billing_cardexpired", "The card's expiration date is not valid.");
-            var stored = Json.Copy(c, "CVV2", "Cvv", "CardNumber");
-            stored["UserPaymentOptionId"] = id;
-            stored["CardNumber"] = "************" + number.Substring(number.Length - 4);
-            stored["LastFour"] = number.Substring(number.Length - 4);
-            stored["CardType"] = number[0] == '4' ? "Visa" : number[0] == '5' ? "MasterCard" : number[0] == '3' ? "AmericanExpress" : "Discover";
-            return stored;
+            string last4 = number.Substring(number.Length - 4);
+            return new JsonObject
+            {
+                ["UserPaymentOptionId"] = id, ["PaymentOptionTypeId"] = number[0] == '4' ? 1 : number[0] == '5' ? 2 : number[0] == '3' ? 3 : 4,
+                ["FirstName"] = Json.S(c, "FirstName") ?? Json.S(c, "NameOnCard"), ["FullName"] = Json.S(c, "FullName") ?? Json.S(c, "NameOnCard"),
+                ["CardNumber"] = "************" + last4, ["CardNumberLastFour"] = last4, ["ExpirationDateMonth"] = month, ["ExpirationDateYear"] = year,
+                ["PostalCode"] = Json.S(c, "PostalCode") ?? Json.S(c, "ZipCode"), ["IsDefault"] = Json.B(c, "IsDefault"), ["IsActive"] = true
+            };
         }
 
         // The payment stand-in: nothing is charged for a zero fee; otherwise declined unless a test set App.BillingPaid.
@@ -30,10 +32,12 @@ namespace Server
         {
             if (fee > 0 && !App.BillingPaid) throw new ApiError("billing_declined", "Your payment was declined. Please use another card.", 402);
             v["Paid"] = true;
-            v["Receipt"] = new JsonObject { ["ReceiptNumber"] = "R-" + Json.S(v, "PatientVisitId"), ["Amount"] = fee, ["PaidDate"] = DateTime.UtcNow.ToString("o"), ["Description"] = Json.S(ServiceLine(v), "DisplayName") };
+            v["ReceiptText"] = "Zenratia Health receipt R-" + Json.S(v, "PatientVisitId") + ": " + Json.S(ServiceLine(v), "DisplayName") + ", " + fee.ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("en-US")) + " on " + DateTime.UtcNow.ToString("yyyy-MM-dd") + ".";
         }
 
         JsonArray PatientPharmacies(JsonObject patient) => Json.Array((patient["PharmacyIds"] as JsonArray).Select(id => _store.Find("Pharmacies", "PharmacyID", id.ToString())).Where(p => p != null));
+
+        static bool MailOrder(JsonObject p) => (p["Types"] as JsonArray)?.Any(t => (string)t == "MailOrder") == true;
 
         static double Distance(double lat1, double lon1, double lat2, double lon2)
         {
@@ -64,13 +68,19 @@ namespace Server
                 bool delete = Json.B(option, "IsDeleted") || Json.B(option, "Delete");
                 int i = list.IndexOf(old);
                 list.RemoveAt(i);
-                if (!delete) list.Insert(i, Json.S(option, "CardNumber")?.Contains('*') == false ? Card(option, Json.L(old, "UserPaymentOptionId").Value) : Json.Copy(option, "CVV2", "Cvv"));
+                if (!delete)
+                {
+                    var updated = Json.S(option, "CardNumber")?.Contains('*') == false ? Card(option, Json.L(old, "UserPaymentOptionId").Value) : Json.Copy(option, "CVV2");
+                    updated["CardNumber"] = Json.S(updated, "CardNumber") ?? Json.S(old, "CardNumber");
+                    list.Insert(i, updated);
+                }
+                if (Json.B(option, "IsDefault")) foreach (var o in list.OfType<JsonObject>()) o["IsDefault"] = Json.L(o, "UserPaymentOptionId") == Json.L(option, "UserPaymentOptionId");
                 return new JsonObject { ["PaymentOptions"] = list.DeepClone() };
             });
             On("Billing/ConfirmVisitRequest", true, r =>
             {
                 var v = Visit(r);
-                if (Json.S(v, "Status") != "Requested") throw new ApiError("visit_alreadyconfirmed", "This visit request has already been submitted.");
+                if (Status(v) > REQUEST_COMPLETE || Json.B(v, "Paid")) throw new ApiError("visit_alreadyconfirmed", "This visit request has already been submitted.");
                 if (Json.S(v, "ServiceLineId") == null) throw new ApiError("visit_serviceline_required", "Please choose a service.");
                 decimal fee = VisitFee(v);
                 var q = r.O("Request") ?? new JsonObject();
@@ -84,7 +94,7 @@ namespace Server
                     if (card != null && Json.B(q, "SavePaymentOption")) PaymentOptions(r.User).Add(card);
                 }
                 else Charge(v, 0);
-                SetStatus(v, "Confirmed");
+                SetStatus(v, REQUEST_COMPLETE);
                 return null;
             });
             On("Billing/AuthorizeVisitPayment", true, r =>
@@ -95,11 +105,12 @@ namespace Server
                     throw new ApiError("billing_optionnotfound", "That payment option was not found.", 404);
                 Charge(v, fee);
                 var doctor = DoctorFor(v);
-                if (r.B("EnterWaitingRoom")) { SetStatus(v, "WaitingRoom"); v["EnteredWaitingRoom"] = DateTime.UtcNow.ToString("o"); }
+                if (Status(v) == REQUESTED) SetStatus(v, REQUEST_COMPLETE);
+                if (r.B("EnterWaitingRoom")) { SetStatus(v, WAITING_ROOM); v["EnteredWaitingRoom"] = DateTime.UtcNow.ToString("o"); }
                 return new JsonObject
                 {
-                    ["PaymentAuthorization"] = new JsonObject { ["AuthorizationCode"] = "AUTH-" + Json.S(v, "PatientVisitId"), ["Amount"] = fee },
-                    ["Doctor"] = doctor?.DeepClone(), ["VideoProvider"] = VideoSession(v)
+                    ["PaymentAuthorization"] = new JsonObject { ["Authorized"] = true, ["AuthorizationCode"] = "AUTH-" + Json.S(v, "PatientVisitId"), ["Amount"] = fee },
+                    ["Doctor"] = doctor == null ? null : DoctorView(doctor), ["VideoProvider"] = VideoSession(v)
                 };
             });
 
@@ -135,8 +146,12 @@ namespace Server
                         found = all.Where(p => Json.S(p, "PostalCode") == args[0] || centre != null && Distance(Num(centre, "Latitude"), Num(centre, "Longitude"), Num(p, "Latitude"), Num(p, "Longitude")) <= radius).ToArray();
                         break;
                     case "CityState":
-                        if (args.Count < 2 || args[0] == "" || args[1] == "") throw new ApiError("validation_pharmacy_search_all_fields_empty", "Please enter a city and state.");
-                        found = all.Where(p => string.Equals(Json.S(p, "City"), args[0], StringComparison.OrdinalIgnoreCase) && string.Equals(Json.S(p, "State"), args[1], StringComparison.OrdinalIgnoreCase)).ToArray();
+                        // The app sends state then city; the state may be an abbreviation or a name.
+                        var st = args.Select(a => _store.Find("States", "Abbreviation", a) ?? _store.Find("States", "Name", a)).FirstOrDefault(x => x != null);
+                        string city = args.FirstOrDefault(a => a != "" && _store.Find("States", "Abbreviation", a) == null && _store.Find("States", "Name", a) == null);
+                        if (st == null || city == null) throw new ApiError("validation_pharmacy_search_all_fields_empty", "Please enter a city and state.");
+                        var inCity = all.Where(p => string.Equals(Json.S(p, "City"), city, StringComparison.OrdinalIgnoreCase) && Json.S(p, "State") == Json.S(st, "Abbreviation")).ToList();
+                        found = all.Where(p => inCity.Contains(p) || inCity.Any(c => Distance(Num(c, "Latitude"), Num(c, "Longitude"), Num(p, "Latitude"), Num(p, "Longitude")) <= radius)).ToArray();
                         break;
                     case "Location":
                         if (args.Count < 2 || !double.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var lat)
@@ -147,8 +162,7 @@ namespace Server
                     default: throw new ApiError("validation_pharmacy_search_type", "Please choose how to search.");
                 }
                 bool mail = r.S("FilterType") == "MailOrder";
-                found = found.Concat(mail ? all.Where(p => Json.B(p, "IsMailOrder")) : Enumerable.Empty<JsonObject>()).Distinct()
-                    .Where(p => Json.B(p, "IsMailOrder") == mail || !mail && r.S("VisitState") != null && Json.B(p, "IsMailOrder")).ToArray();
+                found = found.Concat(mail ? all.Where(MailOrder) : Enumerable.Empty<JsonObject>()).Distinct().Where(p => MailOrder(p) == mail).ToArray();
                 return new JsonObject { ["Pharmacies"] = Json.Array(found) };
             });
 
@@ -157,7 +171,7 @@ namespace Server
             {
                 string text = r.S("SearchString")?.Trim() ?? "";
                 if (text.Length < 2) throw new ApiError("validation_medication_search_short", "Please enter at least two letters.");
-                return new JsonObject { ["Medications"] = Json.Array(_store.Arr("Medications").OfType<JsonObject>().Where(m => Json.S(m, "Name").Contains(text, StringComparison.OrdinalIgnoreCase))) };
+                return new JsonObject { ["Medications"] = Json.Array(_store.Arr("Medications").OfType<JsonObject>().Where(m => Json.S(m, "Description").Contains(text, StringComparison.OrdinalIgnoreCase))) };
             });
             On("Provider/GetMedicalSpecialties", true, r => new JsonObject { ["MedicalSpecialties"] = _store.Arr("MedicalSpecialties").DeepClone() });
             On("Provider/GetOnDemandProviders", true, r =>
@@ -166,8 +180,8 @@ namespace Server
                 var line = _store.Find("ServiceLines", "Id", r.S("ServiceLine")) ?? _store.Find("ServiceLines", "DisplayName", r.S("ServiceLine"));
                 string abbr = Json.S(state, "Abbreviation");
                 var docs = _store.Arr("Doctors").OfType<JsonObject>().Where(d => Json.B(d, "Available") && (abbr == null || (d["LicensedStates"] as JsonArray).Any(s => (string)s == abbr))
-                    && (line == null || !Json.B(line, "CanChooseProvider") || Json.S(line, "DisplayName") != "Behavioral Health" || (d["Specialties"] as JsonArray).Any(s => (string)s == "Behavioral Health")));
-                return new JsonObject { ["Providers"] = Json.Array(docs) };
+                    && Treats(d, line));
+                return new JsonObject { ["Providers"] = Json.Array(docs.Select(ProviderView)) };
             });
             On("Provider/SearchPrimaryCarePhysicians", true, r =>
             {
@@ -210,8 +224,8 @@ namespace Server
             On("Registration/StartCreateAccount", false, r => new JsonObject
             {
                 ["PasswordRequirements"] = _store.Arr("PasswordRequirements").DeepClone(),
-                ["SecurityQuestions"] = _store.Arr("SecurityQuestions").DeepClone(),
-                ["Settings"] = new JsonObject { ["MinimumAge"] = 18, ["NumberOfSecurityQuestions"] = 2 }
+                ["SecurityQuestions"] = Json.Array(_store.Arr("SecurityQuestions").OfType<JsonObject>().Select(q => new JsonObject { ["Id"] = Json.S(q, "QuestionId"), ["Text"] = Json.S(q, "Question") })),
+                ["Settings"] = _store.Obj("CreateAccountSettings").DeepClone()
             });
             On("Registration/ValidateUserName", false, r =>
             {
@@ -235,23 +249,26 @@ namespace Server
                     ["RegistrationFamilyMemberPrompt"] = "Family member of a member", ["RegistrationOtherPrompt"] = "Other", ["RegistrationSubscriberIdPrompt"] = "Member ID",
                     ["IsListedRegistrationSupported"] = true, ["IsUnlistedDependentRegistrationSupported"] = true, ["IsUnlistedRegistrationSupported"] = true,
                     ["IsUnlistedDefaultRegistrationSupported"] = false, ["RegistrationCode"] = null,
-                    ["Accounts"] = _store.Arr("EligibilityAccounts").DeepClone(), ["RelationshipTypes"] = _store.Arr("Relationships").DeepClone()
+                    ["Accounts"] = Json.Array(_store.Arr("EmployerAccounts").OfType<JsonObject>().Select(a => new JsonObject { ["AccountId"] = Json.S(a, "Id"), ["DisplayName"] = Json.S(a, "Name"), ["SubscriberIdRequired"] = Json.B(a, "IsSubscriberIdRequired") })),
+                    ["RelationshipTypes"] = _store.Arr("Relationships").DeepClone()
                 }
             });
             On("Registration/CheckEligibility", false, r =>
             {
                 if (string.IsNullOrWhiteSpace(r.S("FirstName")) || string.IsNullOrWhiteSpace(r.S("LastName"))) throw new ApiError("validation_name_empty", "First and last name are required.");
-                var account = _store.Find("EligibilityAccounts", "EmployerAccountId", r.S("EmployerAccountId"));
+                var account = _store.Find("EmployerAccounts", "Id", r.S("EmployerAccountId"));
                 var code = _store.Find("ServiceCodes", "Code", r.S("RegistrationCode"));
                 if (account == null && code == null) throw new ApiError("elig_notfound", "We could not find your coverage. Check your employer or registration code.");
                 if (account != null && Json.B(account, "IsSubscriberIdRequired") && string.IsNullOrWhiteSpace(r.S("SubscriberId")))
                     throw new ApiError("elig_invalidsubscriberid", "Please enter your member ID.");
+                // Remembered so that AddUser can create the patient with the date of birth checked here.
+                _store.Add("EligibilityChecks", Json.Copy(r.Body));
                 return new JsonObject { ["NewUserEligibility"] = new JsonObject
                 {
                     ["EligibilityInformation"] = new JsonObject
                     {
-                        ["FirstName"] = r.S("FirstName"), ["MiddleName"] = r.S("MiddleName"), ["LastName"] = r.S("LastName"), ["DateOfBirth"] = r.S("DateOfBirth"),
-                        ["RelationshipTypeId"] = r.L("RelationshipTypeId")
+                        ["EmployerAccountId"] = r.S("EmployerAccountId"), ["FirstName"] = r.S("FirstName"), ["LastName"] = r.S("LastName"),
+                        ["SubscriberId"] = r.S("SubscriberId"), ["RegistrationCode"] = r.S("RegistrationCode")
                     },
                     ["HipaaUrl"] = Json.S(_store.State, "HipaaUrl"), ["TermsAndConditionsUrl"] = Json.S(_store.State, "TermsAndConditionsUrl")
                 } };
@@ -265,9 +282,9 @@ namespace Server
                 if (_store.Find("Users", "Email", email) != null) throw new ApiError("registration_emailexists", "An account already uses that e-mail address.");
                 var user = _store.Add("Users", new JsonObject
                 {
-                    ["UserName"] = userName, ["Email"] = email, ["UserIdEncrypted"] = "U" + _store.NextId(), ["UserFullName"] = first + " " + last,
+                    ["UserName"] = userName, ["Email"] = email, ["UserIdEncrypted"] = "U" + _store.NextId(), ["UserFirstName"] = first, ["UserLastName"] = last,
                     ["PatientIds"] = new JsonArray(), ["SecurityQuestions"] = questions ?? new JsonArray(), ["PaymentOptions"] = new JsonArray(),
-                    ["PatientSettings"] = new JsonObject { ["ShowDependents"] = true }, ["LoginSettings"] = new JsonObject()
+                    ["PatientSettings"] = new JsonObject { ["IsCustomPatientDemographicsEnabled"] = true }, ["LoginSettings"] = _store.Arr("Users")[0]?["LoginSettings"]?.DeepClone()
                 });
                 try { SetPassword(user, password); } catch { _store.Remove("Users", user); throw; }
                 var p = NewPatient(user, first, last, dob, null, 1);
@@ -280,7 +297,9 @@ namespace Server
             {
                 var e = r.O("NewUserEligibility") ?? throw new ApiError("elig_notfound", "Please check your eligibility first.");
                 var info = e["EligibilityInformation"] as JsonObject ?? new JsonObject();
-                NewUser(Json.S(e, "UserName"), Json.S(e, "Password"), Json.S(e, "EmailAddress"), Json.S(info, "FirstName"), Json.S(info, "LastName"), Json.S(info, "DateOfBirth"), null);
+                var check = _store.Arr("EligibilityChecks").OfType<JsonObject>().LastOrDefault(c => Json.S(c, "FirstName") == Json.S(info, "FirstName") && Json.S(c, "LastName") == Json.S(info, "LastName"))
+                    ?? throw new ApiError("elig_notfound", "Please check your eligibility first.");
+                NewUser(Json.S(e, "UserName"), Json.S(e, "Password"), Json.S(e, "EmailAddress"), Json.S(info, "FirstName"), Json.S(info, "LastName"), Json.S(check, "DateOfBirth"), null);
                 return null;
             });
             On("Registration/CreateAccount", false, r =>

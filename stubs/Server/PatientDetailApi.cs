@@ -15,13 +15,13 @@ namespace Server
         {
             if (string.IsNullOrWhiteSpace(first) || string.IsNullOrWhiteSpace(last)) throw new ApiError("validation_name_empty", "First and last name are required.");
             if (!DateTime.TryParse(dob, out var date) || date > DateTime.Today) throw new ApiError("validation_dob_invalid", "Please enter a valid date of birth.");
-            var rel = _store.Find("Relationships", "Id", relationshipId?.ToString());
+            var rel = _store.Find("Relationships", "RelationshipTypeId", (relationshipId ?? 1).ToString()) ?? throw new ApiError("validation_relationship_invalid", "Please choose a relationship.");
             string id = "P" + _store.NextId();
             var p = _store.Add("Patients", new JsonObject
             {
-                ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last, ["DisplayName"] = first + " " + last,
-                ["DateOfBirth"] = date.ToString("yyyy-MM-ddT00:00:00"), ["Gender"] = gender, ["Relationship"] = Json.S(rel, "Name") ?? "Self",
-                ["RelationshipTypeId"] = relationshipId ?? 1, ["IsPrimary"] = relationshipId == null || relationshipId == 1,
+                ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last,
+                ["DateOfBirth"] = date.ToString("yyyy-MM-ddT00:00:00"), ["Gender"] = gender, ["Relationship"] = Json.S(rel, "RelationshipType"),
+                ["RelationshipId"] = relationshipId ?? 1, ["IsPrimary"] = relationshipId == null || relationshipId == 1, ["IsAdultDependent"] = relationshipId > 1 && date <= DateTime.Today.AddYears(-18),
                 ["Contact"] = new JsonObject { ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last, ["Gender"] = gender },
                 ["HasPrimaryCarePhysician"] = false, ["Insurances"] = new JsonArray(), ["PharmacyIds"] = new JsonArray(),
                 ["Medications"] = new JsonArray(), ["Allergies"] = new JsonArray(), ["MedicalConditions"] = new JsonArray(), ["SocialHistory"] = new JsonArray()
@@ -48,28 +48,33 @@ namespace Server
             var payer = r.Need("InsurancePayers", "InsuranceId", r.S("InsuranceId"), "Insurance plan");
             if (string.IsNullOrWhiteSpace(r.S("SubscriberId"))) throw new ApiError("elig_invalidsubscriberid", "Please enter the subscriber id on your card.");
             ins["InsuranceId"] = r.S("InsuranceId");
-            ins["InsuranceName"] = Json.B(payer, "IsOther") ? r.S("AlternateInsuranceName") : Json.S(payer, "Name");
-            foreach (var f in new[] { "SubscriberId", "SubscriberFirstName", "SubscriberLastName", "SubscriberDateOfBirth", "SubscriberGroupNumber", "RelationshipId" })
-                ins[f] = r.Body[f]?.DeepClone();
-            if (r.B("IsInsuranceCardImageDeleted")) { ins.Remove("CardFront"); ins.Remove("CardBack"); }
-            if (r.S("InsuranceCardImageDataFront") != null) ins["CardFront"] = r.S("InsuranceCardImageDataFront");
-            if (r.S("InsuranceCardImageDataBack") != null) ins["CardBack"] = r.S("InsuranceCardImageDataBack");
+            ins["InsuranceName"] = Json.S(payer, "InsuranceName");
+            if (Json.B(payer, "RequiresAlternateInsuranceName") && string.IsNullOrWhiteSpace(r.S("AlternateInsuranceName"))) throw new ApiError("validation_insurance_name_empty", "Please enter the insurance name.");
+            ins["AlternateInsuranceName"] = r.S("AlternateInsuranceName");
+            foreach (var (from, to) in new[] { ("SubscriberId", "SubscriberId"), ("SubscriberFirstName", "SubscriberFirstName"), ("SubscriberLastName", "SubscriberLastName"),
+                ("SubscriberDateOfBirth", "SubscriberDob"), ("SubscriberGroupNumber", "SubscriberGroupNumber"), ("RelationshipId", "RelationshipToSubscriberId") })
+                ins[to] = r.Body[from]?.DeepClone();
+            string url = "api/PatientDetail/InsuranceCard/" + Json.S(ins, "PatientInsuranceId");
+            if (r.B("IsInsuranceCardImageDeleted")) { ins.Remove("CardFront"); ins.Remove("CardBack"); ins.Remove("InsuranceCardImageFrontUrl"); ins.Remove("InsuranceCardImageBackUrl"); }
+            if (r.S("InsuranceCardImageDataFront") != null) { ins["CardFront"] = r.S("InsuranceCardImageDataFront"); ins["InsuranceCardImageFrontUrl"] = url + "/front"; }
+            if (r.S("InsuranceCardImageDataBack") != null) { ins["CardBack"] = r.S("InsuranceCardImageDataBack"); ins["InsuranceCardImageBackUrl"] = url + "/back"; }
             return ins;
         }
 
         void AddPatientDetail()
         {
             On("PatientDetail/GetPatientSettings", true, r => new JsonObject { ["PatientSettings"] = r.User["PatientSettings"]?.DeepClone() ?? new JsonObject() });
-            On("PatientDetail/GetEligibilityAccounts", true, r => new JsonObject { ["SubscriberIdPrompt"] = "Member ID", ["EligibilityAccount"] = _store.Arr("EligibilityAccounts").DeepClone() });
+            On("PatientDetail/GetEligibilityAccounts", true, r => new JsonObject { ["SubscriberIdPrompt"] = "Member ID",
+                ["EligibilityAccount"] = Json.Array(_store.Arr("EmployerAccounts").OfType<JsonObject>().Select(a => Json.Pick(a, "Id", "Name", "HasRteClass"))) });
             On("PatientDetail/GetLanguages", true, r => new JsonObject { ["Languages"] = _store.Arr("Languages").DeepClone() });
-            On("PatientDetail/GetPatientRelationships", true, r => new JsonObject { ["Relationships"] = _store.Arr("Relationships").DeepClone() });
+            On("PatientDetail/GetPatientRelationships", true, r => new JsonObject { ["Relationships"] = RegistrationRelationships(false) });
             On("PatientDetail/VerifyCoreServices", true, r => new JsonObject { ["DorvoraCoreServices"] = _store.Obj("CoreServices").DeepClone() });
 
             // Dependents
             On("PatientDetail/GetDependentInfo", true, r => new JsonObject { ["PlanInfo"] = _store.Obj("Plan").DeepClone(), ["Patients"] = Dependents(r.User) });
             On("PatientDetail/GetUnRegisteredDependents", true, r => new JsonObject
             {
-                ["Patients"] = Json.Array(_store.Arr("UnregisteredDependents").OfType<JsonObject>().Where(p => Json.S(p, "UserName") == Json.S(r.User, "UserName")).Select(p => Json.Copy(p, "UserName"))),
+                ["Patients"] = Json.Array(_store.Arr("UnregisteredDependents").OfType<JsonObject>().Where(p => Json.S(p, "UserName") == Json.S(r.User, "UserName")).Select(p => Json.Copy(p, PatientPrivate))),
                 ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone()
             });
             On("PatientDetail/AddUnRegisteredDependents", true, r =>
@@ -79,7 +84,7 @@ namespace Server
                     var pending = _store.Find("UnregisteredDependents", "PatientIdEncrypted", Json.S(p, "PatientIdEncrypted"));
                     if (pending == null || Json.S(pending, "UserName") != Json.S(r.User, "UserName")) throw new ApiError("patient_notfound", "That dependent is not waiting to be added.", 404);
                     _store.Remove("UnregisteredDependents", pending);
-                    var added = NewPatient(r.User, Json.S(pending, "FirstName"), Json.S(pending, "LastName"), Json.S(pending, "DateOfBirth"), Json.S(pending, "Gender"), Json.L(pending, "RelationshipTypeId"));
+                    var added = NewPatient(r.User, Json.S(pending, "FirstName"), Json.S(pending, "LastName"), Json.S(pending, "DateOfBirth"), Json.S(pending, "Gender"), Json.L(pending, "RelationshipId"));
                     added["PatientIdEncrypted"] = Json.S(pending, "PatientIdEncrypted");
                     var ids = r.User["PatientIds"] as JsonArray;
                     ids.RemoveAt(ids.Count - 1);
@@ -89,7 +94,9 @@ namespace Server
             });
             On("PatientDetail/AddDependent", true, r =>
             {
-                NewPatient(r.User, r.S("FirstName"), r.S("LastName"), r.S("DateOfBirth"), r.S("Gender"), r.L("RelationshipTypeId"));
+                var added = NewPatient(r.User, r.S("FirstName"), r.S("LastName"), r.S("DateOfBirth"), r.S("Gender"), r.L("RelationshipTypeId"));
+                added["PatientLanguageId"] = r.L("PatientLanguageId");
+                added["IsHearingImpaired"] = r.B("IsHearingImpaired");
                 return new JsonObject { ["Patients"] = Dependents(r.User) };
             });
             On("PatientDetail/DeleteDependent", true, r => { Unlink(r.User, r.S("PatientIdEncrypted")); return new JsonObject { ["Patients"] = Dependents(r.User) }; });
@@ -100,7 +107,7 @@ namespace Server
                 string email = r.S("Email");
                 if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) throw new ApiError("validation_email_invalid", "Please enter a valid e-mail address.");
                 var invite = _store.Add("Invites", new JsonObject { ["Token"] = _store.NewToken(), ["Email"] = email, ["PatientIdEncrypted"] = Json.S(p, "PatientIdEncrypted"),
-                    ["EligibilityInformation"] = new JsonObject { ["FirstName"] = Json.S(p, "FirstName"), ["LastName"] = Json.S(p, "LastName"), ["DateOfBirth"] = Json.S(p, "DateOfBirth"), ["EmailAddress"] = email } });
+                    ["EligibilityInformation"] = new JsonObject { ["FirstName"] = Json.S(p, "FirstName"), ["LastName"] = Json.S(p, "LastName") } });
                 _store.Add("Outbox", new JsonObject { ["To"] = email, ["Subject"] = "You're invited", ["Token"] = Json.S(invite, "Token") });
                 return null;
             });
@@ -125,8 +132,8 @@ namespace Server
                 if (!string.IsNullOrEmpty(email) && _store.Arr("Patients").OfType<JsonObject>().Any(o => o != p && string.Equals(Json.S(o["Contact"], "EmailAddress"), email, StringComparison.OrdinalIgnoreCase)))
                     throw new ApiError("registration_emailexists", "That e-mail address is already in use.");
                 p["Contact"] = contact.DeepClone();
-                foreach (var f in new[] { "FirstName", "LastName", "Gender" }) if (contact[f] != null) p[f] = contact[f].DeepClone();
-                p["DisplayName"] = Json.S(p, "FirstName") + " " + Json.S(p, "LastName");
+                foreach (var f in new[] { "FirstName", "LastName", "Gender", "PatientLanguageId", "IsHearingImpaired" }) if (contact[f] != null) p[f] = contact[f].DeepClone();
+                p["HasAddress"] = !string.IsNullOrWhiteSpace(Json.S(contact, "Address1")) && !string.IsNullOrWhiteSpace(Json.S(contact, "ZipCode"));
                 p["LastProfileUpdate"] = DateTime.UtcNow.ToString("o");
                 return new JsonObject { ["PatientContact"] = contact.DeepClone() };
             });
@@ -149,28 +156,28 @@ namespace Server
             {
                 var p = Patient(r);
                 foreach (var a in r.A("Answers").OfType<JsonObject>())
-                    if (_store.Find("DemographicQuestions", "Id", Json.S(a, "QuestionId") ?? Json.S(a, "Id")) == null) throw new ApiError("demographics_unknown", "Unknown demographic question.");
-                p["DemographicAnswers"] = r.A("Answers").DeepClone();
+                    if (_store.Find("DemographicQuestions", "Name", Json.S(a, "Name")) == null) throw new ApiError("demographics_unknown", "Unknown demographic question.");
+                p["DemographicAnswers"] = Json.Array(r.A("Answers").OfType<JsonObject>().Select(a => Json.Pick(a, "Name", "Value")));
                 return new JsonObject { ["Questions"] = _store.Arr("DemographicQuestions").DeepClone(), ["Answers"] = p["DemographicAnswers"].DeepClone() };
             });
 
             // Primary care physician
-            On("PatientDetail/GetPcp", true, r => { var p = Patient(r); return new JsonObject { ["HasPrimaryCarePhysician"] = p["HasPrimaryCarePhysician"]?.DeepClone(), ["Pcp"] = p["Pcp"]?.DeepClone() }; });
+            On("PatientDetail/GetPcp", true, r => { var p = Patient(r); return new JsonObject { ["HasPrimaryCarePhysician"] = p["HasPrimaryCarePhysician"]?.DeepClone(), ["Pcp"] = p["PrimaryPhysician"]?.DeepClone() }; });
             On("PatientDetail/SavePcpFromManual", true, r =>
             {
                 var p = Patient(r);
                 var pcp = r.O("Pcp");
                 if (r.B("HasPcp") && pcp != null && string.IsNullOrWhiteSpace(Json.S(pcp, "LastName"))) throw new ApiError("validation_pcp_name_empty", "Please enter the physician's name.");
                 p["HasPrimaryCarePhysician"] = r.B("HasPcp");
-                p["Pcp"] = r.B("HasPcp") ? pcp?.DeepClone() : null;
-                return new JsonObject { ["HasPrimaryCarePhysician"] = r.B("HasPcp"), ["Pcp"] = p["Pcp"]?.DeepClone() };
+                p["PrimaryPhysician"] = r.B("HasPcp") ? pcp?.DeepClone() : null;
+                return new JsonObject { ["HasPrimaryCarePhysician"] = r.B("HasPcp"), ["Pcp"] = p["PrimaryPhysician"]?.DeepClone() };
             });
             On("PatientDetail/SavePcpFromSearch", true, r =>
             {
                 var p = Patient(r);
                 p["HasPrimaryCarePhysician"] = true;
-                p["Pcp"] = (r.O("Pcp") ?? throw new ApiError("validation_pcp_empty", "Please choose a physician.")).DeepClone();
-                return new JsonObject { ["HasPrimaryCarePhysician"] = true, ["Pcp"] = p["Pcp"].DeepClone() };
+                p["PrimaryPhysician"] = (r.O("Pcp") ?? throw new ApiError("validation_pcp_empty", "Please choose a physician.")).DeepClone();
+                return new JsonObject { ["HasPrimaryCarePhysician"] = true, ["Pcp"] = p["PrimaryPhysician"].DeepClone() };
             });
 
             // Medical information
@@ -216,12 +223,12 @@ namespace Server
                 ["SubscriberDOBLabel"] = "Subscriber date of birth", ["InsuranceRelationshipToSubscriberLabel"] = "Relationship to subscriber",
                 ["InsuranceSaveForFutureVisitsDefaultValue"] = true
             });
-            On("PatientDetail/GetPatientInsuranceInfo", true, r => new JsonObject { ["PatientRetailInsuranceInfo"] = Patient(r)["Insurances"]?.DeepClone() ?? new JsonArray() });
+            On("PatientDetail/GetPatientInsuranceInfo", true, r => new JsonObject { ["PatientRetailInsuranceInfo"] = Json.Array((Patient(r)["Insurances"] as JsonArray).OfType<JsonObject>().Select(i => Json.Copy(i, "CardFront", "CardBack", "SentToEhr"))) });
             On("PatientDetail/AddPatientInsuranceInfo", true, r =>
             {
                 var ins = FillInsurance(r, new JsonObject { ["PatientInsuranceId"] = "I" + _store.NextId(), ["isRTE"] = false });
                 (Patient(r)["Insurances"] as JsonArray).Add(ins);
-                return new JsonObject { ["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId"), ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack") };
+                return new JsonObject { ["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId"), ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack", "SentToEhr") };
             });
             On("PatientDetail/UpdatePatientInsuranceInfo", true, r =>
             {
@@ -265,10 +272,12 @@ namespace Server
             // Adding a patient (registration options for the add-patient screens)
             On("PatientDetail/GetRegistrationOptions", true, r => new JsonObject
             {
-                ["Accounts"] = _store.Arr("EligibilityAccounts").DeepClone(), ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone(),
+                ["Accounts"] = Json.Array(_store.Arr("EmployerAccounts").OfType<JsonObject>().Select(a => Json.Pick(a, "Id", "Name", "IsSubscriberIdRequired", "SubscriberIdLabel"))),
+                ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone(),
                 ["ConfigurableFields"] = new JsonArray(), ["Eligibility"] = new JsonObject { ["Label"] = "How are you covered?", ["Types"] = new JsonArray() },
-                ["Genders"] = _store.Arr("Genders").DeepClone(), ["Languages"] = _store.Arr("Languages").DeepClone(),
-                ["Relationships"] = Json.Array(_store.Arr("Relationships").OfType<JsonObject>().Where(x => Json.L(x, "Id") != 1)),
+                ["Genders"] = Json.Array(_store.Arr("Genders").OfType<JsonObject>().Select(g => Json.Pick(g, "Id", "Name"))),
+                ["Languages"] = Json.Array(_store.Arr("Languages").OfType<JsonObject>().Select(l => new JsonObject { ["Id"] = Json.L(l, "PatientLanguageId"), ["Name"] = Json.S(l, "Name") })),
+                ["Relationships"] = RegistrationRelationships(true),
                 ["Settings"] = new JsonObject { ["MinAgeForSelfRegistration"] = 18 }
             });
             On("PatientDetail/AddPatient", true, r =>
@@ -284,6 +293,11 @@ namespace Server
                 return new JsonObject { ["PatientIdEncryped"] = Json.S(p, "PatientIdEncrypted"), ["Patients"] = Dependents(r.User) };
             });
         }
+
+        // Relationships as RegistrationRelationship (string Id, Name), optionally without "Self".
+        JsonArray RegistrationRelationships(bool withoutSelf) => Json.Array(_store.Arr("Relationships").OfType<JsonObject>()
+            .Where(x => !withoutSelf || Json.L(x, "RelationshipTypeId") != 1)
+            .Select(x => new JsonObject { ["Id"] = Json.S(x, "RelationshipTypeId"), ["Name"] = Json.S(x, "RelationshipType") }));
 
         JsonObject Pairing(Req r, string subject)
         {

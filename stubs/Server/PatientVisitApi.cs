@@ -8,15 +8,40 @@ namespace Server
 {
     public partial class Api
     {
-        static readonly string[] VisitPrivate = { "Discharge", "DischargeReleaseNote", "ReferenceMaterials", "VisitTracking", "Receipt", "Images", "Participants", "Token", "Request", "Payment" };
+        // VisitStatus as the app reads it.
+        internal const int REQUESTED = 0, REQUEST_COMPLETE = 1, WAITING_ROOM = 2, IN_EXAM = 3, EXAM_COMPLETE = 4, DISCHARGE_COMPLETE = 5, CANCELLED = 6;
 
+        static int Status(JsonObject v) => (int)(Json.L(v, "VisitStatus") ?? 0);
+
+        static bool Closed(JsonObject v) => Status(v) >= EXAM_COMPLETE;
+
+        static DateTime? ScheduledStart(JsonObject v) => Json.S(v, "ScheduledStartDateTime") is string s ? DateTime.Parse(s).ToUniversalTime() : (DateTime?)null;
+
+        // The visits of the user's patients (server records).
         IEnumerable<JsonObject> VisitsOf(JsonObject user)
         {
             var ids = UserPatients(user).Select(p => Json.S(p, "PatientIdEncrypted")).ToList();
-            return _store.Arr("Visits").OfType<JsonObject>().Where(v => ids.Contains(Json.S(v, "PatientIdEncrypted"))).Select(v => Json.Copy(v, VisitPrivate));
+            return _store.Arr("Visits").OfType<JsonObject>().Where(v => ids.Contains(Json.S(v, "PatientIdEncrypted")));
         }
 
-        static bool IsActiveVisit(JsonObject v) => Json.B(v, "CanReconnectPatient") || Json.B(v, "IsFutureVisit");
+        static bool IsActiveVisit(JsonObject v) => Status(v) == WAITING_ROOM || Status(v) == IN_EXAM || (ScheduledStart(v) > DateTime.UtcNow && !Closed(v));
+
+        // The visit as the app's PatientVisit has it.
+        JsonObject VisitView(JsonObject v)
+        {
+            var view = Json.Pick(v, "PatientVisitId", "PatientVisitIdEncrypted", "PatientIdEncrypted", "PatientFullName", "RequestingUserIdEncrypted", "VisitStatus",
+                "VisitDate", "ScheduledStartDateTime", "ScheduledEndDateTime", "CommunicationMethod", "VisitPhoneNumber", "VisitReason", "VisitNotes",
+                "PatientCopay", "IsConfirmed", "IsReducedFlow", "CreatedFromExternalSource", "PromptForSurvey", "SurveyUrl");
+            view["VisitState"] = Json.S(_store.Find("States", "Id", Json.S(v, "StateId")), "Abbreviation");
+            var doctor = _store.Find("Doctors", "DoctorIdEncrypted", Json.S(v, "DoctorIdEncrypted") ?? Json.S(v, "ProviderIdEncrypted"));
+            if (doctor != null) view["Doctor"] = DoctorView(doctor);
+            if (Status(v) == WAITING_ROOM || Status(v) == IN_EXAM) view["VideoProvider"] = VideoSession(v);
+            return view;
+        }
+
+        static JsonObject DoctorView(JsonObject d) => Json.Pick(d, "DoctorIdEncrypted", "FirstName", "LastName", "DisplayName", "DisplayNameLong", "Description", "PictureUrl");
+
+        static JsonObject ProviderView(JsonObject d) => Json.Pick(d, "ProviderIdEncrypted", "DisplayNameShort", "DisplayNameLong", "Biography", "ProfilePictureUrl", "Specialties");
 
         JsonObject VisitOf(Req r, string visitIdEncrypted)
         {
@@ -27,17 +52,7 @@ namespace Server
 
         JsonObject Visit(Req r) => VisitOf(r, r.S("VisitIdEncrypted"));
 
-        // Status drives the flags the app reads.
-        internal static void SetStatus(JsonObject v, string status)
-        {
-            v["Status"] = status;
-            v["IsInWaitingRoom"] = status == "WaitingRoom";
-            v["IsVisitActive"] = status == "WaitingRoom" || status == "InProgress";
-            v["CanReconnectPatient"] = status == "WaitingRoom" || status == "InProgress";
-            v["IsDischargeComplete"] = status == "Completed";
-            v["IsRequestComplete"] = status != "Requested";
-            v["IsFutureVisit"] = Json.B(v, "IsScheduled") && (status == "Scheduled" || status == "Confirmed");
-        }
+        static void SetStatus(JsonObject v, int status) => v["VisitStatus"] = status;
 
         JsonObject ServiceLine(JsonObject v) => _store.Find("ServiceLines", "Id", Json.S(v, "ServiceLineId"));
 
@@ -58,7 +73,7 @@ namespace Server
         JsonArray ServiceLinesFor(JsonObject v)
         {
             string abbr = Json.S(_store.Find("States", "Id", Json.S(v, "StateId")), "Abbreviation");
-            return Json.Array(_store.Arr("ServiceLines").OfType<JsonObject>().Where(sl => Json.B(sl, "Available") && (sl["States"] as JsonArray).Any(s => (string)s == abbr)));
+            return Json.Array(_store.Arr("ServiceLines").OfType<JsonObject>().Where(sl => Json.B(sl, "Available") && (sl["States"] as JsonArray).Any(s => (string)s == abbr)).Select(sl => Json.Copy(sl, "States", "Specialty")));
         }
 
         JsonObject DoctorFor(JsonObject v)
@@ -66,12 +81,15 @@ namespace Server
             string abbr = Json.S(_store.Find("States", "Id", Json.S(v, "StateId")), "Abbreviation");
             var chosen = _store.Find("Doctors", "ProviderIdEncrypted", Json.S(v, "ProviderIdEncrypted"));
             return chosen ?? _store.Arr("Doctors").OfType<JsonObject>().Where(d => abbr == null || (d["LicensedStates"] as JsonArray).Any(s => (string)s == abbr))
-                .OrderByDescending(d => Json.B(d, "OnCall")).FirstOrDefault();
+                .OrderByDescending(d => Treats(d, ServiceLine(v))).ThenByDescending(d => Json.B(d, "OnCall")).FirstOrDefault();
         }
 
-        JsonObject VideoSession(JsonObject v) => new JsonObject
+        // Whether a doctor practises the specialty a service line needs (any line without one).
+        static bool Treats(JsonObject doctor, JsonObject line) => line == null || Json.S(line, "Specialty") == null || (doctor["Specialties"] as JsonArray).Any(s => (string)s == Json.S(line, "Specialty"));
+
+        static JsonObject VideoSession(JsonObject v) => new JsonObject
         {
-            ["Name"] = "DorvinixVideo", ["SessionId"] = "session-" + Json.S(v, "PatientVisitIdEncrypted"), ["ApiKey"] = "stand-in",
+            ["SessionId"] = "session-" + Json.S(v, "PatientVisitIdEncrypted"), ["ApiKey"] = "stand-in",
             ["Token"] = "video-" + Json.S(v, "PatientVisitIdEncrypted"), ["ConferenceLoggingToken"] = "log-" + Json.S(v, "PatientVisitIdEncrypted")
         };
 
@@ -86,9 +104,15 @@ namespace Server
             var all = new JsonArray(new JsonObject
             {
                 ["ParticipantIdEncrypted"] = "patient-" + Json.S(v, "PatientIdEncrypted"), ["VisitIdEncrypted"] = Json.S(v, "PatientVisitIdEncrypted"),
-                ["ParticipantName"] = Json.S(patient, "DisplayName"), ["VisitParticipantTypeId"] = 1, ["ParticipantStatus"] = "Patient"
+                ["ParticipantName"] = FullName(patient), ["VisitParticipantTypeId"] = 1, ["VideoId"] = "1", ["IsConnected"] = Status(v) == IN_EXAM
             });
-            foreach (var p in Participants(v).OfType<JsonObject>()) all.Add(Json.Copy(p, "Token"));
+            var doctor = _store.Find("Doctors", "DoctorIdEncrypted", Json.S(v, "DoctorIdEncrypted"));
+            if (doctor != null) all.Add(new JsonObject
+            {
+                ["ParticipantIdEncrypted"] = "provider-" + Json.S(doctor, "DoctorIdEncrypted"), ["VisitIdEncrypted"] = Json.S(v, "PatientVisitIdEncrypted"),
+                ["ParticipantName"] = Json.S(doctor, "DisplayNameLong"), ["VisitParticipantTypeId"] = 2, ["VideoId"] = "2", ["IsConnected"] = Status(v) == IN_EXAM
+            });
+            foreach (var p in Participants(v).OfType<JsonObject>()) all.Add(ParticipantView(p));
             return new JsonObject { ["AllParticipants"] = all };
         }
 
@@ -105,14 +129,15 @@ namespace Server
                 p["InviteSent"] = true;
                 _store.Add("Outbox", new JsonObject { ["To"] = email, ["Subject"] = "Join a video visit", ["Token"] = Json.S(p, "Token") });
             }
-            return new JsonObject { ["Participant"] = Json.Copy(p, "Token") };
+            return new JsonObject { ["Participant"] = ParticipantView(p) };
         }
+
+        static JsonObject ParticipantView(JsonObject p) => Json.Pick(p, "ParticipantIdEncrypted", "VisitIdEncrypted", "ParticipantName", "ParticipantEmail", "VisitParticipantTypeId", "VideoId", "IsConnected");
 
         JsonObject ScheduledWindow(JsonObject v)
         {
-            if (!Json.B(v, "IsScheduled")) throw new ApiError("visit_notscheduled", "This is not a scheduled visit.");
-            var start = DateTime.Parse(Json.S(v, "VisitDate")).ToUniversalTime();
-            if (Json.S(v, "Status") == "Cancelled") return Reason("cancelled", "Visit cancelled", "This visit has been cancelled.");
+            var start = ScheduledStart(v) ?? throw new ApiError("visit_notscheduled", "This is not a scheduled visit.");
+            if (Status(v) == CANCELLED) return Reason("cancelled", "Visit cancelled", "This visit has been cancelled.");
             if (DateTime.UtcNow < start.AddMinutes(-15)) return Reason("too_early", "Too early", "You can connect 15 minutes before your visit starts.");
             if (DateTime.UtcNow > start.AddHours(1)) return Reason("too_late", "Visit time has passed", "This visit's time has passed. Please reschedule.");
             return Reason("valid", null, null);
@@ -122,8 +147,8 @@ namespace Server
 
         void AddPatientVisit()
         {
-            On("PatientVisit/GetVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User)) });
-            On("PatientVisit/GetActiveVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Where(IsActiveVisit)) });
+            On("PatientVisit/GetVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Select(VisitView)) });
+            On("PatientVisit/GetActiveVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Where(IsActiveVisit).Select(VisitView)) });
 
             On("PatientVisit/Initiate", true, r =>
             {
@@ -144,16 +169,16 @@ namespace Server
                 var patient = PatientOf(r, r.S("PatientIdEncrypted"));
                 var state = State(r.L("VisitStateId"));
                 if (!Json.B(state, "IsSupportedState")) throw new ApiError("visit_state_unsupported", "Visits are not available in " + Json.S(state, "Name") + ".");
-                if (VisitsOf(r.User).Any(x => Json.S(x, "PatientIdEncrypted") == Json.S(patient, "PatientIdEncrypted") && Json.B(x, "IsVisitActive")))
+                if (VisitsOf(r.User).Any(x => Json.S(x, "PatientIdEncrypted") == Json.S(patient, "PatientIdEncrypted") && Status(x) >= WAITING_ROOM && Status(x) <= IN_EXAM))
                     throw new ApiError("visit_alreadyactive", "This patient already has a visit in progress.");
                 long id = _store.NextId();
                 var v = _store.Add("Visits", new JsonObject
                 {
                     ["PatientVisitIdEncrypted"] = "V" + id, ["PatientVisitId"] = id, ["PatientIdEncrypted"] = Json.S(patient, "PatientIdEncrypted"),
-                    ["PatientFullName"] = Json.S(patient, "DisplayName"), ["VisitDate"] = DateTime.UtcNow.ToString("o"), ["VisitType"] = r.S("VisitType") ?? "ondemand",
-                    ["StateId"] = Json.L(state, "Id"), ["CommunicationMethod"] = "video", ["IsScheduled"] = false
+                    ["PatientFullName"] = FullName(patient), ["VisitDate"] = DateTime.UtcNow.ToString("o"), ["VisitType"] = r.S("VisitType") ?? "ondemand",
+                    ["StateId"] = Json.L(state, "Id"), ["CommunicationMethod"] = "video", ["RequestingUserIdEncrypted"] = Json.S(r.User, "UserIdEncrypted")
                 });
-                SetStatus(v, "Requested");
+                SetStatus(v, REQUESTED);
                 return new JsonObject { ["VisitId"] = "V" + id, ["ServiceLines"] = ServiceLinesFor(v) };
             });
             On("PatientVisit/GetServiceLines", true, r => { var v = Visit(r); return new JsonObject { ["VisitId"] = Json.S(v, "PatientVisitIdEncrypted"), ["ServiceLines"] = ServiceLinesFor(v) }; });
@@ -171,7 +196,7 @@ namespace Server
                 }
                 if (Json.S(q, "ProviderId") != null) v["ProviderIdEncrypted"] = Json.S(q, "ProviderId");
                 if (Json.S(q, "CouponCode") != null && _store.Find("Coupons", "Code", Json.S(q, "CouponCode")) != null) v["CouponCode"] = Json.S(q, "CouponCode");
-                foreach (var (from, to) in new[] { ("Reason", "Reason"), ("PhoneNumber", "VisitPhoneNumber"), ("PharmacyId", "PharmacyId"), ("CommunicationMethod", "CommunicationMethod"), ("LastDoctorVisitDate", "LastDoctorVisitDate") })
+                foreach (var (from, to) in new[] { ("Reason", "VisitReason"), ("PhoneNumber", "VisitPhoneNumber"), ("PharmacyId", "PharmacyId"), ("CommunicationMethod", "CommunicationMethod"), ("LastDoctorVisitDate", "LastDoctorVisitDate") })
                     if (q[from] != null) v[to] = q[from].DeepClone();
                 q["Copay"] = VisitFee(v);
                 q["CouponCode"] = Json.S(v, "CouponCode");
@@ -185,7 +210,21 @@ namespace Server
                 q["Copay"] = VisitFee(v);
                 q["ServiceLineId"] = Json.S(v, "ServiceLineId");
                 q["VisitType"] = Json.S(v, "VisitType");
-                if (Json.B(v, "IsScheduled")) { q["ScheduledStart"] = Json.S(v, "VisitDate"); q["ScheduledEnd"] = DateTime.Parse(Json.S(v, "VisitDate")).ToUniversalTime().AddMinutes(30).ToString("o"); }
+                q["ScheduledStart"] = Json.S(v, "ScheduledStartDateTime");
+                q["ScheduledEnd"] = Json.S(v, "ScheduledEndDateTime");
+                q["CommunicationMethod"] = Json.S(v, "CommunicationMethod");
+                q["PhoneNumber"] = Json.S(v, "VisitPhoneNumber");
+                q["PatientId"] = Json.S(v, "PatientIdEncrypted");
+                q["StateId"] = Json.L(v, "StateId");
+                var line = ServiceLine(v);
+                if (line != null)
+                {
+                    q["ServiceLineOptimizedScheduledVisit"] = Json.Copy(line, "States", "Specialty");
+                    q["ServiceLineNameOptimizedScheduledVisit"] = Json.S(line, "DisplayName");
+                    q["RetailInsuranceCaptureEnabled"] = Json.B(line, "RetailInsuranceCaptureEnabled");
+                    q["ServiceLineVisitConsentEnabled"] = !string.IsNullOrEmpty(Json.S(line, "VisitConsentText"));
+                    q["ServiceLineVisitConsentText"] = Json.S(line, "VisitConsentText");
+                }
                 return new JsonObject { ["GetUpdateVisitRequestResponse"] = q };
             });
             On("PatientVisit/UpdateServiceLineWithRTE", true, r =>
@@ -212,25 +251,26 @@ namespace Server
                 var v = _store.Add("Visits", new JsonObject
                 {
                     ["PatientVisitIdEncrypted"] = "V" + id, ["PatientVisitId"] = id, ["PatientIdEncrypted"] = Json.S(patient, "PatientIdEncrypted"),
-                    ["PatientFullName"] = Json.S(patient, "DisplayName"), ["VisitDate"] = DateTime.UtcNow.ToString("o"), ["VisitType"] = "ondemand",
-                    ["StateId"] = r.L("StateId"), ["Reason"] = r.S("VisitReason"), ["VisitPhoneNumber"] = r.S("PhoneNumber"),
-                    ["CommunicationMethod"] = r.S("CommunicationMethod") ?? "video", ["ProviderIdEncrypted"] = r.S("DoctorIdEncrypted"), ["IsScheduled"] = false
+                    ["PatientFullName"] = FullName(patient), ["VisitDate"] = DateTime.UtcNow.ToString("o"), ["VisitType"] = "ondemand",
+                    ["StateId"] = r.L("StateId"), ["VisitReason"] = r.S("VisitReason"), ["VisitPhoneNumber"] = r.S("PhoneNumber"),
+                    ["CommunicationMethod"] = r.S("CommunicationMethod") ?? "video", ["ProviderIdEncrypted"] = r.S("DoctorIdEncrypted")
                 });
-                SetStatus(v, "Requested");
+                SetStatus(v, REQUEST_COMPLETE);
                 VisitFee(v);
-                return new JsonObject { ["PatientVisit"] = Json.Copy(v, VisitPrivate), ["VideoProvider"] = VideoSession(v), ["Doctor"] = DoctorFor(v)?.DeepClone() };
+                var doctor = DoctorFor(v);
+                return new JsonObject { ["PatientVisit"] = VisitView(v), ["VideoProvider"] = VideoSession(v), ["Doctor"] = doctor == null ? null : DoctorView(doctor) };
             });
 
             // Field updates on a visit being requested.
             void Field(string method, string field, Func<Req, JsonNode> value, Action<Req, JsonObject> check = null) => On("PatientVisit/" + method, true, r =>
             {
                 var v = Visit(r);
-                if (Json.S(v, "Status") == "Completed" || Json.S(v, "Status") == "Cancelled") throw new ApiError("visit_closed", "This visit can no longer be changed.");
+                if (Closed(v)) throw new ApiError("visit_closed", "This visit can no longer be changed.");
                 check?.Invoke(r, v);
                 v[field] = value(r)?.DeepClone();
                 return null;
             });
-            Field("UpdateReason", "Reason", r => r.Body["Reason"], (r, v) => { if (string.IsNullOrWhiteSpace(r.S("Reason"))) throw new ApiError("validation_reason_empty", "Please tell us the reason for your visit."); });
+            Field("UpdateReason", "VisitReason", r => r.Body["Reason"], (r, v) => { if (string.IsNullOrWhiteSpace(r.S("Reason"))) throw new ApiError("validation_reason_empty", "Please tell us the reason for your visit."); });
             Field("UpdateState", "StateId", r => r.Body["StateId"], (r, v) => State(r.L("StateId")));
             Field("UpdateCommunicationMethod", "CommunicationMethod", r => r.Body["CommunicationMethod"], (r, v) =>
             {
@@ -250,24 +290,25 @@ namespace Server
             Field("UpdatePatient", "PatientIdEncrypted", r => r.Body["PatientIdEncrypted"], (r, v) =>
             {
                 var p = PatientOf(r, r.S("PatientIdEncrypted"));
-                if (r.L("Height") is long h && h > 0) (p["Contact"] as JsonObject)["Height"] = h;
-                if (r.L("Weight") is long w && w > 0) (p["Contact"] as JsonObject)["Weight"] = w;
+                if (r.L("Height") is long h && h > 0) (p["Contact"] as JsonObject)["StatedHeight"] = h;
+                if (r.L("Weight") is long w && w > 0) (p["Contact"] as JsonObject)["StatedWeight"] = w;
             });
 
             On("PatientVisit/EnterWaitingRoom", true, r =>
             {
                 var v = Visit(r);
-                string status = Json.S(v, "Status");
-                if (status == "Completed" || status == "Cancelled") throw new ApiError("Visit_NoLongerHasAccess", "This visit is no longer available.");
-                if (!Json.B(v, "IsScheduled") && !Json.B(v, "Paid") && VisitFee(v) > 0) throw new ApiError("billing_required", "Payment is required before you enter the waiting room.", 402);
-                if (Json.B(v, "IsScheduled") && ScheduledWindow(v)["ReasonCode"].ToString() != "valid") throw new ApiError("visit_notopen", "This visit is not open yet.");
+                if (Closed(v)) throw new ApiError("Visit_NoLongerHasAccess", "This visit is no longer available.");
+                bool scheduled = ScheduledStart(v) != null;
+                if (!scheduled && Status(v) == REQUESTED) throw new ApiError("visit_notconfirmed", "Please submit the visit request first.");
+                if (!scheduled && !Json.B(v, "Paid") && VisitFee(v) > 0) throw new ApiError("billing_required", "Payment is required before you enter the waiting room.", 402);
+                if (scheduled && Json.S(ScheduledWindow(v), "ReasonCode") != "valid") throw new ApiError("visit_notopen", "This visit is not open yet.");
                 var doctor = DoctorFor(v);
                 v["DoctorIdEncrypted"] = Json.S(doctor, "DoctorIdEncrypted");
-                if (status != "InProgress") SetStatus(v, "WaitingRoom");
+                if (Status(v) != IN_EXAM) SetStatus(v, WAITING_ROOM);
                 v["EnteredWaitingRoom"] = DateTime.UtcNow.ToString("o");
                 return new JsonObject
                 {
-                    ["Doctor"] = doctor?.DeepClone(), ["VideoProvider"] = VideoSession(v),
+                    ["Doctor"] = doctor == null ? null : DoctorView(doctor), ["VideoProvider"] = VideoSession(v),
                     ["PatientExamClientProviderOnDemandVisitMessage"] = "A provider will be with you shortly.",
                     ["PatientExamDorvoraProviderOnDemandVisitMessage"] = "You are in the waiting room."
                 };
@@ -276,30 +317,30 @@ namespace Server
             {
                 var v = r.Need("Visits", "PatientVisitIdEncrypted", r.S("VisitIdEncrypted"), "Visit");
                 var p = Participant(v, r.S("ParticipantIdEncrypted"));
-                if (!Json.B(v, "IsVisitActive")) throw new ApiError("Visit_NoLongerHasAccess", "This visit is not in progress.");
-                p["ParticipantStatus"] = "InExamRoom";
-                return new JsonObject { ["Doctor"] = DoctorFor(v)?.DeepClone(), ["VideoProvider"] = VideoSession(v) };
+                if (Status(v) != WAITING_ROOM && Status(v) != IN_EXAM) throw new ApiError("Visit_NoLongerHasAccess", "This visit is not in progress.");
+                p["IsConnected"] = true;
+                var doctor = DoctorFor(v);
+                return new JsonObject { ["Doctor"] = doctor == null ? null : DoctorView(doctor), ["VideoProvider"] = VideoSession(v) };
             });
-            On("PatientVisit/VideoStarted", true, r => { var v = Visit(r); if (!Json.B(v, "IsVisitActive")) throw new ApiError("visit_notactive", "This visit is not in progress."); SetStatus(v, "InProgress"); return null; });
+            On("PatientVisit/VideoStarted", true, r => { var v = Visit(r); if (Status(v) != WAITING_ROOM && Status(v) != IN_EXAM) throw new ApiError("visit_notactive", "This visit is not in progress."); SetStatus(v, IN_EXAM); return null; });
             On("PatientVisit/CancelVisit", true, r =>
             {
                 var v = Visit(r);
-                if (Json.S(v, "Status") == "Completed" || Json.S(v, "Status") == "InProgress") throw new ApiError("visit_cannotcancel", "This visit can no longer be cancelled.");
-                SetStatus(v, "Cancelled");
+                if (Status(v) >= IN_EXAM) throw new ApiError("visit_cannotcancel", "This visit can no longer be cancelled.");
+                SetStatus(v, CANCELLED);
                 return null;
             });
             On("PatientVisit/ConfirmVisit", true, r =>
             {
                 var v = Visit(r);
-                if (!Json.B(v, "IsScheduled") || Json.S(v, "Status") == "Cancelled") throw new ApiError("visit_cannotconfirm", "This visit can't be confirmed.");
+                if (ScheduledStart(v) == null || Closed(v)) throw new ApiError("visit_cannotconfirm", "This visit can't be confirmed.");
                 v["IsConfirmed"] = true;
-                SetStatus(v, "Confirmed");
                 return null;
             });
             On("PatientVisit/RescheduleVisit", true, r =>
             {
                 var v = Visit(r);
-                if (!Json.B(v, "IsScheduled")) throw new ApiError("visit_notscheduled", "This is not a scheduled visit.");
+                if (ScheduledStart(v) == null) throw new ApiError("visit_notscheduled", "This is not a scheduled visit.");
                 if (Json.B(v, "RescheduleRequested") && !r.B("ForceReschedule")) throw new ApiError("visit_reschedulepending", "A reschedule has already been requested.");
                 v["RescheduleRequested"] = true;
                 return null;
@@ -322,7 +363,7 @@ namespace Server
 
             On("PatientVisit/GetAverageWaitTime", true, r =>
             {
-                var waiting = _store.Arr("Visits").OfType<JsonObject>().Where(x => Json.S(x, "Status") == "WaitingRoom").OrderBy(x => Json.S(x, "EnteredWaitingRoom")).ToList();
+                var waiting = _store.Arr("Visits").OfType<JsonObject>().Where(x => Status(x) == WAITING_ROOM).OrderBy(x => Json.S(x, "EnteredWaitingRoom")).ToList();
                 int ahead = waiting.Count;
                 if (r.S("VisitIdEncrypted") != null) { var v = Visit(r); int i = waiting.IndexOf(v); ahead = i < 0 ? waiting.Count : i; }
                 return new JsonObject { ["AverageWaitTime"] = new JsonObject
@@ -336,7 +377,7 @@ namespace Server
                 string abbr = r.L("StateId") != null ? Json.S(State(r.L("StateId")), "Abbreviation") : null;
                 var doc = _store.Arr("Doctors").OfType<JsonObject>().FirstOrDefault(d => Json.B(d, "OnCall") && (abbr == null || (d["LicensedStates"] as JsonArray).Any(s => (string)s == abbr)))
                     ?? throw new ApiError("doctor_none_oncall", "No doctor is on call.", 404);
-                return new JsonObject { ["DoctorOnCall"] = doc.DeepClone() };
+                return new JsonObject { ["DoctorOnCall"] = DoctorView(doc) };
             });
             On("PatientVisit/GetWaitingRoomAdvertisements", true, r => { Visit(r); return Json.Copy(_store.Obj("Advertisements")); });
 
@@ -347,7 +388,7 @@ namespace Server
                 var v = Visit(r);
                 if (Participants(v).Count >= 3) throw new ApiError("participant_limit", "A visit can have at most three guests.");
                 var p = new JsonObject { ["ParticipantIdEncrypted"] = "G" + _store.NextId(), ["VisitIdEncrypted"] = Json.S(v, "PatientVisitIdEncrypted"),
-                    ["VisitParticipantTypeId"] = 2, ["IsInvitedFamilyMember"] = true, ["ParticipantStatus"] = "Invited", ["Token"] = _store.NewToken() };
+                    ["VisitParticipantTypeId"] = 3, ["VideoId"] = (11 + Participants(v).Count).ToString(), ["IsConnected"] = false, ["Token"] = _store.NewToken() };
                 var result = Invite(r, v, p);
                 Participants(v).Add(p);
                 return result;
@@ -367,9 +408,9 @@ namespace Server
                 {
                     var p = Participants(v).OfType<JsonObject>().FirstOrDefault(x => Json.S(x, "Token") == r.S("Token"));
                     if (p == null) continue;
-                    if (Json.S(v, "Status") == "Completed" || Json.S(v, "Status") == "Cancelled") throw new ApiError("participant_visitclosed", "This visit has ended.");
+                    if (Closed(v)) throw new ApiError("participant_visitclosed", "This visit has ended.");
                     var all = AllParticipants(v);
-                    all["Participant"] = Json.Copy(p, "Token");
+                    all["Participant"] = ParticipantView(p);
                     all["VideoProvider"] = VideoSession(v);
                     return all;
                 }
@@ -397,7 +438,7 @@ namespace Server
             On("PatientVisit/GetDischarge", true, r =>
             {
                 var v = Visit(r);
-                if (Json.S(v, "Status") != "Completed") throw new ApiError("visit_notdischarged", "This visit has no discharge yet.");
+                if (Status(v) != DISCHARGE_COMPLETE) throw new ApiError("visit_notdischarged", "This visit has no discharge yet.");
                 return new JsonObject
                 {
                     ["Discharge"] = v["Discharge"]?.DeepClone(), ["DischargeReleaseNote"] = v["DischargeReleaseNote"]?.DeepClone(),
@@ -408,14 +449,15 @@ namespace Server
             On("PatientVisit/GetReceipt", true, r =>
             {
                 var v = Visit(r);
-                return new JsonObject { ["Receipt"] = (v["Receipt"] ?? throw new ApiError("visit_noreceipt", "There is no receipt for this visit.", 404)).DeepClone() };
+                string text = Json.S(v, "ReceiptText") ?? throw new ApiError("visit_noreceipt", "There is no receipt for this visit.", 404);
+                return new JsonObject { ["Receipt"] = new JsonObject { ["Pdf"] = Pdf(text) } };
             });
 
             // Photos attached to a visit.
             JsonObject Images(JsonObject v) => new JsonObject
             {
                 ["Uri"] = "api/PatientVisit/Image/" + Json.S(v, "PatientVisitIdEncrypted") + "/",
-                ["PatientVisitImages"] = Json.Array((v["Images"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(i => Json.Copy(i, "Data")))
+                ["PatientVisitImages"] = Json.Array((v["Images"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(i => Json.Pick(i, "PatientVisitImageId", "ImageFileName", "ImageUrl")))
             };
             On("PatientVisit/ImageList", true, r => Images(Visit(r)));
             On("PatientVisit/AddImage", true, r =>
@@ -423,7 +465,8 @@ namespace Server
                 var v = Visit(r);
                 if (string.IsNullOrEmpty(r.S("Image"))) throw new ApiError("validation_image_empty", "No picture was sent.");
                 var images = v["Images"] as JsonArray ?? (JsonArray)(v["Images"] = new JsonArray());
-                images.Add(new JsonObject { ["FileName"] = r.S("FileName"), ["Name"] = r.S("FileName"), ["Data"] = r.S("Image") });
+                images.Add(new JsonObject { ["PatientVisitImageId"] = _store.NextId(), ["ImageFileName"] = r.S("FileName"),
+                    ["ImageUrl"] = "api/PatientVisit/Image/" + Json.S(v, "PatientVisitIdEncrypted") + "/" + r.S("FileName"), ["Data"] = r.S("Image") });
                 return Images(v);
             });
             On("PatientVisit/RemoveImage", true, r =>
@@ -431,20 +474,23 @@ namespace Server
                 var v = Visit(r);
                 var images = v["Images"] as JsonArray ?? new JsonArray();
                 string name = r.S("FileName") ?? "";
-                var img = images.OfType<JsonObject>().FirstOrDefault(i => name.EndsWith(Json.S(i, "FileName"))) ?? throw new ApiError("image_notfound", "That picture was not found.", 404);
+                var img = images.OfType<JsonObject>().FirstOrDefault(i => name.EndsWith(Json.S(i, "ImageFileName"))) ?? throw new ApiError("image_notfound", "That picture was not found.", 404);
                 images.Remove(img);
                 return Images(v);
             });
         }
+
+        // A one-page text document in PDF form, base64 (how the app receives PDFs).
+        static string Pdf(string text) => Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n% " + text.Replace("\n", " ") + "\n%%EOF\n"));
 
         public Microsoft.AspNetCore.Http.IResult ChartPdf(Microsoft.AspNetCore.Http.HttpContext ctx)
         {
             lock (_store)
             {
                 var v = _store.Find("Visits", "PatientVisitIdEncrypted", ctx.Request.Query["visitId"]);
-                if (v == null || Json.S(v, "Status") != "Completed") return Microsoft.AspNetCore.Http.Results.NotFound();
-                string text = "%PDF-1.4\n% Visit chart " + Json.S(v, "PatientVisitIdEncrypted") + ": " + Json.S(v, "Reason") + " - " + Json.S(v["Discharge"], "Diagnosis") + "\n%%EOF\n";
-                return Microsoft.AspNetCore.Http.Results.Bytes(System.Text.Encoding.ASCII.GetBytes(text), "application/pdf");
+                if (v == null || Status(v) != DISCHARGE_COMPLETE) return Microsoft.AspNetCore.Http.Results.NotFound();
+                string text = "Visit chart " + Json.S(v, "PatientVisitIdEncrypted") + ": " + Json.S(v, "VisitReason") + " - " + Json.S(v["Discharge"], "Diagnosis");
+                return Microsoft.AspNetCore.Http.Results.Bytes(Convert.FromBase64String(Pdf(text)), "application/pdf");
             }
         }
     }

@@ -112,6 +112,15 @@ namespace Server
 
         public static JsonArray Array(IEnumerable<JsonNode> items) => new JsonArray(items.Select(i => i?.DeepClone()).ToArray());
 
+        // Only the named fields (the shape the app's object has), skipping absent ones.
+        public static JsonObject Pick(JsonObject o, params string[] names)
+        {
+            var c = new JsonObject();
+            if (o == null) return null;
+            foreach (var n in names) if (o.TryGetPropertyValue(n, out var v)) c[n] = v?.DeepClone();
+            return c;
+        }
+
         public static JsonObject Copy(JsonObject o, params string[] without)
         {
             var c = (JsonObject)o.DeepClone();

@@ -22,8 +22,12 @@ namespace Server
             foreach (var v in store.Arr("Visits").OfType<JsonObject>())
             {
                 // Scheduled visits in the seed are placed relative to the start, so they are always upcoming.
-                if (Json.L(v, "VisitDateFromNowMinutes") is long minutes) v["VisitDate"] = DateTime.UtcNow.AddMinutes(minutes).ToString("o");
-                Api.SetStatus(v, Json.S(v, "Status"));
+                if (v["VisitDateFromNowMinutes"] == null) continue;
+                var start = DateTime.UtcNow.AddMinutes((double)Json.L(v, "VisitDateFromNowMinutes"));
+                v.Remove("VisitDateFromNowMinutes");
+                v["VisitDate"] = start.ToString("o");
+                v["ScheduledStartDateTime"] = start.ToString("o");
+                v["ScheduledEndDateTime"] = start.AddMinutes((double)(Json.L(v, "ScheduledDurationMinutes") ?? 30)).ToString("o");
             }
             return store;
         }

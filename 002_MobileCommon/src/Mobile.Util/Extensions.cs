@@ -12,10 +12,5 @@ namespace Mobile.Util.Common
         {
             return value != null;
         }
-
-        public static bool IsNull(this object value)
-        {
-            return value == null;
-        }
     }
 }

@@ -9,7 +9,7 @@ using Android.Views;
 
 namespace AndroidX.RecyclerView.Widget
 {
-    // Keeps one item view per adapter position as its children; the adapter's Notify* calls rebind them.
+    // Keeps one item view per adapter position as its children, bound in the layout pass; the adapter's Notify* calls rebind them.
     public class RecyclerView : ViewGroup
     {
         public const int Horizontal = 0, Vertical = 1, NoPosition = -1;
@@ -24,21 +24,23 @@ namespace AndroidX.RecyclerView.Widget
         protected RecyclerView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public LayoutManager Layout { get; private set; }
-        public void SetLayoutManager(LayoutManager layout) { Layout = layout; Rebind(); }
+        public void SetLayoutManager(LayoutManager layout) { Layout = layout; RequestLayoutPass(); }
         public void SetAdapter(Adapter adapter)
         {
             if (_adapter != null) { _adapter.Owners.Remove(this); foreach (var h in _holders) _adapter.OnViewRecycled(h); }
             _holders.Clear(); RemoveAllViews();
             _adapter = adapter;
             if (adapter != null) { adapter.Owners.Add(this); adapter.OnAttachedToRecyclerView(this); }
-            Rebind();
+            RequestLayoutPass();
         }
         public void AddItemDecoration(ItemDecoration d) => _decorations.Add(d);
         public void SmoothScrollToPosition(int position) { }
         public ViewHolder FindViewHolderForAdapterPosition(int position) => position >= 0 && position < _holders.Count ? _holders[position] : null;
 
+        internal override void OnLayoutPass() => Rebind();
+
         // Binds every position again, reusing the holder at each position when its view type still fits.
-        internal void Rebind()
+        void Rebind()
         {
             if (_binding) { _dirty = true; return; }
             _binding = true;
@@ -82,7 +84,7 @@ namespace AndroidX.RecyclerView.Widget
             public bool HasStableIds { get; set; }
             public virtual void OnViewRecycled(ViewHolder holder) { }
             public virtual void OnAttachedToRecyclerView(RecyclerView recyclerView) { }
-            void Changed() { foreach (var r in Owners.ToArray()) r.Rebind(); }
+            void Changed() { foreach (var r in Owners.ToArray()) r.RequestLayoutPass(); }
             public void NotifyDataSetChanged() => Changed();
             public void NotifyItemChanged(int position) => Changed();
             public void NotifyItemChanged(int position, Java.Lang.Object payload) => Changed();

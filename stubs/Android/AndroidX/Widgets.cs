@@ -162,6 +162,8 @@ namespace AndroidX.AppCompat.Widget
         public string Subtitle { get; set; }
         public void SetTitle(int resId) => Title = Resources.GetString(resId);
         public event EventHandler NavigationClick;
+        // The navigation (home/up) button: true when a listener (e.g. a drawer toggle) took the tap.
+        public bool PerformNavigationClick() { if (NavigationClick == null) return false; NavigationClick(this, EventArgs.Empty); return true; }
         internal override void OnInflate(XmlAttributeSet a) { if (a.Get("title") is string t) Title = t.StartsWith("@") ? Resources.GetString(Android.Runtime.ResourceTable.Resolve(t)) : t; }
         internal override string DumpState() => Title != null ? $"title=\"{Title}\"" : null;
     }

@@ -22,8 +22,8 @@ namespace Android.Host
         public static List<string> WifiNetworks { get; } = new List<string> { "HomeWifi" };
         /// <summary>Where the device is (location services on, at these coordinates).</summary>
         public static bool LocationEnabled { get; set; } = true;
-        public static double Latitude { get; set; } = 40.7128;
-        public static double Longitude { get; set; } = -74.0060;
+        public static double Latitude { get; set; } = 37.7749;
+        public static double Longitude { get; set; } = -122.4194;
         /// <summary>The image the camera takes and the gallery offers; a blank image when not set.</summary>
         public static string PhotoPath { get; set; }
         public static string Photo()
@@ -89,6 +89,7 @@ namespace Android.Host
             _typeCache.Clear();
             Current = host;
             loop.WaitingForUser = () => host.Dialogs.Any(d => !(d is ProgressDialog));
+            loop.ShowingProgress = () => host.Dialogs.Any(d => d is ProgressDialog);
             resourcesDir ??= Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(manifestPath))), "Resources");
             ResourceTable.Load(appAssembly, resourcesDir);
             loop.Invoke(() =>
@@ -475,6 +476,13 @@ namespace Android.Host
             }) ?? throw new InvalidOperationException("No view '" + idName + "' on the screen");
         }
 
+        static void CollectAll(View v, Func<View, bool> match, List<View> found)
+        {
+            if (v == null) return;
+            if (match(v)) found.Add(v);
+            if (v is ViewGroup g) for (int i = 0; i < g.ChildCount; i++) CollectAll(g.GetChildAt(i), match, found);
+        }
+
         static void Collect(View v, int id, List<View> found)
         {
             if (v == null) return;
@@ -563,7 +571,7 @@ namespace Android.Host
         }
 
         /// <summary>Picks an options-menu item by its Resource.Id name ("home" is the action bar's up button),
-        /// or an item of a NavigationView's menu on the screen.</summary>
+        /// else an item of a NavigationView (drawer) menu on the screen.</summary>
         public void Menu(string idName)
         {
             Input(() =>
@@ -579,13 +587,14 @@ namespace Android.Host
                     if (!a.DoOptionsItemSelected(item) && id == Android.Resource.Id.Home && a is AndroidX.AppCompat.App.AppCompatActivity ac) ac.OnSupportNavigateUp();
                     return;
                 }
-                if (!NavigationMenus.Select(n => n(a, id)).Any(done => done))
-                    throw new InvalidOperationException("No menu item '" + idName + "'");
+                // A navigation drawer's menu on the screen
+                var navs = new List<View>();
+                CollectAll(a.Content, v => v is Google.Android.Material.Navigation.NavigationView, navs);
+                var nav = navs.Cast<Google.Android.Material.Navigation.NavigationView>().FirstOrDefault(n => n.Menu.FindItem(id) != null)
+                    ?? throw new InvalidOperationException("No menu item '" + idName + "'");
+                nav.SelectItem(id);
             });
         }
-
-        /// <summary>Other menus on screen (e.g. a NavigationView's) that can take an item id: return true when handled.</summary>
-        public static readonly List<Func<Activity, int, bool>> NavigationMenus = new List<Func<Activity, int, bool>>();
 
         /// <summary>Presses a button or an item of the open dialog by its text (for a date picker: a date yyyy-MM-dd).</summary>
         public void Dialog(string buttonOrItemText)

@@ -46,7 +46,7 @@ namespace Android.Host
         }
 
         public void Remove(object token) { lock (_lock) _items.RemoveAll(i => token == null || Equals(i.Token, token)); }
-        public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); } }
+        public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); _asyncVoid = 0; } }
 
         public override void Post(SendOrPostCallback d, object state) => Enqueue(() => d(state));
         public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
@@ -91,10 +91,12 @@ namespace Android.Host
 
         /// <summary>True while the app waits for the user (an open dialog): pending async handlers then don't count as work.</summary>
         public Func<bool> WaitingForUser { get; set; }
+        /// <summary>True while the app shows that it is working (a progress dialog): counts as pending work.</summary>
+        public Func<bool> ShowingProgress { get; set; }
 
         bool Busy(long deadline)
         {
-            return _running != 0 || HttpTracker.InFlight > 0
+            return _running != 0 || HttpTracker.InFlight > 0 || (ShowingProgress?.Invoke() ?? false)
                 || (Volatile.Read(ref _asyncVoid) > 0 && !(WaitingForUser?.Invoke() ?? false))
                 || (_items.Count > 0 && _items[0].Due <= deadline);
         }
@@ -114,9 +116,10 @@ namespace Android.Host
                     if (busy) Monitor.Wait(_lock, 20);
                 }
                 if (busy) continue;
-                // settle: work on other threads may still post back
-                Thread.Sleep(40);
-                lock (_lock) if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0) { idle = true; break; }
+                // settle: work on other threads may still post back (the thread pool must be quiet for a while)
+                long done = ThreadPool.CompletedWorkItemCount;
+                Thread.Sleep(60);
+                lock (_lock) if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
             }
             ThrowErrors();
             return idle;

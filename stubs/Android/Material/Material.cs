@@ -45,14 +45,6 @@ namespace Google.Android.Material.Navigation
         readonly global::Android.Views.Menu _menu;
         readonly System.Collections.Generic.List<View> _headers = new();
 
-        // The host's "menu <id>" reaches the items of a navigation view on the screen.
-        static NavigationView() => global::Android.Host.AndroidHost.NavigationMenus.Add((activity, id) =>
-        {
-            bool done = false;
-            activity.Content.Walk(v => { if (!done && v is NavigationView n && n.Menu.FindItem(id) != null) done = n.SelectItem(id); });
-            return done;
-        });
-
         public NavigationView(Context context) : base(context) { _menu = new global::Android.Views.Menu(context); }
         public NavigationView(Context context, IAttributeSet attrs) : base(context, attrs) { _menu = new global::Android.Views.Menu(context); }
         protected NavigationView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }

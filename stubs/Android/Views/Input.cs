@@ -14,7 +14,6 @@ namespace Android.Views
         public float Y { get; private set; }
         public long EventTime { get; private set; }
         public long DownTime { get; private set; }
-        public float GetX() => X; public float GetY() => Y;
         public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) =>
             new MotionEvent { Action = action, X = x, Y = y, DownTime = downTime, EventTime = eventTime };
         public void Recycle() { }

@@ -105,7 +105,6 @@ namespace Android.Views
             view.LayoutParameters = LayoutParams(attrs);
             Apply(view, attrs);
             if (view is ViewGroup g) AddChildren(e, g);
-            view.FinishInflate();
             return view;
         }
 

@@ -158,7 +158,7 @@ namespace Android.Views
     }
 
     // One line per shown view, indented by depth: id name (or '-'), type, and its text and state.
-    // Plain layouts without an id add no line of their own: their children stand at their depth.
+    // Plain layouts without an id (list rows aside) add no line of their own: their children stand at their depth.
     public static class ViewDump
     {
         static readonly HashSet<Type> Plain = new() { typeof(LinearLayout), typeof(RelativeLayout), typeof(FrameLayout), typeof(ScrollView) };
@@ -167,7 +167,7 @@ namespace Android.Views
         {
             if (root == null || root.Visibility != ViewStates.Visible) return;
             var name = root.Id != View.NoId && root.Id != 0 ? ResourceTable.NameOf(root.Id) : null;
-            if (name == null && Plain.Contains(root.GetType()) && root.Enabled)
+            if (name == null && Plain.Contains(root.GetType()) && root.Enabled && !(root.Parent is AdapterView || root.Parent is AndroidX.RecyclerView.Widget.RecyclerView))
             {
                 var pg = (ViewGroup)root;
                 for (int i = 0; i < pg.ChildCount; i++) Render(pg.GetChildAt(i), sb, indent);
@@ -176,7 +176,7 @@ namespace Android.Views
             sb.Append(' ', indent * 2).Append(name ?? "-").Append(' ').Append(root.GetType().Name);
             if (root is TextView tv)
             {
-                bool secret = (tv.InputType & Android.Text.InputTypes.TextVariationPassword) == Android.Text.InputTypes.TextVariationPassword;
+                bool secret = (tv.InputType & (Android.Text.InputTypes)0xff0) == Android.Text.InputTypes.TextVariationPassword;
                 if (!string.IsNullOrEmpty(tv.Text)) sb.Append(" \"").Append(secret ? new string('*', tv.Text.Length) : Escape(tv.Text)).Append('"');
                 else if (!string.IsNullOrEmpty(tv.Hint)) sb.Append(" hint=\"").Append(Escape(tv.Hint)).Append('"');
             }

@@ -52,15 +52,11 @@ namespace Android.Views
         public bool IsShown { get { for (View v = this; v != null; v = v.Parent as View) if (v.Visibility != ViewStates.Visible) return false; return true; } }
         public virtual bool Enabled { get => _enabled; set => _enabled = value; }
         public bool Clickable { get; set; }
-        public bool LongClickable { get; set; }
         public bool Focusable { get; set; }
         public bool FocusableInTouchMode { get; set; }
         public virtual bool Selected { get => _selected; set => _selected = value; }
         public bool KeepScreenOn { get; set; }
         public float Alpha { get; set; } = 1f;
-        public float Rotation { get; set; }
-        public float GetX() => 0; public float GetY() => 0;
-        public int ScrollX { get; set; }
         public int ScrollY { get; set; }
         public string ContentDescription { get; set; }
 
@@ -72,10 +68,17 @@ namespace Android.Views
         }
         public int Width => LayoutParameters.Width > 0 ? LayoutParameters.Width : 0;
         public int Height => LayoutParameters.Height > 0 ? LayoutParameters.Height : 0;
-        public int Left => 0; public int Top => 0; public int Right => Width; public int Bottom => Height;
-        public void Layout(int l, int t, int r, int b) { }
         public virtual void Invalidate() { }
-        public void BringToFront() { }
+
+        // Lists fill their rows in the layout pass after the current work, as on Android.
+        bool _layoutPending;
+        internal void RequestLayoutPass()
+        {
+            if (_layoutPending) return;
+            _layoutPending = true;
+            Post(() => { _layoutPending = false; OnLayoutPass(); });
+        }
+        internal virtual void OnLayoutPass() { }
 
         public Drawable Background { get; set; }
         public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
@@ -84,7 +87,6 @@ namespace Android.Views
 
         public IBinder WindowToken => new Binder();
         public IBinder ApplicationWindowToken => WindowToken;
-        public Handler Handler => new Handler(Looper.MainLooper);
         public bool Post(Action action) => new Handler(Looper.MainLooper).Post(action);
         public bool Post(Java.Lang.IRunnable action) => Post(action.Run);
         public bool PostDelayed(Action action, long delayMillis) => new Handler(Looper.MainLooper).PostDelayed(action, delayMillis);
@@ -96,8 +98,6 @@ namespace Android.Views
         public T FindViewById<T>(int id) where T : View => FindViewById(id) as T;
         public View FindViewById(int id) => id == NoId ? null : FindViewTraversal(id);
         internal virtual View FindViewTraversal(int id) => Id == id ? this : null;
-        public T FindViewWithTag<T>(Java.Lang.Object tag) where T : View => FindViewWithTag(tag) as T;
-        public View FindViewWithTag(Java.Lang.Object tag) { View r = null; Walk(v => { if (r == null && Equals(v.Tag?.ToString(), tag?.ToString())) r = v; }); return r; }
         internal virtual void Walk(Action<View> visit) => visit(this);
 
         // Clicks
@@ -108,7 +108,7 @@ namespace Android.Views
         public event EventHandler<KeyEventArgs> KeyPress;
         public void SetOnClickListener(IOnClickListener l) { _clickListener = l; Clickable = true; }
         public void SetOnTouchListener(IOnTouchListener l) => _touchListener = l;
-        public void SetOnLongClickListener(IOnLongClickListener l) { _longClickListener = l; LongClickable = true; }
+        public void SetOnLongClickListener(IOnLongClickListener l) => _longClickListener = l;
 
         public virtual bool PerformClick()
         {
@@ -145,10 +145,8 @@ namespace Android.Views
         public virtual bool DispatchKeyEvent(KeyEvent e)
         {
             if (KeyPress != null) { var a = new KeyEventArgs(true, e.KeyCode, e); KeyPress(this, a); if (a.Handled) return true; }
-            return e.Action == KeyEventActions.Down ? OnKeyDown(e.KeyCode, e) : OnKeyUp(e.KeyCode, e);
+            return false;
         }
-        public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e) => false;
-        public virtual bool OnKeyUp(Keycode keyCode, KeyEvent e) => false;
 
         // Focus: the root view remembers which view holds the focus
         public bool IsFocused => _focused;
@@ -181,14 +179,7 @@ namespace Android.Views
             FocusChange?.Invoke(this, new FocusChangeEventArgs(gainFocus));
         }
 
-        protected virtual void OnAttachedToWindow() { }
-        protected virtual void OnDetachedFromWindow() { }
-        protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
-        protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec) { }
-        protected virtual void OnLayout(bool changed, int left, int top, int right, int bottom) { }
         protected virtual void OnDraw(Canvas canvas) { }
-        protected virtual void OnFinishInflate() { }
-        internal void FinishInflate() => OnFinishInflate();
         internal virtual void OnInflate(XmlAttributeSet attrs) { }
 
         // Text picture state; widgets add theirs
@@ -244,8 +235,9 @@ namespace Android.Views
         public void AddView(View child, int width, int height) { child.LayoutParameters = new MarginLayoutParams(width, height); AddView(child, -1); }
         public virtual void RemoveView(View child)
         {
-            if (child == null || !_children.Remove(child)) return;
-            child.ClearFocus(); child.Parent = null; OnViewRemoved(child);
+            if (child == null || !_children.Contains(child)) return;
+            child.FindFocus()?.ClearFocus();
+            _children.Remove(child); child.Parent = null; OnViewRemoved(child);
         }
         public virtual void RemoveAllViews() { foreach (var c in _children.ToArray()) RemoveView(c); }
         public virtual void OnViewAdded(View child) { }

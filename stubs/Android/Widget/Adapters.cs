@@ -122,7 +122,6 @@ namespace Android.Widget
         public event EventHandler<NothingSelectedEventArgs> NothingSelected;
         public IOnItemClickListener OnItemClickListener { get; set; }
         public IOnItemLongClickListener OnItemLongClickListener { get; set; }
-        public IOnItemSelectedListener OnItemSelectedListener { get; set; }
 
         internal IAdapter RawAdapter
         {
@@ -169,19 +168,16 @@ namespace Android.Widget
             {
                 var v = SelectedView;
                 long id = _adapter.GetItemId(position);
-                OnItemSelectedListener?.OnItemSelected(this, v, position, id);
                 ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, v, position, id));
             }
             else
             {
-                OnItemSelectedListener?.OnNothingSelected(this);
                 NothingSelected?.Invoke(this, new NothingSelectedEventArgs(this));
             }
         }
 
         public interface IOnItemClickListener { void OnItemClick(AdapterView parent, View view, int position, long id); }
         public interface IOnItemLongClickListener { bool OnItemLongClick(AdapterView parent, View view, int position, long id); }
-        public interface IOnItemSelectedListener { void OnItemSelected(AdapterView parent, View view, int position, long id); void OnNothingSelected(AdapterView parent); }
 
         public class ItemClickEventArgs : EventArgs
         {
@@ -217,7 +213,7 @@ namespace Android.Widget
 
     public enum ChoiceMode { None = 0, Single = 1, Multiple = 2, MultipleModal = 3 }
 
-    // Shows every row of its adapter as a child, between its header and footer views.
+    // Shows every row of its adapter as a child, between its header and footer views, filled in the layout pass.
     public abstract class AbsListView : AdapterView<IListAdapter>
     {
         readonly List<View> _headers = new(), _footers = new();
@@ -244,7 +240,8 @@ namespace Android.Widget
             if (value) _checked.Add(position); else _checked.Remove(position);
         }
 
-        protected override void DataChanged()
+        protected override void DataChanged() => RequestLayoutPass();
+        internal override void OnLayoutPass()
         {
             var old = new List<View>();
             for (int i = 0; i < ChildCount; i++) if (!_headers.Contains(GetChildAt(i)) && !_footers.Contains(GetChildAt(i))) old.Add(GetChildAt(i));
@@ -345,7 +342,8 @@ namespace Android.Widget
             SelectedView?.Walk(c => { if (tv == null && c is TextView t && c.IsShown) tv = t; });
             string text = tv?.Text;
             string err = tv?.Error != null ? " error=" + tv.Error : "";
-            return $"selection={_selected}" + (text != null ? $" \"{text}\"" : "") + $" of {Count}" + err;
+            var options = Count <= 8 ? ": " + string.Join(" | ", Enumerable.Range(0, Count).Select(i => BaseAdapter.ItemText(new DropDown(Adapter), i, this))) : "";
+            return $"selection={_selected}" + (text != null ? $" \"{text}\"" : "") + $" of {Count}" + err + options;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Android's android.widget layouts and simple widgets: LinearLayout, RelativeLayout, FrameLayout, ScrollView, ImageView, ImageButton, ProgressBar, DatePicker, SearchView.
+// Stand-in for Android's android.widget layouts and simple widgets: LinearLayout, RelativeLayout, FrameLayout, ScrollView, ImageView, ImageButton, ProgressBar, DatePicker.
 using System;
 using Android.Content;
 using Android.Graphics;
@@ -70,7 +70,7 @@ namespace Android.Widget
         public ScrollView(Context context) : base(context) { }
         public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected ScrollView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public void ScrollTo(int x, int y) { ScrollX = x; ScrollY = y; }
+        public void ScrollTo(int x, int y) => ScrollY = y;
         public bool FullScroll(FocusSearchDirection direction) { ScrollY = direction == FocusSearchDirection.Up ? 0 : int.MaxValue; return true; }
     }
 

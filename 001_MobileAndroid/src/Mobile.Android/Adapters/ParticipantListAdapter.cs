@@ -39,19 +39,24 @@ namespace Mobile.Android
             var participant = this[position];
             var name = view.FindViewById<TextView>(Resource.Id.infra_participant_name);
             var details = view.FindViewById<TextView>(Resource.Id.infra_participant_details);
+            var open = view.FindViewById<Button>(Resource.Id.infra_participant_open);
             var remove = view.FindViewById<Button>(Resource.Id.infra_participant_remove);
             bool familyRow = participant == null || participant.IsInvitedFamilyMember;
 
             name.Text = participant == null ? _context.GetString(Resource.String.infra_invite_family_member) : participant.ParticipantName;
             details.Text = participant == null ? null : participant.IsInvitedFamilyMember ? participant.ParticipantEmail : RoleText(participant);
             remove.Visibility = _editable && participant != null && participant.IsInvitedFamilyMember ? ViewStates.Visible : ViewStates.Gone;
+            open.Visibility = _editable && familyRow ? ViewStates.Visible : ViewStates.Gone;
+            open.Text = _context.GetString(participant == null ? Resource.String.infra_invite : Resource.String.infra_edit);
 
             view.Clickable = _editable && familyRow;
             view.Click -= OnFamilyRowClick;
+            open.Click -= OnFamilyRowClick;
             remove.Click -= OnRemoveClick;
             if (_editable && familyRow)
             {
                 view.Click += OnFamilyRowClick;
+                open.Click += OnFamilyRowClick;
                 remove.Click += OnRemoveClick;
             }
             return view;

@@ -8,8 +8,8 @@ using AndroidX.ViewPager.Widget;
 
 namespace Mobile.Android.CutomUI
 {
-    // A row of dots under a ViewPager, one per page, the current page's dot filled.
-    public class CirclePageIndicator : View, ViewPager.IOnPageChangeListener
+    // A row of dots under a ViewPager, one per page, the current page's dot filled (the PageIndicator of the first commit).
+    public class CirclePageIndicator : View, PageIndicator
     {
         private const float Radius = 4f;
         private ViewPager _viewPager;
@@ -17,6 +17,7 @@ namespace Mobile.Android.CutomUI
         private int _snapPage;
         private float _pageOffset;
         private bool _snap;
+        private ViewPager.IOnPageChangeListener _listener;
         private readonly Paint _fillPaint = new Paint(PaintFlags.AntiAlias) { Color = Color.DarkGray };
         private readonly Paint _strokePaint = new Paint(PaintFlags.AntiAlias) { Color = Color.LightGray };
 
@@ -39,6 +40,18 @@ namespace Mobile.Android.CutomUI
             _viewPager.AddOnPageChangeListener(this);
             _currentPage = _snapPage = _viewPager.CurrentItem;
             Refresh();
+        }
+
+        public void SetViewPager(ViewPager viewPager, int initialPosition)
+        {
+            SetViewPager(viewPager);
+            SetCurrentItem(initialPosition);
+        }
+
+        // Page changes are passed on to this listener too.
+        public void SetOnPageChangeListener(ViewPager.IOnPageChangeListener listener)
+        {
+            _listener = listener;
         }
 
         // With snap on, the filled dot jumps to a page when it is selected instead of following the scroll.
@@ -90,6 +103,7 @@ namespace Mobile.Android.CutomUI
 
         public void OnPageScrollStateChanged(int state)
         {
+            _listener?.OnPageScrollStateChanged(state);
         }
 
         public void OnPageScrolled(int position, float positionOffset, int positionOffsetPixels)
@@ -97,6 +111,7 @@ namespace Mobile.Android.CutomUI
             _currentPage = position;
             _pageOffset = positionOffset;
             Invalidate();
+            _listener?.OnPageScrolled(position, positionOffset, positionOffsetPixels);
         }
 
         public void OnPageSelected(int position)
@@ -104,6 +119,7 @@ namespace Mobile.Android.CutomUI
             _currentPage = _snapPage = position;
             _pageOffset = 0;
             Refresh();
+            _listener?.OnPageSelected(position);
         }
     }
 }

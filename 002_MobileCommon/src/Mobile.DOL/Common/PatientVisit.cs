@@ -32,7 +32,6 @@ namespace Mobile.DOL.Common
         public string VisitReason { get; set; }
         public string VisitState { get; set; }
         public string VisitNotes { get; set; }
-        public string ServiceLineName { get; set; }
         public double? PatientCopay { get; set; }
         public bool IsConfirmed { get; set; }
         public bool IsReducedFlow { get; set; }
@@ -205,7 +204,6 @@ namespace Mobile.DOL.Common
 
     public class PatientVisitImage
     {
-        public int PatientVisitImageId { get; set; }
         public string ImageFileName { get; set; }
         public string ImageUrl { get; set; }
     }

@@ -1,11 +1,9 @@
-using System;
-using System.Collections.Generic;
 using Android.Content;
 using Mobile.Util.Common.Logging;
 
 namespace Mobile.Util.Common.Analytics
 {
-    // App event tracking: events are kept (and logged) once a tracking id is set.
+    // App event tracking: once a tracking id is set, each event is sent to the app's log.
     public class GoogleAnalyticsManager
     {
         public enum EventCategories { LOGIN, REGISTRATION, VISIT, PAYMENT }
@@ -13,15 +11,12 @@ namespace Mobile.Util.Common.Analytics
         public enum Events { SUCCESS, FAILURE, FAILURE_EXCEPTION, CANCELLED }
 
         static readonly GoogleAnalyticsManager _instance = new GoogleAnalyticsManager();
-        readonly List<string> _trackedEvents = new List<string>();
 
         public static GoogleAnalyticsManager Instance { get { return _instance; } }
 
         public string TrackingId { get; private set; }
 
         public bool IsInitialized { get { return !string.IsNullOrWhiteSpace(TrackingId); } }
-
-        public IList<string> TrackedEvents { get { lock (_trackedEvents) { return _trackedEvents.ToArray(); } } }
 
         public void Initialize(string trackingId, Context context)
         {
@@ -36,10 +31,6 @@ namespace Mobile.Util.Common.Analytics
                 return;
             }
             string entry = category + "/" + action + (label == null ? string.Empty : "/" + label);
-            lock (_trackedEvents)
-            {
-                _trackedEvents.Add(entry);
-            }
             Logger.Instance.Debug("Analytics event {0}", entry);
         }
     }

@@ -21,9 +21,5 @@ namespace Mobile.Util.Common.Hardware
                     || product.StartsWith("sdk", StringComparison.OrdinalIgnoreCase) || product.Contains("emulator");
             }
         }
-
-        public static string Model { get { return Build.Manufacturer + " " + Build.Model; } }
-
-        public static string OsVersion { get { return Build.VERSION.Release; } }
     }
 }

@@ -43,12 +43,6 @@ namespace Mobile.Util.Common.Validation
             return this;
         }
 
-        public ValidationContainer Add(ValidationMessage message)
-        {
-            if (message != null) _messages.Add(message);
-            return this;
-        }
-
         public ValidationContainer Merge(ValidationContainer other)
         {
             if (other != null && other != this) _messages.AddRange(other._messages);
@@ -58,16 +52,10 @@ namespace Mobile.Util.Common.Validation
         public bool HasErrors() { return Has(ValidationMessageType.ERROR); }
         public bool HasWarnings() { return Has(ValidationMessageType.Warning); }
         public bool HasInfo() { return Has(ValidationMessageType.Info); }
-        public bool HasSuccess() { return Has(ValidationMessageType.Success); }
 
         public List<ValidationMessage> GetErrorMessages() { return Get(ValidationMessageType.ERROR); }
         public List<ValidationMessage> GetWarningMessages() { return Get(ValidationMessageType.Warning); }
         public List<ValidationMessage> GetInfoMessages() { return Get(ValidationMessageType.Info); }
-
-        public List<ValidationMessage> GetMessagesForField(string field)
-        {
-            return _messages.Where(m => m.Field == field).ToList();
-        }
 
         bool Has(ValidationMessageType type) { return _messages.Any(m => m.Type == type); }
 

@@ -144,7 +144,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             var field = ConfigurableField("middleName");
             if (field != null && field.IsRequired && string.IsNullOrWhiteSpace(name))
             {
-                return ErrorText(CommonFieldValidator.StringRequired(name, "validation_required_field"));
+                return RequiredText(field);
             }
             return ErrorText(Registration.ValidateSelfMiddleName(name));
         }
@@ -189,17 +189,17 @@ namespace Mobile.BLL.Common.BusinessObjects
 
         public string ValidateCareAuthorization(bool accepted)
         {
-            return accepted ? null : ResourceText("validation_care_authorization_required");
+            return accepted ? null : ResourceText("validation_care_authorization_required", "Please accept the care authorization.");
         }
 
         public string ValidateInsuranceName(string name)
         {
-            return ErrorText(CommonFieldValidator.StringRequired(name, "validation_insurance_name_empty"));
+            return string.IsNullOrWhiteSpace(name) ? ResourceText("validation_insurance_name_empty", "Enter the insurance name.") : null;
         }
 
         public string ValidateGroupNumber(string groupNumber)
         {
-            return ErrorText(CommonFieldValidator.StringRequired(groupNumber, "validation_insurance_group_number_empty"));
+            return string.IsNullOrWhiteSpace(groupNumber) ? ResourceText("validation_insurance_group_number_empty", "Enter the group number.") : null;
         }
 
         public string ValidateOptionalField(string code, string value)
@@ -208,7 +208,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             bool empty = string.IsNullOrWhiteSpace(value);
             if (empty)
             {
-                return field != null && field.IsRequired ? ErrorText(CommonFieldValidator.StringRequired(value, "validation_required_field")) : null;
+                return field != null && field.IsRequired ? RequiredText(field) : null;
             }
             switch (code)
             {
@@ -228,6 +228,11 @@ namespace Mobile.BLL.Common.BusinessObjects
             return _regOptions?.ConfigurableFields?.Find(f => f.Code == code);
         }
 
+        private static string RequiredText(RegistrationConfigurableField field)
+        {
+            return ResourceText("validation_required_field", (field.Label ?? field.Code) + " is required.");
+        }
+
         private static string ErrorText(ValidationContainer vc)
         {
             if (vc == null || !vc.HasErrors())
@@ -239,7 +244,7 @@ namespace Mobile.BLL.Common.BusinessObjects
         }
 
         // A validation key is the name of a string resource; show its text when the app has one.
-        private static string ResourceText(string key)
+        private static string ResourceText(string key, string fallback = null)
         {
             try
             {
@@ -254,7 +259,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             {
                 Logger.Instance.Error(ex, "Validation text lookup failed");
             }
-            return key;
+            return fallback ?? key;
         }
 
         #endregion

@@ -180,6 +180,7 @@ namespace Mobile.SAL.Common.DataTransferObjects.Response
         public DateTime? ScheduledEnd { get; set; }
         public string ScheduledVisitReason { get; set; }
         public string ServiceLineNameOptimizedScheduledVisit { get; set; }
+        public ServiceLine ServiceLineOptimizedScheduledVisit { get; set; }
         public bool? ServiceLineVisitConsentEnabled { get; set; }
         public string ServiceLineVisitConsentText { get; set; }
         public string VisitType { get; set; }
@@ -203,7 +204,7 @@ namespace Mobile.SAL.Common.DataTransferObjects.Response
 {
     public class ApplyCouponResponse : ServiceResponse
     {
-        public decimal? Copay { get; set; }
+        public float Copay { get; set; }
     }
 
     public class VisitRequestResponse : ServiceResponse
