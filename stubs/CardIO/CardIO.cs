@@ -14,15 +14,13 @@ namespace Card.IO
         public int ExpiryYear { get; set; }
         public string Cvv { get; set; }
         public string PostalCode { get; set; }
-        public string CardholderName { get; set; }
-        public string RedactedCardNumber => CardNumber == null || CardNumber.Length < 4 ? CardNumber : new string('•', CardNumber.Length - 4) + CardNumber.Substring(CardNumber.Length - 4);
     }
 
     public class CardIOActivity : Activity
     {
         public const string ExtraScanResult = "io.card.payment.scanResult", ExtraRequireExpiry = "io.card.payment.requireExpiry",
             ExtraRequireCvv = "io.card.payment.requireCVV", ExtraRequirePostalCode = "io.card.payment.requirePostalCode",
-            ExtraUseCardioLogo = "io.card.payment.useCardIOLogo", ExtraSuppressManualEntry = "io.card.payment.suppressManual";
+            ExtraUseCardioLogo = "io.card.payment.useCardIOLogo";
 
         /// <summary>The card held up to the camera (set by the host); null: the user cancels the scan.</summary>
         public static CreditCard HostCard { get; set; }

@@ -115,6 +115,7 @@ namespace Server
                     ?? throw new ApiError("auth_unknownemail", "No account uses that e-mail address or user name.", 404);
                 var reset = _store.Add("PasswordResets", new JsonObject { ["Token"] = _store.NewToken(), ["UserIdEncrypted"] = Json.S(user, "UserIdEncrypted") });
                 _store.Add("Outbox", new JsonObject { ["To"] = Json.S(user, "Email"), ["Subject"] = "Reset your password", ["Token"] = Json.S(reset, "Token") });
+                Console.WriteLine("[mail to " + Json.S(user, "Email") + "] Reset your password: ~feature=resetpassword passwordResetToken=" + Json.S(reset, "Token") + " encryptedUserId=" + Json.S(user, "UserIdEncrypted"));
                 return null;
             });
 

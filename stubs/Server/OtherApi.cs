@@ -20,7 +20,7 @@ namespace Server
             string last4 = number.Substring(number.Length - 4);
             return new JsonObject
             {
-                ["UserPaymentOptionId"] = id, ["PaymentOptionTypeId"] = number[0] == '4' ? 1 : number[0] == '5' ? 2 : number[0] == '3' ? 3 : 4,
+                ["UserPaymentOptionId"] = id, ["PaymentOptionTypeId"] = Json.L(c, "PaymentOptionTypeId") is long t && t > 0 ? t : number[0] == '4' ? 1 : number[0] == '5' ? 2 : number[0] == '3' ? 3 : 4,
                 ["FirstName"] = Json.S(c, "FirstName") ?? Json.S(c, "NameOnCard"), ["FullName"] = Json.S(c, "FullName") ?? Json.S(c, "NameOnCard"),
                 ["CardNumber"] = "************" + last4, ["CardNumberLastFour"] = last4, ["ExpirationDateMonth"] = month, ["ExpirationDateYear"] = year,
                 ["PostalCode"] = Json.S(c, "PostalCode") ?? Json.S(c, "ZipCode"), ["IsDefault"] = Json.B(c, "IsDefault"), ["IsActive"] = true
@@ -56,7 +56,11 @@ namespace Server
             On("Billing/GetPaymentOptions", true, r => new JsonObject { ["PaymentOptions"] = PaymentOptions(r.User).DeepClone() });
             On("Billing/AddPaymentOption", true, r =>
             {
-                PaymentOptions(r.User).Add(Card(r.O("PaymentOption") ?? new JsonObject(), _store.NextId()));
+                var list = PaymentOptions(r.User);
+                var card = Card(r.O("PaymentOption") ?? new JsonObject(), _store.NextId());
+                if (list.Count == 0) card["IsDefault"] = true;
+                if (Json.B(card, "IsDefault")) foreach (var o in list.OfType<JsonObject>()) o["IsDefault"] = false;
+                list.Add(card);
                 return new JsonObject { ["PaymentOptions"] = PaymentOptions(r.User).DeepClone() };
             });
             On("Billing/UpdatePaymentOption", true, r =>
@@ -65,7 +69,7 @@ namespace Server
                 var list = PaymentOptions(r.User);
                 var old = list.OfType<JsonObject>().FirstOrDefault(o => Json.L(o, "UserPaymentOptionId") == Json.L(option, "UserPaymentOptionId"))
                     ?? throw new ApiError("billing_optionnotfound", "That payment option was not found.", 404);
-                bool delete = Json.B(option, "IsDeleted") || Json.B(option, "Delete");
+                bool delete = option["IsActive"] != null && !Json.B(option, "IsActive");  // the app removes a card by saving it inactive
                 int i = list.IndexOf(old);
                 list.RemoveAt(i);
                 if (!delete)

@@ -68,7 +68,12 @@ namespace Server
                 ["EligibilityAccount"] = Json.Array(_store.Arr("EmployerAccounts").OfType<JsonObject>().Select(a => Json.Pick(a, "Id", "Name", "HasRteClass"))) });
             On("PatientDetail/GetLanguages", true, r => new JsonObject { ["Languages"] = _store.Arr("Languages").DeepClone() });
             On("PatientDetail/GetPatientRelationships", true, r => new JsonObject { ["Relationships"] = RegistrationRelationships(false) });
-            On("PatientDetail/VerifyCoreServices", true, r => new JsonObject { ["DorvoraCoreServices"] = _store.Obj("CoreServices").DeepClone() });
+            // Core services (consults, message centre): a sign-in token for the core SDK when the user has them.
+            On("PatientDetail/VerifyCoreServices", true, r => new JsonObject { ["DorvoraCoreServices"] = new JsonObject
+            {
+                ["HasCoreServices"] = Json.B(r.User, "HasCoreServices"),
+                ["EncryptedRSAString"] = Json.B(r.User, "HasCoreServices") ? Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("core|" + Json.S(r.User, "UserIdEncrypted") + "|" + _store.NewToken())) : null
+            } });
 
             // Dependents
             On("PatientDetail/GetDependentInfo", true, r => new JsonObject { ["PlanInfo"] = _store.Obj("Plan").DeepClone(), ["Patients"] = Dependents(r.User) });

@@ -439,9 +439,13 @@ namespace Server
             {
                 var v = Visit(r);
                 if (Status(v) != DISCHARGE_COMPLETE) throw new ApiError("visit_notdischarged", "This visit has no discharge yet.");
+                var discharge = (JsonObject)v["Discharge"].DeepClone();
+                foreach (var order in (discharge["DiagnosticOrders"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    foreach (var link in new[] { "DiagnosticOrderUrl", "DiagnosticResultUrl" })
+                        if (Json.S(order, link) is string url && !url.StartsWith("http")) order[link] = r.BaseUrl + url;
                 return new JsonObject
                 {
-                    ["Discharge"] = v["Discharge"]?.DeepClone(), ["DischargeReleaseNote"] = v["DischargeReleaseNote"]?.DeepClone(),
+                    ["Discharge"] = discharge, ["DischargeReleaseNote"] = v["DischargeReleaseNote"]?.DeepClone(),
                     ["Pharmacy"] = _store.Find("Pharmacies", "PharmacyID", Json.S(v, "PharmacyId"))?.DeepClone(),
                     ["ReferenceMaterials"] = v["ReferenceMaterials"]?.DeepClone(), ["VisitTracking"] = v["VisitTracking"]?.DeepClone()
                 };
@@ -489,7 +493,11 @@ namespace Server
             {
                 var v = _store.Find("Visits", "PatientVisitIdEncrypted", ctx.Request.Query["visitId"]);
                 if (v == null || Status(v) != DISCHARGE_COMPLETE) return Microsoft.AspNetCore.Http.Results.NotFound();
-                string text = "Visit chart " + Json.S(v, "PatientVisitIdEncrypted") + ": " + Json.S(v, "VisitReason") + " - " + Json.S(v["Discharge"], "Diagnosis");
+                string orderId = ctx.Request.Query["order"];
+                var order = (v["Discharge"]?["DiagnosticOrders"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().FirstOrDefault(o => Json.S(o, "OrderId") == orderId);
+                if (orderId != null && order == null) return Microsoft.AspNetCore.Http.Results.NotFound();
+                string text = order != null ? "Diagnostic order " + orderId + ": " + Json.S(order, "Description")
+                    : "Visit chart " + Json.S(v, "PatientVisitIdEncrypted") + ": " + Json.S(v, "VisitReason") + " - " + Json.S(v["Discharge"], "Diagnosis");
                 return Microsoft.AspNetCore.Http.Results.Bytes(Convert.FromBase64String(Pdf(text)), "application/pdf");
             }
         }

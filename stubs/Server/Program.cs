@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace Server
@@ -20,15 +21,18 @@ namespace Server
         // The billing stand-in answers "declined" unless a test sets this.
         public static bool BillingPaid { get; set; }
 
+        // The running server's state (tests read it, e.g. the mails in "Outbox", or change it).
+        public static Store Current { get; private set; }
+
         public static void Main(string[] args)
         {
             Build(args, null).Run();
         }
 
         // For tests: serve on url (e.g. http://127.0.0.1:0 style free port chosen by the caller) with fresh state.
-        public static WebApplication Start(string url)
+        public static WebApplication Start(string url, params string[] args)
         {
-            var app = Build(new string[0], url);
+            var app = Build(args, url);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
@@ -40,7 +44,10 @@ namespace Server
             if (url != null) builder.WebHost.UseUrls(url);
             else if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DEFAULT_URL);
             var app = builder.Build();
-            var api = new Api(Store.Load());
+            var store = Current = Store.Load();
+            // --Seed:<path>=<value> overrides a seed value, e.g. --Seed:AppVersions:Android:MinimumSupportedVersion=2.0.0
+            foreach (var kv in builder.Configuration.GetSection("Seed").AsEnumerable(true)) if (kv.Value != null) store.Set(kv.Key, kv.Value);
+            var api = new Api(store);
             app.MapPost("/api/{service}/{method}", (HttpContext ctx, string service, string method) => api.Handle(ctx, service, method));
             app.MapGet("/api/PatientVisit/ChartPdf", (HttpContext ctx) => api.ChartPdf(ctx));
             return app;
@@ -61,6 +68,7 @@ namespace Server
         public JsonObject Body;
         public JsonObject User;
         public Store Store;
+        public string BaseUrl;  // this server's address, for links the app downloads
 
         public string S(string name) => Json.S(Body, name);
         public bool B(string name) => Json.B(Body, name);
@@ -153,7 +161,7 @@ namespace Server
             {
                 if (!_handlers.TryGetValue(service + "/" + method, out var h)) throw new ApiError("not_found", "No such service: " + service + "/" + method, 404);
                 string text = await new StreamReader(ctx.Request.Body, Encoding.UTF8).ReadToEndAsync();
-                var req = new Req { Store = _store, Body = (string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text, Json.Options)) as JsonObject ?? new JsonObject(Json.Options) };
+                var req = new Req { Store = _store, BaseUrl = ctx.Request.Scheme + "://" + ctx.Request.Host + "/", Body = (string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text, Json.Options)) as JsonObject ?? new JsonObject(Json.Options) };
                 lock (_store)
                 {
                     req.User = Authenticate(ctx.Request.Headers.Authorization.ToString());

@@ -54,6 +54,15 @@ namespace Server
 
         public void Remove(string collection, JsonObject item) => Arr(collection).Remove(item);
 
+        // Sets one value by its path: "AppVersions:Android:Version", "Users:0:TemporaryPassword".
+        public void Set(string path, string value)
+        {
+            JsonNode node = State;
+            var keys = path.Split(':');
+            for (int i = 0; i < keys.Length - 1; i++) node = node is JsonArray a ? a[int.Parse(keys[i])] : node[keys[i]];
+            if (node is JsonArray arr) arr[int.Parse(keys[^1])] = value; else node[keys[^1]] = value;
+        }
+
         public long NextId() => ++_nextId;
 
         public string NewToken() => Guid.NewGuid().ToString("N");

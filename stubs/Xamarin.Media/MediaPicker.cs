@@ -14,22 +14,13 @@ namespace Xamarin.Media
         readonly Context _context;
         public MediaPicker(Context context) { _context = context; }
         public bool IsCameraAvailable => true;
-        public bool PhotosSupported => true;
         public Intent GetPickPhotoUI() => new Intent(_context, typeof(MediaPickerActivity)).SetAction(Intent.ActionPick).SetType("image/*");
-        public Intent GetTakePhotoUI(StoreCameraMediaOptions options) => new Intent(_context, typeof(MediaPickerActivity)).SetAction(Android.Provider.MediaStore.ActionImageCapture);
-    }
-
-    public class StoreCameraMediaOptions
-    {
-        public string Directory { get; set; }
-        public string Name { get; set; }
     }
 
     public sealed class MediaFile : IDisposable
     {
         public MediaFile(string path) { Path = path; }
         public string Path { get; }
-        public Stream GetStream() => File.OpenRead(Path);
         public void Dispose() { }
     }
 

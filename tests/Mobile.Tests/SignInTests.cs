@@ -1,40 +1,67 @@
-using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Mobile.BLL.Common.BusinessObjects;
 using Xunit;
 
 namespace Mobile.Tests
 {
-    public class SignInTests
+    public class SignInTests : AppTest
     {
-        static string FreeLoopbackUrl()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "http://127.0.0.1:" + port;
-        }
-
         [Fact]
         public async Task LogIn_DemoUser_Succeeds_And_WrongPassword_Fails_With_Server_Message()
         {
-            string url = FreeLoopbackUrl();
-            using (global::Server.App.Start(url))
-            {
-                Environment.SetEnvironmentVariable("MOBILE_SERVER_URL", url + "/");
+            var ok = await new UserAccount().LogIn("demo", "Demo1234", "1.0.0", false, null);
+            Assert.True(ok.Successful);
+            Assert.Equal("demo", User.Instance.UserName);
 
-                var ok = await new UserAccount().LogIn("demo", "Demo1234", "1.0.0", false, null);
-                Assert.True(ok.Successful);
-                Assert.Equal("demo", User.Instance.UserName);
+            var bad = await new UserAccount().LogIn("demo", "not-the-password", "1.0.0", false, null);
+            Assert.False(bad.Successful);
+            Assert.Equal("auth_invalid", bad.Messages[0].Code);
+            Assert.Equal("The user name or password you entered is incorrect.", bad.Messages[0].Messages[0]);
+        }
 
-                var bad = await new UserAccount().LogIn("demo", "not-the-password", "1.0.0", false, null);
-                Assert.False(bad.Successful);
-                Assert.Equal("auth_invalid", bad.Messages[0].Code);
-                Assert.Equal("The user name or password you entered is incorrect.", bad.Messages[0].Messages[0]);
-            }
+        [Fact]
+        public void SignIn_Remembers_UserName_Help_And_Logout()
+        {
+            Launch();
+            Host.Check("rememberUsernameCheckBox");
+            Host.Type("loginUserNameText", "demo");
+            Host.Click("loginSubmitButton");
+            Assert.Contains("Please enter your user name and password.", Screen);
+            Host.Dialog("OK");
+
+            Host.Type("loginPasswordText", "wrong-password");
+            Host.Click("loginSubmitButton");
+            Assert.Contains("The user name or password you entered is incorrect.", Screen);
+            Host.Dialog("OK");
+            Assert.Equal("LoginActivity", Host.CurrentActivity.GetType().Name);
+
+            Host.Type("loginPasswordText", "Demo1234");
+            Host.Click("loginSubmitButton");
+            Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
+            Assert.Contains("Welcome, Dana", Screen);
+            if (Host.CurrentDialog != null) Host.Dialog("No");
+            Host.Menu("nav_logout");
+            Host.Dialog("Yes");
+            Assert.Equal("LoginActivity", Host.CurrentActivity.GetType().Name);
+
+            Launch();
+            Assert.Contains("loginUserNameText EditText \"demo\"", Screen);
+            Host.Click("helpImageView");
+            Assert.Equal("WebViewActivity", Host.CurrentActivity.GetType().Name);
+            Assert.Contains("/login/support", Screen);
+        }
+
+        [Fact]
+        public void Newer_Minimum_Version_Forces_Upgrade()
+        {
+            global::Server.App.Current.Set("AppVersions:Android:Version", "2.1.0");
+            global::Server.App.Current.Set("AppVersions:Android:MinimumSupportedVersion", "2.0.0");
+            Launch();
+            Assert.Contains("Versions older than 2.0.0 are no longer supported", Screen);
+            Assert.DoesNotContain("[Cancel]", Screen);
+            Host.Dialog("Upgrade");
+            Assert.Contains("details?id=", Host.ExternalIntents[0].Data.ToString());
+            Assert.True(Host.CurrentActivity == null || Host.CurrentActivity.IsFinishing);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Android.App
         internal LifeState LifeState;
         internal Result ResultCode = Result.Canceled;
         internal Intent ResultData;
-        internal object ResultTarget;     // Activity or Fragment that asked for a result
+        internal object ResultTarget; // Activity or Fragment that asked for a result
         internal int RequestCode = -1;
         internal bool NoHistory;
         internal IMenu OptionsMenu;
@@ -34,12 +34,7 @@ namespace Android.App
 
         public Intent Intent { get; set; }
         public Application Application => Application.Current;
-        public bool IsFinishing { get; internal set; }
-        public bool IsDestroyed => LifeState == LifeState.Destroyed;
-        public bool IsResumed => LifeState == LifeState.Resumed;
-        public Activity Parent => null;
-        public ComponentName CallingActivity => ResultTarget is Activity a ? new ComponentName(a, a.GetType()) : null;
-        public ScreenOrientation RequestedOrientation { get; set; }
+        internal bool IsFinishing;
         public virtual string Title { get => _title ?? DefaultTitle(); set { _title = value; OnTitleChanged(value); } }
         public void SetTitle(int titleId) => Title = GetString(titleId);
         protected virtual void OnTitleChanged(string title) { }
@@ -59,21 +54,14 @@ namespace Android.App
         {
             Content.RemoveAllViews();
             LayoutInflater.Inflate(layoutResId, Content, true);
-            OnContentChanged();
         }
         public virtual void SetContentView(View view)
         {
             Content.RemoveAllViews();
             Content.AddView(view);
-            OnContentChanged();
         }
-        public virtual void OnContentChanged() { }
         public virtual T FindViewById<T>(int id) where T : View => Content.FindViewById<T>(id);
         public View FindViewById(int id) => Content.FindViewById(id);
-        public void SetTheme(int resId) { }
-        public void SetFinishOnTouchOutside(bool finish) { }
-        public void OverridePendingTransition(int enterAnim, int exitAnim) { }
-        public bool RequestWindowFeature(WindowFeatures featureId) => true;
 
         // Threads
         public void RunOnUiThread(Action action)
@@ -88,9 +76,6 @@ namespace Android.App
         public void SetResult(Result resultCode) { ResultCode = resultCode; ResultData = null; }
         public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
         public virtual void Finish() => AndroidHost.Current.Finish(this);
-        public void FinishAffinity() => AndroidHost.Current.FinishAll();
-        public void FinishAndRemoveTask() => AndroidHost.Current.FinishAll();
-        public bool MoveTaskToBack(bool nonRoot) { AndroidHost.Current.FinishAll(); return true; }
         public virtual void Recreate() => AndroidHost.Current.Recreate(this);
         public virtual void OnBackPressed() => Finish();
 
@@ -100,19 +85,12 @@ namespace Android.App
             var grants = Array.ConvertAll(permissions, p => Permission.Granted);
             MainLoop.Instance.Enqueue(() => OnRequestPermissionsResult(requestCode, permissions, grants));
         }
-        public bool ShouldShowRequestPermissionRationale(string permission) => false;
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
 
         // Menus
-        public virtual void InvalidateOptionsMenu()
-        {
-            MenuInvalid = true;
-            MainLoop.Instance.Enqueue(() => { if (MenuInvalid && LifeState == LifeState.Resumed) AndroidHost.Current?.BuildMenu(this); });
-        }
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
         public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
-        public virtual bool OnMenuItemSelected(int featureId, IMenuItem item) => OnOptionsItemSelected(item);
         public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig) { }
 
         // Lifecycle
@@ -121,7 +99,6 @@ namespace Android.App
         protected virtual void OnStart() { }
         protected virtual void OnRestart() { }
         protected virtual void OnResume() { }
-        protected virtual void OnPostResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
@@ -134,7 +111,7 @@ namespace Android.App
         // Called by the host
         internal virtual void DoCreate(Bundle state) { LifeState = LifeState.Created; OnCreate(state); if (state != null) OnRestoreInstanceState(state); OnPostCreate(state); }
         internal virtual void DoStart(bool restart) { if (restart) OnRestart(); OnStart(); LifeState = LifeState.Started; }
-        internal virtual void DoResume() { OnResume(); LifeState = LifeState.Resumed; OnPostResume(); }
+        internal virtual void DoResume() { OnResume(); LifeState = LifeState.Resumed; }
         internal virtual void DoPause() { OnPause(); LifeState = LifeState.Paused; }
         internal virtual void DoStop() { OnStop(); LifeState = LifeState.Stopped; }
         internal virtual void DoDestroy() { foreach (var d in Dialogs.ToArray()) d.Dismiss(); OnDestroy(); LifeState = LifeState.Destroyed; }

@@ -70,12 +70,12 @@ namespace Android.App
         internal override void Describe(StringBuilder sb)
         {
             base.Describe(sb);
-            if (!string.IsNullOrEmpty(Message)) sb.Append("  ").AppendLine(Message.Replace("\n", "\n  "));
-            for (int i = 0; i < ItemCount; i++) sb.Append("  (").Append(i).Append(") ").Append(i == CheckedItem ? "* " : "").AppendLine(ItemText(i));
+            if (!string.IsNullOrEmpty(Message)) sb.Append(" ").AppendLine(Message.Replace("\n", "\n "));
+            for (int i = 0; i < ItemCount; i++) sb.Append(" (").Append(i).Append(") ").Append(i == CheckedItem ? "* " : "").AppendLine(ItemText(i));
             var names = new List<string>();
             foreach (var which in new[] { (int)DialogButtonType.Negative, (int)DialogButtonType.Neutral, (int)DialogButtonType.Positive })
                 if (_buttons.TryGetValue(which, out var b)) names.Add("[" + b.Text + "]" + (b.Enabled ? "" : "(disabled)"));
-            if (names.Count > 0) sb.Append("  ").AppendLine(string.Join(" ", names));
+            if (names.Count > 0) sb.Append(" ").AppendLine(string.Join(" ", names));
         }
 
         internal override bool Press(string text)
@@ -117,11 +117,9 @@ namespace Android.App
             public Builder SetIcon(Android.Graphics.Drawables.Drawable icon) => this;
             public Builder SetView(View view) { _view = view; return this; }
             public Builder SetView(int layoutResId) { _viewId = layoutResId; return this; }
-            public Builder SetCustomTitle(View view) => this;
             public Builder SetCancelable(bool cancelable) { _cancelable = cancelable; return this; }
             public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) { _items = items; _itemHandler = handler; return this; }
             public Builder SetItems(int itemsId, EventHandler<DialogClickEventArgs> handler) => SetItems(_context.Resources.GetStringArray(itemsId), handler);
-            public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler) { _items = items; _checked = checkedItem; _itemHandler = handler; return this; }
             public Builder SetAdapter(IListAdapter adapter, EventHandler<DialogClickEventArgs> handler) { _adapter = adapter; _itemHandler = handler; return this; }
             Builder Button(int which, string text, EventHandler<DialogClickEventArgs> handler) { _buttons.Add((which, text, handler)); return this; }
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(-1, text, handler);
@@ -157,8 +155,6 @@ namespace Android.App
         public ProgressDialog(Context context, int theme) : base(context, theme) { }
         public bool Indeterminate { get; set; } = true;
         public int Progress { get; set; }
-        public int Max { get; set; } = 100;
-        public void SetProgressStyle(ProgressDialogStyle style) { }
         public static ProgressDialog Show(Context context, string title, string message) => Show(context, title, message, true, false);
         public static ProgressDialog Show(Context context, string title, string message, bool indeterminate) => Show(context, title, message, indeterminate, false);
         public static ProgressDialog Show(Context context, string title, string message, bool indeterminate, bool cancelable)
@@ -171,7 +167,6 @@ namespace Android.App
         internal override void Describe(StringBuilder sb) { sb.Append("[progress] "); base.Describe(sb); }
     }
 
-    public enum ProgressDialogStyle { Spinner = 0, Horizontal = 1 }
 
     public class DatePickerDialog : AlertDialog
     {

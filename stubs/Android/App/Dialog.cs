@@ -15,7 +15,6 @@ namespace Android.App
         bool _created;
         IDialogInterfaceOnDismissListener _dismissListener;
         IDialogInterfaceOnCancelListener _cancelListener;
-        IDialogInterfaceOnShowListener _showListener;
 
         public Dialog(Context context) { Context = context; }
         public Dialog(Context context, int themeResId) : this(context) { }
@@ -31,18 +30,13 @@ namespace Android.App
         public View CurrentFocus => Content.FindFocus();
         public LayoutInflater LayoutInflater => LayoutInflater.From(Context);
 
-        public event EventHandler DismissEvent;
         public event EventHandler CancelEvent;
-        public event EventHandler ShowEvent;
 
         public virtual void SetTitle(string title) => TitleText = title;
         public void SetTitle(int titleId) => SetTitle(Context.GetString(titleId));
         public void SetCancelable(bool flag) => Cancelable = flag;
-        public void SetCanceledOnTouchOutside(bool cancel) { }
-        public bool RequestWindowFeature(int featureId) => true;
         public void SetOnDismissListener(IDialogInterfaceOnDismissListener listener) => _dismissListener = listener;
         public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) => _cancelListener = listener;
-        public void SetOnShowListener(IDialogInterfaceOnShowListener listener) => _showListener = listener;
 
         public void SetContentView(int layoutResId) { Content.RemoveAllViews(); LayoutInflater.Inflate(layoutResId, Content, true); }
         public void SetContentView(View view) { Content.RemoveAllViews(); if (view.Parent is ViewGroup p) p.RemoveView(view); Content.AddView(view); }
@@ -62,8 +56,6 @@ namespace Android.App
             IsShowing = true;
             AndroidHost.Current?.ShowDialog(this);
             OnStart();
-            ShowEvent?.Invoke(this, EventArgs.Empty);
-            _showListener?.OnShow(this);
         }
 
         public virtual void Hide() { if (IsShowing) { IsShowing = false; AndroidHost.Current?.RemoveDialog(this); } }
@@ -74,7 +66,6 @@ namespace Android.App
             IsShowing = false;
             AndroidHost.Current?.RemoveDialog(this);
             OnStop();
-            DismissEvent?.Invoke(this, EventArgs.Empty);
             _dismissListener?.OnDismiss(this);
         }
 

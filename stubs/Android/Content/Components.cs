@@ -28,18 +28,7 @@ namespace Android.Content
         readonly List<string> _actions = new List<string>();
         public IntentFilter() { }
         public IntentFilter(string action) { _actions.Add(action); }
-        public void AddAction(string action) => _actions.Add(action);
         public bool HasAction(string action) => _actions.Contains(action);
-        public int CountActions() => _actions.Count;
-    }
-
-    public class ContentResolver : Java.Lang.Object
-    {
-        internal static readonly ContentResolver Instance = new ContentResolver();
-        static string PathOf(Android.Net.Uri uri) => uri.Scheme == "file" ? uri.Path : uri.ToString();
-        public Stream OpenInputStream(Android.Net.Uri uri) => File.OpenRead(PathOf(uri));
-        public Stream OpenOutputStream(Android.Net.Uri uri) => File.Create(PathOf(uri));
-        public string GetType(Android.Net.Uri uri) => Path.GetExtension(uri.Path)?.ToLowerInvariant() switch { ".jpg" or ".jpeg" => "image/jpeg", ".png" => "image/png", ".pdf" => "application/pdf", _ => null };
     }
 
     static class SystemServices
@@ -75,8 +64,6 @@ namespace Android.Content.PM
     {
         public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
-        public int VersionCode { get; internal set; }
-        public long LongVersionCode => VersionCode;
         public ApplicationInfo ApplicationInfo { get; internal set; }
     }
 
@@ -96,10 +83,8 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             if (packageName != M.Package) throw new NameNotFoundException(packageName);
-            return new PackageInfo { PackageName = M.Package, VersionName = M.VersionName, VersionCode = M.VersionCode, ApplicationInfo = GetApplicationInfo(packageName, flags) };
+            return new PackageInfo { PackageName = M.Package, VersionName = M.VersionName, ApplicationInfo = GetApplicationInfo(packageName, flags) };
         }
-        public Intent GetLaunchIntentForPackage(string packageName) => AndroidHost.Current?.LauncherIntent();
         internal ComponentName ResolveIntent(Intent intent) => AndroidHost.Current?.Resolve(intent);
-        public bool HasSystemFeature(string name) => true;
     }
 }

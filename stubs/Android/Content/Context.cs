@@ -6,14 +6,12 @@ using Android.Host;
 
 namespace Android.Content
 {
-    public enum FileCreationMode { Private = 0, Append = 32768, WorldReadable = 1, WorldWriteable = 2, MultiProcess = 4 }
+    public enum FileCreationMode { Private = 0, Append = 32768 }
 
     public abstract class Context : Java.Lang.Object
     {
         public const string InputMethodService = "input_method", ConnectivityService = "connectivity", WifiService = "wifi",
-            NotificationService = "notification", LayoutInflaterService = "layout_inflater", LocationService = "location",
-            TelephonyService = "phone", AudioService = "audio", WindowService = "window", ActivityService = "activity",
-            VibratorService = "vibrator", ClipboardService = "clipboard", PowerService = "power", AlarmService = "alarm";
+            NotificationService = "notification", LayoutInflaterService = "layout_inflater", LocationService = "location";
 
         protected Context() { }
         protected Context(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
@@ -22,12 +20,8 @@ namespace Android.Content
         public virtual Context ApplicationContext => (Context)Android.App.Application.Context ?? this;
         public virtual string PackageName => AndroidHost.Current?.PackageName ?? "app";
         public virtual PackageManager PackageManager => PackageManager.Instance;
-        public virtual ContentResolver ContentResolver => ContentResolver.Instance;
         public virtual Java.IO.File FilesDir => Dir("files");
         public virtual Java.IO.File CacheDir => Dir("cache");
-        public virtual Java.IO.File ExternalCacheDir => Dir("external-cache");
-        public virtual Java.IO.File GetExternalFilesDir(string type) => Dir("external-files" + (type == null ? "" : "/" + type));
-        public virtual Java.IO.File GetDir(string name, FileCreationMode mode) => Dir("app_" + name);
         static Java.IO.File Dir(string name)
         {
             var path = System.IO.Path.Combine(AndroidHost.DataFolder, name);
@@ -44,8 +38,6 @@ namespace Android.Content
         public virtual void StartActivity(Intent intent) => AndroidHost.Current.StartActivity(this, intent, -1, null);
         public virtual void StartActivity(Type type) => StartActivity(new Intent(this, type));
         public virtual void StartActivity(Intent intent, Android.OS.Bundle options) => StartActivity(intent);
-        public virtual ComponentName StartService(Intent service) => service.Component;
-        public virtual bool StopService(Intent service) => true;
         public virtual void SendBroadcast(Intent intent) => AndroidHost.Current?.SendBroadcast(this, intent);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) { AndroidHost.Current?.RegisterReceiver(receiver, filter); return null; }
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => AndroidHost.Current?.UnregisterReceiver(receiver);
@@ -61,10 +53,8 @@ namespace Android.Content
         public ContextWrapper() { }
         public ContextWrapper(Context baseContext) { _base = baseContext; }
         protected ContextWrapper(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
-        public Context BaseContext => _base ?? this;
         /// <summary>The activity behind a chain of wrappers, if any.</summary>
         internal static Android.App.Activity ActivityOf(Context c) { for (int i = 0; c != null && i < 10; i++) { if (c is Android.App.Activity a) return a; c = (c as ContextWrapper)?._base; } return null; }
-        protected virtual void AttachBaseContext(Context baseContext) { _base = baseContext; }
     }
 
     public class ComponentName : Java.Lang.Object
@@ -74,7 +64,6 @@ namespace Android.Content
         public string PackageName { get; }
         public string ClassName { get; }
         public Type Type { get; }
-        public string ShortClassName => ClassName;
     }
 }
 

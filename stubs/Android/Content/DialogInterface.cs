@@ -10,10 +10,8 @@ namespace Android.Content
         void Cancel();
         void Dismiss();
     }
-    public interface IDialogInterfaceOnClickListener : Android.Runtime.IJavaObject, IDisposable { void OnClick(IDialogInterface dialog, int which); }
     public interface IDialogInterfaceOnDismissListener : Android.Runtime.IJavaObject, IDisposable { void OnDismiss(IDialogInterface dialog); }
     public interface IDialogInterfaceOnCancelListener : Android.Runtime.IJavaObject, IDisposable { void OnCancel(IDialogInterface dialog); }
-    public interface IDialogInterfaceOnShowListener : Android.Runtime.IJavaObject, IDisposable { void OnShow(IDialogInterface dialog); }
 
     public class DialogClickEventArgs : EventArgs
     {

@@ -8,22 +8,15 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        NoHistory = 0x40000000, SingleTop = 0x20000000, NewTask = 0x10000000, MultipleTask = 0x08000000,
-        ClearTop = 0x04000000, ForwardResult = 0x02000000, ExcludeFromRecents = 0x00800000, BroughtToFront = 0x00400000,
-        ReorderToFront = 0x00020000, NoAnimation = 0x00010000, ClearTask = 0x00008000, ClearWhenTaskReset = 0x00080000,
+        NoHistory = 0x40000000, SingleTop = 0x20000000, NewTask = 0x10000000,
+        ClearTop = 0x04000000, ExcludeFromRecents = 0x00800000, ClearTask = 0x00008000,
         GrantReadUriPermission = 0x1, GrantWriteUriPermission = 0x2
     }
 
     public class Intent : Java.Lang.Object
     {
-        public const string ActionView = "android.intent.action.VIEW", ActionMain = "android.intent.action.MAIN",
-            ActionDial = "android.intent.action.DIAL", ActionCall = "android.intent.action.CALL", ActionSend = "android.intent.action.SEND",
-            ActionSendto = "android.intent.action.SENDTO", ActionPick = "android.intent.action.PICK", ActionGetContent = "android.intent.action.GET_CONTENT",
-            ActionOpenDocument = "android.intent.action.OPEN_DOCUMENT",
-            CategoryDefault = "android.intent.category.DEFAULT", CategoryLauncher = "android.intent.category.LAUNCHER",
-            CategoryBrowsable = "android.intent.category.BROWSABLE", CategoryOpenable = "android.intent.category.OPENABLE",
-            ExtraText = "android.intent.extra.TEXT", ExtraSubject = "android.intent.extra.SUBJECT", ExtraEmail = "android.intent.extra.EMAIL",
-            ExtraStream = "android.intent.extra.STREAM", ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
+        public const string ActionView = "android.intent.action.VIEW", ActionMain = "android.intent.action.MAIN", ActionPick = "android.intent.action.PICK",
+            CategoryDefault = "android.intent.category.DEFAULT", CategoryLauncher = "android.intent.category.LAUNCHER";
 
         Bundle _extras;
         readonly List<string> _categories = new List<string>();
@@ -42,55 +35,34 @@ namespace Android.Content
 
         public string Action { get; set; }
         public Android.Net.Uri Data { get; set; }
-        public string DataString => Data?.ToString();
         public string Type { get; set; }
         public ComponentName Component { get; set; }
         public ActivityFlags Flags { get; set; }
-        public ICollection<string> Categories => _categories;
         public Bundle Extras => _extras == null ? null : new Bundle(_extras);
-        public bool HasExtra(string name) => _extras?.ContainsKey(name) == true;
 
         public Intent SetClass(Context packageContext, Type type) { Component = new ComponentName(packageContext, type); return this; }
-        public Intent SetComponent(ComponentName component) { Component = component; return this; }
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetType(string type) { Type = type; return this; }
-        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent AddCategory(string category) { _categories.Add(category); return this; }
-        public bool HasCategory(string category) => _categories.Contains(category);
         public ComponentName ResolveActivity(Android.Content.PM.PackageManager pm) => Component ?? pm?.ResolveIntent(this);
-        public static Intent CreateChooser(Intent target, string title) => target;
 
         Intent Put(string name, object value) { (_extras ??= new Bundle()).Set(name, value); return this; }
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
         public Intent PutExtra(string name, long value) => Put(name, value);
         public Intent PutExtra(string name, bool value) => Put(name, value);
-        public Intent PutExtra(string name, double value) => Put(name, value);
-        public Intent PutExtra(string name, float value) => Put(name, value);
         public Intent PutExtra(string name, string[] value) => Put(name, value);
-        public Intent PutExtra(string name, int[] value) => Put(name, value);
         public Intent PutExtra(string name, Bundle value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
-        public Intent PutExtra(string name, Java.IO.ISerializable value) => Put(name, value);
-        public Intent PutExtras(Bundle extras) { if (extras != null) (_extras ??= new Bundle()).PutAll(extras); return this; }
-        public Intent PutStringArrayListExtra(string name, IList<string> value) => Put(name, value);
         public void RemoveExtra(string name) => _extras?.Remove(name);
 
         public string GetStringExtra(string name) => _extras?.GetString(name);
-        public int GetIntExtra(string name, int defaultValue) => _extras == null ? defaultValue : _extras.GetInt(name, defaultValue);
         public long GetLongExtra(string name, long defaultValue) => _extras == null ? defaultValue : _extras.GetLong(name, defaultValue);
         public bool GetBooleanExtra(string name, bool defaultValue) => _extras == null ? defaultValue : _extras.GetBoolean(name, defaultValue);
-        public double GetDoubleExtra(string name, double defaultValue) => _extras == null ? defaultValue : _extras.GetDouble(name, defaultValue);
-        public float GetFloatExtra(string name, float defaultValue) => _extras == null ? defaultValue : _extras.GetFloat(name, defaultValue);
-        public string[] GetStringArrayExtra(string name) => _extras?.GetStringArray(name);
-        public IList<string> GetStringArrayListExtra(string name) => _extras?.GetStringArrayList(name);
-        public int[] GetIntArrayExtra(string name) => _extras?.GetIntArray(name);
-        public Bundle GetBundleExtra(string name) => _extras?.GetBundle(name);
         public Java.Lang.Object GetParcelableExtra(string name) => _extras?.GetParcelable(name);
-        public Java.IO.ISerializable GetSerializableExtra(string name) => _extras?.GetSerializable(name);
         public override string ToString() => $"Intent {{ act={Action} dat={Data} cmp={Component?.ClassName} }}";
     }
 }

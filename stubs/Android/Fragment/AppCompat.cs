@@ -23,8 +23,6 @@ namespace AndroidX.AppCompat.App
         }
         protected override void OnTitleChanged(string title) { if (_actionBar != null) _actionBar.Title = title; }
         public virtual bool OnSupportNavigateUp() { OnBackPressed(); return true; }
-        public void SupportInvalidateOptionsMenu() => InvalidateOptionsMenu();
-        public bool SupportRequestWindowFeature(int featureId) => true;
     }
 
     public class ActionBar : Java.Lang.Object
@@ -51,14 +49,9 @@ namespace AndroidX.AppCompat.App
         public void SetDisplayHomeAsUpEnabled(bool display) => HomeAsUp = display;
         public void SetDisplayShowHomeEnabled(bool display) { }
         public void SetHomeButtonEnabled(bool enabled) { }
-        public void SetDisplayShowTitleEnabled(bool enabled) { }
-        public void SetDisplayShowCustomEnabled(bool enabled) { }
-        public void SetDisplayUseLogoEnabled(bool enabled) { }
         public void SetHomeAsUpIndicator(int resId) { }
         public void SetHomeAsUpIndicator(Android.Graphics.Drawables.Drawable d) { }
         public void SetIcon(int resId) { }
-        public void SetLogo(int resId) { }
-        public void SetElevation(float elevation) { }
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable d) { }
         public void SetCustomView(Android.Views.View view) => CustomView = view;
         public void SetCustomView(int resId) => CustomView = LayoutInflater.From(_activity).Inflate(resId, null);
@@ -71,7 +64,6 @@ namespace AndroidX.Fragment.App
 {
     public class DialogFragment : Fragment, IDialogInterfaceOnDismissListener, IDialogInterfaceOnCancelListener
     {
-        public const int StyleNormal = 0, StyleNoTitle = 1, StyleNoFrame = 2, StyleNoInput = 3;
         bool _dismissed;
 
         public DialogFragment() { }
@@ -80,13 +72,10 @@ namespace AndroidX.Fragment.App
         public Dialog Dialog { get; private set; }
         public bool Cancelable { get; set; } = true;
         public bool ShowsDialog { get; set; } = true;
-        public void SetStyle(int style, int theme) { }
-        public Dialog RequireDialog() => Dialog ?? throw new InvalidOperationException("DialogFragment " + this + " has no dialog.");
 
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog(Activity);
         public virtual void Show(FragmentManager manager, string tag) { _dismissed = false; manager.BeginTransaction().Add(this, tag).Commit(); }
         public virtual int Show(FragmentTransaction transaction, string tag) { _dismissed = false; return transaction.Add(this, tag).Commit(); }
-        public void ShowNow(FragmentManager manager, string tag) { _dismissed = false; manager.BeginTransaction().Add(this, tag).CommitNow(); }
 
         public virtual void Dismiss()
         {
@@ -95,21 +84,17 @@ namespace AndroidX.Fragment.App
             if (Dialog != null && Dialog.IsShowing) Dialog.Dismiss();
             if (Manager != null) Manager.BeginTransaction().Remove(this).CommitNow();
         }
-        public void DismissAllowingStateLoss() => Dismiss();
 
         public virtual void OnDismiss(IDialogInterface dialog) { if (!_dismissed) Dismiss(); }
         public virtual void OnCancel(IDialogInterface dialog) { }
 
-        internal override void MoveTo(int level)
+        internal override void BeforeCreateView()
         {
-            if (StateLevel == LvCreated && level > LvCreated && ShowsDialog && Dialog == null)
-            {
-                Dialog = OnCreateDialog(null);
-                Dialog.SetCancelable(Cancelable);
-                Dialog.SetOnDismissListener(this);
-                Dialog.SetOnCancelListener(this);
-            }
-            base.MoveTo(level);
+            if (!ShowsDialog || Dialog != null) return;
+            Dialog = OnCreateDialog(null);
+            Dialog.SetCancelable(Cancelable);
+            Dialog.SetOnDismissListener(this);
+            Dialog.SetOnCancelListener(this);
         }
         internal override void AfterViewCreated() { if (ShowsDialog && View != null && Dialog != null) Dialog.SetContentView(View); }
         internal override void OnStarted() { if (ShowsDialog && !_dismissed) Dialog?.Show(); }

@@ -14,18 +14,13 @@ namespace AndroidX.Fragment.App
         internal FragmentManager Manager;
         internal int ContainerId;
         internal ViewGroup Container;
-        internal Fragment ResultSource;
 
         public Fragment() { }
         protected Fragment(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
 
         public FragmentActivity Activity => Manager?.Host;
         public Context Context => Activity;
-        public FragmentActivity RequireActivity() => Activity ?? throw new InvalidOperationException("Fragment " + this + " not attached to an activity.");
-        public Context RequireContext() => RequireActivity();
-        public View RequireView() => View ?? throw new InvalidOperationException("Fragment " + this + " has no view.");
         public View View { get; internal set; }
-        public Bundle Arguments { get; set; }
         public Android.Content.Res.Resources Resources => Android.Content.Res.Resources.Instance;
         public string GetString(int resId) => Resources.GetString(resId);
         public string GetString(int resId, params object[] formatArgs) => Resources.GetString(resId, formatArgs);
@@ -36,18 +31,12 @@ namespace AndroidX.Fragment.App
         public bool IsRemoving { get; internal set; }
         public bool IsHidden { get; internal set; }
         public bool IsInLayout { get; internal set; }
-        public bool IsResumed => StateLevel == LvResumed;
         public bool IsVisible => IsAdded && !IsHidden && View != null && View.Visibility == ViewStates.Visible;
         public FragmentManager FragmentManager => Manager;
-        public FragmentManager ParentFragmentManager => Manager;
         FragmentManager _child;
         internal FragmentManager ChildManagerOrNull => _child;
-        public FragmentManager ChildFragmentManager => _child ??= new FragmentManager(this);
         public Fragment ParentFragment => Manager?.ParentFragment;
-        public bool RetainInstance { get; set; }
         public bool HasOptionsMenu { get; private set; }
-        public void SetHasOptionsMenu(bool hasMenu) { HasOptionsMenu = hasMenu; if (Activity != null) Activity.InvalidateOptionsMenu(); }
-        public bool UserVisibleHint { get; set; } = true;
         public LayoutInflater LayoutInflater => LayoutInflater.From(Activity);
 
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);
@@ -89,6 +78,7 @@ namespace AndroidX.Fragment.App
                     case LvInitial: OnAttach(activity); OnCreate(null); break;
                     case LvCreated:
                         if (Container == null && ContainerId != 0) Container = Manager.FindContainer(ContainerId);
+                        BeforeCreateView();
                         View = OnCreateView(LayoutInflater.From(activity), Container, null);
                         if (View != null)
                         {
@@ -122,6 +112,7 @@ namespace AndroidX.Fragment.App
                 StateLevel--;
             }
         }
+        internal virtual void BeforeCreateView() { }
         internal virtual void AfterViewCreated() { }
         internal virtual void OnStarted() { }
         internal virtual void OnStopped() { }

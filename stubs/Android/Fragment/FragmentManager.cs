@@ -23,12 +23,9 @@ namespace AndroidX.Fragment.App
         internal FragmentActivity Host => _host ?? ParentFragment?.Activity;
         internal Fragment ParentFragment { get; }
         public IList<Fragment> Fragments => _added.ToList();
-        public int BackStackEntryCount => _backStack.Count;
-        public bool IsDestroyed => Host == null || Host.IsDestroyed;
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
         public Fragment FindFragmentById(int id) => _added.LastOrDefault(f => f.Id == id);
-        public Fragment FindFragmentByTag(string tag) => _added.LastOrDefault(f => f.Tag == tag);
 
         public bool ExecutePendingTransactions()
         {
@@ -37,7 +34,6 @@ namespace AndroidX.Fragment.App
             return any;
         }
 
-        public void PopBackStack() => MainLoop.Instance.Enqueue(() => PopBackStackImmediate());
         public bool PopBackStackImmediate()
         {
             ExecutePendingTransactions();
@@ -155,15 +151,11 @@ namespace AndroidX.Fragment.App
         public FragmentTransaction Show(Fragment fragment) => Do(Op.Show, fragment);
         public FragmentTransaction Detach(Fragment fragment) => Do(Op.Detach, fragment);
         public FragmentTransaction Attach(Fragment fragment) => Do(Op.Attach, fragment);
-        public FragmentTransaction AddToBackStack(string name) { BackStackName = name; AddedToBackStack = true; return this; }
         public FragmentTransaction SetCustomAnimations(int enter, int exit) => this;
         public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
-        public FragmentTransaction SetTransition(int transit) => this;
-        public FragmentTransaction SetReorderingAllowed(bool allowed) => this;
         public bool IsEmpty => _steps.Count == 0;
 
         public int Commit() { Check(); _manager.Enqueue(this); return 0; }
-        public int CommitAllowingStateLoss() => Commit();
         public void CommitNow() { Check(); _manager.Execute(this); }
         public void CommitNowAllowingStateLoss() => CommitNow();
         void Check() { if (_committed) throw new InvalidOperationException("commit already called"); _committed = true; }

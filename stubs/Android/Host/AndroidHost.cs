@@ -239,11 +239,9 @@ namespace Android.Host
                 return;
             }
             var flags = intent.Flags;
-            var attr = type.GetCustomAttribute<ActivityAttribute>();
-            var mode = attr?.LaunchMode ?? LaunchMode.Multiple;
-            var entryMode = EntryOf(type)?.LaunchMode;
-            if (entryMode == "singleTop") mode = LaunchMode.SingleTop; else if (entryMode == "singleTask" || entryMode == "singleInstance") mode = LaunchMode.SingleTask;
-            bool singleTop = (flags & ActivityFlags.SingleTop) != 0 || mode == LaunchMode.SingleTop;
+            var mode = EntryOf(type)?.LaunchMode;
+            bool singleTask = mode == "singleTask" || mode == "singleInstance";
+            bool singleTop = (flags & ActivityFlags.SingleTop) != 0 || mode == "singleTop";
             var live = Activities.Where(a => !a.IsFinishing).ToList();
 
             if ((flags & ActivityFlags.ClearTask) != 0)
@@ -255,10 +253,10 @@ namespace Android.Host
             }
 
             var existing = live.LastOrDefault(a => a.GetType() == type);
-            if (existing != null && ((flags & ActivityFlags.ClearTop) != 0 || mode == LaunchMode.SingleTask))
+            if (existing != null && ((flags & ActivityFlags.ClearTop) != 0 || singleTask))
             {
                 var above = live.Skip(live.IndexOf(existing) + 1).ToList();
-                if (singleTop || mode == LaunchMode.SingleTask)
+                if (singleTop || singleTask)
                 {
                     foreach (var a in above) a.IsFinishing = true;
                     Pause(existing);
@@ -293,7 +291,7 @@ namespace Android.Host
             a.Intent = intent;
             a.ResultTarget = resultTarget;
             a.RequestCode = requestCode;
-            a.NoHistory = (flags & ActivityFlags.NoHistory) != 0 || type.GetCustomAttribute<ActivityAttribute>()?.NoHistory == true;
+            a.NoHistory = (flags & ActivityFlags.NoHistory) != 0;
             lock (_stack) _stack.Add(a);
             a.DoCreate(null);
             Callbacks(c => c.OnActivityCreated(a, null));
@@ -502,14 +500,14 @@ namespace Android.Host
         public void Type(string idName, string text)
         {
             var v = Usable(idName) as TextView ?? throw new InvalidOperationException("'" + idName + "' is not a text field");
-            Input(() => { v.RequestFocus(); v.Text = text; });
+            Input(() => { v.RequestFocus(); v.Error = null; v.Text = text; }); // typing clears the error, as on Android
         }
 
         /// <summary>Taps a view.</summary>
         public void Click(string idName)
         {
             var v = Usable(idName);
-            Input(() => v.PerformClick());
+            Input(() => v.PerformTap());
         }
 
         /// <summary>Taps a check box, switch or radio button.</summary>

@@ -12,7 +12,6 @@ namespace Android.Host
         public string ApplicationName { get; private set; }
         public string ApplicationLabel { get; private set; }
         public string VersionName { get; private set; }
-        public int VersionCode { get; private set; }
         public Dictionary<string, string> MetaData { get; } = new Dictionary<string, string>();
         public List<ActivityEntry> Activities { get; } = new List<ActivityEntry>();
 
@@ -35,7 +34,6 @@ namespace Android.Host
             {
                 Package = (string)root.Attribute("package"),
                 VersionName = (string)root.Attribute(A + "versionName"),
-                VersionCode = int.TryParse((string)root.Attribute(A + "versionCode"), out var vc) ? vc : 1,
                 ApplicationName = (string)app?.Attribute(A + "name"),
                 ApplicationLabel = (string)app?.Attribute(A + "label"),
             };

@@ -22,9 +22,7 @@ namespace Java.IO
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
         public string Name => System.IO.Path.GetFileName(Path);
         public string Parent => System.IO.Path.GetDirectoryName(AbsolutePath);
-        public File ParentFile => new File(Parent);
         public bool Exists() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
-        public bool IsDirectory => System.IO.Directory.Exists(Path);
         public long Length() => System.IO.File.Exists(Path) ? new System.IO.FileInfo(Path).Length : 0;
         public bool Mkdirs() { System.IO.Directory.CreateDirectory(Path); return true; }
         public bool Delete()
@@ -34,14 +32,6 @@ namespace Java.IO
             return false;
         }
         public File[] ListFiles() => System.IO.Directory.Exists(Path) ? Array.ConvertAll(System.IO.Directory.GetFileSystemEntries(Path), p => new File(p)) : null;
-        public static File CreateTempFile(string prefix, string suffix, File dir)
-        {
-            var d = dir?.Path ?? System.IO.Path.GetTempPath();
-            System.IO.Directory.CreateDirectory(d);
-            var f = new File(System.IO.Path.Combine(d, prefix + Guid.NewGuid().ToString("N") + (suffix ?? ".tmp")));
-            System.IO.File.WriteAllBytes(f.Path, new byte[0]);
-            return f;
-        }
         public override string ToString() => Path;
     }
 }

@@ -51,15 +51,12 @@ namespace Java.Lang
         public Class(Type type) { Type = type; }
         public Type Type { get; }
         public string Name => Type.FullName;
-        public string SimpleName => Type.Name;
-        public static Class FromType(Type type) => new Class(type);
     }
 
     public class Integer : Object
     {
         public Integer(int value) { Value = value; }
         public int Value { get; }
-        public int IntValue() => Value;
         public override string ToString() => Value.ToString();
     }
 

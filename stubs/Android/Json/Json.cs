@@ -15,13 +15,11 @@ namespace Org.Json
         internal static JsonNode Parse(string json) { try { return JsonNode.Parse(json); } catch (Exception e) { throw new JSONException(e.Message); } }
 
         public bool Has(string name) => Node.ContainsKey(name);
-        public bool IsNull(string name) => !Node.TryGetPropertyValue(name, out var v) || v == null;
         public int Length() => Node.Count;
         public JSONObject Put(string name, object value) { Node[name] = JSONArray.ToNode(value); return this; }
         public object Get(string name) => Node.TryGetPropertyValue(name, out var v) ? JSONArray.FromNode(v) : throw new JSONException("No value for " + name);
         public object Opt(string name) => Node.TryGetPropertyValue(name, out var v) ? JSONArray.FromNode(v) : null;
         public string GetString(string name) => Get(name)?.ToString();
-        public string OptString(string name, string fallback = "") => Opt(name)?.ToString() ?? fallback;
         public int GetInt(string name) => Convert.ToInt32(Get(name).ToString());
         public long GetLong(string name) => Convert.ToInt64(Get(name).ToString());
         public bool GetBoolean(string name) => bool.Parse(Get(name).ToString());

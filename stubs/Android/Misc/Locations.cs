@@ -6,7 +6,7 @@ using Android.OS;
 
 namespace Android.Locations
 {
-    public enum Availability { OutOfService = 0, TemporarilyUnavailable = 1, Available = 2 }
+    public enum Availability { Available = 2 }
 
     public interface ILocationListener : Android.Runtime.IJavaObject, IDisposable
     {
@@ -22,13 +22,12 @@ namespace Android.Locations
         public string Provider { get; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public float Accuracy { get; set; } = 10f;
         public long Time { get; set; }
     }
 
     public class LocationManager : Java.Lang.Object
     {
-        public const string GpsProvider = "gps", NetworkProvider = "network", PassiveProvider = "passive";
+        public const string GpsProvider = "gps", NetworkProvider = "network";
         readonly List<ILocationListener> _listeners = new List<ILocationListener>();
 
         public bool IsProviderEnabled(string provider) => Device.LocationEnabled;
@@ -46,7 +45,6 @@ namespace Android.Locations
             }, 50);
         }
 
-        public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener) => RequestSingleUpdate(provider, listener, null);
         public void RemoveUpdates(ILocationListener listener) { lock (_listeners) _listeners.Remove(listener); }
     }
 }

@@ -4,16 +4,14 @@ using System.IO;
 
 namespace Android.Media
 {
-    public enum MediaError { Unknown = 1, ServerDied = 100, NotValidForProgressivePlayback = 200, Io = -1004, Malformed = -1007, Unsupported = -1010, TimedOut = -110 }
-    public enum Orientation { Undefined = 0, Normal = 1, FlipHorizontal = 2, Rotate180 = 3, FlipVertical = 4, Transpose = 5, Rotate90 = 6, Transverse = 7, Rotate270 = 8 }
+    public enum MediaError { Unknown = 1 }
+    public enum Orientation { Undefined = 0, Normal = 1, Rotate180 = 3, Rotate90 = 6, Rotate270 = 8 }
 
     public class MediaPlayer : Java.Lang.Object
     {
         public interface IOnErrorListener : Android.Runtime.IJavaObject, IDisposable { bool OnError(MediaPlayer mp, MediaError what, int extra); }
         public interface IOnPreparedListener : Android.Runtime.IJavaObject, IDisposable { void OnPrepared(MediaPlayer mp); }
-        public interface IOnCompletionListener : Android.Runtime.IJavaObject, IDisposable { void OnCompletion(MediaPlayer mp); }
 
-        public bool Looping { get; set; }
         public bool IsPlaying { get; private set; }
         public int Duration => 0;
         public int CurrentPosition { get; private set; }
@@ -23,7 +21,6 @@ namespace Android.Media
         public void Release() => IsPlaying = false;
         public void Reset() { IsPlaying = false; CurrentPosition = 0; }
         public void SeekTo(int msec) => CurrentPosition = msec;
-        public void SetVolume(float left, float right) { }
     }
 
     public class ExifInterface : Java.Lang.Object

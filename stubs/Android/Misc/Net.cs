@@ -19,10 +19,8 @@ namespace Android.Net
         public string Host => _uri != null && !string.IsNullOrEmpty(_uri.Host) ? _uri.Host : null;
         public string Path => _uri != null ? System.Uri.UnescapeDataString(_uri.AbsolutePath) : _text;
         public string Query => _uri != null && _uri.Query.Length > 1 ? _uri.Query.Substring(1) : null;
-        public string LastPathSegment => Path?.Split('/').LastOrDefault(s => s.Length > 0);
         public IList<string> PathSegments => Path?.Split('/').Where(s => s.Length > 0).ToList() ?? new List<string>();
         public ICollection<string> QueryParameterNames => Pairs().Select(p => p.Key).Distinct().ToList();
-        public string GetQueryParameter(string key) => Pairs().Where(p => p.Key == key).Select(p => p.Value).FirstOrDefault();
         IEnumerable<KeyValuePair<string, string>> Pairs()
         {
             if (Query == null) yield break;
@@ -39,15 +37,11 @@ namespace Android.Net
         public override int GetHashCode() => _text.GetHashCode();
     }
 
-    public enum ConnectivityType { Mobile = 0, Wifi = 1, Ethernet = 9 }
 
     public class NetworkInfo : Java.Lang.Object
     {
         public bool IsConnected => Android.Host.Device.Connected;
-        public bool IsConnectedOrConnecting => IsConnected;
         public bool IsAvailable => IsConnected;
-        public ConnectivityType Type => ConnectivityType.Wifi;
-        public string TypeName => "WIFI";
         public string SubtypeName => "";
     }
 
@@ -63,14 +57,12 @@ namespace Android.Net.Wifi
     public class ScanResult : Java.Lang.Object
     {
         public string Ssid { get; set; }
-        public string Bssid { get; set; }
         public int Level { get; set; }
     }
 
     public class WifiManager : Java.Lang.Object
     {
         public const string ScanResultsAvailableAction = "android.net.wifi.SCAN_RESULTS";
-        public bool IsWifiEnabled => true;
         public IList<ScanResult> ScanResults => Android.Host.Device.WifiNetworks.Select(s => new ScanResult { Ssid = s, Level = -50 }).ToList();
         public bool StartScan()
         {

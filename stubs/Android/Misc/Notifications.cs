@@ -13,29 +13,16 @@ namespace Android.App
         public override string ToString() => Title + ": " + Text;
     }
 
-    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4, Max = 5 }
-
-    public class NotificationChannel : Java.Lang.Object
-    {
-        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; Importance = importance; }
-        public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
-        public string Description { get; set; }
-    }
-
     public class NotificationManager : Java.Lang.Object
     {
         /// <summary>The notifications showing, by id.</summary>
         public static readonly Dictionary<int, Notification> Active = new Dictionary<int, Notification>();
         public void Notify(int id, Notification notification) { lock (Active) Active[id] = notification; }
         public void Cancel(int id) { lock (Active) Active.Remove(id); }
-        public void CancelAll() { lock (Active) Active.Clear(); }
-        public void CreateNotificationChannel(NotificationChannel channel) { }
         public bool AreNotificationsEnabled() => true;
     }
 
-    [System.Flags] public enum PendingIntentFlags { OneShot = 0x40000000, NoCreate = 0x20000000, CancelCurrent = 0x10000000, UpdateCurrent = 0x08000000, Immutable = 0x04000000, Mutable = 0x02000000 }
+    [System.Flags] public enum PendingIntentFlags { UpdateCurrent = 0x08000000, Mutable = 0x02000000 }
 
     public class PendingIntent : Java.Lang.Object
     {
@@ -43,7 +30,6 @@ namespace Android.App
         public Context Context { get; }
         public Intent Intent { get; }
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
         public void Send() => Context.StartActivity(Intent);
     }
 }
@@ -54,7 +40,6 @@ namespace AndroidX.Core.App
 
     public class NotificationCompat : Java.Lang.Object
     {
-        public const int PriorityDefault = 0, PriorityHigh = 1, PriorityLow = -1;
 
         public class Builder : Java.Lang.Object
         {
@@ -69,7 +54,6 @@ namespace AndroidX.Core.App
             public Builder SetSmallIcon(int icon) => this;
             public Builder SetLights(int argb, int onMs, int offMs) => this;
             public Builder SetChannelId(string channelId) => this;
-            public Builder SetPriority(int priority) => this;
             public Notification Build() => _n;
         }
     }
@@ -85,8 +69,6 @@ namespace AndroidX.Core.App
     public static class ActivityCompat
     {
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => activity.RequestPermissions(permissions, requestCode);
-        public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission) => false;
-        public static void FinishAffinity(Activity activity) => activity.FinishAffinity();
     }
 }
 

@@ -6,18 +6,15 @@ namespace Android.OS
 {
     public enum BuildVersionCodes
     {
-        Base = 1, IceCreamSandwich = 14, JellyBean = 16, JellyBeanMr1 = 17, JellyBeanMr2 = 18, Kitkat = 19, Lollipop = 21, LollipopMr1 = 22,
-        M = 23, N = 24, NMr1 = 25, O = 26, OMr1 = 27, P = 28, Q = 29, R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34
+        Base = 1, JellyBean = 16,
+        M = 23, N = 24, O = 26, P = 28, R = 30, S = 31, Tiramisu = 33
     }
 
     public static class Build
     {
-        public static string Manufacturer => "Host";
         public static string Model => "Android stand-in";
-        public static string Brand => "host";
         public static string Device => "host";
         public static string Product => "host";
-        public static string Serial => "0";
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => BuildVersionCodes.Tiramisu;

@@ -14,12 +14,8 @@ namespace Android.OS
         public Bundle() { }
         public Bundle(Bundle other) { if (other != null) PutAll(other); }
 
-        public int Size() => _values.Count;
-        public bool IsEmpty => _values.Count == 0;
-        public ICollection<string> KeySet() => _values.Keys.ToList();
         public bool ContainsKey(string key) => key != null && _values.ContainsKey(key);
         public void Remove(string key) => _values.Remove(key);
-        public void Clear() => _values.Clear();
         public void PutAll(Bundle other) { foreach (var kv in other._values) _values[kv.Key] = kv.Value; }
 
         internal void Set(string key, object value) => _values[key] = value;
@@ -30,14 +26,6 @@ namespace Android.OS
         public void PutInt(string key, int value) => Set(key, value);
         public void PutLong(string key, long value) => Set(key, value);
         public void PutBoolean(string key, bool value) => Set(key, value);
-        public void PutDouble(string key, double value) => Set(key, value);
-        public void PutFloat(string key, float value) => Set(key, value);
-        public void PutStringArray(string key, string[] value) => Set(key, value);
-        public void PutStringArrayList(string key, IList<string> value) => Set(key, value);
-        public void PutIntArray(string key, int[] value) => Set(key, value);
-        public void PutParcelable(string key, IParcelable value) => Set(key, value);
-        public void PutSerializable(string key, Java.IO.ISerializable value) => Set(key, value);
-        public void PutBundle(string key, Bundle value) => Set(key, value);
 
         public string GetString(string key) => Read<string>(key, null);
         public string GetString(string key, string defaultValue) => Read(key, defaultValue);
@@ -45,12 +33,7 @@ namespace Android.OS
         public long GetLong(string key, long defaultValue = 0) => Get(key) is int i ? i : Read(key, defaultValue);
         public bool GetBoolean(string key, bool defaultValue = false) => Read(key, defaultValue);
         public double GetDouble(string key, double defaultValue = 0) => Read(key, defaultValue);
-        public float GetFloat(string key, float defaultValue = 0) => Read(key, defaultValue);
         public string[] GetStringArray(string key) => Read<string[]>(key, null);
-        public IList<string> GetStringArrayList(string key) => Read<IList<string>>(key, null);
-        public int[] GetIntArray(string key) => Read<int[]>(key, null);
         public Java.Lang.Object GetParcelable(string key) => Java.Lang.Object.FromValue(Get(key));
-        public Java.IO.ISerializable GetSerializable(string key) => Read<Java.IO.ISerializable>(key, null);
-        public Bundle GetBundle(string key) => Read<Bundle>(key, null);
     }
 }

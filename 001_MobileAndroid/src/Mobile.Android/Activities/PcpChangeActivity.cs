@@ -16,6 +16,7 @@ using Mobile.DOL.Common;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.SAL.Common.ServiceAccess;
 using Mobile.Util.Common.Logging;
+using Mobile.Util.Common.Validation;
 using Newtonsoft.Json;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
@@ -89,7 +90,9 @@ namespace Mobile.Android
             try
             {
                 UIHelper.HideSoftKeyboard(this);
-                if (!UIHelper.DisplayValidationErrorForEditText(this, _txtSearchName, CommonFieldValidator.StringRequired(_txtSearchName.Text, "pcp_change_name_required")))
+                // A name, a zip code, or both.
+                ValidationContainer vc = string.IsNullOrWhiteSpace(_txtSearchZip.Text) ? CommonFieldValidator.StringRequired(_txtSearchName.Text, "pcp_change_name_required") : new ValidationContainer();
+                if (!UIHelper.DisplayValidationErrorForEditText(this, _txtSearchName, vc))
                 {
                     return;
                 }

@@ -84,15 +84,16 @@ namespace Mobile.BLL.Common.BusinessObjects
             return _registeringMyself || (_demographics != null && _demographics.DateOfBirth <= DateTime.Today.AddYears(-ADULT_AGE));
         }
 
+        // No eligibility types: nothing to ask, the patient is added right away. Covered as a dependent of the
+        // user only: the choice is made silently and only the rest of the screen shows.
         public EligibilityScreenOption ShowEligibilityScreen()
         {
-            bool hasTypes = _regOptions?.Eligibility?.Types != null && _regOptions.Eligibility.Types.Count > 0;
-            if (hasTypes)
+            var types = _regOptions?.Eligibility?.Types;
+            if (types == null || types.Count == 0)
             {
-                return EligibilityScreenOption.display;
+                return EligibilityScreenOption.noDisplay;
             }
-            // nothing to choose: only a minor's care authorization can still need the screen
-            return IsAdult() || _regOptions?.CareAuthorization == null ? EligibilityScreenOption.noDisplay : EligibilityScreenOption.hideEligibility;
+            return types.TrueForAll(t => t.Code == "unlisteddependentofself") ? EligibilityScreenOption.hideEligibility : EligibilityScreenOption.display;
         }
 
         public async Task<AddPatientResponse> AddPatient()

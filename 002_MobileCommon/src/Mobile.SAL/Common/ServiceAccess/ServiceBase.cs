@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -14,9 +15,9 @@ namespace Mobile.SAL.Common.ServiceAccess
         static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         static readonly JsonSerializerSettings _json = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 
-        protected readonly string _userName;
-        protected readonly string _password;
         readonly string _service;
+        readonly string _userName;
+        readonly string _password;
 
         protected ServiceBase(string service, string userName = null, string password = null)
         {
@@ -53,7 +54,7 @@ namespace Mobile.SAL.Common.ServiceAccess
                         result.Successful = false;
                         if (result.Messages == null || result.Messages.Count == 0)
                         {
-                            result.Messages = new System.Collections.Generic.List<ResponseMessage> { Error(problem, response.IsSuccessStatusCode ? text : response.ReasonPhrase) };
+                            result.Messages = new List<ResponseMessage> { Error(problem, response.IsSuccessStatusCode ? text : response.ReasonPhrase) };
                         }
                     }
                     return result;
