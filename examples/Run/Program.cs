@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Android.Host;
 
@@ -14,6 +15,8 @@ for (int i = Array.IndexOf(args, "--link") + 1; i > 0 && i < args.Length; i++)
     var kv = args[i].Split('=', 2);
     link[kv[0]] = kv.Length > 1 ? kv[1] : "";
 }
+// --splash-screen: a build that lets the user pick the server instance at start.
+Mobile.Android.ZenraTiaApplication.splashScreenEnabled = Array.IndexOf(args, "--splash-screen") >= 0;
 var host = link.Count > 0 ? AndroidHost.StartWithLink(manifest, app, link) : AndroidHost.Start(manifest, app);
 Console.WriteLine(host.Screen());
 string line;
@@ -28,15 +31,20 @@ while ((line = Console.ReadLine()) != null)
         {
             case "type": host.Type(Arg(1), p.Length > 2 ? p[2] : ""); break;
             case "click": host.Click(Arg(1)); break;
+            case "enter": host.Enter(Arg(1)); break;
             case "check": host.Check(Arg(1)); break;
             case "select": host.Select(Arg(1), int.Parse(Arg(2))); break;
             case "item": host.Item(Arg(1), int.Parse(Arg(2))); break;
+            case "longpress": host.LongPress(Arg(1), p.Length > 2 ? int.Parse(p[2]) : -1); break;
             case "menu": host.Menu(Arg(1)); break;
             case "dialog": host.Dialog(line.Trim().Substring(6).Trim()); break;
             case "back": host.Back(); break;
+            case "join": host.Run(() => DORVINIX.Mobile.Core.VideoManager.Instance.JoinRemoteUser(Arg(1))); break; // a remote party (video id) joins the call
+            case "leave": host.Run(() => DORVINIX.Mobile.Core.VideoManager.Instance.LeaveRemoteUser(Arg(1))); break;
+            case "link": host.OpenLink(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(kv => kv.Split('=', 2)).ToDictionary(kv => kv[0], kv => (object)(kv.Length > 1 ? kv[1] : ""))); break;
             case "show": break;
             case "quit": return;
-            default: Console.WriteLine("commands: type <id> <text>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, menu <id>, dialog <button or item>, back, show, quit"); continue;
+            default: Console.WriteLine("commands: type <id> <text>, enter <id>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, longpress <id> [pos], menu <id>, dialog <button or item>, back, link <key=value ...>, join <video id>, leave <video id>, show, quit"); continue;
         }
     }
     catch (Exception e) { Console.WriteLine("! " + e.Message); }

@@ -12,7 +12,11 @@ namespace Server
 
         static string FullName(JsonNode p) => (Json.S(p, "FirstName") + " " + Json.S(p, "LastName")).Trim();
 
-        JsonArray PatientsOf(JsonObject user) => Json.Array(UserPatients(user).Select(p => Json.Copy(p, PatientPrivate)));
+        JsonArray PatientsOf(JsonObject user) => Json.Array(UserPatients(user).Select(p => Json.Copy(p, PatientPrivate)).Select(c =>
+        {   // insurance capture is on for a patient when a service line of the plan takes retail insurance
+            c["RetailInsuranceCaptureEnabled"] ??= _store.Arr("ServiceLines").OfType<JsonObject>().Any(l => Json.B(l, "RetailInsuranceCaptureEnabled"));
+            return c;
+        }));
 
         System.Collections.Generic.IEnumerable<JsonObject> UserPatients(JsonObject user) =>
             (user["PatientIds"] as JsonArray ?? new JsonArray()).Select(id => _store.Find("Patients", "PatientIdEncrypted", (string)id)).Where(p => p != null);

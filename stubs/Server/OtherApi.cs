@@ -277,13 +277,13 @@ namespace Server
                     ["HipaaUrl"] = Json.S(_store.State, "HipaaUrl"), ["TermsAndConditionsUrl"] = Json.S(_store.State, "TermsAndConditionsUrl")
                 } };
             });
-            JsonObject NewUser(string userName, string password, string email, string first, string last, string dob, JsonArray questions)
+            JsonObject NewUser(string userName, string password, string email, string first, string last, string dob, JsonArray questions, JsonObject known = null)
             {
                 userName = userName?.Trim();
                 if (string.IsNullOrEmpty(userName) || userName.Length < 4) throw new ApiError("validation_username_short", "A user name needs at least 4 characters.");
                 if (User(userName) != null) throw new ApiError("registration_usernameexists", "That user name is already taken.");
                 if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) throw new ApiError("validation_email_invalid", "Please enter a valid e-mail address.");
-                if (_store.Find("Users", "Email", email) != null) throw new ApiError("registration_emailexists", "An account already uses that e-mail address.");
+                // An e-mail may be shared: the app warns (CheckEmailAdressExists) and lets the user go on.
                 var user = _store.Add("Users", new JsonObject
                 {
                     ["UserName"] = userName, ["Email"] = email, ["UserIdEncrypted"] = "U" + _store.NextId(), ["UserFirstName"] = first, ["UserLastName"] = last,
@@ -291,7 +291,8 @@ namespace Server
                     ["PatientSettings"] = new JsonObject { ["IsCustomPatientDemographicsEnabled"] = true }, ["LoginSettings"] = _store.Arr("Users")[0]?["LoginSettings"]?.DeepClone()
                 });
                 try { SetPassword(user, password); } catch { _store.Remove("Users", user); throw; }
-                var p = NewPatient(user, first, last, dob, null, 1);
+                var p = known ?? NewPatient(user, first, last, dob, null, 1);
+                if (known != null) (user["PatientIds"] as JsonArray).Add(Json.S(known, "PatientIdEncrypted"));
                 user["PatientIdEncrypted"] = Json.S(p, "PatientIdEncrypted");
                 var c = p["Contact"] as JsonObject;
                 c["EmailAddress"] = email;
@@ -319,14 +320,16 @@ namespace Server
                 }
                 if (questions.Count < 2) throw new ApiError("validation_securityquestions_count", "Please choose at least two security questions.");
                 var invite = r.S("InviteToken") != null ? r.Need("Invites", "Token", r.S("InviteToken"), "Invitation") : null;
-                var user = NewUser(r.S("UserName"), r.S("Password"), r.S("EmailAddress"), r.S("FirstName"), r.S("LastName"), r.S("DateOfBirth"), questions);
-                if (invite != null)
-                {
-                    (user["PatientIds"] as JsonArray).Clear();
-                    user["PatientIdEncrypted"] = Json.S(invite, "PatientIdEncrypted");
-                    (user["PatientIds"] as JsonArray).Add(Json.S(invite, "PatientIdEncrypted"));
-                    _store.Remove("Invites", invite);
-                }
+                var visit = r.S("ScheduledVisitToken") != null ? r.Need("Visits", "PatientVisitIdEncrypted", r.S("ScheduledVisitId"), "Visit") : null;
+                if (visit != null && Json.S(visit, "Token") != r.S("ScheduledVisitToken")) throw new ApiError("visit_invalidtoken", "This visit link is not valid.");
+                // An invitation or a scheduled visit names the person: the account takes over that patient and its details.
+                var known = invite ?? visit;
+                var patient = known == null ? null : r.Need("Patients", "PatientIdEncrypted", Json.S(known, "PatientIdEncrypted"), "Patient");
+                string email = string.IsNullOrWhiteSpace(r.S("EmailAddress")) ? Json.S(invite, "Email") ?? Json.S(patient?["Contact"], "EmailAddress") : r.S("EmailAddress");
+                var user = patient == null
+                    ? NewUser(r.S("UserName"), r.S("Password"), email, r.S("FirstName"), r.S("LastName"), r.S("DateOfBirth"), questions)
+                    : NewUser(r.S("UserName"), r.S("Password"), email, Json.S(patient, "FirstName"), Json.S(patient, "LastName"), null, questions, patient);
+                if (invite != null) _store.Remove("Invites", invite);
                 return new JsonObject { ["UserName"] = Json.S(user, "UserName") };
             });
         }

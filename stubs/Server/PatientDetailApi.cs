@@ -21,7 +21,7 @@ namespace Server
             {
                 ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last,
                 ["DateOfBirth"] = date.ToString("yyyy-MM-ddT00:00:00"), ["Gender"] = gender, ["Relationship"] = Json.S(rel, "RelationshipType"),
-                ["RelationshipId"] = relationshipId ?? 1, ["IsPrimary"] = relationshipId == null || relationshipId == 1, ["IsAdultDependent"] = relationshipId > 1 && date <= DateTime.Today.AddYears(-18),
+                ["RelationshipId"] = relationshipId ?? 1, ["IsPrimary"] = relationshipId == null || relationshipId == 1, ["IsAdultDependent"] = relationshipId > 1 && date <= DateTime.Today.AddYears(-18), ["HasAddress"] = false, ["MustUpdateProfile"] = true,
                 ["Contact"] = new JsonObject { ["PatientIdEncrypted"] = id, ["FirstName"] = first, ["LastName"] = last, ["Gender"] = gender },
                 ["HasPrimaryCarePhysician"] = false, ["Insurances"] = new JsonArray(), ["PharmacyIds"] = new JsonArray(),
                 ["Medications"] = new JsonArray(), ["Allergies"] = new JsonArray(), ["MedicalConditions"] = new JsonArray(), ["SocialHistory"] = new JsonArray()
@@ -91,6 +91,7 @@ namespace Server
                     _store.Remove("UnregisteredDependents", pending);
                     var added = NewPatient(r.User, Json.S(pending, "FirstName"), Json.S(pending, "LastName"), Json.S(pending, "DateOfBirth"), Json.S(pending, "Gender"), Json.L(pending, "RelationshipId"));
                     added["PatientIdEncrypted"] = Json.S(pending, "PatientIdEncrypted");
+                    added["ContactId"] = Json.S(pending, "ContactId");
                     var ids = r.User["PatientIds"] as JsonArray;
                     ids.RemoveAt(ids.Count - 1);
                     ids.Add(Json.S(pending, "PatientIdEncrypted"));
@@ -134,11 +135,12 @@ namespace Server
                 var contact = r.O("PatientContact") ?? throw new ApiError("validation_contact_empty", "Contact information is missing.");
                 var p = PatientOf(r, Json.S(contact, "PatientIdEncrypted"));
                 string email = Json.S(contact, "EmailAddress");
-                if (!string.IsNullOrEmpty(email) && _store.Arr("Patients").OfType<JsonObject>().Any(o => o != p && string.Equals(Json.S(o["Contact"], "EmailAddress"), email, StringComparison.OrdinalIgnoreCase)))
-                    throw new ApiError("registration_emailexists", "That e-mail address is already in use.");
+                // An e-mail may be shared: the app warns (CheckEmailAdressExists) and saves when the user confirms.
+                if (!string.IsNullOrEmpty(email) && !email.Contains('@')) throw new ApiError("validation_email_invalid", "Please enter a valid e-mail address.");
                 p["Contact"] = contact.DeepClone();
                 foreach (var f in new[] { "FirstName", "LastName", "Gender", "PatientLanguageId", "IsHearingImpaired" }) if (contact[f] != null) p[f] = contact[f].DeepClone();
                 p["HasAddress"] = !string.IsNullOrWhiteSpace(Json.S(contact, "Address1")) && !string.IsNullOrWhiteSpace(Json.S(contact, "ZipCode"));
+                p["MustUpdateProfile"] = !Json.B(p, "HasAddress"); // a profile without an address must be completed
                 p["LastProfileUpdate"] = DateTime.UtcNow.ToString("o");
                 return new JsonObject { ["PatientContact"] = contact.DeepClone() };
             });
@@ -279,7 +281,8 @@ namespace Server
             {
                 ["Accounts"] = Json.Array(_store.Arr("EmployerAccounts").OfType<JsonObject>().Select(a => Json.Pick(a, "Id", "Name", "IsSubscriberIdRequired", "SubscriberIdLabel"))),
                 ["CareAuthorization"] = _store.Obj("CareAuthorization").DeepClone(),
-                ["ConfigurableFields"] = new JsonArray(), ["Eligibility"] = new JsonObject { ["Label"] = "How are you covered?", ["Types"] = new JsonArray() },
+                ["ConfigurableFields"] = new JsonArray(), ["Eligibility"] = new JsonObject { ["Label"] = "How are you covered?", ["Types"] = Json.S(r.User, "PatientIdEncrypted") == null ? new JsonArray()
+                    : new JsonArray(new JsonObject { ["Code"] = "unlisteddependentofself", ["Label"] = "A dependent on my plan" }) }, // a registered user adds dependents on their own plan
                 ["Genders"] = Json.Array(_store.Arr("Genders").OfType<JsonObject>().Select(g => Json.Pick(g, "Id", "Name"))),
                 ["Languages"] = Json.Array(_store.Arr("Languages").OfType<JsonObject>().Select(l => new JsonObject { ["Id"] = Json.L(l, "PatientLanguageId"), ["Name"] = Json.S(l, "Name") })),
                 ["Relationships"] = RegistrationRelationships(true),
@@ -308,7 +311,7 @@ namespace Server
         {
             if (!Json.B(_store.Obj("Plan"), "HasTytoDeviceService")) throw new ApiError("tyto_notavailable", "Your plan does not include a connected device.");
             if (string.IsNullOrWhiteSpace(r.S("Ssid"))) throw new ApiError("tyto_nossid", "Please choose a Wi-Fi network.");
-            string code = Math.Abs((subject + "|" + r.S("Ssid") + "|" + r.S("SsidPassword")).GetHashCode() % 1000000).ToString("D6");
+            string code = (BitConverter.ToUInt32(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(subject + "|" + r.S("Ssid") + "|" + r.S("SsidPassword")))) % 1000000).ToString("D6");
             return new JsonObject { ["PairingCode"] = code, ["QrCode"] = "TYTO:" + r.S("Ssid") + ":" + code };
         }
     }

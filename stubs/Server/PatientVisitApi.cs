@@ -21,7 +21,9 @@ namespace Server
         IEnumerable<JsonObject> VisitsOf(JsonObject user)
         {
             var ids = UserPatients(user).Select(p => Json.S(p, "PatientIdEncrypted")).ToList();
-            return _store.Arr("Visits").OfType<JsonObject>().Where(v => ids.Contains(Json.S(v, "PatientIdEncrypted")));
+            // Newest first, as the app lists them.
+            return _store.Arr("Visits").OfType<JsonObject>().Where(v => ids.Contains(Json.S(v, "PatientIdEncrypted")))
+                .OrderByDescending(v => DateTime.TryParse(Json.S(v, "VisitDate"), out var d) ? d.ToUniversalTime() : DateTime.MinValue);
         }
 
         static bool IsActiveVisit(JsonObject v) => Status(v) == WAITING_ROOM || Status(v) == IN_EXAM || (ScheduledStart(v) > DateTime.UtcNow && !Closed(v));
@@ -147,7 +149,7 @@ namespace Server
 
         void AddPatientVisit()
         {
-            On("PatientVisit/GetVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Select(VisitView)) });
+            On("PatientVisit/GetVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Where(v => Status(v) != CANCELLED).Select(VisitView)) });
             On("PatientVisit/GetActiveVisits", true, r => new JsonObject { ["PatientVisits"] = Json.Array(VisitsOf(r.User).Where(IsActiveVisit).Select(VisitView)) });
 
             On("PatientVisit/Initiate", true, r =>
@@ -352,7 +354,7 @@ namespace Server
                 _store.Add("Outbox", new JsonObject { ["To"] = Json.S(contact, "EmailAddress") ?? Json.S(r.User, "Email"), ["Subject"] = "Visit reminder", ["Visit"] = Json.S(v, "PatientVisitIdEncrypted") });
                 return null;
             });
-            On("PatientVisit/SurveyIssued", true, r => { var v = Visit(r); v["SurveyIssued"] = true; return null; });
+            On("PatientVisit/SurveyIssued", true, r => { var v = Visit(r); v["SurveyIssued"] = true; v["PromptForSurvey"] = false; if (v["Discharge"] is JsonObject d) d["PromptForSurvey"] = false; return null; });
             On("PatientVisit/RequestMedicalReleaseForm", true, r =>
             {
                 var v = Visit(r);

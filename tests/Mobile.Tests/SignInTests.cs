@@ -36,7 +36,7 @@ namespace Mobile.Tests
             Assert.Equal("LoginActivity", Host.CurrentActivity.GetType().Name);
 
             Host.Type("loginPasswordText", "Demo1234");
-            Host.Click("loginSubmitButton");
+            Host.Enter("loginPasswordText");
             Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
             Assert.Contains("Welcome, Dana", Screen);
             if (Host.CurrentDialog != null) Host.Dialog("No");
@@ -61,7 +61,7 @@ namespace Mobile.Tests
             Assert.DoesNotContain("[Cancel]", Screen);
             Host.Dialog("Upgrade");
             Assert.Contains("details?id=", Host.ExternalIntents[0].Data.ToString());
-            Assert.True(Host.CurrentActivity == null || Host.CurrentActivity.IsFinishing);
+            Assert.Empty(Host.Activities);
         }
     }
 }

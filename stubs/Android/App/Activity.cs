@@ -34,7 +34,7 @@ namespace Android.App
 
         public Intent Intent { get; set; }
         public Application Application => Application.Current;
-        internal bool IsFinishing;
+        public bool IsFinishing { get; internal set; }
         public virtual string Title { get => _title ?? DefaultTitle(); set { _title = value; OnTitleChanged(value); } }
         public void SetTitle(int titleId) => Title = GetString(titleId);
         protected virtual void OnTitleChanged(string title) { }

@@ -42,6 +42,7 @@ namespace AndroidX.AppCompat.App
         public bool HomeAsUp { get; private set; }
         public Android.Views.View CustomView { get; private set; }
         public bool HasToolbar => _toolbar != null;
+        internal AndroidX.AppCompat.Widget.Toolbar Toolbar => _toolbar;
         public void SetTitle(int resId) => Title = _activity.GetString(resId);
         public void SetTitle(string title) => Title = title;
         public void SetSubtitle(string subtitle) => Subtitle = subtitle;

@@ -27,15 +27,11 @@ namespace AndroidX.Fragment.App
         public int Id { get; internal set; }
         public string Tag { get; internal set; }
         public bool IsAdded => Manager != null && StateLevel >= LvCreated && !IsRemoving;
-        public bool IsDetached { get; internal set; }
         public bool IsRemoving { get; internal set; }
         public bool IsHidden { get; internal set; }
         public bool IsInLayout { get; internal set; }
         public bool IsVisible => IsAdded && !IsHidden && View != null && View.Visibility == ViewStates.Visible;
         public FragmentManager FragmentManager => Manager;
-        FragmentManager _child;
-        internal FragmentManager ChildManagerOrNull => _child;
-        public Fragment ParentFragment => Manager?.ParentFragment;
         public bool HasOptionsMenu { get; private set; }
         public LayoutInflater LayoutInflater => LayoutInflater.From(Activity);
 
@@ -93,11 +89,9 @@ namespace AndroidX.Fragment.App
                     case LvStarted: OnResume(); break;
                 }
                 StateLevel++;
-                _child?.MoveAllTo(StateLevel);
             }
             while (StateLevel > level)
             {
-                _child?.MoveAllTo(StateLevel - 1);
                 switch (StateLevel)
                 {
                     case LvResumed: OnPause(); break;

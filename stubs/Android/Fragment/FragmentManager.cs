@@ -12,17 +12,11 @@ namespace AndroidX.Fragment.App
 {
     public class FragmentManager : Java.Lang.Object
     {
-        readonly FragmentActivity _host;
         readonly List<Fragment> _added = new List<Fragment>();
         readonly List<FragmentTransaction> _pending = new List<FragmentTransaction>();
-        readonly List<FragmentTransaction> _backStack = new List<FragmentTransaction>();
 
-        internal FragmentManager(FragmentActivity host) { _host = host; }
-        internal FragmentManager(Fragment parent) { ParentFragment = parent; }
-
-        internal FragmentActivity Host => _host ?? ParentFragment?.Activity;
-        internal Fragment ParentFragment { get; }
-        public IList<Fragment> Fragments => _added.ToList();
+        internal FragmentManager(FragmentActivity host) { Host = host; }
+        internal FragmentActivity Host { get; }
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
         public Fragment FindFragmentById(int id) => _added.LastOrDefault(f => f.Id == id);
@@ -30,18 +24,8 @@ namespace AndroidX.Fragment.App
         public bool ExecutePendingTransactions()
         {
             bool any = false;
-            while (_pending.Count > 0) { var t = _pending[0]; _pending.RemoveAt(0); Execute(t); any = true; }
+            while (_pending.Count > 0) { var t = _pending[0]; _pending.RemoveAt(0); t.Run(); any = true; }
             return any;
-        }
-
-        public bool PopBackStackImmediate()
-        {
-            ExecutePendingTransactions();
-            if (_backStack.Count == 0) return false;
-            var t = _backStack[_backStack.Count - 1];
-            _backStack.RemoveAt(_backStack.Count - 1);
-            t.Reverse();
-            return true;
         }
 
         internal void Enqueue(FragmentTransaction t)
@@ -50,18 +34,11 @@ namespace AndroidX.Fragment.App
             MainLoop.Instance.Enqueue(() => ExecutePendingTransactions());
         }
 
-        internal void Execute(FragmentTransaction t)
-        {
-            t.Run();
-            if (t.BackStackName != null || t.AddedToBackStack) _backStack.Add(t);
-        }
-
-        // The level fragments follow: the parent fragment's, or the activity's.
+        // The level fragments follow: the activity's.
         internal int TargetLevel
         {
             get
             {
-                if (ParentFragment != null) return ParentFragment.StateLevel;
                 switch (Host?.LifeState)
                 {
                     case LifeState.Created: case LifeState.Stopped: return Fragment.LvViewCreated;
@@ -72,14 +49,14 @@ namespace AndroidX.Fragment.App
             }
         }
 
-        internal ViewGroup FindContainer(int id) => ParentFragment?.View?.FindViewById<ViewGroup>(id) ?? Host?.FindViewById<ViewGroup>(id);
-
+        internal ViewGroup FindContainer(int id) => Host?.FindViewById<ViewGroup>(id);
+        internal List<Fragment> Added => _added.ToList();
         internal void MoveAllTo(int level) { foreach (var f in _added.ToList()) f.MoveTo(level); }
 
         internal void AddFragment(Fragment f, int containerId, string tag)
         {
             if (_added.Contains(f)) return;
-            f.Manager = this; f.ContainerId = containerId; f.Id = containerId; f.IsRemoving = false; f.IsDetached = false;
+            f.Manager = this; f.ContainerId = containerId; f.Id = containerId; f.IsRemoving = false;
             if (tag != null) f.Tag = tag;
             _added.Add(f);
             f.MoveTo(Math.Max(TargetLevel, f.IsInLayout ? Fragment.LvViewCreated : 0));
@@ -103,8 +80,6 @@ namespace AndroidX.Fragment.App
             f.OnHiddenChanged(hidden);
         }
 
-        internal IEnumerable<Fragment> AllActive() => _added.Where(f => !f.IsHidden).SelectMany(f => new[] { f }.Concat(f.ChildManagerOrNull?.AllActive() ?? Enumerable.Empty<Fragment>()));
-
         /// <summary>Creates a fragment named by a layout's &lt;fragment&gt; tag and returns its view (called by LayoutInflater).</summary>
         public static View InflateFragment(Context context, string className, int id, string tag, ViewGroup parent)
         {
@@ -125,75 +100,40 @@ namespace AndroidX.Fragment.App
 
     public class FragmentTransaction : Java.Lang.Object
     {
-        enum Op { Add, Remove, Hide, Show, Detach, Attach }
-        sealed class Step { public Op Op; public Fragment Fragment; public int ContainerId; public string Tag; }
+        enum Op { Add, Remove, Hide, Show }
         readonly FragmentManager _manager;
-        readonly List<Step> _steps = new List<Step>();
-        readonly List<Step> _done = new List<Step>();
+        readonly List<(Op op, Fragment fragment, int containerId, string tag)> _steps = new List<(Op, Fragment, int, string)>();
         bool _committed;
-        internal string BackStackName;
-        internal bool AddedToBackStack;
 
         internal FragmentTransaction(FragmentManager manager) { _manager = manager; }
 
-        FragmentTransaction Do(Op op, Fragment f, int containerId = 0, string tag = null) { _steps.Add(new Step { Op = op, Fragment = f, ContainerId = containerId, Tag = tag }); return this; }
+        FragmentTransaction Do(Op op, Fragment f, int containerId = 0, string tag = null) { _steps.Add((op, f, containerId, tag)); return this; }
         public FragmentTransaction Add(int containerViewId, Fragment fragment) => Do(Op.Add, fragment, containerViewId);
         public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Do(Op.Add, fragment, containerViewId, tag);
         public FragmentTransaction Add(Fragment fragment, string tag) => Do(Op.Add, fragment, 0, tag);
-        public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Replace(containerViewId, fragment, null);
-        public FragmentTransaction Replace(int containerViewId, Fragment fragment, string tag)
-        {
-            _steps.Add(new Step { Op = Op.Remove, ContainerId = containerViewId, Fragment = null });
-            return Do(Op.Add, fragment, containerViewId, tag);
-        }
+        public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Do(Op.Remove, null, containerViewId).Do(Op.Add, fragment, containerViewId);
         public FragmentTransaction Remove(Fragment fragment) => Do(Op.Remove, fragment);
         public FragmentTransaction Hide(Fragment fragment) => Do(Op.Hide, fragment);
         public FragmentTransaction Show(Fragment fragment) => Do(Op.Show, fragment);
-        public FragmentTransaction Detach(Fragment fragment) => Do(Op.Detach, fragment);
-        public FragmentTransaction Attach(Fragment fragment) => Do(Op.Attach, fragment);
-        public FragmentTransaction SetCustomAnimations(int enter, int exit) => this;
-        public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
-        public bool IsEmpty => _steps.Count == 0;
 
         public int Commit() { Check(); _manager.Enqueue(this); return 0; }
-        public void CommitNow() { Check(); _manager.Execute(this); }
+        public void CommitNow() { Check(); Run(); }
         public void CommitNowAllowingStateLoss() => CommitNow();
         void Check() { if (_committed) throw new InvalidOperationException("commit already called"); _committed = true; }
 
         internal void Run()
         {
-            foreach (var s in _steps)
+            foreach (var (op, f, containerId, tag) in _steps)
             {
-                switch (s.Op)
+                switch (op)
                 {
-                    case Op.Add: _manager.AddFragment(s.Fragment, s.ContainerId, s.Tag); _done.Add(s); break;
+                    case Op.Add: _manager.AddFragment(f, containerId, tag); break;
                     case Op.Remove:
-                        var targets = s.Fragment != null ? new List<Fragment> { s.Fragment } : _manager.Fragments.Where(f => f.ContainerId == s.ContainerId && s.ContainerId != 0).ToList();
-                        foreach (var f in targets)
-                        {
-                            _done.Add(new Step { Op = Op.Remove, Fragment = f, ContainerId = f.ContainerId, Tag = f.Tag });
-                            _manager.RemoveFragment(f);
-                        }
+                        // Remove(fragment), or Replace's removal of everything in the container
+                        foreach (var x in f != null ? new List<Fragment> { f } : _manager.Added.Where(a => a.ContainerId == containerId).ToList()) _manager.RemoveFragment(x);
                         break;
-                    case Op.Hide: _manager.SetHidden(s.Fragment, true); _done.Add(s); break;
-                    case Op.Show: _manager.SetHidden(s.Fragment, false); _done.Add(s); break;
-                    case Op.Detach: _done.Add(new Step { Op = Op.Detach, Fragment = s.Fragment, ContainerId = s.Fragment.ContainerId, Tag = s.Fragment.Tag }); _manager.RemoveFragment(s.Fragment); break;
-                    case Op.Attach: _manager.AddFragment(s.Fragment, s.Fragment.ContainerId, s.Fragment.Tag); _done.Add(s); break;
-                }
-            }
-        }
-
-        internal void Reverse()
-        {
-            for (int i = _done.Count - 1; i >= 0; i--)
-            {
-                var s = _done[i];
-                switch (s.Op)
-                {
-                    case Op.Add: case Op.Attach: _manager.RemoveFragment(s.Fragment); break;
-                    case Op.Remove: case Op.Detach: _manager.AddFragment(s.Fragment, s.ContainerId, s.Tag); break;
-                    case Op.Hide: _manager.SetHidden(s.Fragment, false); break;
-                    case Op.Show: _manager.SetHidden(s.Fragment, true); break;
+                    case Op.Hide: _manager.SetHidden(f, true); break;
+                    case Op.Show: _manager.SetHidden(f, false); break;
                 }
             }
         }
@@ -206,11 +146,6 @@ namespace AndroidX.Fragment.App
         protected FragmentActivity(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
         public FragmentManager SupportFragmentManager => _fm ??= new FragmentManager(this);
 
-        public override void OnBackPressed()
-        {
-            if (!SupportFragmentManager.PopBackStackImmediate()) base.OnBackPressed();
-        }
-
         internal override void DoCreate(Bundle state) { base.DoCreate(state); Fm(Fragment.LvViewCreated); }
         internal override void DoStart(bool restart) { base.DoStart(restart); Fm(Fragment.LvStarted); }
         internal override void DoResume() { base.DoResume(); Fm(Fragment.LvResumed); }
@@ -222,14 +157,14 @@ namespace AndroidX.Fragment.App
         internal override void DoCreateOptionsMenu(IMenu menu)
         {
             bool show = OnCreateOptionsMenu(menu);
-            foreach (var f in SupportFragmentManager.AllActive().Where(f => f.HasOptionsMenu)) f.OnCreateOptionsMenu(menu, MenuInflater);
+            foreach (var f in SupportFragmentManager.Added.Where(f => !f.IsHidden).Where(f => f.HasOptionsMenu)) f.OnCreateOptionsMenu(menu, MenuInflater);
             if (show) OnPrepareOptionsMenu(menu);
         }
 
         internal override bool DoOptionsItemSelected(IMenuItem item)
         {
             if (OnOptionsItemSelected(item)) return true;
-            foreach (var f in SupportFragmentManager.AllActive().Where(f => f.HasOptionsMenu).ToList()) if (f.OnOptionsItemSelected(item)) return true;
+            foreach (var f in SupportFragmentManager.Added.Where(f => !f.IsHidden).Where(f => f.HasOptionsMenu).ToList()) if (f.OnOptionsItemSelected(item)) return true;
             return false;
         }
     }

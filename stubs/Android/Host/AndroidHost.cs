@@ -67,6 +67,8 @@ namespace Android.Host
         public string LastToast { get; set; }
         /// <summary>Intents no activity of the app takes (browser, dialer, store...), in order.</summary>
         public List<Intent> ExternalIntents { get; } = new List<Intent>();
+        /// <summary>The intent another app took during the last command (a file viewer, browser, dialer ...), shown on the screen.</summary>
+        public Intent LastExternal { get; private set; }
 
         public IReadOnlyList<Activity> Activities { get { lock (_stack) return _stack.ToList(); } }
         public Activity CurrentActivity { get { lock (_stack) return _stack.LastOrDefault(a => !a.IsFinishing) ?? _stack.LastOrDefault(); } }
@@ -81,6 +83,8 @@ namespace Android.Host
         /// creates the application, then the launcher activity (or, with a link, the activity taking the link), and runs until idle.</summary>
         public static AndroidHost Start(string manifestPath, Assembly appAssembly, string resourcesDir = null, Intent launchIntent = null)
         {
+            // The device's locale.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("en-US");
             var loop = MainLoop.Instance;
             if (Current != null) loop.Invoke(() => Current.Stop());
             loop.Clear();
@@ -235,6 +239,7 @@ namespace Android.Host
             if (type == null)
             {
                 ExternalIntents.Add(intent);
+                LastExternal = intent;
                 if (resultTarget != null) DeliverResult(resultTarget, requestCode, Result.Canceled, null);
                 return;
             }
@@ -295,7 +300,7 @@ namespace Android.Host
             lock (_stack) _stack.Add(a);
             a.DoCreate(null);
             Callbacks(c => c.OnActivityCreated(a, null));
-            if (a.IsFinishing) { if (prev != null && !prev.IsFinishing && System.Threading.Volatile.Read(ref _pendingLaunches) == 0) BringToFront(prev); return; }
+            if (a.IsFinishing) return; // finished in OnCreate: its Finish resumes the one below
             a.DoStart(false);
             Callbacks(c => c.OnActivityStarted(a));
             Resume(a);
@@ -387,7 +392,6 @@ namespace Android.Host
             else if (target is AndroidX.Fragment.App.Fragment f && f.IsAdded) f.OnActivityResult(requestCode, (int)code, data);
         }
 
-        internal void FinishAll() { foreach (var a in Activities.AsEnumerable().Reverse()) a.Finish(); }
 
         internal void Recreate(Activity a)
         {
@@ -443,6 +447,7 @@ namespace Android.Host
         public void Run(Action action)
         {
             LastToast = null;
+            LastExternal = null;
             MainLoop.Instance.Invoke(action);
             Settle();
         }
@@ -457,8 +462,11 @@ namespace Android.Host
         /// <summary>The view with this Resource.Id name: in the open dialog first, then the current activity (visible ones first).</summary>
         public View FindView(string idName)
         {
+            int hash = idName.LastIndexOf('#'), nth = hash > 0 ? int.Parse(idName.Substring(hash + 1)) : 0; // "id#n": the n-th (from 0) of views sharing an id, e.g. list rows
+            if (hash > 0) idName = idName.Substring(0, hash);
             int id = ResourceTable.IdOf("id", idName);
-            if (id == 0) throw new ArgumentException("No view id named '" + idName + "'");
+            // A view without an id (shown as "- EditText") is named by its class: "EditText", "EditText#1".
+            if (id == 0 && !char.IsUpper(idName[0])) throw new ArgumentException("No view id named '" + idName + "'");
             return MainLoop.Instance.Invoke(() =>
             {
                 var roots = Dialogs.AsEnumerable().Reverse().Select(d => (View)d.Content).ToList();
@@ -466,8 +474,8 @@ namespace Android.Host
                 foreach (var root in roots)
                 {
                     var all = new List<View>();
-                    Collect(root, id, all);
-                    var v = all.FirstOrDefault(x => x.IsShown) ?? all.FirstOrDefault();
+                    if (id != 0) Collect(root, id, all); else CollectAll(root, x => x.GetType().Name == idName && x.Id <= 0, all);
+                    var v = hash > 0 ? all.Where(x => x.IsShown).ElementAtOrDefault(nth) : all.FirstOrDefault(x => x.IsShown) ?? all.FirstOrDefault();
                     if (v != null) return v;
                 }
                 return null;
@@ -501,6 +509,13 @@ namespace Android.Host
         {
             var v = Usable(idName) as TextView ?? throw new InvalidOperationException("'" + idName + "' is not a text field");
             Input(() => { v.RequestFocus(); v.Error = null; v.Text = text; }); // typing clears the error, as on Android
+        }
+
+        /// <summary>Presses the keyboard's action key (Enter/Done) in a text field.</summary>
+        public void Enter(string idName)
+        {
+            var v = Usable(idName) as TextView ?? throw new InvalidOperationException("'" + idName + "' is not a text field");
+            Input(() => { v.RequestFocus(); v.OnEditorAction(Android.Views.InputMethods.ImeAction.Done); });
         }
 
         /// <summary>Taps a view.</summary>
@@ -568,6 +583,30 @@ namespace Android.Host
             });
         }
 
+        /// <summary>Long-presses a list's item at a position (ListView, GridView, RecyclerView, layout child), or the view itself when position is -1.</summary>
+        public void LongPress(string idName, int position = -1)
+        {
+            var v = Usable(idName);
+            Input(() =>
+            {
+                if (position < 0) { v.PerformLongClick(); return; }
+                switch (v)
+                {
+                    case AdapterView av:
+                        if (position >= av.Count) throw new ArgumentOutOfRangeException(nameof(position), "List '" + idName + "' has " + av.Count + " items");
+                        av.PerformItemLongClick(av.GetChildAt(position - av.FirstVisiblePosition), position, av.GetItemIdAtPosition(position));
+                        break;
+                    case AndroidX.RecyclerView.Widget.RecyclerView rv:
+                        (rv.FindViewHolderForAdapterPosition(position) ?? throw new ArgumentOutOfRangeException(nameof(position), "List '" + idName + "' has no item " + position)).ItemView.PerformLongClick();
+                        break;
+                    case ViewGroup g:
+                        Enumerable.Range(0, g.ChildCount).Select(g.GetChildAt).Where(c => c.Visibility == ViewStates.Visible).ElementAt(position).PerformLongClick();
+                        break;
+                    default: throw new InvalidOperationException("'" + idName + "' has no items");
+                }
+            });
+        }
+
         /// <summary>Picks an options-menu item by its Resource.Id name ("home" is the action bar's up button),
         /// else an item of a NavigationView (drawer) menu on the screen.</summary>
         public void Menu(string idName)
@@ -577,6 +616,8 @@ namespace Android.Host
                 var a = CurrentActivity ?? throw new InvalidOperationException("No activity");
                 if (a.OptionsMenu == null || a.MenuInvalid) BuildMenu(a);
                 int id = idName == "home" ? Android.Resource.Id.Home : ResourceTable.IdOf("id", idName);
+                // Android routes the up button to the toolbar's navigation listener when one is set (a drawer toggle).
+                if (id == Android.Resource.Id.Home && (a as AndroidX.AppCompat.App.AppCompatActivity)?.SupportActionBarOrNull?.Toolbar?.PerformNavigationClick() == true) return;
                 var item = a.OptionsMenu.FindItem(id);
                 if (item == null && id == Android.Resource.Id.Home) item = new Menu(a).Add(0, id, 0, "Up");
                 if (item != null)
@@ -649,6 +690,7 @@ namespace Android.Host
                 for (int i = 0; i < d.Content.ChildCount; i++) ViewDump.Render(d.Content.GetChildAt(i), sb, 1);
             }
             if (!string.IsNullOrEmpty(LastToast)) sb.Append("[toast] ").AppendLine(LastToast);
+            if (LastExternal is Intent x) sb.Append("[other app] ").Append(x.Action).Append(' ').Append(x.Type).Append(' ').Append(x.Data).AppendLine(x.Data?.Path is string f && File.Exists(f) ? " (" + new FileInfo(f).Length + " bytes)" : "");
             return sb.ToString();
         });
     }

@@ -54,9 +54,23 @@ namespace Android.Host
         public override void OperationStarted() => Interlocked.Increment(ref _asyncVoid);
         public override void OperationCompleted() => Interlocked.Decrement(ref _asyncVoid);
 
+        // Work the main thread starts (Task.Run, pool items, timers, continuations) carries this value in its
+        // execution context: a pool thread running such work counts as busy until it returns to the pool.
+        static readonly AsyncLocal<object> _appFlow = new AsyncLocal<object>(OnFlowChanged);
+        [ThreadStatic] static bool _countedThread;
+        static int _busyThreads;
+
+        static void OnFlowChanged(AsyncLocalValueChangedArgs<object> e)
+        {
+            if (!e.ThreadContextChanged || Thread.CurrentThread.Name == "main") return;
+            if (e.CurrentValue != null && !_countedThread) { _countedThread = true; Interlocked.Increment(ref _busyThreads); }
+            else if (e.CurrentValue == null && _countedThread) { _countedThread = false; Interlocked.Decrement(ref _busyThreads); }
+        }
+
         void Loop()
         {
             SetSynchronizationContext(this);
+            _appFlow.Value = this;
             while (true)
             {
                 Item next;
@@ -96,7 +110,7 @@ namespace Android.Host
 
         bool Busy(long deadline)
         {
-            return _running != 0 || HttpTracker.InFlight > 0 || (ShowingProgress?.Invoke() ?? false)
+            return _running != 0 || HttpTracker.InFlight > 0 || Volatile.Read(ref _busyThreads) > 0 || (ShowingProgress?.Invoke() ?? false)
                 || (Volatile.Read(ref _asyncVoid) > 0 && !(WaitingForUser?.Invoke() ?? false))
                 || (_items.Count > 0 && _items[0].Due <= deadline);
         }

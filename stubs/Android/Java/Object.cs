@@ -13,11 +13,9 @@ namespace Java.Lang
         public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) { _handle = handle == IntPtr.Zero ? new IntPtr(Interlocked.Increment(ref _nextHandle)) : handle; }
 
         public IntPtr Handle => _handle;
-        public bool IsDisposed { get; private set; }
-        public virtual Class Class => new Class(GetType());
 
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
-        protected virtual void Dispose(bool disposing) { IsDisposed = true; }
+        protected virtual void Dispose(bool disposing) { }
 
         public T JavaCast<T>() where T : class => this as T;
 
@@ -27,9 +25,7 @@ namespace Java.Lang
         public static implicit operator Object(bool value) => new Boxed(value);
         public static implicit operator Object(double value) => new Boxed(value);
         public static explicit operator string(Object value) => value?.ToString();
-        public static explicit operator int(Object value) => Convert.ToInt32(((Boxed)value).Value);
         public static explicit operator long(Object value) => Convert.ToInt64(((Boxed)value).Value);
-        public static explicit operator bool(Object value) => Convert.ToBoolean(((Boxed)value).Value);
 
         /// <summary>Wraps a .NET value (what Xamarin's JavaObject wrapper does).</summary>
         public static Object FromValue(object value) => value == null ? null : value as Object ?? new Boxed(value);
@@ -46,13 +42,6 @@ namespace Java.Lang
         public override int GetHashCode() => Value?.GetHashCode() ?? 0;
     }
 
-    public class Class : Object
-    {
-        public Class(Type type) { Type = type; }
-        public Type Type { get; }
-        public string Name => Type.FullName;
-    }
-
     public class Integer : Object
     {
         public Integer(int value) { Value = value; }
@@ -61,14 +50,6 @@ namespace Java.Lang
     }
 
     public interface IRunnable : Android.Runtime.IJavaObject, IDisposable { void Run(); }
-
-    public class Runnable : Object, IRunnable
-    {
-        readonly Action _action;
-        public Runnable() { }
-        public Runnable(Action action) { _action = action; }
-        public virtual void Run() => _action?.Invoke();
-    }
 
     public interface ICharSequence : Android.Runtime.IJavaObject, IDisposable { }
 

@@ -38,8 +38,11 @@ namespace Android.Net
     }
 
 
+    public enum ConnectivityType { Wifi = 1 }
+
     public class NetworkInfo : Java.Lang.Object
     {
+        public ConnectivityType Type => ConnectivityType.Wifi;
         public bool IsConnected => Android.Host.Device.Connected;
         public bool IsAvailable => IsConnected;
         public string SubtypeName => "";

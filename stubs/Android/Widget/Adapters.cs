@@ -241,6 +241,7 @@ namespace Android.Widget
         }
 
         protected override void DataChanged() => RequestLayoutPass();
+        IListAdapter _filledBy;
         internal override void OnLayoutPass()
         {
             var old = new List<View>();
@@ -248,6 +249,8 @@ namespace Android.Widget
             RemoveAllViews();
             foreach (var h in _headers) AddView(h);
             var adapter = Adapter;
+            if (adapter != _filledBy) old.Clear(); // a new adapter starts with no views to recycle, as on Android
+            _filledBy = adapter;
             int n = adapter?.Count ?? 0;
             for (int i = 0; i < n; i++) AddView(adapter.GetView(i, i < old.Count ? old[i] : null, this));
             foreach (var f in _footers) AddView(f);

@@ -30,6 +30,7 @@ namespace Mobile.Android
         {
             base.OnCreate();
             RegisterActivityLifecycleCallbacks(this);
+            Mobile.SAL.Common.ServiceConfiguration.LoadSplashScreenServerUrl(splashScreenEnabled);
             Logger.Instance.Info("Application started");
         }
 

@@ -42,13 +42,14 @@ namespace Mobile.DOL.Common
         public Doctor Doctor { get; set; }
         public VideoProvider VideoProvider { get; set; }
 
-        public bool IsScheduled { get { return ScheduledStartDateTime.HasValue; } }
+        public bool IsScheduled { get { return ScheduledStartDateTime.HasValue && !IsConfirmed; } } // awaiting the patient's confirmation
         public bool IsFutureVisit { get { return ScheduledStartDateTime.HasValue && ScheduledStartDateTime.Value > DateTime.UtcNow && !IsClosed; } }
         public bool IsPhoneVisit { get { return string.Equals(CommunicationMethod, COMMUNICATION_METHOD_PHONE, StringComparison.OrdinalIgnoreCase); } }
         public bool IsVideoVisit { get { return string.Equals(CommunicationMethod, COMMUNICATION_METHOD_VIDEO, StringComparison.OrdinalIgnoreCase); } }
         public bool IsRequestComplete { get { return VisitStatus >= VISIT_STATUS_REQUEST_COMPLETE && VisitStatus != VISIT_STATUS_CANCELLED; } }
         public bool IsInWaitingRoom { get { return VisitStatus == VISIT_STATUS_WAITING_ROOM; } }
-        public bool IsVisitActive { get { return VisitStatus >= VISIT_STATUS_REQUEST_COMPLETE && VisitStatus <= VISIT_STATUS_IN_EXAM; } }
+        // In progress: a scheduled visit from the waiting room on, an on-demand one from its completed request on.
+        public bool IsVisitActive { get { return VisitStatus >= (ScheduledStartDateTime.HasValue ? VISIT_STATUS_WAITING_ROOM : VISIT_STATUS_REQUEST_COMPLETE) && VisitStatus <= VISIT_STATUS_IN_EXAM; } }
         public bool IsDischargeComplete { get { return VisitStatus == VISIT_STATUS_DISCHARGE_COMPLETE; } }
         public bool CanReconnectPatient { get { return VisitStatus == VISIT_STATUS_WAITING_ROOM || VisitStatus == VISIT_STATUS_IN_EXAM; } }
 
@@ -69,7 +70,7 @@ namespace Mobile.DOL.Common
 
         public bool IsCancellableOnDemandVisit()
         {
-            return !IsScheduled && VisitStatus >= VISIT_STATUS_REQUEST_COMPLETE && VisitStatus <= VISIT_STATUS_WAITING_ROOM;
+            return !ScheduledStartDateTime.HasValue && VisitStatus >= VISIT_STATUS_REQUEST_COMPLETE && VisitStatus <= VISIT_STATUS_WAITING_ROOM;
         }
     }
 

@@ -42,6 +42,16 @@ namespace Mobile.SAL.Common
         public static void UpdateSplashScreenServerUrl(string url)
         {
             _splashScreenServerUrl = url;
+            SplashScreenPreferences.Edit().PutString(SPLASH_SCREEN_SERVER_URL_KEY, url).Apply();
+        }
+
+        // The splash-screen choice is kept in the app's preferences; read at the app's start when the picker is on.
+        const string SPLASH_SCREEN_SERVER_URL_KEY = "SHARED_PREF_KEY_SPLASH_SCREEN_SERVER_URL";
+        static Android.Content.ISharedPreferences SplashScreenPreferences => Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context);
+
+        public static void LoadSplashScreenServerUrl(bool splashScreenEnabled)
+        {
+            _splashScreenServerUrl = splashScreenEnabled ? SplashScreenPreferences.GetString(SPLASH_SCREEN_SERVER_URL_KEY, null) : null;
         }
 
         public static string GetBaseEnvironmentUrl()
