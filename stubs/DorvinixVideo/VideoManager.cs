@@ -93,7 +93,7 @@ namespace DORVINIX.Mobile.Core
             });
         }
 
-        // Connecting joins the session and starts publishing the local camera and microphone.
+        // Connecting joins the session; the app starts publishing camera and microphone (StartVideo, UnmuteAudio) once in the exam room.
         public void Connect(string userId)
         {
             if (VideoState != VideoState.Initialized)
@@ -109,8 +109,6 @@ namespace DORVINIX.Mobile.Core
                 VideoState = VideoState.Connected;
                 OnSessionConnected?.Invoke(this, new UserEventArgs(_localUserId));
                 OnStartedMeasuringStats?.Invoke(this, EventArgs.Empty);
-                SetAudio(true);
-                SetVideo(true);
                 foreach (var party in new List<RemotePartyVideoData>(_remoteParties.Values)) RaiseRemoteJoined(party);
             });
         }

@@ -100,7 +100,13 @@ namespace Server
                 if (user == null || Json.S(user, "Password") != r.S("Password")) throw new ApiError("auth_invalid", "The user name or password you entered is incorrect.", 401);
                 return IssueToken(user);
             });
-            On("Login/EpicThirdPartyLogIn", false, r => IssueToken(SsoUser("epic-launch", r.S("LaunchToken"))));
+            On("Login/EpicThirdPartyLogIn", false, r =>
+            {
+                // The launch comes from an Epic server this organization knows (the link's iss).
+                var idps = (_store.Obj("AppVersions")["Android"]?["IdentityProviders"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+                if (!idps.Any(i => Json.S(i, "Type") == "epic" && Json.S(i, "AuthorityUrl")?.TrimEnd('/') == r.S("Iss")?.TrimEnd('/'))) throw new ApiError("idp_unknown", "Unknown identity provider.");
+                return IssueToken(SsoUser("epic-launch", r.S("LaunchToken")));
+            });
             On("Login/EpicDirectLogIn", false, r => IssueToken(SsoUser("epic-code", r.S("AuthorizationCode"))));
             On("Login/OpenIdConnectLogIn", false, r => IssueToken(SsoUser("oidc", r.S("AccessToken"))));
             On("Login/DiscoverServiceConfigurationForEpic", false, r =>

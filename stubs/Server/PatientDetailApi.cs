@@ -46,7 +46,7 @@ namespace Server
         JsonObject FillInsurance(Req r, JsonObject ins)
         {
             var payer = r.Need("InsurancePayers", "InsuranceId", r.S("InsuranceId"), "Insurance plan");
-            if (string.IsNullOrWhiteSpace(r.S("SubscriberId"))) throw new ApiError("elig_invalidsubscriberid", "Please enter the subscriber id on your card.");
+            if (!System.Text.RegularExpressions.Regex.IsMatch(r.S("SubscriberId") ?? "", "^[A-Za-z0-9-]{5,20}$")) throw new ApiError("elig_invalidsubscriberid", "The subscriber id does not match the payer's records: use the 5 to 20 letters and digits on your card.");
             ins["InsuranceId"] = r.S("InsuranceId");
             ins["InsuranceName"] = Json.S(payer, "InsuranceName");
             if (Json.B(payer, "RequiresAlternateInsuranceName") && string.IsNullOrWhiteSpace(r.S("AlternateInsuranceName"))) throw new ApiError("validation_insurance_name_empty", "Please enter the insurance name.");
@@ -54,11 +54,22 @@ namespace Server
             foreach (var (from, to) in new[] { ("SubscriberId", "SubscriberId"), ("SubscriberFirstName", "SubscriberFirstName"), ("SubscriberLastName", "SubscriberLastName"),
                 ("SubscriberDateOfBirth", "SubscriberDob"), ("SubscriberGroupNumber", "SubscriberGroupNumber"), ("RelationshipId", "RelationshipToSubscriberId") })
                 ins[to] = r.Body[from]?.DeepClone();
-            string url = "api/PatientDetail/InsuranceCard/" + Json.S(ins, "PatientInsuranceId");
+            string url = r.BaseUrl + "api/PatientDetail/InsuranceCard/" + Json.S(ins, "PatientInsuranceId");
             if (r.B("IsInsuranceCardImageDeleted")) { ins.Remove("CardFront"); ins.Remove("CardBack"); ins.Remove("InsuranceCardImageFrontUrl"); ins.Remove("InsuranceCardImageBackUrl"); }
             if (r.S("InsuranceCardImageDataFront") != null) { ins["CardFront"] = r.S("InsuranceCardImageDataFront"); ins["InsuranceCardImageFrontUrl"] = url + "/front"; }
             if (r.S("InsuranceCardImageDataBack") != null) { ins["CardBack"] = r.S("InsuranceCardImageDataBack"); ins["InsuranceCardImageBackUrl"] = url + "/back"; }
             return ins;
+        }
+
+        // The stored card photo behind InsuranceCardImageFrontUrl / BackUrl.
+        public Microsoft.AspNetCore.Http.IResult InsuranceCard(string patientInsuranceId, string side)
+        {
+            lock (_store)
+            {
+                var ins = _store.Arr("Patients").OfType<JsonObject>().SelectMany(p => (p["Insurances"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()).FirstOrDefault(i => Json.S(i, "PatientInsuranceId") == patientInsuranceId);
+                var data = Json.S(ins, side == "front" ? "CardFront" : "CardBack");
+                return data == null ? Microsoft.AspNetCore.Http.Results.NotFound() : Microsoft.AspNetCore.Http.Results.Bytes(Convert.FromBase64String(data), "image/jpeg");
+            }
         }
 
         void AddPatientDetail()
@@ -86,6 +97,12 @@ namespace Server
             {
                 foreach (var p in r.A("Patients").OfType<JsonObject>())
                 {
+                    if (Json.S(p, "PatientIdEncrypted") == null) // a dependent the user entered (not on the plan's list): add as new
+                    {
+                        var rel = _store.Arr("Relationships").OfType<JsonObject>().FirstOrDefault(x => Json.S(x, "RelationshipType") == Json.S(p, "Relationship"));
+                        NewPatient(r.User, Json.S(p, "FirstName"), Json.S(p, "LastName"), Json.S(p, "DateOfBirth"), Json.S(p, "Gender"), Json.L(p, "RelationshipId") is long id && id > 0 ? id : Json.L(rel, "RelationshipTypeId"));
+                        continue;
+                    }
                     var pending = _store.Find("UnregisteredDependents", "PatientIdEncrypted", Json.S(p, "PatientIdEncrypted"));
                     if (pending == null || Json.S(pending, "UserName") != Json.S(r.User, "UserName")) throw new ApiError("patient_notfound", "That dependent is not waiting to be added.", 404);
                     _store.Remove("UnregisteredDependents", pending);

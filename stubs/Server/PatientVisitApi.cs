@@ -109,7 +109,7 @@ namespace Server
                 ["ParticipantName"] = FullName(patient), ["VisitParticipantTypeId"] = 1, ["VideoId"] = "1", ["IsConnected"] = Status(v) == IN_EXAM
             });
             var doctor = _store.Find("Doctors", "DoctorIdEncrypted", Json.S(v, "DoctorIdEncrypted"));
-            if (doctor != null) all.Add(new JsonObject
+            if (doctor != null) all.Insert(0, new JsonObject // the provider first: the one guests see in the main view
             {
                 ["ParticipantIdEncrypted"] = "provider-" + Json.S(doctor, "DoctorIdEncrypted"), ["VisitIdEncrypted"] = Json.S(v, "PatientVisitIdEncrypted"),
                 ["ParticipantName"] = Json.S(doctor, "DisplayNameLong"), ["VisitParticipantTypeId"] = 2, ["VideoId"] = "2", ["IsConnected"] = Status(v) == IN_EXAM
@@ -311,8 +311,8 @@ namespace Server
                 return new JsonObject
                 {
                     ["Doctor"] = doctor == null ? null : DoctorView(doctor), ["VideoProvider"] = VideoSession(v),
-                    ["PatientExamClientProviderOnDemandVisitMessage"] = "A provider will be with you shortly.",
-                    ["PatientExamDorvoraProviderOnDemandVisitMessage"] = "You are in the waiting room."
+                    ["PatientExamClientProviderOnDemandVisitMessage"] = "Your provider is ready. Tap OK to start the video visit.",
+                    ["PatientExamDorvoraProviderOnDemandVisitMessage"] = "Your provider has joined from outside the practice. Tap OK to start the video visit."
                 };
             });
             On("PatientVisit/ParticipantEnterExamRoom", false, r =>
@@ -460,12 +460,12 @@ namespace Server
             });
 
             // Photos attached to a visit.
-            JsonObject Images(JsonObject v) => new JsonObject
+            JsonObject Images(Req r, JsonObject v) => new JsonObject
             {
-                ["Uri"] = "api/PatientVisit/Image/" + Json.S(v, "PatientVisitIdEncrypted") + "/",
+                ["Uri"] = r.BaseUrl + "api/PatientVisit/Image/" + Json.S(v, "PatientVisitIdEncrypted"),
                 ["PatientVisitImages"] = Json.Array((v["Images"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(i => Json.Pick(i, "PatientVisitImageId", "ImageFileName", "ImageUrl")))
             };
-            On("PatientVisit/ImageList", true, r => Images(Visit(r)));
+            On("PatientVisit/ImageList", true, r => Images(r, Visit(r)));
             On("PatientVisit/AddImage", true, r =>
             {
                 var v = Visit(r);
@@ -473,7 +473,7 @@ namespace Server
                 var images = v["Images"] as JsonArray ?? (JsonArray)(v["Images"] = new JsonArray());
                 images.Add(new JsonObject { ["PatientVisitImageId"] = _store.NextId(), ["ImageFileName"] = r.S("FileName"),
                     ["ImageUrl"] = "api/PatientVisit/Image/" + Json.S(v, "PatientVisitIdEncrypted") + "/" + r.S("FileName"), ["Data"] = r.S("Image") });
-                return Images(v);
+                return Images(r, v);
             });
             On("PatientVisit/RemoveImage", true, r =>
             {
@@ -482,12 +482,22 @@ namespace Server
                 string name = r.S("FileName") ?? "";
                 var img = images.OfType<JsonObject>().FirstOrDefault(i => name.EndsWith(Json.S(i, "ImageFileName"))) ?? throw new ApiError("image_notfound", "That picture was not found.", 404);
                 images.Remove(img);
-                return Images(v);
+                return Images(r, v);
             });
         }
 
         // A one-page text document in PDF form, base64 (how the app receives PDFs).
         static string Pdf(string text) => Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n% " + text.Replace("\n", " ") + "\n%%EOF\n"));
+
+        // A visit photo as the app's image loader fetches it (the address ImageList gives).
+        public Microsoft.AspNetCore.Http.IResult Image(string visitId, string file)
+        {
+            lock (_store)
+            {
+                var img = (_store.Find("Visits", "PatientVisitIdEncrypted", visitId)?["Images"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().FirstOrDefault(i => Json.S(i, "ImageFileName") == file);
+                return img == null ? Microsoft.AspNetCore.Http.Results.NotFound() : Microsoft.AspNetCore.Http.Results.Bytes(Convert.FromBase64String(Json.S(img, "Data")), "image/jpeg");
+            }
+        }
 
         public Microsoft.AspNetCore.Http.IResult ChartPdf(Microsoft.AspNetCore.Http.HttpContext ctx)
         {

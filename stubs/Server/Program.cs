@@ -50,6 +50,8 @@ namespace Server
             var api = new Api(store);
             app.MapPost("/api/{service}/{method}", (HttpContext ctx, string service, string method) => api.Handle(ctx, service, method));
             app.MapGet("/api/PatientVisit/ChartPdf", (HttpContext ctx) => api.ChartPdf(ctx));
+            app.MapGet("/api/PatientVisit/Image/{visitId}/{file}", (string visitId, string file) => api.Image(visitId, file));
+            app.MapGet("/api/PatientDetail/InsuranceCard/{id}/{side}", (string id, string side) => api.InsuranceCard(id, side));
             return app;
         }
     }

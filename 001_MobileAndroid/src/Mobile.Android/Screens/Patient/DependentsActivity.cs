@@ -90,6 +90,7 @@ namespace Mobile.Android
                     }
                 }
             }
+            else if (User.Instance._unregisteredPatients?.Count > 0) StartActivity(typeof(ManageDependentsActivity)); // end of the setup wizard: activate the listed dependents
         }
 
         protected override void OnResume ()

@@ -303,12 +303,12 @@ namespace Mobile.Android
                 RadioButton femaleRadioButton = FindViewById<RadioButton>(Resource.Id.fpc_radio_female);
                 if (maleRadioButton.Checked)
                 {
-                    gender = "F";
+                    gender = "M";
                 }
 
                 else if (femaleRadioButton.Checked)
                 {
-                    gender = "O"; //"Unspecified"
+                    gender = "F";
                 }
 
                 if (!_returnToManage)

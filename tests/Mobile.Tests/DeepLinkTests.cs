@@ -1,0 +1,136 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Mobile.Android;
+using Mobile.SAL.Common;
+using Xunit;
+
+namespace Mobile.Tests
+{
+    public class DeepLinkTests : AppTest
+    {
+        // A new start of the app: nobody is signed in (the business layer's session is static).
+        public DeepLinkTests() => Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();
+
+        string Activity => Host.CurrentActivity?.GetType().Name;
+
+        static Dictionary<string, object> Link(string feature, params string[] keyValues)
+        {
+            var link = new Dictionary<string, object> { ["~feature"] = feature };
+            foreach (var kv in keyValues) link[kv.Split('=')[0]] = kv.Split('=')[1];
+            return link;
+        }
+
+        // A link's work runs on a pool thread that the host's idle check can miss: wait for its screen.
+        void WaitFor(string activity)
+        {
+            for (int i = 0; i < 100 && Activity != activity; i++) { System.Threading.Thread.Sleep(50); Host.RunUntilIdle(Host.Timeout); }
+            Assert.Equal(activity, Activity);
+        }
+
+        [Fact]
+        public void GuestLink_JoinsTheVideoVisitAsGuest()
+        {
+            Launch(Link("connectparticipant", "participantToken=GUEST-TOKEN-1"));
+            WaitFor("ExamRoomActivity");
+            Assert.Equal("G200", ZenraTiaApplication.CurrentParticipantIdEncrypted);
+            var visit = global::Server.App.Current.Find("Visits", "PatientVisitIdEncrypted", "V200");
+            Assert.True((bool)((JsonArray)visit["Participants"]).Single()["IsConnected"]);
+        }
+
+        [Fact]
+        public void ScheduledVisitLink_CreateAccount_CarriesTheVisitOn()
+        {
+            Launch(Link("viewscheduledvisit", "contactId=C300", "visitId=V300", "visitToken=SCHED-TOKEN-300"));
+            WaitFor("ScheduledVisitLandingActivity");
+            Host.Click("buttonCreateAccount");
+            Host.Type("txtUserName", "jordang");
+            Host.Type("txtPassword", "Secret123");
+            Host.Type("txtPasswordConfirmation", "Secret123");
+            Host.Check("chkConsent");
+            Host.Click("btnNext");
+            Host.Click("btnSecurityQuestion1");
+            Host.Item("lstQuestions", 0);
+            Host.Type("txtQuestion1Response", "Rex");
+            Host.Click("btnSecurityQuestion2");
+            Host.Item("lstQuestions", 2);
+            Host.Type("txtQuestion2Response", "Austin");
+            Host.Click("btnCreateAccount");
+            WaitFor("ExamRoomActivity");
+            Assert.Contains("Jordan Guest", Screen);
+            Assert.Equal("P300", (string)global::Server.App.Current.Find("Users", "UserName", "jordang")["PatientIdEncrypted"]);
+        }
+
+        [Fact]
+        public void EpicLinks_SignInThroughSso_UnknownServerIsRefused()
+        {
+            Launch(Link("epicehrlaunch", "launch=EPIC-LAUNCH-1", "iss=https://evil.example.org/epic"));
+            WaitFor("LoginActivity");
+            Assert.Contains("Unknown identity provider.", Screen);
+
+            Launch(Link("epicehrlaunch", "launch=EPIC-LAUNCH-1", "iss=https://fhir.example.org/epic"));
+            WaitFor("HomeActivity");
+            Assert.Contains("Welcome, Dana", Screen);
+
+            Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();
+            Launch(Link("epicdirectlaunch", "code=EPIC-CODE-1"));
+            WaitFor("HomeActivity");
+            Assert.True(Mobile.BLL.Common.BusinessObjects.User.Instance.UsingIDPAuthorization);
+        }
+
+        [Fact]
+        public void SdkLink_FlagReachesHome_AfterSignIn()
+        {
+            Launch(Link("sdkmessagecenter"));
+            WaitFor("LoginActivity");
+            Assert.Equal("Please login to view msgs", Host.LastToast);
+            Host.Type("loginUserNameText", "demo");
+            Host.Type("loginPasswordText", "Demo1234");
+            Host.Click("loginSubmitButton");
+            // Home took the flag and opened the message centre.
+            Assert.Equal("SdkActivity", Activity);
+            Assert.True(MobileSDK.MobileSDK.GetInstance(Host.CurrentActivity).MessageCenterOpen);
+        }
+
+        [Fact]
+        public void LinkWhileSignedIn_AsksToSignOut_AndTheSameClickTwiceIsIgnored()
+        {
+            SignIn();
+            if (Host.CurrentDialog != null) Host.Dialog("No");
+            Host.OpenLink(Link("login", "+click_timestamp=42"));
+            Assert.Contains("Sign Out Required", Screen);
+            Host.Dialog("OK");
+            Assert.Equal("HomeActivity", Activity);
+            Assert.Null(Host.CurrentDialog);
+            Host.OpenLink(Link("login", "+click_timestamp=42"));
+            Assert.Equal("HomeActivity", Activity);
+            Assert.Null(Host.CurrentDialog);
+        }
+
+        [Fact]
+        public void ServerSelection_LeavingWithoutOneClosesTheApp_TheChoiceIsKept()
+        {
+            ZenraTiaApplication.splashScreenEnabled = true;
+            try
+            {
+                Launch();
+                Assert.Equal("ServerInstanceSelectActivity", Activity);
+                Host.Back();
+                Assert.Null(Activity);
+
+                Launch();
+                Host.Item("lvItems", 0);
+                Assert.Equal("LoginActivity", Activity);
+                Assert.Contains("Select Server", Screen);
+                Launch();
+                Assert.Equal("LoginActivity", Activity);
+                Assert.Equal("http://127.0.0.1:5080/", ServiceConfiguration.GetSplashScreenServerUrl());
+            }
+            finally
+            {
+                ServiceConfiguration.UpdateSplashScreenServerUrl(null);
+                ZenraTiaApplication.splashScreenEnabled = false;
+            }
+        }
+    }
+}
