@@ -72,6 +72,16 @@ namespace Server
             }
         }
 
+        // The stored profile photo behind ProfilePictureUrl.
+        public Microsoft.AspNetCore.Http.IResult ProfilePicture(string patientIdEncrypted)
+        {
+            lock (_store)
+            {
+                var data = Json.S(_store.Find("Patients", "PatientIdEncrypted", patientIdEncrypted), "ProfilePicture");
+                return data == null ? Microsoft.AspNetCore.Http.Results.NotFound() : Microsoft.AspNetCore.Http.Results.Bytes(Convert.FromBase64String(data), "image/png");
+            }
+        }
+
         void AddPatientDetail()
         {
             On("PatientDetail/GetPatientSettings", true, r => new JsonObject { ["PatientSettings"] = r.User["PatientSettings"]?.DeepClone() ?? new JsonObject() });
@@ -167,7 +177,7 @@ namespace Server
                 var p = Patient(r);
                 if (string.IsNullOrEmpty(r.S("ImageData"))) throw new ApiError("validation_image_empty", "No picture was sent.");
                 p["ProfilePicture"] = r.S("ImageData");
-                p["ProfilePictureUrl"] = "api/PatientDetail/ProfilePicture/" + Json.S(p, "PatientIdEncrypted") + "/" + r.S("FileName");
+                p["ProfilePictureUrl"] = r.BaseUrl + "api/PatientDetail/ProfilePicture/" + Json.S(p, "PatientIdEncrypted") + "/" + r.S("FileName");
                 return new JsonObject { ["Path"] = Json.S(p, "ProfilePictureUrl") };
             });
             On("PatientDetail/ClearProfilePicture", true, r => { var p = Patient(r); p.Remove("ProfilePicture"); p["ProfilePictureUrl"] = null; return new JsonObject { ["Path"] = null }; });
@@ -193,14 +203,18 @@ namespace Server
                 var pcp = r.O("Pcp");
                 if (r.B("HasPcp") && pcp != null && string.IsNullOrWhiteSpace(Json.S(pcp, "LastName"))) throw new ApiError("validation_pcp_name_empty", "Please enter the physician's name.");
                 p["HasPrimaryCarePhysician"] = r.B("HasPcp");
-                p["PrimaryPhysician"] = r.B("HasPcp") ? pcp?.DeepClone() : null;
+                p["PrimaryPhysician"] = r.B("HasPcp") && pcp != null ? Json.Copy(pcp, "IsUploadedFromFile") : null;
                 return new JsonObject { ["HasPrimaryCarePhysician"] = r.B("HasPcp"), ["Pcp"] = p["PrimaryPhysician"]?.DeepClone() };
             });
             On("PatientDetail/SavePcpFromSearch", true, r =>
             {
                 var p = Patient(r);
                 p["HasPrimaryCarePhysician"] = true;
-                p["PrimaryPhysician"] = (r.O("Pcp") ?? throw new ApiError("validation_pcp_empty", "Please choose a physician.")).DeepClone();
+                var pcp = r.O("Pcp") ?? throw new ApiError("validation_pcp_empty", "Please choose a physician.");
+                // Only a physician from the directory search can be saved this way.
+                if (!_store.Arr("Physicians").OfType<JsonObject>().Any(d => Json.S(d, "FirstName") == Json.S(pcp, "FirstName") && Json.S(d, "LastName") == Json.S(pcp, "LastName") && Json.S(d, "ZipCode") == Json.S(pcp, "ZipCode")))
+                    throw new ApiError("pcp_notfound", "That physician is not in the directory.");
+                p["PrimaryPhysician"] = pcp.DeepClone();
                 return new JsonObject { ["HasPrimaryCarePhysician"] = true, ["Pcp"] = p["PrimaryPhysician"].DeepClone() };
             });
 
@@ -234,7 +248,13 @@ namespace Server
                 p["HasPatientMedicalConditions"] = r.B("HasPatientMedicalConditions");
                 p["Medications"] = r.B("HasPatientMedications") ? meds : new JsonArray();
                 p["Allergies"] = r.B("HasPatientAllergies") ? r.A("PatientAllergies").DeepClone() : new JsonArray();
-                p["MedicalConditions"] = r.B("HasPatientMedicalConditions") ? r.A("PatientMedicalConditions").DeepClone() : new JsonArray();
+                var conditions = (JsonArray)r.A("PatientMedicalConditions").DeepClone();
+                foreach (var c in conditions.OfType<JsonObject>())
+                {
+                    if (Json.L(c, "MedicalConditionId") is not > 0 && string.IsNullOrWhiteSpace(Json.S(c, "Description"))) throw new ApiError("validation_medical_condition_empty", "Please describe the medical condition.");
+                    if (Json.L(c, "PatientMedicalConditionId") is not > 0) c["PatientMedicalConditionId"] = _store.NextId(); // a new one, e.g. "Other" (-1)
+                }
+                p["MedicalConditions"] = r.B("HasPatientMedicalConditions") ? conditions : new JsonArray();
                 if (r.Body["SocialHistory"] is JsonArray sh) p["SocialHistory"] = sh.DeepClone();
                 return null;
             });

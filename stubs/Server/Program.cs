@@ -52,6 +52,7 @@ namespace Server
             app.MapGet("/api/PatientVisit/ChartPdf", (HttpContext ctx) => api.ChartPdf(ctx));
             app.MapGet("/api/PatientVisit/Image/{visitId}/{file}", (string visitId, string file) => api.Image(visitId, file));
             app.MapGet("/api/PatientDetail/InsuranceCard/{id}/{side}", (string id, string side) => api.InsuranceCard(id, side));
+            app.MapGet("/api/PatientDetail/ProfilePicture/{id}/{file}", (string id, string file) => api.ProfilePicture(id));
             return app;
         }
     }

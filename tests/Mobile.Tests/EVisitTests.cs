@@ -78,6 +78,7 @@ namespace Mobile.Tests
             Assert.True(EVisitSteps.Entered(visit));
             Assert.Equal("SL1", (string)visit["ServiceLineId"]);
             Assert.Equal(1, global::Server.Json.L(visit, "PharmacyId"));
+            Assert.Single((JsonArray)visit["Images"]);
         }
 
         [Fact]
@@ -109,6 +110,44 @@ namespace Mobile.Tests
             Host.Click("start_visit_button");
             Assert.Equal("ExamRoomActivity", Host.ActivityName());
             Assert.True(EVisitSteps.Entered(EVisitSteps.Visit("P100")));
+        }
+
+        [Fact]
+        public void Zero_Copay_Service_Line_With_Chosen_Provider_Needs_No_Card()
+        {
+            SignIn();
+            Host.Dialog("No");
+            Host.Click("home_visit_button_container");
+            Host.Select("eV_patient_dropdown", 1);
+            Host.Click("eV_patient_save_button");
+            Host.Click("tvLocationTextField");
+            Host.Item("lvItems", 2);
+            Assert.Contains("label TextView \"New York\"", Screen);
+            Host.Click("tvServiceLineTextField");
+            Host.Item("lvItems", 1);
+            Host.Click("eV_patient_save_button");
+            Host.Click("tvProviderTextField");
+            Host.Item("listView1", 0);
+            Assert.Contains("label TextView \"Dr. Ruth Okafor, PsyD\"", Screen);
+            Host.Click("eV_patient_save_button");
+            Host.Click("tvLastVisitTextField");
+            Host.Dialog("2026-10-01");
+            Host.Click("eV_patient_save_button");
+            Host.Click("eV_patient_save_button");
+            Host.Select("spn_evisit_medical_reason", 1);
+            Host.Click("btn_save_and_continue");
+            Host.Check("rbContinueWithoutPharmacy");
+            Host.Click("btnSaveAndContinue");
+            Assert.Contains("This visit is covered by your plan.", Screen);
+            Host.Click("btnSaveAndContinue");
+            Assert.Contains("I consent to receive behavioral health care by video.", Screen);
+            Host.Check("chk_consent_to_treatment");
+            Host.Click("start_visit_button");
+
+            Assert.Equal("ExamRoomActivity", Host.ActivityName());
+            var visit = EVisitSteps.Visit("P100");
+            Assert.True(EVisitSteps.Entered(visit));
+            Assert.Equal("D102", (string)visit["ProviderIdEncrypted"]);
         }
 
         [Fact]

@@ -515,7 +515,8 @@ namespace Android.Host
         public void Enter(string idName)
         {
             var v = Usable(idName) as TextView ?? throw new InvalidOperationException("'" + idName + "' is not a text field");
-            Input(() => { v.RequestFocus(); v.OnEditorAction(Android.Views.InputMethods.ImeAction.Done); });
+            // An unhandled action key reaches the field as the Enter key (as in a multi-line EditText).
+            Input(() => { v.RequestFocus(); if (!v.OnEditorAction(Android.Views.InputMethods.ImeAction.Done)) { v.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter)); v.DispatchKeyEvent(new KeyEvent(KeyEventActions.Up, Keycode.Enter)); } });
         }
 
         /// <summary>Taps a view.</summary>

@@ -18,7 +18,7 @@ using Mobile.Android.UIUtilities;
 
 namespace Mobile.Android
 {
-    public class EVisitPaymentFragment : EVisitBaseFragment, View.IOnClickListener
+    public class EVisitPaymentFragment : EVisitBaseFragment, IHierarchicalElement, View.IOnClickListener
     {
         private PaymentOptionFragment _poFragment;
         private PaymentOptionsFragment _poListFragment;

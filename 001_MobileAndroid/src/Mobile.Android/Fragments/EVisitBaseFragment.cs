@@ -78,7 +78,7 @@ namespace Mobile.Android
 		{
 			// look at the model and check for necessary data.
 
-			switch ((int)GetType().GetProperty("Number").GetValue(this))
+			switch (((IHierarchicalElement)this).Number)
 			{
 				case 1:						// Symptoms page
 					return _visit.CurrentPatient != null && _visit.CurrentState != null;

@@ -27,7 +27,7 @@ using Xamarin.Media;
 
 namespace Mobile.Android
 {
-    public class EVisitMedicalFragment : EVisitBaseFragment, View.IOnClickListener, View.IOnTouchListener
+    public class EVisitMedicalFragment : EVisitBaseFragment, IHierarchicalElement, View.IOnClickListener, View.IOnTouchListener
     {
         private PatientDetails _patientDetails { get { return _visit.CurrentPatientDetails; } set { _visit.CurrentPatientDetails = value; } }
 

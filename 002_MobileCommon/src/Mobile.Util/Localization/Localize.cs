@@ -58,7 +58,7 @@ namespace Mobile.Util.Common.Localization
         public const string AlertTitleRemovingInsurance = "Removing Insurance";
         public const string AlertTitleRetrievingPcp = "Retrieving Pcp";
         public const string AlertTitleRetrievingRegistrationOptions = "Retrieving Registration Options";
-        public const string AlertTitleSaveChangesPcpTitle = "Save Changes Pcp Title";
+        public const string AlertTitleSaveChangesPcpTitle = "Save changes to the primary care physician?";
         public const string AlertTitleSavePcp = "Save Pcp";
         public const string AlertTitleScheduledVisit = "Scheduled Visit";
         public const string AlertTitleSelectAllergyType = "Select Allergy Type";
@@ -121,9 +121,9 @@ namespace Mobile.Util.Common.Localization
         public const string TextActiveVisitWithDifferentRequester = "{0} already has an active visit requested by someone else.";
         public const string TextAddPatientPrompt = "Add patient prompt";
         public const string TextAdultDependent = "Adult dependent";
-        public const string TextAllergyTypeDrug = "Allergy type drug";
-        public const string TextAllergyTypeNonDrug = "Allergy type non drug";
-        public const string TextAnswerSocialHistory = "Answer social history";
+        public const string TextAllergyTypeDrug = "Drug";
+        public const string TextAllergyTypeNonDrug = "Non-drug";
+        public const string TextAnswerSocialHistory = "Please answer every social history question.";
         public const string TextBHCommunicationError = "BH communication error";
         public const string TextCameraAndStorageVideoOptional = "Camera and storage video optional";
         public const string TextCameraAndStorageVideoRequired = "Camera and storage video required";

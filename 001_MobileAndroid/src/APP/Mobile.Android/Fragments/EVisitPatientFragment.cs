@@ -21,7 +21,7 @@ using DORVINIX.Mobile.Core;
 
 namespace Mobile.Android
 {
-    public class EVisitPatientFragment : EVisitBaseFragment, View.IOnClickListener, View.IOnTouchListener, View.IOnLongClickListener
+    public class EVisitPatientFragment : EVisitBaseFragment, IHierarchicalElement, View.IOnClickListener, View.IOnTouchListener, View.IOnLongClickListener
     {
         private readonly int SELECT_STATE_REQUEST_CODE = 100;
         private readonly int SELECT_SERVICE_LINE_REQUEST_CODE = 150;

@@ -25,7 +25,6 @@ namespace Mobile.Android
         public Visit _visit;
 
         private readonly EVisitBaseFragment[] _fragments = new EVisitBaseFragment[5];
-        private readonly bool[] _added = new bool[5];
         private readonly EVisitStepStatus[] _status = new EVisitStepStatus[5];
         private StepButton[] _stepButtons;
         private EvisitHomeButtonUtil _homeButton;
@@ -91,14 +90,15 @@ namespace Mobile.Android
             {
                 transaction.Hide(_fragments[_currentStep - 1]);
             }
-            if (_added[index])
+            var step = (IHierarchicalElement)_fragments[index];
+            if (step.Added)
             {
                 transaction.Show(_fragments[index]);
             }
             else
             {
                 transaction.Add(Resource.Id.evFragmentContainer, _fragments[index]);
-                _added[index] = true;
+                step.Added = true;
             }
             transaction.Commit();
             SupportFragmentManager.ExecutePendingTransactions();

@@ -21,7 +21,7 @@ namespace Mobile.Android
     using Mobile.Util.Common.Logging;
     using DORVINIX.Mobile.Core;
 
-    public class EVisitReviewFragment : EVisitBaseFragment, View.IOnClickListener
+    public class EVisitReviewFragment : EVisitBaseFragment, IHierarchicalElement, View.IOnClickListener
     {
         private const int CONST_GRID_MARGINS = 140;
         private const int CONST_GRID_COLUMNS = 3;

@@ -19,7 +19,7 @@ using Mobile.SAL.Common.DataTransferObjects.Response;
 
 namespace Mobile.Android
 {
-	public class EVisitPharmacyFragment : EVisitBaseFragment, View.IOnClickListener
+	public class EVisitPharmacyFragment : EVisitBaseFragment, IHierarchicalElement, View.IOnClickListener
 	{
 		private List<Pharmacy> _pharmacies;
 		ListView _listView;
