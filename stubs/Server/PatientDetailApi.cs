@@ -118,6 +118,7 @@ namespace Server
                     _store.Remove("UnregisteredDependents", pending);
                     var added = NewPatient(r.User, Json.S(pending, "FirstName"), Json.S(pending, "LastName"), Json.S(pending, "DateOfBirth"), Json.S(pending, "Gender"), Json.L(pending, "RelationshipId"));
                     added["PatientIdEncrypted"] = Json.S(pending, "PatientIdEncrypted");
+                    added["Contact"]["PatientIdEncrypted"] = Json.S(pending, "PatientIdEncrypted");
                     added["ContactId"] = Json.S(pending, "ContactId");
                     var ids = r.User["PatientIds"] as JsonArray;
                     ids.RemoveAt(ids.Count - 1);

@@ -34,6 +34,7 @@ namespace Mobile.Tests
         {
             var manifest = Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml");
             var app = typeof(Mobile.Android.Resource).Assembly;
+            Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();   // a new app process has nobody signed in
             return Host = link == null ? AndroidHost.Start(manifest, app) : AndroidHost.StartWithLink(manifest, app, link);
         }
 

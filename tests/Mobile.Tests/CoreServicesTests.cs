@@ -26,25 +26,39 @@ namespace Mobile.Tests
             Assert.Contains("== SdkActivity \"Message Center\" ==", Screen);
             Assert.Contains("Started with Riley Park", Screen);
             Host.Back();
+
+            // The eVisit wizard offers the user's own core consult as a service line: picking it requests one.
+            Host.Click("home_visit_button_container");
+            Host.Select("eV_patient_dropdown", 1);
+            Host.Click("eV_patient_save_button");
+            Host.Click("tvServiceLineTextField");
+            Host.Item("lvItems", 2);
             Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
+            Assert.Equal(2, sdk.RequestedMessageCount());
         }
 
         [Fact]
-        public void No_Core_Services_No_Cards_And_An_SDK_Error_Is_Logged()
+        public void SDK_Error_Is_Logged_And_Next_User_Without_Core_Services_Sees_No_Cards()
         {
-            SignIn("casey", "Casey1234");
-            Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
-            Assert.DoesNotContain("Behavioral Health Visit", Screen);
-
             SignIn();
             Host.Dialog("No");
             // The platform cancels the video consult after Home showed it.
-            global::MobileSDK.MobileSDK.GetInstance(Host.Application).Consults.First(c => c.Status == "Locked" && c.CommunicationMethod == "Video").Status = "Canceled";
+            var sdk = global::MobileSDK.MobileSDK.GetInstance(Host.Application);
+            sdk.Consults.First(c => c.Status == "Locked" && c.CommunicationMethod == "Video").Status = "Canceled";
             Host.Click("takeActionButton");
             Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
             var log = global::Server.App.Current.Arr("EventLog").OfType<JsonObject>().Last();
             Assert.Equal("Start Video Consult sdk call failed", (string)log["Message"]);
             Assert.Equal("error", (string)log["Severity"]);
+
+            Host.Menu("nav_logout");
+            Host.Dialog("Yes");
+            Assert.False(sdk.IsLoggedIn);
+            Host.Type("loginUserNameText", "casey");
+            Host.Type("loginPasswordText", "Casey1234");
+            Host.Click("loginSubmitButton");
+            Assert.Equal("HomeActivity", Host.CurrentActivity.GetType().Name);
+            Assert.DoesNotContain("Behavioral Health Visit", Screen);
         }
     }
 }

@@ -9,9 +9,6 @@ namespace Mobile.Tests
 {
     public class DeepLinkTests : AppTest
     {
-        // A new start of the app: nobody is signed in (the business layer's session is static).
-        public DeepLinkTests() => Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();
-
         string Activity => Host.CurrentActivity?.GetType().Name;
 
         static Dictionary<string, object> Link(string feature, params string[] keyValues)
@@ -72,7 +69,6 @@ namespace Mobile.Tests
             WaitFor("HomeActivity");
             Assert.Contains("Welcome, Dana", Screen);
 
-            Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();
             Launch(Link("epicdirectlaunch", "code=EPIC-CODE-1"));
             WaitFor("HomeActivity");
             Assert.True(Mobile.BLL.Common.BusinessObjects.User.Instance.UsingIDPAuthorization);

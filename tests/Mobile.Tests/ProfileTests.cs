@@ -72,7 +72,10 @@ namespace Mobile.Tests
             Host.Select("spn_state", 5);
             Host.Type("txt_zip", "94607");
             Host.Click("btn_save");
-            Assert.False((bool)Patient("P103")["MustUpdateProfile"], Screen);
+            Assert.Contains("txt_language_error TextView \"Please select a preferred language.\"", Screen);
+            Host.Select("spn_language", 1);
+            Host.Click("btn_save");
+            Assert.False((bool)Patient("P103")["MustUpdateProfile"]);
 
             Host.Click("demographics_value#0");
             Host.Item("rvDialogItems", 1);

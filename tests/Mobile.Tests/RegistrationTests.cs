@@ -7,9 +7,6 @@ namespace Mobile.Tests
 {
     public class RegistrationTests : AppTest
     {
-        // A new start of the app: nobody is signed in (the business layer's session is static).
-        public RegistrationTests() => Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();
-
         string Activity => Host.CurrentActivity.GetType().Name;
 
         // The link's work runs on a pool thread that the host's idle check can miss: wait for its screen.

@@ -31,6 +31,7 @@ namespace Mobile.Android
         private List<Patient> _dependents;
         private PlanInfo _planInfo;
         private bool _forceAddPatient;
+        private bool _offerListedDependents;
 
         private IMenuItem menuItemAdd;
 
@@ -90,7 +91,7 @@ namespace Mobile.Android
                     }
                 }
             }
-            else if (User.Instance._unregisteredPatients?.Count > 0) StartActivity(typeof(ManageDependentsActivity)); // end of the setup wizard: activate the listed dependents
+            else _offerListedDependents = true; // end of the setup wizard: offer the listed dependents once the list is loaded
         }
 
         protected override void OnResume ()
@@ -100,6 +101,8 @@ namespace Mobile.Android
                 base.OnResume ();
                 RunOnUiThread(async () => {
                     await GetDependentInfo();
+                    if (_offerListedDependents && User.Instance._unregisteredPatients?.Count > 0) StartActivity(typeof(ManageDependentsActivity));
+                    _offerListedDependents = false;
 
                     //Force user to AddPatient page if this is a new client.
                     //Only for first load, no force for when this activity was on resume from back button.

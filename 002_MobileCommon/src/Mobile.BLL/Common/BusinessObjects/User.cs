@@ -151,6 +151,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             OrganizationName = null;
             OrganizationLogoPath = null;
             PasswordChangeRequired = false;
+            if (HasCoreServices) CoreSDKManager.Instance.Logout(global::Android.App.Application.Context);
             HasCoreServices = false;
             UsingIDPAuthorization = false;
             ScheduledVisitIdEncrypted = null;
