@@ -50,6 +50,10 @@ namespace Mobile.Tests
 
         protected string Screen => Host.Screen();
 
-        public void Dispose() => _server.Dispose();
+        public void Dispose()
+        {
+            Host?.Kill();
+            _server.Dispose();
+        }
     }
 }

@@ -93,7 +93,7 @@ namespace Android.Host
             _typeCache.Clear();
             Current = host;
             loop.WaitingForUser = () => host.Dialogs.Any(d => !(d is ProgressDialog));
-            loop.ShowingProgress = () => host.Dialogs.Any(d => d is ProgressDialog);
+            loop.ShowingProgress = () => host.Dialogs.LastOrDefault() is ProgressDialog; // a question shown over a progress waits for the user
             resourcesDir ??= Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(manifestPath))), "Resources");
             ResourceTable.Load(appAssembly, resourcesDir);
             loop.Invoke(() =>
@@ -141,6 +141,9 @@ namespace Android.Host
             intent.Component = new ComponentName(Manifest.Package, type.FullName);
             return intent.SetClass(Application, type);
         }
+
+        /// <summary>Ends the app's process: destroys its activities and drops what the main looper still holds.</summary>
+        public void Kill() => MainLoop.Instance.Invoke(() => { Stop(); MainLoop.Instance.Clear(); });
 
         void Stop()
         {

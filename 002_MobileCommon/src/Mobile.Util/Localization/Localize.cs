@@ -95,13 +95,13 @@ namespace Mobile.Util.Common.Localization
         public const string ButtonUpdateMedication = "Update Medication";
         public const string ButtonYes = "Yes";
         public const string ErrorBranchLinkMismatch = "Branch link mismatch";
-        public const string ErrorMessageInsuranceOptionaPhotosPartiallyAdded = "Insurance optiona photos partially added";
-        public const string ErrorMessageInsuranceRequiredPhotosEmpty = "Insurance required photos empty";
+        public const string ErrorMessageInsuranceOptionaPhotosPartiallyAdded = "Add photos of both sides of the card, or none.";
+        public const string ErrorMessageInsuranceRequiredPhotosEmpty = "This insurance needs photos of the front and back of the card.";
         public const string ErrorTitleAccountEmpty = "Account Empty";
         public const string ErrorTitleGenderEmpty = "Gender Empty";
         public const string ErrorTitleInsuranceBackPhotoIsMissing = "Insurance Back Photo Is Missing";
         public const string ErrorTitleInsuranceFrontPhotoIsMissing = "Insurance Front Photo Is Missing";
-        public const string ErrorTitleRelationshipEmpty = "Relationship Empty";
+        public const string ErrorTitleRelationshipEmpty = "Please select the relationship to the subscriber.";
         public const string ErrorTitleRteBenefits = "Rte Benefits";
         public const string ErrorUnknown = "An unknown error occurred.";
         public const string ErrorVisitWizardPcpNotAnswered = "Please answer yes or no.";
