@@ -41,10 +41,11 @@ while ((line = Console.ReadLine()) != null)
             case "back": host.Back(); break;
             case "join": host.Run(() => DORVINIX.Mobile.Core.VideoManager.Instance.JoinRemoteUser(Arg(1))); break; // a remote party (video id) joins the call
             case "leave": host.Run(() => DORVINIX.Mobile.Core.VideoManager.Instance.LeaveRemoteUser(Arg(1))); break;
+            case "card": var exp = Arg(2).Split('/'); Card.IO.CardIOActivity.HostCard = new Card.IO.CreditCard(Arg(1), int.Parse(exp[0]), int.Parse(exp[1]), "123", "94105"); break; // the card the scanner will see
             case "link": host.OpenLink(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(kv => kv.Split('=', 2)).ToDictionary(kv => kv[0], kv => (object)(kv.Length > 1 ? kv[1] : ""))); break;
             case "show": break;
             case "quit": return;
-            default: Console.WriteLine("commands: type <id> <text>, enter <id>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, longpress <id> [pos], menu <id>, dialog <button or item>, back, link <key=value ...>, join <video id>, leave <video id>, show, quit"); continue;
+            default: Console.WriteLine("commands: type <id> <text>, enter <id>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, longpress <id> [pos], menu <id>, dialog <button or item>, back, link <key=value ...>, card <number> <mm/yyyy>, join <video id>, leave <video id>, show, quit"); continue;
         }
     }
     catch (Exception e) { Console.WriteLine("! " + e.Message); }
