@@ -33,7 +33,6 @@ namespace DORVINIX.Mobile.Core
         public string ParticipantName { get; private set; }
         public int ParticipantCount { get; private set; }
         public ParticipantConnectionStatus VideoConnectionStatus { get; private set; }
-        public VideoNetworkErrorType NetworkStatus => _videoNetworkErrorStatus;
         public bool SIPAudioConnected { get; set; }
 
         // The app's visit participant shown here (the core reads its VideoId and ParticipantName).

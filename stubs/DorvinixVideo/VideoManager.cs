@@ -29,8 +29,6 @@ namespace DORVINIX.Mobile.Core
         public bool SpeakerphoneEnabled { get; private set; }
         public bool UsingFrontCamera { get; private set; } = true;
         public string SessionId { get; private set; }
-        public string LocalUserId => _localUserId;
-        public IReadOnlyCollection<string> RemoteUserIds => _remoteParties.Keys;
 
         public event EventHandler<VideoLoggingInfoEventArgs> OnLoggingEvent;
         public event EventHandler OnPlatformReady;

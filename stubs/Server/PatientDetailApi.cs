@@ -335,6 +335,7 @@ namespace Server
                 if (!myself && dob > DateTime.Today.AddYears(-18) && !r.B("CareAuthorizationAccepted")) throw new ApiError("registration_careauthorization", "Please accept the care authorization for a minor.");
                 var gender = _store.Find("Genders", "Id", Json.S(d, "GenderId"));
                 var p = NewPatient(r.User, Json.S(d, "FirstName"), Json.S(d, "LastName"), Json.S(d, "DateOfBirth"), Json.S(gender, "Code") ?? Json.S(d, "Gender"), myself ? 1 : r.L("RelationshipId"));
+                p["Contact"]["EmailAddress"] = Json.S(d, "EmailAddress");
                 if (myself) r.User["PatientIdEncrypted"] = Json.S(p, "PatientIdEncrypted");
                 return new JsonObject { ["PatientIdEncryped"] = Json.S(p, "PatientIdEncrypted"), ["Patients"] = Dependents(r.User) };
             });

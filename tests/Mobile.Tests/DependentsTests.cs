@@ -47,6 +47,13 @@ namespace Mobile.Tests
             Host.Dialog("Remove");
             Assert.DoesNotContain("\"Alex Demo\"", Screen);
             Assert.DoesNotContain("P102", PatientIds(0));
+
+            Host.Click("infra_dependent_invite"); // invite the adult dependent to an account of their own
+            Host.Type("EditText", "pat@example");
+            Assert.Contains("[Send](disabled)", Screen);
+            Host.Type("EditText", "pat@example.com");
+            Host.Dialog("Send");
+            Assert.Contains(global::Server.App.Current.Arr("Invites").OfType<JsonObject>(), i => (string)i["Email"] == "pat@example.com");
         }
 
         [Fact]
@@ -60,6 +67,13 @@ namespace Mobile.Tests
             Assert.Equal("AddPatientActivity", Host.CurrentActivity.GetType().Name);
             Host.Click("btnRegisteringMyself");
             Assert.Contains("txtFirstName TextInputEditText \"Casey\"", Screen);
+            Host.Select("spinnerGender", 1);
+            Host.Click("txtDob");
+            Host.Dialog("1990-03-04");
+            Host.Click("btnNext");
+            Assert.Equal("PatientDetailsActivity", Host.CurrentActivity.GetType().Name); // registered: the setup wizard starts
+            Assert.Contains("txt_email EditText \"casey@example.com\"", Screen);
+            Assert.NotNull((string)casey["PatientIdEncrypted"]);
         }
     }
 }

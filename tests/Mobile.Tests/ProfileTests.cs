@@ -47,7 +47,7 @@ namespace Mobile.Tests
             Host.Click("btn_change_profile_picture");
             Host.Dialog("Choose from Gallery");
             Assert.NotNull((string)Patient("P100")["ProfilePicture"]);
-            Assert.NotNull(((global::Android.Widget.ImageView)Host.FindView("img_profile_picture")).Drawable);
+            Assert.Contains("img_profile_picture ImageViewAsync image=Bitmap", Screen);
             Host.Click("btn_change_profile_picture");
             Host.Dialog("Remove Photo");
             Assert.Null((string)Patient("P100")["ProfilePictureUrl"]);
@@ -111,6 +111,7 @@ namespace Mobile.Tests
             Assert.Contains("\"Jo Demo\"", Screen);
             Assert.Contains("\"Max Demo\"", Screen);
             Assert.Contains("\"Lee Demo\"", Screen);
+            Assert.Equal("F", (string)global::Server.App.Current.Find("Patients", "FirstName", "Lee")["Gender"]);
         }
     }
 }

@@ -34,7 +34,6 @@ namespace AndroidX.RecyclerView.Widget
             RequestLayoutPass();
         }
         public void AddItemDecoration(ItemDecoration d) => _decorations.Add(d);
-        public void SmoothScrollToPosition(int position) { }
         public ViewHolder FindViewHolderForAdapterPosition(int position) => position >= 0 && position < _holders.Count ? _holders[position] : null;
 
         internal override void OnLayoutPass() => Rebind();
@@ -81,13 +80,10 @@ namespace AndroidX.RecyclerView.Widget
             public virtual void OnBindViewHolder(ViewHolder holder, int position, IList<Java.Lang.Object> payloads) => OnBindViewHolder(holder, position);
             public virtual int GetItemViewType(int position) => 0;
             public virtual long GetItemId(int position) => NoPosition;
-            public bool HasStableIds { get; set; }
             public virtual void OnViewRecycled(ViewHolder holder) { }
             public virtual void OnAttachedToRecyclerView(RecyclerView recyclerView) { }
             void Changed() { foreach (var r in Owners.ToArray()) r.RequestLayoutPass(); }
             public void NotifyDataSetChanged() => Changed();
-            public void NotifyItemChanged(int position) => Changed();
-            public void NotifyItemChanged(int position, Java.Lang.Object payload) => Changed();
         }
 
         public abstract class ViewHolder : Java.Lang.Object
@@ -103,8 +99,6 @@ namespace AndroidX.RecyclerView.Widget
 
         public abstract class LayoutManager : Java.Lang.Object
         {
-            public virtual bool CanScrollVertically() => true;
-            public virtual bool CanScrollHorizontally() => false;
         }
 
         public abstract class ItemDecoration : Java.Lang.Object { }
@@ -117,8 +111,6 @@ namespace AndroidX.RecyclerView.Widget
         public LinearLayoutManager(Context context, int orientation, bool reverseLayout) { Orientation = orientation; ReverseLayout = reverseLayout; }
         public int Orientation { get; set; }
         public bool ReverseLayout { get; set; }
-        public override bool CanScrollVertically() => Orientation == Vertical;
-        public override bool CanScrollHorizontally() => Orientation == Horizontal;
     }
 
     public static class OrientationHelper

@@ -202,12 +202,8 @@ namespace AndroidX.DrawerLayout.Widget
         public bool IsOpen { get; private set; }
         public void AddDrawerListener(IDrawerListener l) => _listeners.Add(l);
         public void SetDrawerShadow(int resId, int gravity) { }
-        public bool IsDrawerOpen(int gravity) => IsOpen;
-        public bool IsDrawerOpen(View drawer) => IsOpen;
         public void OpenDrawer(int gravity) => SetOpen(true);
         public void OpenDrawer(View drawer) => SetOpen(true);
-        public void CloseDrawer(int gravity) => SetOpen(false);
-        public void CloseDrawer(View drawer) => SetOpen(false);
         public void CloseDrawers() => SetOpen(false);
         View Drawer => ChildCount > 1 ? GetChildAt(ChildCount - 1) : null;
         void SetOpen(bool open)

@@ -15,7 +15,6 @@ namespace Android.Widget
         public Android.Views.View View { get; set; }
         public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(context) { Text = text, Duration = duration };
         public static Toast MakeText(Context context, int resId, ToastLength duration) => MakeText(context, context.GetString(resId), duration);
-        public void SetGravity(Android.Views.GravityFlags gravity, int xOffset, int yOffset) { }
         public void Show() { if (AndroidHost.Current != null) AndroidHost.Current.LastToast = Text; }
         public void Cancel() { }
     }

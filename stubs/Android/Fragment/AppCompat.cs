@@ -37,25 +37,17 @@ namespace AndroidX.AppCompat.App
             get => _toolbar != null ? _toolbar.Title : _title ?? _activity.Title;
             set { if (_toolbar != null) _toolbar.Title = value; else _title = value; }
         }
-        public string Subtitle { get; set; }
         public bool IsShowing { get; private set; } = true;
         public bool HomeAsUp { get; private set; }
-        public Android.Views.View CustomView { get; private set; }
         public bool HasToolbar => _toolbar != null;
         internal AndroidX.AppCompat.Widget.Toolbar Toolbar => _toolbar;
         public void SetTitle(int resId) => Title = _activity.GetString(resId);
         public void SetTitle(string title) => Title = title;
-        public void SetSubtitle(string subtitle) => Subtitle = subtitle;
-        public void SetSubtitle(int resId) => Subtitle = _activity.GetString(resId);
         public void SetDisplayHomeAsUpEnabled(bool display) => HomeAsUp = display;
         public void SetDisplayShowHomeEnabled(bool display) { }
         public void SetHomeButtonEnabled(bool enabled) { }
-        public void SetHomeAsUpIndicator(int resId) { }
-        public void SetHomeAsUpIndicator(Android.Graphics.Drawables.Drawable d) { }
         public void SetIcon(int resId) { }
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable d) { }
-        public void SetCustomView(Android.Views.View view) => CustomView = view;
-        public void SetCustomView(int resId) => CustomView = LayoutInflater.From(_activity).Inflate(resId, null);
         public void Show() => IsShowing = true;
         public void Hide() => IsShowing = false;
     }

@@ -193,7 +193,6 @@ namespace Android.Graphics.Drawables
         public int Alpha { get; set; } = 255;
         public Color? ColorFilter { get; private set; }
         public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = color;
-        public void ClearColorFilter() => ColorFilter = null;
         public override string ToString() => ResourceName ?? GetType().Name;
     }
 

@@ -43,7 +43,14 @@ namespace Android.Host
                 _items.Insert(i, item);
                 Monitor.PulseAll(_lock);
             }
+            if (TraceFile != null && _settled && !IsMainThread) Trace("LATE post after idle (" + Thread.CurrentThread.Name + ")\n" + Environment.StackTrace);
         }
+
+        // TRACE (temporary diagnostics)
+        static readonly string TraceFile = Environment.GetEnvironmentVariable("ANDROID_HOST_TRACE");
+        volatile bool _settled;
+        public static void Trace(string msg) { if (TraceFile != null) lock (TraceFile) System.IO.File.AppendAllText(TraceFile, DateTime.Now.ToString("HH:mm:ss.fff") + " [" + (Android.Host.AndroidHost.Current?.CurrentActivity?.GetType().Name) + "] " + msg + "\n"); }
+        string Why(long deadline) => "running=" + _running + " http=" + HttpTracker.InFlight + " busyThreads=" + _busyThreads + " progress=" + (ShowingProgress?.Invoke() ?? false) + " asyncVoid=" + _asyncVoid + " waitUser=" + (WaitingForUser?.Invoke() ?? false) + " queue=" + (_items.Count > 0 ? (_items[0].Due - Now) + "ms" : "none");
 
         public void Remove(object token) { lock (_lock) _items.RemoveAll(i => token == null || Equals(i.Token, token)); }
         public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); _asyncVoid = 0; } }
@@ -94,6 +101,7 @@ namespace Android.Host
         public T Invoke<T>(Func<T> func)
         {
             if (IsMainThread) return func();
+            _settled = false;
             T result = default;
             Exception error = null;
             var done = new ManualResetEventSlim();
@@ -119,8 +127,9 @@ namespace Android.Host
         public bool RunUntilIdle(TimeSpan limit)
         {
             if (IsMainThread) throw new InvalidOperationException("RunUntilIdle can't be called on the main thread.");
-            long deadline = Now + (long)limit.TotalMilliseconds;
+            long deadline = Now + (long)limit.TotalMilliseconds, start = Now;
             bool idle = false;
+            _settled = false;
             while (Now < deadline)
             {
                 bool busy;
@@ -135,6 +144,8 @@ namespace Android.Host
                 Thread.Sleep(60);
                 lock (_lock) if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
             }
+            if (TraceFile != null && (!idle || Now - start > 2000)) lock (_lock) Trace((idle ? "slow idle " : "TIMEOUT ") + (Now - start) + "ms " + Why(deadline));
+            _settled = idle;
             ThrowErrors();
             return idle;
         }

@@ -19,8 +19,6 @@ namespace Android.Net
         public string Host => _uri != null && !string.IsNullOrEmpty(_uri.Host) ? _uri.Host : null;
         public string Path => _uri != null ? System.Uri.UnescapeDataString(_uri.AbsolutePath) : _text;
         public string Query => _uri != null && _uri.Query.Length > 1 ? _uri.Query.Substring(1) : null;
-        public IList<string> PathSegments => Path?.Split('/').Where(s => s.Length > 0).ToList() ?? new List<string>();
-        public ICollection<string> QueryParameterNames => Pairs().Select(p => p.Key).Distinct().ToList();
         IEnumerable<KeyValuePair<string, string>> Pairs()
         {
             if (Query == null) yield break;

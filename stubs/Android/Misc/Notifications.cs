@@ -78,7 +78,6 @@ namespace AndroidX.Core.Content
     {
         public static int GetColor(Context context, int id) => Android.Content.Res.Resources.Instance.GetColor(id).ToArgb();
         public static Android.Graphics.Drawables.Drawable GetDrawable(Context context, int id) => Android.Content.Res.Resources.Instance.GetDrawable(id);
-        public static Android.Content.Res.ColorStateList GetColorStateList(Context context, int id) => Android.Content.Res.ColorStateList.ValueOf(Android.Content.Res.Resources.Instance.GetColor(id));
         public static Android.Content.PM.Permission CheckSelfPermission(Context context, string permission) => Android.Content.PM.Permission.Granted;
         public static void StartActivity(Context context, Intent intent, Android.OS.Bundle options) => context.StartActivity(intent);
     }

@@ -79,11 +79,9 @@ namespace Android.Content.Res
         public string GetString(int id, params object[] formatArgs) => JavaFormat(GetString(id), formatArgs);
         public string GetText(int id) => GetString(id);
         public string[] GetStringArray(int id) => Value(id, "array").Elements("item").Select(i => Text(i.Value, "string")).ToArray();
-        public int[] GetIntArray(int id) => Value(id, "array").Elements("item").Select(i => int.Parse(Text(i.Value, "integer"), CultureInfo.InvariantCulture)).ToArray();
         public bool GetBoolean(int id) => Text(Value(id, "bool").Value, "bool") == "true";
         public Color GetColor(int id) => ParseColor(Value(id, "color").Value);
         public Color GetColor(int id, Theme theme) => GetColor(id);
-        public ColorStateList GetColorStateList(int id) => new ColorStateList(GetColor(id));
         public float GetDimension(int id) => ParseDimension(Text(Value(id, "dimen").Value, "dimen"));
         public Drawable GetDrawable(int id) => new Drawable { ResourceName = ResourceTable.NameOf(id) ?? throw new NotFoundException($"Resource ID #0x{id:x}") };
         public Drawable GetDrawable(int id, Theme theme) => GetDrawable(id);
@@ -143,7 +141,6 @@ namespace Android.Content.Res
     public class Configuration : Java.Lang.Object
     {
         public Android.Content.Res.Orientation Orientation { get; set; } = Orientation.Portrait;
-        public float FontScale { get; set; } = 1f;
     }
     public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
 

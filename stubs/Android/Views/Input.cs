@@ -73,7 +73,6 @@ namespace Android.Views
 
     [Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024, Secure = 8192, DrawsSystemBarBackgrounds = int.MinValue, TranslucentStatus = 67108864, DimBehind = 2, NotTouchModal = 32 }
     [Flags] public enum SoftInput { StateUnspecified = 0, StateHidden = 2, StateAlwaysHidden = 3, StateVisible = 4, StateAlwaysVisible = 5, AdjustResize = 16, AdjustPan = 32, AdjustNothing = 48 }
-    public enum WindowFeatures { NoTitle = 1, ActionBar = 8 }
 
     // The window an activity or dialog draws in; the host keeps the content root in DecorView.
     public class Window : Java.Lang.Object
@@ -89,7 +88,6 @@ namespace Android.Views
         public void SetFlags(WindowManagerFlags f, WindowManagerFlags mask) => Flags = (Flags & ~mask) | (f & mask);
         public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
         public void SetBackgroundDrawable(Drawable d) { }
-        public void SetGravity(GravityFlags g) => Attributes.Gravity = g;
         public T FindViewById<T>(int id) where T : View => DecorView?.FindViewById<T>(id);
     }
 

@@ -29,8 +29,6 @@ namespace Android.Widget
         public abstract long GetItemId(int position);
         public abstract View GetView(int position, View convertView, ViewGroup parent);
         public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
-        public virtual bool HasStableIds => false;
-        public virtual bool IsEmpty => Count == 0;
         public virtual int GetItemViewType(int position) => 0;
         public virtual bool IsEnabled(int position) => true;
         public virtual void NotifyDataSetChanged() => Changed?.Invoke();
@@ -75,7 +73,6 @@ namespace Android.Widget
         public override int Count => _items.Count;
         public override Java.Lang.Object GetItem(int position) => Java.Lang.Object.FromValue(_items[position]);
         public override long GetItemId(int position) => position;
-        public int GetPosition(Java.Lang.Object item) => _items.FindIndex(i => Equals(Java.Lang.Object.FromValue(i)?.ToString(), item?.ToString()));
         public void Add(Java.Lang.Object item) { _items.Add(Java.Lang.Object.ToValue(item)); NotifyDataSetChanged(); }
         public void Clear() { _items.Clear(); NotifyDataSetChanged(); }
         public void Remove(Java.Lang.Object item) { _items.Remove(Java.Lang.Object.ToValue(item)); NotifyDataSetChanged(); }
@@ -100,7 +97,6 @@ namespace Android.Widget
         public ArrayAdapter(Context context, int resource, T[] objects) : base(context, resource, 0, objects.ToList()) { }
         public ArrayAdapter(Context context, int resource, int textViewResourceId, IList<T> objects) : base(context, resource, textViewResourceId, objects.ToList()) { }
         public new T GetItem(int position) => (T)Items[position];
-        public int GetPosition(T item) => Items.IndexOf(item);
         public void Add(T item) { Items.Add(item); NotifyDataSetChanged(); }
         public void Insert(T item, int index) { Items.Insert(index, item); NotifyDataSetChanged(); }
         public void Remove(T item) { Items.Remove(item); NotifyDataSetChanged(); }
@@ -231,7 +227,6 @@ namespace Android.Widget
         int _selection = InvalidPosition;
         public override int SelectedItemPosition => _selection;
         public override void SetSelection(int position) => _selection = position;
-        public void SmoothScrollToPosition(int position) { }
         public bool IsItemChecked(int position) => _checked.Contains(position);
         public void SetItemChecked(int position, bool value)
         {

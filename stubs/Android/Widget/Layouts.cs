@@ -19,7 +19,6 @@ namespace Android.Widget
         protected LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
         public Orientation Orientation { get; set; }
         public GravityFlags Gravity { get; set; }
-        public void SetGravity(GravityFlags g) => Gravity = g;
 
         public new class LayoutParams : MarginLayoutParams
         {
@@ -37,14 +36,11 @@ namespace Android.Widget
         public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public RelativeLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
         protected RelativeLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public void SetGravity(GravityFlags g) { }
 
         public new class LayoutParams : MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height) { }
             public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-            public void AddRule(LayoutRules verb) { }
-            public void AddRule(LayoutRules verb, int subject) { }
         }
     }
     public enum LayoutRules { LeftOf = 0, RightOf = 1, Above = 2, Below = 3, AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12, CenterInParent = 13, CenterHorizontal = 14, CenterVertical = 15 }
@@ -90,7 +86,6 @@ namespace Android.Widget
         public void SetImageURI(Android.Net.Uri uri) => Drawable = uri == null ? null : new BitmapDrawable(BitmapFactory.DecodeFile(uri.Path) ?? new Bitmap(null, 0, 0) { Source = uri.ToString() });
         public void SetColorFilter(Color color) => ColorFilter = color;
         public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = color;
-        public void ClearColorFilter() => ColorFilter = null;
         internal override string DumpState() => Drawable != null ? "image=" + Drawable : null;
     }
 

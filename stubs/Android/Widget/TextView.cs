@@ -80,10 +80,6 @@ namespace Android.Widget
         public void SetSingleLine(bool single) => MaxLines = single ? 1 : int.MaxValue;
         public void SetSingleLine() => SetSingleLine(true);
         public bool Editable => this is EditText;
-        public void SetCompoundDrawablesWithIntrinsicBounds(int left, int top, int right, int bottom) { }
-        public void SetCompoundDrawablesWithIntrinsicBounds(Drawable left, Drawable top, Drawable right, Drawable bottom) { }
-        public void SetTextAppearance(int resId) { }
-        public void SetTextAppearance(Context context, int resId) { }
 
         // The IME action key (Done/Next/Go ...) as the keyboard sends it.
         public bool OnEditorAction(ImeAction action)
@@ -135,14 +131,12 @@ namespace Android.Widget
     public class CompoundButton : Button
     {
         bool _checked, _broadcasting;
-        IOnCheckedChangeListener _listener;
 
         public CompoundButton(Context context) : base(context) { }
         public CompoundButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected CompoundButton(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
-        public void SetOnCheckedChangeListener(IOnCheckedChangeListener l) => _listener = l;
 
         public virtual bool Checked
         {
@@ -155,7 +149,6 @@ namespace Android.Widget
                 _broadcasting = true;
                 try
                 {
-                    _listener?.OnCheckedChanged(this, value);
                     CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
                     if (Parent is RadioGroup g) g.ChildChecked(this, value);
                 }
@@ -165,11 +158,8 @@ namespace Android.Widget
         public bool IsChecked => Checked;
         public virtual void Toggle() => Checked = !Checked;
         public override bool PerformClick() { Toggle(); return base.PerformClick() || true; }
-        public void SetButtonDrawable(int resId) { }
-        public void SetButtonDrawable(Drawable d) { }
         internal override string DumpState() => Checked ? "checked" + (base.DumpState() is string b ? " " + b : "") : base.DumpState();
 
-        public interface IOnCheckedChangeListener { void OnCheckedChanged(CompoundButton buttonView, bool isChecked); }
         public class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
@@ -209,14 +199,12 @@ namespace Android.Widget
     {
         int _checkedId = -1;
         bool _protect;
-        IOnCheckedChangeListener _listener;
 
         public RadioGroup(Context context) : base(context) { }
         public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected RadioGroup(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
-        public void SetOnCheckedChangeListener(IOnCheckedChangeListener l) => _listener = l;
         public int CheckedRadioButtonId => _checkedId;
 
         public void Check(int id)
@@ -237,7 +225,6 @@ namespace Android.Widget
             bool changed = id != _checkedId;
             _checkedId = id;
             if (!changed) return;
-            _listener?.OnCheckedChanged(this, id);
             CheckedChange?.Invoke(this, new CheckedChangeEventArgs(id));
         }
         internal void ChildChecked(CompoundButton child, bool isChecked)
@@ -251,7 +238,6 @@ namespace Android.Widget
             if (child is RadioButton rb && rb.Checked) { if (_checkedId != -1) SetChecked(_checkedId, false); _checkedId = rb.Id; }
         }
 
-        public interface IOnCheckedChangeListener { void OnCheckedChanged(RadioGroup group, int checkedId); }
         public class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(int checkedId) { CheckedId = checkedId; }

@@ -15,8 +15,6 @@ namespace Android.Widget
         MediaPlayer _player;
         public VideoView(Context context) : base(context) { }
         public VideoView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public VideoView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
-        protected VideoView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Android.Net.Uri VideoUri { get; private set; }
         public MediaController MediaController { get; private set; }

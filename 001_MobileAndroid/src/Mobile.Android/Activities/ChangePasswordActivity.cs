@@ -88,11 +88,5 @@ namespace Mobile.Android
                 Logger.Instance.Error(ex, "Change password failed");
             }
         }
-
-        protected override void GoBackRequested()
-        {
-            SetResult(Result.Canceled);
-            Finish();
-        }
     }
 }

@@ -82,11 +82,5 @@ namespace Mobile.Android
                 Logger.Instance.Error(ex, "Pharmacy selection failed");
             }
         }
-
-        protected override void GoBackRequested()
-        {
-            SetResult(Result.Canceled);
-            Finish();
-        }
     }
 }

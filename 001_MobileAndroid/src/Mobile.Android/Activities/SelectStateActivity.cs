@@ -65,11 +65,5 @@ namespace Mobile.Android
             SetResult(Result.Ok, data);
             Finish();
         }
-
-        protected override void GoBackRequested()
-        {
-            SetResult(Result.Canceled);
-            Finish();
-        }
     }
 }

@@ -1,7 +1,6 @@
 using Android.Views;
 using Android.Widget;
 using AndroidX.AppCompat.App;
-using Mobile.Android.UIUtilities;
 using Mobile.BLL.Common.BusinessObjects;
 using Mobile.Util.Common.Validation;
 
@@ -50,20 +49,9 @@ namespace Mobile.Android
         }
 
         // Shows the first validation error on the field itself; true when the field is valid.
-        public bool DisplayValidationErrorForEditText(TextView editText, ValidationContainer vc)
+        public bool DisplayValidationErrorForEditText(EditText editText, ValidationContainer vc)
         {
-            if (vc != null && vc.HasErrors())
-            {
-                var messages = vc.GetErrorMessages();
-                if (messages != null && messages.Count > 0)
-                {
-                    editText.Error = new CodeMessageManager().GetDisplayText(messages[0].Message);
-                    editText.RequestFocus();
-                    return false;
-                }
-            }
-            editText.Error = null;
-            return true;
+            return UIHelper.DisplayValidationErrorForEditText(this, editText, vc);
         }
     }
 }

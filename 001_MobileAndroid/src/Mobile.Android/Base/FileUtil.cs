@@ -1,14 +1,11 @@
 using System;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using Android.App;
 using Android.Content;
 using Android.Provider;
 using Android.Widget;
 using AndroidX.Core.Content;
 using Mobile.BLL.Common.BusinessObjects;
-using Mobile.SAL.Common;
 using Mobile.Util.Common.Logging;
 
 namespace Mobile.Android
@@ -71,15 +68,7 @@ namespace Mobile.Android
         public static void DownloadFile(string url, Java.IO.File file)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, url);
-            if (!string.IsNullOrEmpty(ServiceConfiguration.BearerAuthToken))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ServiceConfiguration.BearerAuthToken);
-            }
-            else if (!string.IsNullOrEmpty(User.Instance.UserName))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(User.Instance.UserName + ":" + User.Instance.Password)));
-            }
+            Mobile.SAL.Common.ServiceAccess.ServiceBase.Authorize(request, User.Instance.UserName, User.Instance.Password);
             using (var response = _http.Send(request))
             {
                 response.EnsureSuccessStatusCode();

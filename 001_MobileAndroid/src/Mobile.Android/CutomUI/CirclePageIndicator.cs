@@ -23,8 +23,6 @@ namespace Mobile.Android.CutomUI
 
         protected CirclePageIndicator(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public CirclePageIndicator(Context context) : base(context) { }
-
         public CirclePageIndicator(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
         private int PageCount => _viewPager?.Adapter?.Count ?? 0;

@@ -1,6 +1,4 @@
-using System;
 using Android.Content;
-using Android.Runtime;
 using Android.Util;
 using Android.Widget;
 
@@ -17,13 +15,7 @@ namespace Mobile.Android.CutomUI
 
         private IPlayPauseListener _listener;
 
-        protected CustomVideoView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-
-        public CustomVideoView(Context context) : base(context) { }
-
         public CustomVideoView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        public CustomVideoView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
 
         public void SetPlayPauseListener(IPlayPauseListener listener)
         {

@@ -26,8 +26,6 @@ namespace Mobile.Android.CutomUI
 
         protected ErrorView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public ErrorView(Context context) : base(context) { Init(context); }
-
         public ErrorView(Context context, IAttributeSet attrs) : base(context, attrs) { Init(context); }
 
         private void Init(Context context)

@@ -34,8 +34,6 @@ namespace Mobile.Android.CutomUI
 
         protected InsurancePhotoView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public InsurancePhotoView(Context context) : base(context) { Init(context); }
-
         public InsurancePhotoView(Context context, IAttributeSet attrs) : base(context, attrs) { Init(context); }
 
         private void Init(Context context)

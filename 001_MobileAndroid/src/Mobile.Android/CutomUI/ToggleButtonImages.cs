@@ -19,8 +19,6 @@ namespace Mobile.Android.CutomUI
 
         protected ToggleButtonImages(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public ToggleButtonImages(Context context) : base(context) { Init(); }
-
         public ToggleButtonImages(Context context, IAttributeSet attrs) : base(context, attrs) { Init(); }
 
         private void Init()

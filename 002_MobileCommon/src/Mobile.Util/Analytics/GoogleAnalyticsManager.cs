@@ -6,9 +6,9 @@ namespace Mobile.Util.Common.Analytics
     // App event tracking: once a tracking id is set, each event is sent to the app's log.
     public class GoogleAnalyticsManager
     {
-        public enum EventCategories { LOGIN, REGISTRATION, VISIT, PAYMENT }
+        public enum EventCategories { LOGIN, REGISTRATION }
 
-        public enum Events { SUCCESS, FAILURE, FAILURE_EXCEPTION, CANCELLED }
+        public enum Events { SUCCESS, FAILURE, FAILURE_EXCEPTION }
 
         static readonly GoogleAnalyticsManager _instance = new GoogleAnalyticsManager();
 
@@ -24,14 +24,13 @@ namespace Mobile.Util.Common.Analytics
             Logger.Instance.Debug("GoogleAnalyticsManager initialized ({0})", string.IsNullOrWhiteSpace(trackingId) ? "no tracking id" : trackingId);
         }
 
-        public void Track_App_Event(string category, string action, string label = null)
+        public void Track_App_Event(string category, string action)
         {
             if (!IsInitialized)
             {
                 return;
             }
-            string entry = category + "/" + action + (label == null ? string.Empty : "/" + label);
-            Logger.Instance.Debug("Analytics event {0}", entry);
+            Logger.Instance.Debug("Analytics event {0}/{1}", category, action);
         }
     }
 }

@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using Android.Content;
 
 namespace Mobile.Util.Common.Localization
 {
-    // Text keys: each value is the English text; t(context) shows the app string resource named after the key
-    // ("AlertTitleError", else "alert_title_error") when the app has one.
+    // Text keys: each value is the English text that t(context) shows.
     public static class Localize
     {
         public const string AlertDescriptionCancelOnDemandVisit = "Cancel on demand visit";
@@ -98,7 +93,7 @@ namespace Mobile.Util.Common.Localization
         public const string ErrorMessageInsuranceOptionaPhotosPartiallyAdded = "Add photos of both sides of the card, or none.";
         public const string ErrorMessageInsuranceRequiredPhotosEmpty = "This insurance needs photos of the front and back of the card.";
         public const string ErrorTitleAccountEmpty = "Account Empty";
-        public const string ErrorTitleGenderEmpty = "Gender Empty";
+        public const string ErrorTitleGenderEmpty = "Please select a gender.";
         public const string ErrorTitleInsuranceBackPhotoIsMissing = "Insurance Back Photo Is Missing";
         public const string ErrorTitleInsuranceFrontPhotoIsMissing = "Insurance Front Photo Is Missing";
         public const string ErrorTitleRelationshipEmpty = "Please select the relationship to the subscriber.";
@@ -109,8 +104,8 @@ namespace Mobile.Util.Common.Localization
         public const string ExamRoomMediaIssueVideoDisabled = "Media issue video disabled";
         public const string ExamRoomVideoStatusConnectingText = "Video status connecting text";
         public const string GenericFailureCopy = "Something went wrong. Please try again.";
-        public const string PlaceHolderBranchLinkLogoutRequiredText = "Branch link logout required text";
-        public const string PlaceHolderBranchLinkLogoutRequiredTitle = "Branch link logout required title";
+        public const string PlaceHolderBranchLinkLogoutRequiredText = "You are signed in. Please sign out, then open the link again.";
+        public const string PlaceHolderBranchLinkLogoutRequiredTitle = "Sign Out Required";
         public const string PlaceHolderDateOfBirth = "Date of birth";
         public const string PlaceHolderLegalFirstName = "Legal first name";
         public const string PlaceHolderLegalLastName = "Legal last name";
@@ -220,7 +215,7 @@ namespace Mobile.Util.Common.Localization
         public const string TextStorageVideoRequired = "Storage video required";
         public const string TextTapToSelectProvider = "Tap to select provider";
         public const string TextThanksForUsingFormat = "Thank you for using {0}.";
-        public const string TextUpdateInsurance = "Update insurance";
+        public const string TextUpdateInsurance = "Update Insurance";
         public const string TextUpdateMedicalProfile = "Please update the medical profile of {0} {1}.";
         public const string TextUpdateMedicalProfileWithPcp = "Please update the medical profile and primary care physician of {0} {1}.";
         public const string TextVideoRequiredResourcesDeniedContinueWithPhoneVisit = "Video required resources denied continue with phone visit";
@@ -234,14 +229,14 @@ namespace Mobile.Util.Common.Localization
         public const string TextVisitUpdated = "Visit updated";
         public const string TextWaitingForDoctormFormat = "Waiting for {0}";
         public const string TextXPatientsInFrontFormat = "{0} patients ahead of you";
-        public const string TitleAddPatientDemographicsInfoSection = "Add Patient Demographics Info Section";
-        public const string TitleAddPatientDemographicsPatientSection = "Add Patient Demographics Patient Section";
+        public const string TitleAddPatientDemographicsInfoSection = "Contact information";
+        public const string TitleAddPatientDemographicsPatientSection = "About the patient";
         public const string TitleBehavioralHealthVisit = "Behavioral Health Visit";
         public const string TitleCareAuthorization = "Care Authorization";
         public const string TitleChangeVisitPhoneNumber = "Change Visit Phone Number";
         public const string TitleCompanyName = "ZenraTia";
         public const string TitleDorvoraHealthServices = "Dorvora Health Services";
-        public const string TitleEmailAddressHint = "Email Address Hint";
+        public const string TitleEmailAddressHint = "E-mail address";
         public const string TitleGender = "Gender";
         public const string TitleIdIsRequired = "Id Is Required";
         public const string TitleIncompleteInsurance = "Incomplete Insurance";
@@ -256,63 +251,20 @@ namespace Mobile.Util.Common.Localization
         public const string TitlePhoneContainerForVideoVisit = "Phone number in case the video connection drops";
         public const string TitleProvider = "Provider";
         public const string TitleProviderBio = "Provider Bio";
-        public const string TitleRelationshipToPatient = "Relationship To Patient";
+        public const string TitleRelationshipToPatient = "Relationship to you";
         public const string TitleRequestingVisitReschedule = "Requesting Visit Reschedule";
         public const string TitleSubscriberId = "Subscriber Id";
         public const string TitleUpdateMedicalProfile = "Update Medical Profile";
         public const string TitleVisitWizardPcpDisclaimer = "Your primary care physician receives only the visit summary.";
         public const string TitleVisitWizardSendCcrToPcp = "Send the visit summary to your primary care physician?";
         public const string ToggleUseMySubscriberId = "Use my subscriber id";
-
-        static Dictionary<string, string> _names;
-
-        // The key name whose text is the given value, or null.
-        public static string NameOf(string text)
-        {
-            if (_names == null)
-            {
-                var names = new Dictionary<string, string>();
-                foreach (FieldInfo f in typeof(Localize).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.IsLiteral))
-                {
-                    string value = (string)f.GetRawConstantValue();
-                    if (!names.ContainsKey(value)) names[value] = f.Name;
-                }
-                _names = names;
-            }
-            string name;
-            return text != null && _names.TryGetValue(text, out name) ? name : null;
-        }
-
-        public static string ResourceName(string keyName)
-        {
-            return Regex.Replace(keyName, "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", "_").ToLowerInvariant();
-        }
     }
 
     public static class LocalizationExtensions
     {
+        // The key is the English text itself (the app's only language).
         public static string t(this string key, Context context)
         {
-            string name = Localize.NameOf(key);
-            if (name == null || context == null)
-            {
-                return key;
-            }
-            try
-            {
-                foreach (string resName in new[] { name, Localize.ResourceName(name) })
-                {
-                    int id = context.Resources.GetIdentifier(resName, "string", context.PackageName);
-                    if (id != 0)
-                    {
-                        return context.Resources.GetString(id);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logging.Logger.Instance.Warn("Localize: no text for {0}: {1}", name, ex.Message);
-            }
             return key;
         }
     }

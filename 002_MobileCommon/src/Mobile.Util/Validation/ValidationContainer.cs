@@ -11,19 +11,17 @@ namespace Mobile.Util.Common.Validation
         Success
     }
 
-    // One finding: its kind, the message (a string resource name or a text) and the field it is about.
+    // One finding: its kind and the message (a string resource name or a text).
     public class ValidationMessage
     {
-        public ValidationMessage(ValidationMessageType type, string message, string field = null)
+        public ValidationMessage(ValidationMessageType type, string message)
         {
             Type = type;
             Message = message;
-            Field = field;
         }
 
         public ValidationMessageType Type { get; set; }
         public string Message { get; set; }
-        public string Field { get; set; }
 
         public override string ToString() { return Type + ": " + Message; }
     }
@@ -35,11 +33,9 @@ namespace Mobile.Util.Common.Validation
 
         public List<ValidationMessage> ValidationMessages { get { return _messages; } }
 
-        public bool IsValid { get { return !HasErrors(); } }
-
-        public ValidationContainer Add(ValidationMessageType type, string message, string field = null)
+        public ValidationContainer Add(ValidationMessageType type, string message)
         {
-            _messages.Add(new ValidationMessage(type, message, field));
+            _messages.Add(new ValidationMessage(type, message));
             return this;
         }
 

@@ -152,11 +152,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
         public string ValidateDOB(string date, int minimumAge = 0)
         {
-            var vc = CommonFieldValidator.StringRequired(date, "validation_reg_dob_empty");
-            if (!vc.HasErrors())
-            {
-                vc.Merge(CommonFieldValidator.StringIsDate(date, "validation_date_invalid"));
-            }
+            var vc = Registration.ValidateDob(date);
             if (!vc.HasErrors())
             {
                 DateTime dob = DateTime.Parse(date);

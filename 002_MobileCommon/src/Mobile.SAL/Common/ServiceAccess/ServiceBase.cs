@@ -32,15 +32,7 @@ namespace Mobile.SAL.Common.ServiceAccess
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, ServiceConfiguration.ServerUrl + "api/" + _service + "/" + method);
                 request.Content = new StringContent(JsonConvert.SerializeObject(body ?? new object(), _json), Encoding.UTF8, "application/json");
-                if (!string.IsNullOrEmpty(ServiceConfiguration.BearerAuthToken))
-                {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ServiceConfiguration.BearerAuthToken);
-                }
-                else if (!string.IsNullOrEmpty(_userName))
-                {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                        Convert.ToBase64String(Encoding.UTF8.GetBytes(_userName + ":" + _password)));
-                }
+                Authorize(request, _userName, _password);
                 using (HttpResponseMessage response = await _http.SendAsync(request).ConfigureAwait(false))
                 {
                     string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -63,6 +55,20 @@ namespace Mobile.SAL.Common.ServiceAccess
             catch (Exception ex)
             {
                 return new T { Successful = false, Messages = { Error("service_unavailable", ex.Message) } };
+            }
+        }
+
+        // The session's bearer token when there is one, else the user's name and password.
+        public static void Authorize(HttpRequestMessage request, string userName, string password)
+        {
+            if (!string.IsNullOrEmpty(ServiceConfiguration.BearerAuthToken))
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ServiceConfiguration.BearerAuthToken);
+            }
+            else if (!string.IsNullOrEmpty(userName))
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password)));
             }
         }
 
