@@ -159,7 +159,6 @@ namespace AndroidX.AppCompat.Widget
         public Toolbar(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected Toolbar(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
         public string Title { get; set; }
-        public string Subtitle { get; set; }
         public void SetTitle(int resId) => Title = Resources.GetString(resId);
         public event EventHandler NavigationClick;
         // The navigation (home/up) button: true when a listener (e.g. a drawer toggle) took the tap.

@@ -14,11 +14,9 @@ namespace Android.Content
         bool Contains(string key);
         ISharedPreferencesEditor Edit();
         bool GetBoolean(string key, bool defValue);
-        float GetFloat(string key, float defValue);
         int GetInt(string key, int defValue);
         long GetLong(string key, long defValue);
         string GetString(string key, string defValue);
-        ICollection<string> GetStringSet(string key, ICollection<string> defValues);
     }
 
     public interface ISharedPreferencesEditor : Android.Runtime.IJavaObject, IDisposable
@@ -27,11 +25,9 @@ namespace Android.Content
         ISharedPreferencesEditor Clear();
         bool Commit();
         ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
         ISharedPreferencesEditor PutInt(string key, int value);
         ISharedPreferencesEditor PutLong(string key, long value);
         ISharedPreferencesEditor PutString(string key, string value);
-        ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values);
         ISharedPreferencesEditor Remove(string key);
     }
 
@@ -54,7 +50,6 @@ namespace Android.Content
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Number => v.TryGetInt32(out var i) ? i : v.TryGetInt64(out var l) ? l : (object)(float)v.GetDouble(),
-                    JsonValueKind.Array => v.EnumerateArray().Select(e => e.GetString()).ToList(),
                     JsonValueKind.Null => null,
                     _ => v.GetString()
                 };
@@ -79,11 +74,9 @@ namespace Android.Content
         public bool Contains(string key) { lock (_values) return _values.ContainsKey(key); }
         public ISharedPreferencesEditor Edit() => new Editor(this);
         public bool GetBoolean(string key, bool defValue) => Get(key, defValue);
-        public float GetFloat(string key, float defValue) => Get(key, defValue);
         public int GetInt(string key, int defValue) => Get(key, defValue);
         public long GetLong(string key, long defValue) => Get(key, defValue);
         public string GetString(string key, string defValue) => Get(key, defValue);
-        public ICollection<string> GetStringSet(string key, ICollection<string> defValues) { lock (_values) return _values.TryGetValue(key, out var v) && v is List<string> l ? l.ToList() : defValues; }
 
         void Save(Dictionary<string, object> changes, bool clear)
         {
@@ -107,11 +100,9 @@ namespace Android.Content
             public bool Commit() { _prefs.Save(_changes, _clear); _changes.Clear(); _clear = false; return true; }
             public ISharedPreferencesEditor Clear() { _clear = true; return this; }
             public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
-            public ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, value);
             public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
             public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
             public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
-            public ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values) => Put(key, values?.ToList());
             public ISharedPreferencesEditor Remove(string key) => Put(key, null);
         }
     }

@@ -1,7 +1,12 @@
 // Stand-in for Android's main thread message queue: one looper thread with a SynchronizationContext.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.Tracing;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 
@@ -50,10 +55,10 @@ namespace Android.Host
         static readonly string TraceFile = Environment.GetEnvironmentVariable("ANDROID_HOST_TRACE");
         volatile bool _settled;
         public static void Trace(string msg) { if (TraceFile != null) lock (TraceFile) System.IO.File.AppendAllText(TraceFile, DateTime.Now.ToString("HH:mm:ss.fff") + " [" + (Android.Host.AndroidHost.Current?.CurrentActivity?.GetType().Name) + "] " + msg + "\n"); }
-        string Why(long deadline) => "running=" + _running + " http=" + HttpTracker.InFlight + " busyThreads=" + _busyThreads + " progress=" + (ShowingProgress?.Invoke() ?? false) + " asyncVoid=" + _asyncVoid + " waitUser=" + (WaitingForUser?.Invoke() ?? false) + " queue=" + (_items.Count > 0 ? (_items[0].Due - Now) + "ms" : "none");
+        string Why(long deadline) => "running=" + _running + " http=" + HttpTracker.InFlight + " busyThreads=" + _busyThreads + " progress=" + (ShowingProgress?.Invoke() ?? false) + " asyncVoid=" + _asyncVoid + " waitUser=" + (WaitingForUser?.Invoke() ?? false) + " queue=" + (_items.Count > 0 ? (_items[0].Due - Now) + "ms" : "none") + " ops=" + string.Join(",", _operations.Pending.Values.Select(o => o.Name + (o.App ? "(app)" : "")));
 
         public void Remove(object token) { lock (_lock) _items.RemoveAll(i => token == null || Equals(i.Token, token)); }
-        public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); _asyncVoid = 0; } }
+        public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); _asyncVoid = 0; _operations.Pending.Clear(); } }
 
         public override void Post(SendOrPostCallback d, object state) => Enqueue(() => d(state));
         public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
@@ -73,6 +78,43 @@ namespace Android.Host
             if (e.CurrentValue != null && !_countedThread) { _countedThread = true; Interlocked.Increment(ref _busyThreads); }
             else if (e.CurrentValue == null && _countedThread) { _countedThread = false; Interlocked.Decrement(ref _busyThreads); }
         }
+
+        // Async operations the app's flow starts (async methods waiting at an await, Task.Delay), from the runtime's task
+        // events: pending until they end, e.g. an HTTP response body still being read. The app's own async methods may
+        // await the user (a dialog's answer); library ones (System.*, stand-ins) finish by themselves.
+        sealed class Operations : EventListener
+        {
+            public readonly ConcurrentDictionary<int, (string Name, bool App)> Pending = new ConcurrentDictionary<int, (string, bool)>();
+            static readonly Assembly Stubs = typeof(MainLoop).Assembly;
+
+            protected override void OnEventSourceCreated(EventSource source)
+            {
+                if (source.Name == "System.Threading.Tasks.TplEventSource") EnableEvents(source, EventLevel.Informational, (EventKeywords)8); // AsyncCausalityOperation
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs e)
+            {
+                if (e.EventName == "TraceOperationEnd" && e.Payload[0] is int done) Pending.TryRemove(done, out _);
+                else if (e.EventName == "TraceOperationBegin" && _appFlow.Value != null && e.Payload[0] is int id) Pending[id] = ((string)e.Payload[1], IsAppCode());
+            }
+
+            // The async method that is suspending: the first state machine's MoveNext on the stack.
+            static bool IsAppCode()
+            {
+                foreach (var f in new StackTrace(2, false).GetFrames())
+                {
+                    var t = f.GetMethod()?.DeclaringType;
+                    if (t == null || f.GetMethod().Name != "MoveNext" || !typeof(IAsyncStateMachine).IsAssignableFrom(t)) continue;
+                    var a = t.Assembly;
+                    return a != Stubs && !a.GetName().Name.StartsWith("System") && !a.GetName().Name.StartsWith("Microsoft");
+                }
+                return false;
+            }
+
+            public int Count(bool includeApp) => includeApp ? Pending.Count : Pending.Values.Count(o => !o.App);
+        }
+
+        static readonly Operations _operations = new Operations();
 
         void Loop()
         {
@@ -118,8 +160,9 @@ namespace Android.Host
 
         bool Busy(long deadline)
         {
+            bool user = WaitingForUser?.Invoke() ?? false;
             return _running != 0 || HttpTracker.InFlight > 0 || Volatile.Read(ref _busyThreads) > 0 || (ShowingProgress?.Invoke() ?? false)
-                || (Volatile.Read(ref _asyncVoid) > 0 && !(WaitingForUser?.Invoke() ?? false))
+                || (Volatile.Read(ref _asyncVoid) > 0 && !user) || _operations.Count(!user) > 0
                 || (_items.Count > 0 && _items[0].Due <= deadline);
         }
 
@@ -142,7 +185,11 @@ namespace Android.Host
                 // settle: work on other threads may still post back (the thread pool must be quiet for a while)
                 long done = ThreadPool.CompletedWorkItemCount;
                 Thread.Sleep(60);
-                lock (_lock) if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
+                lock (_lock)
+                {
+                    if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
+                    if (TraceFile != null && Busy(deadline)) Trace("settle caught: " + Why(deadline));
+                }
             }
             if (TraceFile != null && (!idle || Now - start > 2000)) lock (_lock) Trace((idle ? "slow idle " : "TIMEOUT ") + (Now - start) + "ms " + Why(deadline));
             _settled = idle;

@@ -1,4 +1,4 @@
-// Stand-in for Android's android.content.res.Resources and ColorStateList, and android.util (DisplayMetrics, TypedValue, IAttributeSet).
+// Stand-in for Android's android.content.res.Resources and android.util (DisplayMetrics, TypedValue, IAttributeSet).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -143,13 +143,6 @@ namespace Android.Content.Res
         public Android.Content.Res.Orientation Orientation { get; set; } = Orientation.Portrait;
     }
     public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
-
-    public class ColorStateList : Java.Lang.Object
-    {
-        public ColorStateList(Color color) { DefaultColor = color.ToArgb(); }
-        public int DefaultColor { get; }
-        public static ColorStateList ValueOf(Color color) => new ColorStateList(color);
-    }
 }
 
 namespace Android.Util

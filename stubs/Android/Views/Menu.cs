@@ -25,7 +25,6 @@ namespace Android.Views
         bool IsCheckable { get; }
         bool IsChecked { get; }
         Drawable Icon { get; }
-        View ActionView { get; }
         IMenuItem SetTitle(string title);
         IMenuItem SetTitle(int titleRes);
         IMenuItem SetTitle(Java.Lang.ICharSequence title);
@@ -35,7 +34,6 @@ namespace Android.Views
         IMenuItem SetChecked(bool isChecked);
         IMenuItem SetIcon(int iconRes);
         IMenuItem SetIcon(Drawable icon);
-        IMenuItem SetActionView(View view);
         void SetShowAsAction(ShowAsAction action);
     }
 
@@ -46,7 +44,6 @@ namespace Android.Views
         IMenuItem FindItem(int id);
         IMenuItem Add(string title);
         IMenuItem Add(int groupId, int itemId, int order, string title);
-        void RemoveItem(int id);
         void Clear();
         bool HasVisibleItems { get; }
         void SetGroupVisible(int group, bool visible);
@@ -66,7 +63,6 @@ namespace Android.Views
         public bool IsCheckable { get; private set; }
         public bool IsChecked { get; private set; }
         public Drawable Icon { get; private set; }
-        public View ActionView { get; private set; }
         public ShowAsAction ShowAsAction { get; private set; }
         public IMenuItem SetTitle(string title) { Title = title; return this; }
         public IMenuItem SetTitle(int titleRes) => SetTitle(Android.Content.Res.Resources.Instance.GetString(titleRes));
@@ -81,7 +77,6 @@ namespace Android.Views
         }
         public IMenuItem SetIcon(int iconRes) { Icon = Android.Content.Res.Resources.Instance.GetDrawable(iconRes); return this; }
         public IMenuItem SetIcon(Drawable icon) { Icon = icon; return this; }
-        public IMenuItem SetActionView(View view) { ActionView = view; return this; }
         public void SetShowAsAction(ShowAsAction action) => ShowAsAction = action;
         public override string ToString() => Title;
     }
@@ -103,7 +98,6 @@ namespace Android.Views
             Items.Insert(at + 1, item);
             return item;
         }
-        public void RemoveItem(int id) => Items.RemoveAll(i => i.ItemId == id);
         public void Clear() => Items.Clear();
         public bool HasVisibleItems => Items.Any(i => i.IsVisible);
         public void SetGroupVisible(int group, bool visible) { foreach (var i in Items.Where(i => i.GroupId == group)) i.SetVisible(visible); }

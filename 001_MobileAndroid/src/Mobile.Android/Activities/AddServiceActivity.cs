@@ -24,8 +24,6 @@ namespace Mobile.Android
         private TextView _txtSelectedPatient;
         private EditText _txtServiceCode;
 
-        public event AddServiceListAdapterEvent OnPatientSelected;
-
         protected override void OnCreate(Bundle bundle)
         {
             try
@@ -43,15 +41,10 @@ namespace Mobile.Android
 
                 ListView list = FindViewById<ListView>(Resource.Id.lvAddServicePatients);
                 list.Adapter = new ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleListItem1, _patients.Select(p => p.DisplayName).ToList());
-                list.ItemClick += (sender, e) => OnPatientSelected?.Invoke(_patients[e.Position]);
-                OnPatientSelected += patient =>
-                {
-                    _selectedPatient = patient;
-                    _txtSelectedPatient.Text = patient.DisplayName;
-                };
+                list.ItemClick += (sender, e) => SelectPatient(_patients[e.Position]);
                 if (_patients.Count == 1)
                 {
-                    OnPatientSelected(_patients[0]);
+                    SelectPatient(_patients[0]);
                 }
 
                 FindViewById<Button>(Resource.Id.btnAddService).Click += async (sender, e) => await OnAddServiceClicked();
@@ -61,6 +54,12 @@ namespace Mobile.Android
                 Logger.Instance.Error(ex, "Failed to load add service page.");
                 StartActivity(typeof(ErrorPageActivity));
             }
+        }
+
+        private void SelectPatient(Patient patient)
+        {
+            _selectedPatient = patient;
+            _txtSelectedPatient.Text = patient.DisplayName;
         }
 
         private async Task OnAddServiceClicked()

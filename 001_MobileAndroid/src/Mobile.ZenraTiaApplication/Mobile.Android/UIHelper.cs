@@ -574,7 +574,7 @@ namespace Mobile.Android
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(totalHeightInInches))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_patient_height_required");
+                vc.Add(ValidationMessageType.Error, "validation_patient_height_required");
             }
             else
             {

@@ -91,7 +91,6 @@ namespace Mobile.DOL.Common
 
     public class PaymentAuthorization
     {
-        public bool Authorized { get; set; }
         public string AuthorizationCode { get; set; }
         public decimal Amount { get; set; }
         public string Message { get; set; }

@@ -10,7 +10,6 @@ namespace Mobile.DOL.Common
         public const string COMMUNICATION_METHOD_VIDEO = "video";
 
         // VisitStatus values as the server sends them.
-        public const int VISIT_STATUS_REQUESTED = 0;
         public const int VISIT_STATUS_REQUEST_COMPLETE = 1;
         public const int VISIT_STATUS_WAITING_ROOM = 2;
         public const int VISIT_STATUS_IN_EXAM = 3;
@@ -259,11 +258,8 @@ namespace Mobile.DOL.Common
         public byte[] Pdf { get; set; }
     }
 
+    // What EventService.LogVideoEvents carries; nothing in the app creates one.
     public class VideoEventMessage
     {
-        public string PatientVisitIdEncrypted { get; set; }
-        public string EventName { get; set; }
-        public string Message { get; set; }
-        public DateTime Timestamp { get; set; } = DateTime.UtcNow;
     }
 }

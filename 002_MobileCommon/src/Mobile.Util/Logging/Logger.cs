@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
@@ -7,23 +6,12 @@ namespace Mobile.Util.Common.Logging
 {
     public enum LogLevel { Debug, Info, Warn, Error }
 
-    // The app's log: each entry goes to standard error and is kept (the last MaxEntries) for inspection.
+    // The app's log: each entry goes to standard error.
     public class Logger
     {
-        public const int MaxEntries = 1000;
         static readonly Logger _instance = new Logger();
-        readonly List<string> _entries = new List<string>();
 
         public static Logger Instance { get { return _instance; } }
-
-        public LogLevel MinimumLevel { get; set; } = LogLevel.Debug;
-
-        public bool WriteToConsole { get; set; } = Environment.GetEnvironmentVariable("MOBILE_LOG_QUIET") == null;
-
-        public IList<string> Entries
-        {
-            get { lock (_entries) { return _entries.ToList(); } }
-        }
 
         public void Debug(string message, params object[] args) { Write(LogLevel.Debug, null, message, args); }
 
@@ -37,10 +25,6 @@ namespace Mobile.Util.Common.Logging
 
         void Write(LogLevel level, Exception ex, string message, object[] args)
         {
-            if (level < MinimumLevel)
-            {
-                return;
-            }
             string text = message ?? string.Empty;
             if (args != null && args.Length > 0)
             {
@@ -50,15 +34,7 @@ namespace Mobile.Util.Common.Logging
             }
             string line = string.Format(CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff} {1,-5} {2}{3}", DateTime.Now, level.ToString().ToUpperInvariant(), text,
                 ex == null ? string.Empty : " | " + ex.GetType().Name + ": " + ex.Message);
-            lock (_entries)
-            {
-                _entries.Add(line);
-                if (_entries.Count > MaxEntries) _entries.RemoveAt(0);
-            }
-            if (WriteToConsole)
-            {
-                Console.Error.WriteLine(line);
-            }
+            Console.Error.WriteLine(line);
         }
     }
 }

@@ -6,6 +6,7 @@ namespace Mobile.Util.Common.Validation
     public enum ValidationMessageType
     {
         ERROR,
+        Error = ERROR, // the callers write both names
         Warning,
         Info,
         Success

@@ -701,7 +701,7 @@ namespace Mobile.BLL.Common.BusinessObjects
                 {
                     if (DateTime.Parse(date) > DateTime.Now.AddYears(-18))
                     {
-                        result.Add(ValidationMessageType.ERROR, "validation_reg_dob_invalid");
+                        result.Add(ValidationMessageType.Error, "validation_reg_dob_invalid");
                     }
                 }
             }
@@ -719,7 +719,7 @@ namespace Mobile.BLL.Common.BusinessObjects
                 {
                     if (DateTime.Parse(date) > DateTime.Now.AddYears(-minimumAge))
                     {
-                        result.Add(ValidationMessageType.ERROR, string.Format(Localize.TextCreateAccountDOBErrorMinAge.t(Application.Context.ApplicationContext),minimumAge));
+                        result.Add(ValidationMessageType.Error, string.Format(Localize.TextCreateAccountDOBErrorMinAge.t(Application.Context.ApplicationContext),minimumAge));
                     }
                 }
             }
@@ -734,7 +734,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             {
                 if (!Regex.IsMatch(email, "^[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.[a-zA-Z]{2,4}$"))
                 {
-                    result.Add(ValidationMessageType.ERROR, "validation_reg_email_invalid");
+                    result.Add(ValidationMessageType.Error, "validation_reg_email_invalid");
                 }
             }
             return result;
@@ -746,7 +746,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
             if (string.IsNullOrWhiteSpace(name))
             {
-                result.Add(ValidationMessageType.ERROR, "validation_reg_username_empty");
+                result.Add(ValidationMessageType.Error, "validation_reg_username_empty");
             }
 
             return result;
@@ -766,7 +766,7 @@ namespace Mobile.BLL.Common.BusinessObjects
                     Logger.Instance.Debug("Password has special = {0}", hasSpecial);
                     if (!hasSpecial)
                     {
-                        result.Add(ValidationMessageType.ERROR, "validation_password_invalid");
+                        result.Add(ValidationMessageType.Error, "validation_password_invalid");
                     }
                 }
             }
@@ -782,7 +782,7 @@ namespace Mobile.BLL.Common.BusinessObjects
                 {
                     if (!Regex.IsMatch(password, passwordOption.Expression))
                     {
-                        result.Add(ValidationMessageType.ERROR, passwordOption.Message);
+                        result.Add(ValidationMessageType.Error, passwordOption.Message);
                         break; // only the first failing requirement is reported
                     }
                 }
@@ -796,7 +796,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             if ((string.IsNullOrWhiteSpace(confirmPassword) && !string.IsNullOrWhiteSpace(password)) ||
                 !confirmPassword.Equals(password))
             {
-                result.Add(ValidationMessageType.ERROR, "validation_reg_password_mismatch");
+                result.Add(ValidationMessageType.Error, "validation_reg_password_mismatch");
             }
 
             return result;
@@ -835,7 +835,7 @@ namespace Mobile.BLL.Common.BusinessObjects
                     DateTime birthDate = DateTime.Parse(date);
                     if (birthDate.Date >= DateTime.Now.Date)
                     {
-                        result.Add(ValidationMessageType.ERROR, "validation_reg_dependent_dob_invalid");
+                        result.Add(ValidationMessageType.Error, "validation_reg_dependent_dob_invalid");
                     }
                 }
             }
@@ -857,7 +857,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             {
                 if (text.Length < 8)
                 {
-                    result.Add(ValidationMessageType.ERROR, "validation_password_strength_too_short");
+                    result.Add(ValidationMessageType.Error, "validation_password_strength_too_short");
                 }
                 else
                 {
@@ -884,7 +884,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
                     if (strength < 2)
                     {
-                        result.Add(ValidationMessageType.ERROR, "validation_password_strength_too_weak");
+                        result.Add(ValidationMessageType.Error, "validation_password_strength_too_weak");
                     }
                     else if (strength == 2)
                     {

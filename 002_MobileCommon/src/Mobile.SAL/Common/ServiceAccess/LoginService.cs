@@ -103,7 +103,6 @@ namespace Mobile.SAL.Common.DataTransferObjects.Response
     public class IdpDiscoveryServiceConfigurationResponse : ServiceResponse
     {
         public string AuthorizeUrl { get; set; }
-        public string TokenUrl { get; set; }
     }
 
     public class AppVersionResponse : ServiceResponse

@@ -257,7 +257,6 @@ namespace Mobile.SAL.Common.DataTransferObjects.Response
     public class TytoPairingResponse : ServiceResponse
     {
         public string PairingCode { get; set; }
-        public string QrCode { get; set; }
     }
 
     public class TytoTermsResponse : ServiceResponse

@@ -608,7 +608,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(userNameEmail))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_email_username_empty");
+                vc.Add(ValidationMessageType.Error, "validation_email_username_empty");
             }
             return vc;
         }
@@ -618,7 +618,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(userName))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_username_or_password_empty");
+                vc.Add(ValidationMessageType.Error, "validation_username_or_password_empty");
             }
             return vc;
         }
@@ -628,7 +628,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(password))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_username_or_password_empty");
+                vc.Add(ValidationMessageType.Error, "validation_username_or_password_empty");
             }
             return vc;
         }
@@ -638,7 +638,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(mfaCode))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_verification_code_empty");
+                vc.Add(ValidationMessageType.Error, "validation_verification_code_empty");
             }
             return vc;
         }
@@ -648,7 +648,7 @@ namespace Mobile.BLL.Common.BusinessObjects
             ValidationContainer vc = new ValidationContainer();
             if (string.IsNullOrWhiteSpace(password))
             {
-                vc.Add(ValidationMessageType.ERROR, "validation_current_password_empty");
+                vc.Add(ValidationMessageType.Error, "validation_current_password_empty");
             }
             return vc;
         }
