@@ -18,18 +18,11 @@ namespace Mobile.Tests
             return link;
         }
 
-        // A link's work runs on a pool thread that the host's idle check can miss: wait for its screen.
-        void WaitFor(string activity)
-        {
-            for (int i = 0; i < 100 && Activity != activity; i++) { System.Threading.Thread.Sleep(50); Host.RunUntilIdle(Host.Timeout); }
-            Assert.Equal(activity, Activity);
-        }
-
         [Fact]
         public void GuestLink_JoinsTheVideoVisitAsGuest()
         {
             Launch(Link("connectparticipant", "participantToken=GUEST-TOKEN-1"));
-            WaitFor("ExamRoomActivity");
+            Assert.Equal("ExamRoomActivity", Activity);
             Assert.Equal("G200", ZenraTiaApplication.CurrentParticipantIdEncrypted);
             var visit = global::Server.App.Current.Find("Visits", "PatientVisitIdEncrypted", "V200");
             Assert.True((bool)((JsonArray)visit["Participants"]).Single()["IsConnected"]);
@@ -39,7 +32,7 @@ namespace Mobile.Tests
         public void ScheduledVisitLink_CreateAccount_CarriesTheVisitOn()
         {
             Launch(Link("viewscheduledvisit", "contactId=C300", "visitId=V300", "visitToken=SCHED-TOKEN-300"));
-            WaitFor("ScheduledVisitLandingActivity");
+            Assert.Equal("ScheduledVisitLandingActivity", Activity);
             Host.Click("buttonCreateAccount");
             Host.Type("txtUserName", "jordang");
             Host.Type("txtPassword", "Secret123");
@@ -53,7 +46,7 @@ namespace Mobile.Tests
             Host.Item("lstQuestions", 2);
             Host.Type("txtQuestion2Response", "Austin");
             Host.Click("btnCreateAccount");
-            WaitFor("ExamRoomActivity");
+            Assert.Equal("ExamRoomActivity", Activity);
             Assert.Contains("Jordan Guest", Screen);
             Assert.Equal("P300", (string)global::Server.App.Current.Find("Users", "UserName", "jordang")["PatientIdEncrypted"]);
         }
@@ -62,15 +55,15 @@ namespace Mobile.Tests
         public void EpicLinks_SignInThroughSso_UnknownServerIsRefused()
         {
             Launch(Link("epicehrlaunch", "launch=EPIC-LAUNCH-1", "iss=https://evil.example.org/epic"));
-            WaitFor("LoginActivity");
+            Assert.Equal("LoginActivity", Activity);
             Assert.Contains("Unknown identity provider.", Screen);
 
             Launch(Link("epicehrlaunch", "launch=EPIC-LAUNCH-1", "iss=https://fhir.example.org/epic"));
-            WaitFor("HomeActivity");
+            Assert.Equal("HomeActivity", Activity);
             Assert.Contains("Welcome, Dana", Screen);
 
             Launch(Link("epicdirectlaunch", "code=EPIC-CODE-1"));
-            WaitFor("HomeActivity");
+            Assert.Equal("HomeActivity", Activity);
             Assert.True(Mobile.BLL.Common.BusinessObjects.User.Instance.UsingIDPAuthorization);
         }
 
@@ -78,7 +71,7 @@ namespace Mobile.Tests
         public void SdkLink_FlagReachesHome_AfterSignIn()
         {
             Launch(Link("sdkmessagecenter"));
-            WaitFor("LoginActivity");
+            Assert.Equal("LoginActivity", Activity);
             Assert.Equal("Please login to view msgs", Host.LastToast);
             Host.Type("loginUserNameText", "demo");
             Host.Type("loginPasswordText", "Demo1234");

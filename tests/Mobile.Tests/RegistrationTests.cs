@@ -9,13 +9,6 @@ namespace Mobile.Tests
     {
         string Activity => Host.CurrentActivity.GetType().Name;
 
-        // The link's work runs on a pool thread that the host's idle check can miss: wait for its screen.
-        void WaitFor(string activity)
-        {
-            for (int i = 0; i < 100 && Activity != activity; i++) { System.Threading.Thread.Sleep(50); Host.RunUntilIdle(Host.Timeout); }
-            Assert.Equal(activity, Activity);
-        }
-
         JsonObject ServerUser(string userName) => global::Server.App.Current.Find("Users", "UserName", userName);
 
         void VerifyEligibility(string code = null)
@@ -87,7 +80,7 @@ namespace Mobile.Tests
         public void InviteLink_CreatesAccountForInvitedPatient_SignedInAtHome()
         {
             Launch(new Dictionary<string, object> { ["~feature"] = "registerinvite", ["inviteToken"] = "INVITE-ADULT-1" });
-            WaitFor("CreateAccountUserLoginActivity");
+            Assert.Equal("CreateAccountUserLoginActivity", Activity);
             Host.Type("txtUserName", "alexdemo");
             Host.Type("txtPassword", "Secret123");
             Host.Type("txtPasswordConfirmation", "Secret123");

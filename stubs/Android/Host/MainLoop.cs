@@ -48,12 +48,14 @@ namespace Android.Host
                 _items.Insert(i, item);
                 Monitor.PulseAll(_lock);
             }
+            if (TraceFile != null && Settling && !IsMainThread) Trace("SETTLE post (" + Thread.CurrentThread.Name + ")\n" + Environment.StackTrace);
             if (TraceFile != null && _settled && !IsMainThread) Trace("LATE post after idle (" + Thread.CurrentThread.Name + ")\n" + Environment.StackTrace);
         }
 
         // TRACE (temporary diagnostics)
         static readonly string TraceFile = Environment.GetEnvironmentVariable("ANDROID_HOST_TRACE");
         volatile bool _settled;
+        internal static volatile bool Settling;
         public static void Trace(string msg) { if (TraceFile != null) lock (TraceFile) System.IO.File.AppendAllText(TraceFile, DateTime.Now.ToString("HH:mm:ss.fff") + " [" + (Android.Host.AndroidHost.Current?.CurrentActivity?.GetType().Name) + "] " + msg + "\n"); }
         string Why(long deadline) => "running=" + _running + " http=" + HttpTracker.InFlight + " busyThreads=" + _busyThreads + " progress=" + (ShowingProgress?.Invoke() ?? false) + " asyncVoid=" + _asyncVoid + " waitUser=" + (WaitingForUser?.Invoke() ?? false) + " queue=" + (_items.Count > 0 ? (_items[0].Due - Now) + "ms" : "none") + " ops=" + string.Join(",", _operations.Pending.Values.Select(o => o.Name + (o.App ? "(app)" : "")));
 
@@ -184,14 +186,16 @@ namespace Android.Host
                 if (busy) continue;
                 // settle: work on other threads may still post back (the thread pool must be quiet for a while)
                 long done = ThreadPool.CompletedWorkItemCount;
+                Settling = true;
                 Thread.Sleep(60);
+                Settling = false;
                 lock (_lock)
                 {
                     if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
                     if (TraceFile != null && Busy(deadline)) Trace("settle caught: " + Why(deadline));
                 }
             }
-            if (TraceFile != null && (!idle || Now - start > 2000)) lock (_lock) Trace((idle ? "slow idle " : "TIMEOUT ") + (Now - start) + "ms " + Why(deadline));
+            if (TraceFile != null && (!idle || Now - start > 300)) lock (_lock) Trace((idle ? "slow idle " : "TIMEOUT ") + (Now - start) + "ms " + Why(deadline));
             _settled = idle;
             ThrowErrors();
             return idle;
@@ -227,6 +231,7 @@ namespace Android.Host
                 if (listener.Name != "HttpHandlerDiagnosticListener") return;
                 listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
                 {
+                    if (e.Key == "System.Net.Http.Request" && MainLoop.Settling) MainLoop.Trace("SETTLE http\n" + Environment.StackTrace);
                     if (e.Key == "System.Net.Http.Request") Interlocked.Increment(ref _inFlight);
                     else if (e.Key == "System.Net.Http.Response") Interlocked.Decrement(ref _inFlight);
                 }), name => name == "System.Net.Http.Request" || name == "System.Net.Http.Response");

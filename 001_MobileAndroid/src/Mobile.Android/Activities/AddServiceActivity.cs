@@ -11,7 +11,6 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.BLL.Common.Validation;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Logging;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -29,11 +28,7 @@ namespace Mobile.Android
             try
             {
                 base.OnCreate(bundle);
-                SetContentView(Resource.Layout.activity_add_service);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.asToolbar));
-                SupportActionBar.SetTitle(Resource.String.add_service_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_add_service, Resource.Id.asToolbar, Resource.String.add_service_title);
 
                 _patients = User.Instance.Patients;
                 _txtSelectedPatient = FindViewById<TextView>(Resource.Id.txtAddServicePatient);

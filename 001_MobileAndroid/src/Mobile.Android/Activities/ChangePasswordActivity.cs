@@ -8,7 +8,6 @@ using Mobile.Android.UIUtilities;
 using Mobile.BLL.Common.BusinessObjects;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Logging;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -28,11 +27,7 @@ namespace Mobile.Android
                 base.OnCreate(bundle);
                 _changeRequired = Intent.GetBooleanExtra(ApplicationSession.EXTRA_PASSWORD_CHANGE_REQUIRED, false);
 
-                SetContentView(Resource.Layout.activity_change_password);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.cpToolbar));
-                SupportActionBar.SetTitle(Resource.String.change_password_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_change_password, Resource.Id.cpToolbar, Resource.String.change_password_title);
 
                 _txtCurrentPassword = FindViewById<EditText>(Resource.Id.txtCurrentPassword);
                 _txtNewPassword = FindViewById<EditText>(Resource.Id.txtNewPassword);

@@ -7,7 +7,6 @@ using Android.Widget;
 using Mobile.Android.CutomUI;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -24,11 +23,7 @@ namespace Mobile.Android
                 base.OnCreate(bundle);
                 _pharmacy = JsonConvert.DeserializeObject<GeoLocatedPharmacy>(Intent.GetStringExtra(ApplicationSession.EXTRA_GEOLOCATED_PHARMACY));
 
-                SetContentView(Resource.Layout.activity_discharge_pharmacy);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.dpToolbar));
-                SupportActionBar.SetTitle(Resource.String.discharge_pharmacy_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_discharge_pharmacy, Resource.Id.dpToolbar, Resource.String.discharge_pharmacy_title);
 
                 FindViewById<TextView>(Resource.Id.txtDischargePharmacyName).Text = _pharmacy.Pharmacy.Name;
                 FindViewById<TextView>(Resource.Id.txtDischargePharmacyAddress).Text = _pharmacy.Pharmacy.Address1 + "\n" + _pharmacy.Pharmacy.CityStateZipFormatted;

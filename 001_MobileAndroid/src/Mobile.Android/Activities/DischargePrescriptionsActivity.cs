@@ -9,7 +9,6 @@ using Android.Views;
 using Android.Widget;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json.Linq;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -36,11 +35,7 @@ namespace Mobile.Android
         // Fills activity_discharge_list: the items (one row each) and, below, the tracking records.
         internal static void ShowDischargeList(BaseActivity activity, int titleId, string itemsJson, string trackingJson)
         {
-            activity.SetContentView(Resource.Layout.activity_discharge_list);
-            activity.SetSupportActionBar(activity.FindViewById<Toolbar>(Resource.Id.dlToolbar));
-            activity.SupportActionBar.SetTitle(titleId);
-            activity.SupportActionBar.SetDisplayShowHomeEnabled(true);
-            activity.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+            activity.SetContentViewWithToolbar(Resource.Layout.activity_discharge_list, Resource.Id.dlToolbar, titleId);
 
             List<string> rows = JsonRows(itemsJson);
             ListView list = activity.FindViewById<ListView>(Resource.Id.lvDischargeItems);

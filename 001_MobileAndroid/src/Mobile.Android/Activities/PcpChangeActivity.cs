@@ -18,7 +18,6 @@ using Mobile.SAL.Common.ServiceAccess;
 using Mobile.Util.Common.Logging;
 using Mobile.Util.Common.Validation;
 using Newtonsoft.Json;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -36,11 +35,7 @@ namespace Mobile.Android
             try
             {
                 base.OnCreate(bundle);
-                SetContentView(Resource.Layout.activity_pcp_change);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.pcToolbar));
-                SupportActionBar.SetTitle(Resource.String.pcp_change_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_pcp_change, Resource.Id.pcToolbar, Resource.String.pcp_change_title);
 
                 _txtSearchName = FindViewById<EditText>(Resource.Id.txtPcpSearchName);
                 _txtSearchZip = FindViewById<EditText>(Resource.Id.txtPcpSearchZip);

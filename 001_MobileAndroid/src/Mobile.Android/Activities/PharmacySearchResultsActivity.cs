@@ -14,7 +14,6 @@ using Mobile.BLL.Common.BusinessObjects;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -35,11 +34,7 @@ namespace Mobile.Android
                 _patientPharmacy = JsonConvert.DeserializeObject<PatientPharmacy>(Intent.GetStringExtra(ApplicationSession.EXTRA_PATIENT_PHARMACY));
                 _patientIdEncrypted = Intent.GetStringExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED);
 
-                SetContentView(Resource.Layout.activity_pharmacy_search_results);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.psrToolbar));
-                SupportActionBar.SetTitle(Resource.String.pharmacy_search_results_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_pharmacy_search_results, Resource.Id.psrToolbar, Resource.String.pharmacy_search_results_title);
 
                 _items = _patientPharmacy.SearchResults.Select(p => new PharmacyAdapterItem { Pharmacy = p, Checked = false }).ToList();
                 _adapter = new PharmacyListAdapter(this, _items, _patientPharmacy.RestrictToState);

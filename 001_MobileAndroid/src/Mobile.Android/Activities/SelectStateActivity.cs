@@ -10,7 +10,6 @@ using Mobile.Android.UIUtilities;
 using Mobile.DOL.Common;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -39,11 +38,7 @@ namespace Mobile.Android
         // Shows activity_picker with the given rows; shared by the app's simple pick lists.
         internal static ListView ShowPickList(BaseActivity activity, int titleId, IList<string> rows, EventHandler<AdapterView.ItemClickEventArgs> onClick)
         {
-            activity.SetContentView(Resource.Layout.activity_picker);
-            activity.SetSupportActionBar(activity.FindViewById<Toolbar>(Resource.Id.tbToolbar));
-            activity.SupportActionBar.SetTitle(titleId);
-            activity.SupportActionBar.SetDisplayShowHomeEnabled(true);
-            activity.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+            activity.SetContentViewWithToolbar(Resource.Layout.activity_picker, Resource.Id.tbToolbar, titleId);
 
             ListView list = activity.FindViewById<ListView>(Resource.Id.lvItems);
             list.Adapter = new ArrayAdapter<string>(activity, global::Android.Resource.Layout.SimpleListItem1, rows);

@@ -6,7 +6,6 @@ using Android.Widget;
 using Mobile.SAL.Common;
 using Mobile.Util.Common;
 using Mobile.Util.Common.Logging;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -19,11 +18,7 @@ namespace Mobile.Android
             try
             {
                 base.OnCreate(bundle);
-                SetContentView(Resource.Layout.activity_settings);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.stToolbar));
-                SupportActionBar.SetTitle(Resource.String.settings_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_settings, Resource.Id.stToolbar, Resource.String.settings_title);
 
                 FindViewById<TextView>(Resource.Id.txtSettingsVersion).Text = string.Format(GetString(Resource.String.select_current_evisit_header_version), AppInfo.GetAppVersion());
                 FindViewById<TextView>(Resource.Id.txtSettingsServer).Text = ServiceConfiguration.GetBaseEnvironmentUrl();

@@ -10,7 +10,6 @@ using Mobile.Android.UIUtilities;
 using Mobile.BLL.Common.BusinessObjects;
 using Mobile.SAL.Common.DataTransferObjects.Response;
 using Mobile.Util.Common.Logging;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -33,11 +32,7 @@ namespace Mobile.Android
             try
             {
                 base.OnCreate(bundle);
-                SetContentView(Resource.Layout.activity_tyto_integration);
-                SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.tyToolbar));
-                SupportActionBar.SetTitle(Resource.String.tyto_title);
-                SupportActionBar.SetDisplayShowHomeEnabled(true);
-                SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+                SetContentViewWithToolbar(Resource.Layout.activity_tyto_integration, Resource.Id.tyToolbar, Resource.String.tyto_title);
 
                 _txtTerms = FindViewById<TextView>(Resource.Id.txtTytoTerms);
                 _btnAcceptTerms = FindViewById<Button>(Resource.Id.btnTytoAcceptTerms);

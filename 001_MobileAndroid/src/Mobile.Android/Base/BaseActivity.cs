@@ -48,6 +48,16 @@ namespace Mobile.Android
             Finish();
         }
 
+        // The screen's layout, its toolbar as the action bar with the title and the "up" arrow.
+        internal void SetContentViewWithToolbar(int layoutId, int toolbarId, int titleId)
+        {
+            SetContentView(layoutId);
+            SetSupportActionBar(FindViewById<AndroidX.AppCompat.Widget.Toolbar>(toolbarId));
+            SupportActionBar.SetTitle(titleId);
+            SupportActionBar.SetDisplayShowHomeEnabled(true);
+            SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+        }
+
         // Shows the first validation error on the field itself; true when the field is valid.
         public bool DisplayValidationErrorForEditText(EditText editText, ValidationContainer vc)
         {

@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using Android.Content;
 
 namespace Mobile.Util.Common.Localization
 {
-    // Text keys: each value is the English text that t(context) shows.
+    // Text keys: each value is the English text; t(context) shows the app string resource named after the key
+    // ("AlertTitleError", else "alert_title_error") when the app has one.
     public static class Localize
     {
         public const string AlertDescriptionCancelOnDemandVisit = "Cancel on demand visit";
@@ -258,13 +263,56 @@ namespace Mobile.Util.Common.Localization
         public const string TitleVisitWizardPcpDisclaimer = "Your primary care physician receives only the visit summary.";
         public const string TitleVisitWizardSendCcrToPcp = "Send the visit summary to your primary care physician?";
         public const string ToggleUseMySubscriberId = "Use my subscriber id";
+
+        static Dictionary<string, string> _names;
+
+        // The key name whose text is the given value, or null.
+        public static string NameOf(string text)
+        {
+            if (_names == null)
+            {
+                var names = new Dictionary<string, string>();
+                foreach (FieldInfo f in typeof(Localize).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.IsLiteral))
+                {
+                    string value = (string)f.GetRawConstantValue();
+                    if (!names.ContainsKey(value)) names[value] = f.Name;
+                }
+                _names = names;
+            }
+            string name;
+            return text != null && _names.TryGetValue(text, out name) ? name : null;
+        }
+
+        public static string ResourceName(string keyName)
+        {
+            return Regex.Replace(keyName, "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", "_").ToLowerInvariant();
+        }
     }
 
     public static class LocalizationExtensions
     {
-        // The key is the English text itself (the app's only language).
         public static string t(this string key, Context context)
         {
+            string name = Localize.NameOf(key);
+            if (name == null || context == null)
+            {
+                return key;
+            }
+            try
+            {
+                foreach (string resName in new[] { name, Localize.ResourceName(name) })
+                {
+                    int id = context.Resources.GetIdentifier(resName, "string", context.PackageName);
+                    if (id != 0)
+                    {
+                        return context.Resources.GetString(id);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Logger.Instance.Warn("Localize: no text for {0}: {1}", name, ex.Message);
+            }
             return key;
         }
     }

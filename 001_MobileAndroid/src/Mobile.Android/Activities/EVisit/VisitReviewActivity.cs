@@ -5,7 +5,6 @@ using Android.OS;
 using Mobile.BLL.Common.BusinessObjects;
 using Mobile.Util.Common.Logging;
 using Newtonsoft.Json;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Mobile.Android
 {
@@ -34,11 +33,7 @@ namespace Mobile.Android
 
         internal static void ShowSingleFragment(BaseActivity activity, AndroidX.Fragment.App.Fragment fragment, int titleId)
         {
-            activity.SetContentView(Resource.Layout.activity_fragment_host);
-            activity.SetSupportActionBar(activity.FindViewById<Toolbar>(Resource.Id.fhToolbar));
-            activity.SupportActionBar.SetTitle(titleId);
-            activity.SupportActionBar.SetDisplayShowHomeEnabled(true);
-            activity.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+            activity.SetContentViewWithToolbar(Resource.Layout.activity_fragment_host, Resource.Id.fhToolbar, titleId);
             var transaction = activity.SupportFragmentManager.BeginTransaction();
             transaction.Add(Resource.Id.fhContainer, fragment);
             transaction.Commit();
