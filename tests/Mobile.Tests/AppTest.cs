@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Android.Host;
+using Mobile.BLL.Common.BusinessObjects;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,8 +35,21 @@ namespace Mobile.Tests
         {
             var manifest = Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml");
             var app = typeof(Mobile.Android.Resource).Assembly;
-            Mobile.BLL.Common.BusinessObjects.User.Instance.Logout();   // a new app process has nobody signed in
+            Host?.Kill();   // the app's previous process ends first
+            User.Instance.Logout();   // a new app process has nobody signed in
+            foreach (var singleton in new object[] { User.Instance, PatientRegistration.Instance, CoreSDKManager.Instance, DORVINIX.Mobile.Core.VideoManager.Instance,
+                FFImageLoading.ImageService.Instance })
+                Renew(singleton);
             return Host = link == null ? AndroidHost.Start(manifest, app) : AndroidHost.StartWithLink(manifest, app, link);
+        }
+
+        // A new app process makes its singletons afresh: each gets the field values a newly made one has.
+        static void Renew(object singleton)
+        {
+            var fresh = Activator.CreateInstance(singleton.GetType(), nonPublic: true);
+            for (var t = singleton.GetType(); t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(singleton, f.GetValue(fresh));
         }
 
         // Signs in through LoginActivity, as a user would.

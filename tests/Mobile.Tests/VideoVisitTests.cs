@@ -10,8 +10,6 @@ namespace Mobile.Tests
         static JsonObject V200 => global::Server.App.Current.Find("Visits", "PatientVisitIdEncrypted", "V200");
         static VideoManager Video => VideoManager.Instance;
 
-        public VideoVisitTests() => Video.DestroyPlatform(null); // no call left over from another test
-
         void Join(string videoId) => Host.Run(() => Video.JoinRemoteUser(videoId));
 
         [Fact]

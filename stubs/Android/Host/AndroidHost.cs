@@ -86,7 +86,7 @@ namespace Android.Host
             // The device's locale.
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("en-US");
             var loop = MainLoop.Instance;
-            if (Current != null) loop.Invoke(() => Current.Stop());
+            Current?.Kill();
             loop.Clear();
             SharedPreferences.Reset();
             var host = new AndroidHost { Manifest = Manifest.Load(manifestPath), AppAssembly = appAssembly };
@@ -142,8 +142,15 @@ namespace Android.Host
             return intent.SetClass(Application, type);
         }
 
-        /// <summary>Ends the app's process: destroys its activities and drops what the main looper still holds.</summary>
-        public void Kill() => MainLoop.Instance.Invoke(() => { Stop(); MainLoop.Instance.Clear(); });
+        /// <summary>Ends the app's process: destroys its activities, lets the work its threads still do end (up to 10 s), and drops
+        /// what the main looper holds, so nothing of it reaches the next process.</summary>
+        public void Kill()
+        {
+            var loop = MainLoop.Instance;
+            loop.Invoke(() => { Stop(); loop.Remove(null); });
+            loop.Drain(TimeSpan.FromSeconds(10));
+            loop.Invoke(() => { Stop(); loop.Clear(); });
+        }
 
         void Stop()
         {

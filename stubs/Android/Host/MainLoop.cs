@@ -48,16 +48,8 @@ namespace Android.Host
                 _items.Insert(i, item);
                 Monitor.PulseAll(_lock);
             }
-            if (TraceFile != null && Settling && !IsMainThread) Trace("SETTLE post (" + Thread.CurrentThread.Name + ")\n" + Environment.StackTrace);
-            if (TraceFile != null && _settled && !IsMainThread) Trace("LATE post after idle (" + Thread.CurrentThread.Name + ")\n" + Environment.StackTrace);
         }
 
-        // TRACE (temporary diagnostics)
-        static readonly string TraceFile = Environment.GetEnvironmentVariable("ANDROID_HOST_TRACE");
-        volatile bool _settled;
-        internal static volatile bool Settling;
-        public static void Trace(string msg) { if (TraceFile != null) lock (TraceFile) System.IO.File.AppendAllText(TraceFile, DateTime.Now.ToString("HH:mm:ss.fff") + " [" + (Android.Host.AndroidHost.Current?.CurrentActivity?.GetType().Name) + "] " + msg + "\n"); }
-        string Why(long deadline) => "running=" + _running + " http=" + HttpTracker.InFlight + " busyThreads=" + _busyThreads + " progress=" + (ShowingProgress?.Invoke() ?? false) + " asyncVoid=" + _asyncVoid + " waitUser=" + (WaitingForUser?.Invoke() ?? false) + " queue=" + (_items.Count > 0 ? (_items[0].Due - Now) + "ms" : "none") + " ops=" + string.Join(",", _operations.Pending.Values.Select(o => o.Name + (o.App ? "(app)" : "")));
 
         public void Remove(object token) { lock (_lock) _items.RemoveAll(i => token == null || Equals(i.Token, token)); }
         public void Clear() { lock (_lock) { _items.Clear(); _errors.Clear(); _asyncVoid = 0; _operations.Pending.Clear(); } }
@@ -97,7 +89,7 @@ namespace Android.Host
             protected override void OnEventWritten(EventWrittenEventArgs e)
             {
                 if (e.EventName == "TraceOperationEnd" && e.Payload[0] is int done) Pending.TryRemove(done, out _);
-                else if (e.EventName == "TraceOperationBegin" && _appFlow.Value != null && e.Payload[0] is int id) Pending[id] = ((string)e.Payload[1], IsAppCode());
+                else if (e.EventName == "TraceOperationBegin" && _appFlow.Value != null && e.Payload[0] is int id) { var name = (string)e.Payload[1]; Pending[id] = (name, name.StartsWith("Async: ") && IsAppCode()); }
             }
 
             // The async method that is suspending: the first state machine's MoveNext on the stack.
@@ -145,7 +137,6 @@ namespace Android.Host
         public T Invoke<T>(Func<T> func)
         {
             if (IsMainThread) return func();
-            _settled = false;
             T result = default;
             Exception error = null;
             var done = new ManualResetEventSlim();
@@ -160,11 +151,12 @@ namespace Android.Host
         /// <summary>True while the app shows that it is working (a progress dialog): counts as pending work.</summary>
         public Func<bool> ShowingProgress { get; set; }
 
+        // Pool items queued (not yet started) count too: an item the app queued carries its flow only once it runs.
         bool Busy(long deadline)
         {
             bool user = WaitingForUser?.Invoke() ?? false;
             return _running != 0 || HttpTracker.InFlight > 0 || Volatile.Read(ref _busyThreads) > 0 || (ShowingProgress?.Invoke() ?? false)
-                || (Volatile.Read(ref _asyncVoid) > 0 && !user) || _operations.Count(!user) > 0
+                || (Volatile.Read(ref _asyncVoid) > 0 && !user) || _operations.Count(!user) > 0 || ThreadPool.PendingWorkItemCount > 0
                 || (_items.Count > 0 && _items[0].Due <= deadline);
         }
 
@@ -172,9 +164,8 @@ namespace Android.Host
         public bool RunUntilIdle(TimeSpan limit)
         {
             if (IsMainThread) throw new InvalidOperationException("RunUntilIdle can't be called on the main thread.");
-            long deadline = Now + (long)limit.TotalMilliseconds, start = Now;
+            long deadline = Now + (long)limit.TotalMilliseconds;
             bool idle = false;
-            _settled = false;
             while (Now < deadline)
             {
                 bool busy;
@@ -184,21 +175,24 @@ namespace Android.Host
                     if (busy) Monitor.Wait(_lock, 20);
                 }
                 if (busy) continue;
-                // settle: work on other threads may still post back (the thread pool must be quiet for a while)
-                long done = ThreadPool.CompletedWorkItemCount;
-                Settling = true;
-                Thread.Sleep(60);
-                Settling = false;
-                lock (_lock)
-                {
-                    if (!Busy(deadline) && ThreadPool.PendingWorkItemCount == 0 && ThreadPool.CompletedWorkItemCount == done) { idle = true; break; }
-                    if (TraceFile != null && Busy(deadline)) Trace("settle caught: " + Why(deadline));
-                }
+                // Look again a moment later: a pool thread that just took an item may not have entered its flow yet.
+                Thread.Sleep(15);
+                lock (_lock) if (!Busy(deadline)) { idle = true; break; }
             }
-            if (TraceFile != null && (!idle || Now - start > 300)) lock (_lock) Trace((idle ? "slow idle " : "TIMEOUT ") + (Now - start) + "ms " + Why(deadline));
-            _settled = idle;
             ThrowErrors();
             return idle;
+        }
+
+        /// <summary>After the app's process ended: waits until the work its threads still do (pool items, HTTP calls, library awaits) is over.</summary>
+        public bool Drain(TimeSpan limit)
+        {
+            long deadline = Now + (long)limit.TotalMilliseconds;
+            while (_running != 0 || HttpTracker.InFlight > 0 || Volatile.Read(ref _busyThreads) > 0 || _operations.Count(false) > 0 || ThreadPool.PendingWorkItemCount > 0)
+            {
+                if (Now >= deadline) return false;
+                Thread.Sleep(5);
+            }
+            return true;
         }
 
         public void ThrowErrors()
@@ -231,7 +225,6 @@ namespace Android.Host
                 if (listener.Name != "HttpHandlerDiagnosticListener") return;
                 listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
                 {
-                    if (e.Key == "System.Net.Http.Request" && MainLoop.Settling) MainLoop.Trace("SETTLE http\n" + Environment.StackTrace);
                     if (e.Key == "System.Net.Http.Request") Interlocked.Increment(ref _inFlight);
                     else if (e.Key == "System.Net.Http.Response") Interlocked.Decrement(ref _inFlight);
                 }), name => name == "System.Net.Http.Request" || name == "System.Net.Http.Response");
