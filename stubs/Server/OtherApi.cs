@@ -1,6 +1,7 @@
 // Stand-in for the backend's billing (with a payment stand-in), pharmacy, lookup, provider, location, event-log and registration services.
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 
 namespace Server
@@ -20,12 +21,16 @@ namespace Server
             string last4 = number.Substring(number.Length - 4);
             return new JsonObject
             {
-                ["UserPaymentOptionId"] = id, ["PaymentOptionTypeId"] = Json.L(c, "PaymentOptionTypeId") is long t && t > 0 ? t : number[0] == '4' ? 1 : number[0] == '5' ? 2 : number[0] == '3' ? 3 : 4,
+                ["UserPaymentOptionId"] = id, ["PaymentOptionTypeId"] = Brand(number),
                 ["FirstName"] = Json.S(c, "FirstName") ?? Json.S(c, "NameOnCard"), ["FullName"] = Json.S(c, "FullName") ?? Json.S(c, "NameOnCard"),
                 ["CardNumber"] = "************" + last4, ["CardNumberLastFour"] = last4, ["ExpirationDateMonth"] = month, ["ExpirationDateYear"] = year,
                 ["PostalCode"] = Json.S(c, "PostalCode") ?? Json.S(c, "ZipCode"), ["IsDefault"] = Json.B(c, "IsDefault"), ["IsActive"] = true
             };
         }
+
+        // The card's brand (the app's CreditCardProvider) from the number's leading digits; the app sends 1 (a card) for every card.
+        static int Brand(string number) => number[0] == '4' ? 1 : Regex.IsMatch(number, "^(5[1-5]|222[1-9]|22[3-9]|2[3-6]|27[01]|2720)") ? 2
+            : Regex.IsMatch(number, "^3[47]") ? 3 : Regex.IsMatch(number, "^(6011|65|64[4-9])") ? 4 : 6;
 
         // The payment stand-in: nothing is charged for a zero fee; otherwise declined unless a test set App.BillingPaid.
         void Charge(JsonObject v, decimal fee)
@@ -304,7 +309,10 @@ namespace Server
                 var info = e["EligibilityInformation"] as JsonObject ?? new JsonObject();
                 var check = _store.Arr("EligibilityChecks").OfType<JsonObject>().LastOrDefault(c => Json.S(c, "FirstName") == Json.S(info, "FirstName") && Json.S(c, "LastName") == Json.S(info, "LastName"))
                     ?? throw new ApiError("elig_notfound", "Please check your eligibility first.");
-                NewUser(Json.S(e, "UserName"), Json.S(e, "Password"), Json.S(e, "EmailAddress"), Json.S(info, "FirstName"), Json.S(info, "LastName"), Json.S(check, "DateOfBirth"), null);
+                // A patient on file with no account (one a visit was scheduled for) who matches the checked person becomes the account's own.
+                var known = _store.Arr("Patients").OfType<JsonObject>().FirstOrDefault(p => !Owned(Json.S(p, "PatientIdEncrypted")) && Json.S(p, "FirstName") == Json.S(check, "FirstName")
+                    && Json.S(p, "LastName") == Json.S(check, "LastName") && DateTime.TryParse(Json.S(check, "DateOfBirth"), out var dob) && DateTime.Parse(Json.S(p, "DateOfBirth")).Date == dob.Date);
+                NewUser(Json.S(e, "UserName"), Json.S(e, "Password"), Json.S(e, "EmailAddress"), Json.S(info, "FirstName"), Json.S(info, "LastName"), Json.S(check, "DateOfBirth"), null, known);
                 return null;
             });
             On("Registration/CreateAccount", false, r =>

@@ -32,10 +32,10 @@ namespace Server
 
         void Unlink(JsonObject user, string patientIdEncrypted)
         {
-            if (patientIdEncrypted == Json.S(user, "PatientIdEncrypted")) throw new ApiError("dependent_self", "You can't remove yourself from your account.");
             var ids = user["PatientIds"] as JsonArray;
             var node = ids.FirstOrDefault(i => (string)i == patientIdEncrypted) ?? throw new ApiError("patient_notfound", "That patient is not on this account.", 404);
             ids.Remove(node);
+            if (patientIdEncrypted == Json.S(user, "PatientIdEncrypted")) user["PatientIdEncrypted"] = null;  // the user's own patient leaves the account
         }
 
         JsonObject Insurance(JsonObject patient, string patientInsuranceId) =>
@@ -298,11 +298,12 @@ namespace Server
             {
                 var visit = VisitOf(r, r.S("VisitIdEncrypted"));
                 var p = PatientOf(r, Json.S(visit, "PatientIdEncrypted"));
-                var ins = r.S("PatientInsuranceId") != null ? Insurance(p, r.S("PatientInsuranceId")) : FillInsurance(r, new JsonObject { ["PatientInsuranceId"] = "I" + _store.NextId(), ["isRTE"] = false });
-                if (r.S("PatientInsuranceId") == null && r.B("SaveInsurance")) (p["Insurances"] as JsonArray).Add(ins);
+                // neither id: the patient continues without insurance, so the visit's insurance is cleared
+                var ins = r.S("PatientInsuranceId") != null ? Insurance(p, r.S("PatientInsuranceId")) : r.S("InsuranceId") == null ? null : FillInsurance(r, new JsonObject { ["PatientInsuranceId"] = "I" + _store.NextId(), ["isRTE"] = false });
+                if (ins != null && r.S("PatientInsuranceId") == null && r.B("SaveInsurance")) (p["Insurances"] as JsonArray).Add(ins);
                 visit["PatientInsuranceId"] = Json.S(ins, "PatientInsuranceId");
                 decimal fee = VisitFee(visit);
-                return new JsonObject { ["PatientRetailInsuranceInfo"] = Json.Copy(ins, "CardFront", "CardBack"), ["Copay"] = fee };
+                return new JsonObject { ["PatientRetailInsuranceInfo"] = ins == null ? null : Json.Copy(ins, "CardFront", "CardBack"), ["Copay"] = fee };
             });
 
             // Tyto connected device

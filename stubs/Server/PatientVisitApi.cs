@@ -26,6 +26,7 @@ namespace Server
                 .OrderByDescending(v => DateTime.TryParse(Json.S(v, "VisitDate"), out var d) ? d.ToUniversalTime() : DateTime.MinValue);
         }
 
+        bool Owned(string patientIdEncrypted) => _store.Arr("Users").OfType<JsonObject>().Any(u => (u["PatientIds"] as JsonArray).Any(i => (string)i == patientIdEncrypted));
         static bool IsActiveVisit(JsonObject v) => Status(v) == WAITING_ROOM || Status(v) == IN_EXAM || (ScheduledStart(v) > DateTime.UtcNow && !Closed(v));
 
         // The visit as the app's PatientVisit has it.
@@ -424,8 +425,7 @@ namespace Server
             {
                 var v = r.Need("Visits", "PatientVisitIdEncrypted", r.S("VisitIdEncrypted"), "Visit");
                 if (Json.S(v, "Token") == null || Json.S(v, "Token") != r.S("Token")) throw new ApiError("visit_invalidtoken", "This visit link is not valid.");
-                bool exists = _store.Arr("Users").OfType<JsonObject>().Any(u => (u["PatientIds"] as JsonArray).Any(i => (string)i == Json.S(v, "PatientIdEncrypted")));
-                return new JsonObject { ["UserExists"] = exists, ["HasRequestingPersonId"] = Json.S(v, "RequestingPersonId") != null };
+                return new JsonObject { ["UserExists"] = Owned(Json.S(v, "PatientIdEncrypted")), ["HasRequestingPersonId"] = Json.S(v, "RequestingPersonId") != null };
             });
             On("PatientVisit/ConnectToScheduledVisit", true, r =>
             {

@@ -54,6 +54,11 @@ namespace Mobile.Tests
             Host.Type("EditText", "pat@example.com");
             Host.Dialog("Send");
             Assert.Contains(global::Server.App.Current.Arr("Invites").OfType<JsonObject>(), i => (string)i["Email"] == "pat@example.com");
+
+            Host.LongPress("dependentsList", 0);   // the user's own patient
+            Host.Dialog("Remove");
+            Assert.DoesNotContain("\"Dana Demo\"", Screen);
+            Assert.Null((string)global::Server.App.Current.Arr("Users")[0]["PatientIdEncrypted"]);
         }
 
         [Fact]
@@ -63,6 +68,7 @@ namespace Mobile.Tests
             casey["PatientIds"] = new JsonArray();
             casey["PatientIdEncrypted"] = null;
             SignIn("casey", "Casey1234");
+            Assert.Contains("There is no patient on your account yet.", Screen);
             Host.Dialog("Yes");
             Assert.Equal("AddPatientActivity", Host.CurrentActivity.GetType().Name);
             Host.Click("btnRegisteringMyself");

@@ -62,7 +62,8 @@ namespace Mobile.Tests
             EVisitSteps.ToPharmacy(Host);
             Host.Item("lstPharmaciesList", 0);
             Host.Click("btnSaveAndContinue");
-            Assert.Contains("Your copay for this visit is", Screen);
+            Host.Item("rvInsuranceOptions", 1);   // continue without insurance
+            Assert.Contains("Your copay for this visit is $40.00", Screen);
             Host.Type("txt_couponCode", "FREEVISIT");
             Host.Click("btn_applyCoupon");
             Assert.Contains("Coupon accepted: FREEVISIT", Screen);
@@ -78,6 +79,7 @@ namespace Mobile.Tests
             Assert.True(EVisitSteps.Entered(visit));
             Assert.Equal("SL1", (string)visit["ServiceLineId"]);
             Assert.Equal(1, global::Server.Json.L(visit, "PharmacyId"));
+            Assert.Null((string)visit["PatientInsuranceId"]);
             Assert.Single((JsonArray)visit["Images"]);
         }
 

@@ -68,7 +68,7 @@ namespace Mobile.Tests
             Assert.Contains("editCardNumber EditText \"5555555555554444\"", Screen);
             Host.Select("spinnerYear", 6);
             Host.Menu("saveMenuItem");
-            Assert.Contains("**** 4444", Screen);
+            Assert.Contains("MasterCard **** 4444", Screen);
             Assert.Equal(2, Cards().Count);
         }
     }

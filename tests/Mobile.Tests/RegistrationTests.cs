@@ -11,13 +11,13 @@ namespace Mobile.Tests
 
         JsonObject ServerUser(string userName) => global::Server.App.Current.Find("Users", "UserName", userName);
 
-        void VerifyEligibility(string code = null)
+        void VerifyEligibility(string code = null, string first = "Jane", string last = "Roe", string dob = "1990-05-17")
         {
             Host.Click("buttonCreateAccount");
-            Host.Type("edtFirstName", "Jane");
-            Host.Type("edtLastName", "Roe");
+            Host.Type("edtFirstName", first);
+            Host.Type("edtLastName", last);
             Host.Click("edtDOB");
-            Host.Dialog("1990-05-17");
+            Host.Dialog(dob);
             if (code != null)
             {
                 Host.Check("rbAccessReasonFamilyMember");
@@ -94,6 +94,20 @@ namespace Mobile.Tests
             var user = ServerUser("alexdemo");
             Assert.Equal("P102", (string)user["PatientIdEncrypted"]);
             Assert.Equal("alex@example.com", (string)user["Email"]);
+        }
+
+        [Fact]
+        public void ScheduledVisitLink_Without_Requester_Registers_The_Patient_And_Connects_To_The_Visit()
+        {
+            Launch(new Dictionary<string, object> { ["~feature"] = "viewscheduledvisit", ["contactId"] = "C301", ["visitId"] = "V301", ["visitToken"] = "SCHED-TOKEN-301" });
+            VerifyEligibility(null, "Robin", "Guest", "1988-06-01");
+            CreateAccount("robin.guest@example.com", "robing");
+            PickQuestion("btnQuestion1", "lvItems", 0, "question_1_response", "Fluffy");
+            PickQuestion("btnQuestion2", "lvItems", 2, "question_2_response", "Springfield");
+            Host.Click("btnSave");
+            Host.Dialog("OK");
+            Assert.Equal("ExamRoomActivity", Activity);
+            Assert.Equal("P301", (string)ServerUser("robing")["PatientIdEncrypted"]);
         }
 
         [Fact]

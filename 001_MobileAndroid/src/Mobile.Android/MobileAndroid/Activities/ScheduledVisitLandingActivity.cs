@@ -69,6 +69,7 @@ namespace Mobile.Android
             {
                 var intentCreateAccount = new Intent(this, typeof(RegistrationActivity));
                 intentCreateAccount.PutExtra(ApplicationSession.EXTRA_REGISTRATION, JsonConvert.SerializeObject(this._registration));
+                intentCreateAccount.PutExtra(ApplicationSession.EXTRA_PATIENT_VISIT_ID_ENCRYPTED, _registration.ScheduledVisitId);
                 intentCreateAccount.PutExtra(ApplicationSession.EXTRA_FROM_SCHEDULED_VISIT_LANDING_PAGE, true);
                 StartActivity(intentCreateAccount);
             }
