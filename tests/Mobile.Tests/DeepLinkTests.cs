@@ -72,7 +72,7 @@ namespace Mobile.Tests
         {
             Launch(Link("sdkmessagecenter"));
             Assert.Equal("LoginActivity", Activity);
-            Assert.Equal("Please login to view msgs", Host.LastToast);
+            Assert.Equal("Please sign in to view your messages.", Host.LastToast);
             Host.Type("loginUserNameText", "demo");
             Host.Type("loginPasswordText", "Demo1234");
             Host.Click("loginSubmitButton");

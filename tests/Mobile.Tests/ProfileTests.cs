@@ -16,6 +16,7 @@ namespace Mobile.Tests
             Host.Click("home_button_dependents");
             Host.Item("dependentsList", 0);
             Assert.Contains("txtName TextView \"Insurance\"", Screen);
+            Assert.Contains("Select an option for Dana Demo", Screen);
             Host.Item("rvPatientOptions", 0);
             Assert.Contains("txt_street_1 EditText \"100 Market St\"", Screen);
 

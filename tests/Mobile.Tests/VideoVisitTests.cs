@@ -18,7 +18,7 @@ namespace Mobile.Tests
             SignIn("casey", "Casey1234");
             Host.Click("home_button_recent_visits");
             Host.Item("recentvisits_recyclerView", 1);
-            Assert.Contains("txtPatientsWaiting TextView \"Next patient\"", Screen);
+            Assert.Contains("txtPatientsWaiting TextView \"You are next\"", Screen);
             Assert.Contains("advertisement_video_view CustomVideoView https://zenratia.example.org/ads/welcome.mp4", Screen);
 
             Host.Click("call_back_layout");
