@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json.Nodes;
 using Mobile.Android;
 using Mobile.SAL.Common;
 using Xunit;
@@ -16,16 +14,6 @@ namespace Mobile.Tests
             var link = new Dictionary<string, object> { ["~feature"] = feature };
             foreach (var kv in keyValues) link[kv.Split('=')[0]] = kv.Split('=')[1];
             return link;
-        }
-
-        [Fact]
-        public void GuestLink_JoinsTheVideoVisitAsGuest()
-        {
-            Launch(Link("connectparticipant", "participantToken=GUEST-TOKEN-1"));
-            Assert.Equal("ExamRoomActivity", Activity);
-            Assert.Equal("G200", ZenraTiaApplication.CurrentParticipantIdEncrypted);
-            var visit = global::Server.App.Current.Find("Visits", "PatientVisitIdEncrypted", "V200");
-            Assert.True((bool)((JsonArray)visit["Participants"]).Single()["IsConnected"]);
         }
 
         [Fact]
@@ -78,7 +66,7 @@ namespace Mobile.Tests
             Host.Click("loginSubmitButton");
             // Home took the flag and opened the message centre.
             Assert.Equal("SdkActivity", Activity);
-            Assert.True(MobileSDK.MobileSDK.GetInstance(Host.CurrentActivity).MessageCenterOpen);
+            Assert.Contains("== SdkActivity \"Message Center\" ==", Screen);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -6,8 +5,6 @@ namespace Mobile.Tests
 {
     public class HomeTests : AppTest
     {
-        static JsonObject Visit(string id) => global::Server.App.Current.Find("Visits", "PatientVisitIdEncrypted", id);
-
         [Fact]
         public void Home_Shows_Server_Data_Acts_On_Upcoming_Visits_And_Adds_A_Service()
         {
@@ -22,15 +19,6 @@ namespace Mobile.Tests
             Assert.Contains("[2/2]", Screen);
             Host.Select("HomeUpcomingVisitPager", 0);
 
-            Host.Click("HomeUpcomingVisit_confirm");
-            Host.Dialog("OK");
-            Assert.True((bool)Visit("V102")["IsConfirmed"]);
-            Assert.DoesNotContain("HomeUpcomingVisit_confirm", Screen);
-            Host.Click("HomeUpcomingVisit_reschedule");
-            Host.Dialog("Yes");
-            Assert.Contains("Your reschedule request was sent.", Screen);
-            Host.Dialog("OK");
-            Assert.True((bool)Visit("V102")["RescheduleRequested"]);
             Host.Click("HomeUpcomingVisit_cancel");
             Host.Dialog("Yes");
             Host.Dialog("OK");

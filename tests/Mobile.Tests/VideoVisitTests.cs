@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Nodes;
 using DORVINIX.Mobile.Core;
+using Mobile.Android;
 using Xunit;
 
 namespace Mobile.Tests
@@ -58,6 +60,9 @@ namespace Mobile.Tests
         public void Guest_Ends_On_Exam_Complete_And_Patient_Cancel_Cancels_On_Server()
         {
             Launch(new Dictionary<string, object> { ["~feature"] = "connectparticipant", ["participantToken"] = "GUEST-TOKEN-1" });
+            Assert.Equal("ExamRoomActivity", Host.CurrentActivity.GetType().Name);
+            Assert.Equal("G200", ZenraTiaApplication.CurrentParticipantIdEncrypted);
+            Assert.True((bool)((JsonArray)V200["Participants"]).Single()["IsConnected"]);
             Join("2");
             Assert.Contains("remote_video ParticipantVideoView video=[Dr. Maya Lin, MD connected video audio]", Screen);
             Host.Click("btnPhone");
