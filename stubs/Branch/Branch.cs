@@ -15,9 +15,8 @@ namespace BranchXamarinSDK
 
     public class BranchError
     {
-        public BranchError(string message, int code) { ErrorMessage = message; ErrorCode = code; }
+        public BranchError(string message, int code) { ErrorMessage = message; }
         public string ErrorMessage { get; }
-        public int ErrorCode { get; }
         public override string ToString() => ErrorMessage;
     }
 

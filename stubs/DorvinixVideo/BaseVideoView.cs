@@ -31,7 +31,6 @@ namespace DORVINIX.Mobile.Core
         public ParticipantNameAlignment NameAlignment { get; set; }
         public bool MirrorVideo { get; set; }
         public string ParticipantName { get; private set; }
-        public int ParticipantCount { get; private set; }
         public ParticipantConnectionStatus VideoConnectionStatus { get; private set; }
         public bool SIPAudioConnected { get; set; }
 
@@ -73,10 +72,7 @@ namespace DORVINIX.Mobile.Core
             Visibility = visible ? ViewStates.Visible : ViewStates.Gone;
         }
 
-        public void UpdateActions(int participantCount)
-        {
-            ParticipantCount = participantCount;
-        }
+        public void UpdateActions(int participantCount) { }
 
         // Status picture: invited until connected, paused while connected without video, none while video runs.
         public void UpdateAudioVideoStatus()
@@ -122,11 +118,9 @@ namespace DORVINIX.Mobile.Core
             _videoNetworkErrorStatus = other._videoNetworkErrorStatus;
         }
 
-        protected virtual void HideStatusImage() { CurrentStatus = ParticipantStatus.None; }
+        protected virtual void HideStatusImage() { }
 
-        protected virtual void ShowStatusImage(ParticipantStatus status) { CurrentStatus = status; }
-
-        public ParticipantStatus CurrentStatus { get; private set; }
+        protected virtual void ShowStatusImage(ParticipantStatus status) { }
 
         protected virtual void SetName(string name) { }
 

@@ -65,7 +65,7 @@ namespace FFImageLoading.Work
                 var bmp = BitmapFactory.DecodeByteArray(data, 0, data.Length) ?? throw new InvalidDataException("Not an image: " + _source);
                 bmp.Source = _source;
                 if (!IsCancelled) view?.Post(() => view.SetImageBitmap(bmp));
-                _success?.Invoke(new ImageInformation { OriginalWidth = bmp.Width, OriginalHeight = bmp.Height, Path = _source }, _url ? LoadingResult.Internet : LoadingResult.Disk);
+                _success?.Invoke(new ImageInformation(), _url ? LoadingResult.Internet : LoadingResult.Disk);
             }
             catch (Exception ex) { _error?.Invoke(ex); }
             finally { IsCompleted = true; _finish?.Invoke(); }
@@ -96,7 +96,7 @@ namespace FFImageLoading.Work
         }
     }
 
-    public class ImageInformation { public int OriginalWidth { get; set; } public int OriginalHeight { get; set; } public string Path { get; set; } }
+    public class ImageInformation { }
     public enum LoadingResult { MemoryCache, DiskCache, Internet, Disk, CompiledResource, ApplicationBundle, Stream }
 }
 

@@ -5,17 +5,14 @@ namespace IO.Fabric.Sdk.Android
 {
     public class Fabric : Java.Lang.Object
     {
-        public static Fabric Instance { get; private set; }
-        public object[] KitList { get; private set; }
-        public bool IsDebuggable { get; private set; }
-        public static Fabric With(Fabric fabric) => Instance = fabric;
+        public static Fabric With(Fabric fabric) => fabric;
 
         public class Builder : Java.Lang.Object
         {
             readonly Fabric _f = new Fabric();
             public Builder(Context context) { }
-            public Builder Kits(params object[] kits) { _f.KitList = kits; return this; }
-            public Builder Debuggable(bool debuggable) { _f.IsDebuggable = debuggable; return this; }
+            public Builder Kits(params object[] kits) => this;
+            public Builder Debuggable(bool debuggable) => this;
             public Fabric Build() => _f;
         }
     }

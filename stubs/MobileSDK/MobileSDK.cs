@@ -55,22 +55,13 @@ namespace MobileSDK
         }
 
         public Context Context { get; }
-        public string ApiKey { get; private set; }
-        public Integer[] Colors { get; private set; }
-        public string Token { get; private set; }
-        public string UserId { get; private set; }
         public bool IsLoggedIn => _account != null;
-        public bool MessageCenterOpen { get; private set; }
-        public int? VideoConsultId { get; private set; }
         public List<ConsultRecord> Consults => _account?.Consults ?? new List<ConsultRecord>();
         public List<string> Messages => _account?.Messages ?? new List<string>();
 
-        public void SetApiKey(string apiKey) { ApiKey = apiKey; }
+        public void SetApiKey(string apiKey) { }
 
-        public void SetColors(Integer primary, Integer secondary, Integer tertiary, Integer error)
-        {
-            Colors = new[] { primary, secondary, tertiary, error };
-        }
+        public void SetColors(Integer primary, Integer secondary, Integer tertiary, Integer error) { }
 
         public void LoginWithToken(string token, IOnCompleteListener listener)
         {
@@ -78,8 +69,6 @@ namespace MobileSDK
             {
                 string user = UserOf(token);
                 if (user == null) { listener.OnFailure(ErrorNotLoggedIn, "Invalid token"); return; }
-                Token = token;
-                UserId = user;
                 if (!_accounts.TryGetValue(user, out _account)) _accounts[user] = _account = NewAccount();
                 listener.OnSuccess();
             });
@@ -138,11 +127,7 @@ namespace MobileSDK
 
         public void Logout()
         {
-            Token = null;
-            UserId = null;
             _account = null;
-            MessageCenterOpen = false;
-            VideoConsultId = null;
         }
 
         public void GetConsults(IOnCompleteWithJSONArrayListener listener)
@@ -183,7 +168,6 @@ namespace MobileSDK
             Post(() =>
             {
                 if (!IsLoggedIn) { listener.OnFailure(ErrorNotLoggedIn, "Not logged in"); return; }
-                MessageCenterOpen = true;
                 Show("Message Center", Messages.AsEnumerable().Reverse());
                 listener.OnSuccess();
             });
@@ -228,7 +212,6 @@ namespace MobileSDK
                 return;
             }
             if (consult.Status != ConsultRecord.Started) { consult.Status = ConsultRecord.Started; Note(_account, consult); }
-            VideoConsultId = consult.ConsultId;
             Show("Video Consult", new[] { "Video consult " + consult.ConsultId + " with " + consult.ProviderFirstName + " " + consult.ProviderLastName, "Connected" });
             listener.OnSuccess();
         }

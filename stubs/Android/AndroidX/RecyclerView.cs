@@ -15,7 +15,6 @@ namespace AndroidX.RecyclerView.Widget
         public const int Horizontal = 0, Vertical = 1, NoPosition = -1;
         Adapter _adapter;
         readonly List<ViewHolder> _holders = new();
-        readonly List<ItemDecoration> _decorations = new();
         bool _binding, _dirty;
 
         public RecyclerView(Context context) : base(context) { }
@@ -33,7 +32,7 @@ namespace AndroidX.RecyclerView.Widget
             if (adapter != null) { adapter.Owners.Add(this); adapter.OnAttachedToRecyclerView(this); }
             RequestLayoutPass();
         }
-        public void AddItemDecoration(ItemDecoration d) => _decorations.Add(d);
+        public void AddItemDecoration(ItemDecoration d) { }
         public ViewHolder FindViewHolderForAdapterPosition(int position) => position >= 0 && position < _holders.Count ? _holders[position] : null;
 
         internal override void OnLayoutPass() => Rebind();
@@ -108,9 +107,8 @@ namespace AndroidX.RecyclerView.Widget
     {
         public const int Horizontal = 0, Vertical = 1;
         public LinearLayoutManager(Context context) : this(context, Vertical, false) { }
-        public LinearLayoutManager(Context context, int orientation, bool reverseLayout) { Orientation = orientation; ReverseLayout = reverseLayout; }
+        public LinearLayoutManager(Context context, int orientation, bool reverseLayout) { Orientation = orientation; }
         public int Orientation { get; set; }
-        public bool ReverseLayout { get; set; }
     }
 
     public static class OrientationHelper
@@ -120,9 +118,8 @@ namespace AndroidX.RecyclerView.Widget
 
     public class GridLayoutManager : LinearLayoutManager
     {
-        public GridLayoutManager(Context context, int spanCount) : base(context) { SpanCount = spanCount; }
-        public GridLayoutManager(Context context, int spanCount, int orientation, bool reverseLayout) : base(context, orientation, reverseLayout) { SpanCount = spanCount; }
-        public int SpanCount { get; set; }
+        public GridLayoutManager(Context context, int spanCount) : base(context) { }
+        public GridLayoutManager(Context context, int spanCount, int orientation, bool reverseLayout) : base(context, orientation, reverseLayout) { }
     }
 
     public class DividerItemDecoration : RecyclerView.ItemDecoration

@@ -22,7 +22,6 @@ namespace AndroidX.ViewPager.Widget
         public ViewPager(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected ViewPager(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public event EventHandler<PageSelectedEventArgs> PageSelected;
         public PagerAdapter Adapter
         {
             get => _adapter;
@@ -43,7 +42,6 @@ namespace AndroidX.ViewPager.Widget
             _current = item;
             ShowCurrent();
             foreach (var l in _listeners.ToArray()) l.OnPageSelected(item);
-            PageSelected?.Invoke(this, new PageSelectedEventArgs(item));
         }
         public void AddOnPageChangeListener(IOnPageChangeListener l) => _listeners.Add(l);
         public void RemoveOnPageChangeListener(IOnPageChangeListener l) => _listeners.Remove(l);
@@ -97,7 +95,6 @@ namespace AndroidX.ViewPager.Widget
             void OnPageScrolled(int position, float positionOffset, int positionOffsetPixels);
             void OnPageSelected(int position);
         }
-        public class PageSelectedEventArgs : EventArgs { public PageSelectedEventArgs(int position) { Position = position; } public int Position { get; } }
     }
 
     public abstract class PagerAdapter : Java.Lang.Object
@@ -177,7 +174,6 @@ namespace AndroidX.AppCompat.Widget
 
 namespace AndroidX.SwipeRefreshLayout.Widget
 {
-    // Pull to refresh: the host's pull calls PerformRefresh.
     public class SwipeRefreshLayout : ViewGroup
     {
         public SwipeRefreshLayout(Context context) : base(context) { }
@@ -185,7 +181,6 @@ namespace AndroidX.SwipeRefreshLayout.Widget
         public bool Refreshing { get; set; }
         public event EventHandler Refresh;
         public void SetColorSchemeResources(params int[] colorResIds) { }
-        public void PerformRefresh() { Refreshing = true; Refresh?.Invoke(this, EventArgs.Empty); }
         internal override string DumpState() => Refreshing ? "refreshing" : null;
     }
 }
@@ -218,8 +213,6 @@ namespace AndroidX.DrawerLayout.Widget
         {
             void OnDrawerClosed(View drawerView);
             void OnDrawerOpened(View drawerView);
-            void OnDrawerSlide(View drawerView, float slideOffset);
-            void OnDrawerStateChanged(int newState);
         }
     }
 }
@@ -249,7 +242,5 @@ namespace AndroidX.AppCompat.App
         }
         public virtual void OnDrawerClosed(View drawerView) { }
         public virtual void OnDrawerOpened(View drawerView) { }
-        public virtual void OnDrawerSlide(View drawerView, float slideOffset) { }
-        public virtual void OnDrawerStateChanged(int newState) { }
     }
 }

@@ -24,7 +24,6 @@ namespace Android.App
         public string Message { get; private set; }
         public void SetMessage(string message) => Message = message;
         public void SetView(View view) => SetContentView(view);
-        public void SetIcon(int iconId) { }
         public ListView ListView => null;
 
         public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
@@ -101,8 +100,6 @@ namespace Android.App
             int _checked = -1;
             EventHandler<DialogClickEventArgs> _itemHandler;
             readonly List<(int which, string text, EventHandler<DialogClickEventArgs> handler)> _buttons = new List<(int, string, EventHandler<DialogClickEventArgs>)>();
-            EventHandler _dismiss, _cancel;
-            IDialogInterfaceOnDismissListener _dismissListener;
 
             public Builder(Context context) { _context = context; }
             public Builder(Context context, int themeResId) : this(context) { }
@@ -113,8 +110,6 @@ namespace Android.App
             public Builder SetTitle(int titleId) => SetTitle(S(titleId));
             public Builder SetMessage(string message) { _message = message; return this; }
             public Builder SetMessage(int messageId) => SetMessage(S(messageId));
-            public Builder SetIcon(int iconId) => this;
-            public Builder SetIcon(Android.Graphics.Drawables.Drawable icon) => this;
             public Builder SetView(View view) { _view = view; return this; }
             public Builder SetView(int layoutResId) { _viewId = layoutResId; return this; }
             public Builder SetCancelable(bool cancelable) { _cancelable = cancelable; return this; }
@@ -128,8 +123,6 @@ namespace Android.App
             public Builder SetNegativeButton(int textId, EventHandler<DialogClickEventArgs> handler) => Button(-2, S(textId), handler);
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(-3, text, handler);
             public Builder SetNeutralButton(int textId, EventHandler<DialogClickEventArgs> handler) => Button(-3, S(textId), handler);
-            public Builder SetOnDismissListener(IDialogInterfaceOnDismissListener listener) { _dismissListener = listener; return this; }
-            public Builder SetOnCancelListener(IDialogInterfaceOnCancelListener listener) { _cancel += (s, e) => listener.OnCancel((IDialogInterface)s); return this; }
 
             public AlertDialog Create()
             {
@@ -140,8 +133,6 @@ namespace Android.App
                 if (_view != null) d.SetView(_view); else if (_viewId != 0) d.SetContentView(_viewId);
                 d.Items = _items; d.Adapter = _adapter; d.ItemHandler = _itemHandler; d.CheckedItem = _checked;
                 foreach (var b in _buttons) d.SetButton(b.which, b.text, b.handler);
-                if (_dismissListener != null) d.SetOnDismissListener(_dismissListener);
-                if (_cancel != null) d.CancelEvent += _cancel;
                 return d;
             }
 
@@ -153,13 +144,12 @@ namespace Android.App
     {
         public ProgressDialog(Context context) : base(context) { }
         public ProgressDialog(Context context, int theme) : base(context, theme) { }
-        public bool Indeterminate { get; set; } = true;
         public int Progress { get; set; }
         public static ProgressDialog Show(Context context, string title, string message) => Show(context, title, message, true, false);
         public static ProgressDialog Show(Context context, string title, string message, bool indeterminate) => Show(context, title, message, indeterminate, false);
         public static ProgressDialog Show(Context context, string title, string message, bool indeterminate, bool cancelable)
         {
-            var d = new ProgressDialog(context) { Indeterminate = indeterminate };
+            var d = new ProgressDialog(context);
             d.SetTitle(title); d.SetMessage(message); d.SetCancelable(cancelable);
             d.Show();
             return d;
@@ -184,7 +174,6 @@ namespace Android.App
             : this(context, callBack, year, monthOfYear, dayOfMonth) { }
 
         public DatePicker DatePicker { get; }
-        public void UpdateDate(int year, int month, int dayOfMonth) => DatePicker.UpdateDate(year, month, dayOfMonth);
         void Fire() => _callback?.Invoke(this, new DateSetEventArgs(DatePicker, DatePicker.Year, DatePicker.Month, DatePicker.DayOfMonth));
 
         internal override void Describe(StringBuilder sb)

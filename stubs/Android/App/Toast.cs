@@ -11,9 +11,8 @@ namespace Android.Widget
         public Toast(Context context) { Context = context; }
         public Context Context { get; }
         public string Text { get; private set; }
-        public ToastLength Duration { get; set; }
         public Android.Views.View View { get; set; }
-        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(context) { Text = text, Duration = duration };
+        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(context) { Text = text };
         public static Toast MakeText(Context context, int resId, ToastLength duration) => MakeText(context, context.GetString(resId), duration);
         public void Show() { if (AndroidHost.Current != null) AndroidHost.Current.LastToast = Text; }
         public void Cancel() { }

@@ -56,7 +56,6 @@ namespace Android.Content.PM
     public class ApplicationInfo : Java.Lang.Object
     {
         public string PackageName { get; internal set; }
-        public string ClassName { get; internal set; }
         public Bundle MetaData { get; internal set; }
     }
 
@@ -64,7 +63,6 @@ namespace Android.Content.PM
     {
         public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
-        public ApplicationInfo ApplicationInfo { get; internal set; }
     }
 
     public class PackageManager : Java.Lang.Object
@@ -78,12 +76,12 @@ namespace Android.Content.PM
             if (packageName != M.Package) throw new NameNotFoundException(packageName);
             var meta = new Bundle();
             foreach (var kv in M.MetaData) meta.PutString(kv.Key, kv.Value);
-            return new ApplicationInfo { PackageName = M.Package, ClassName = M.ApplicationName, MetaData = meta };
+            return new ApplicationInfo { PackageName = M.Package, MetaData = meta };
         }
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             if (packageName != M.Package) throw new NameNotFoundException(packageName);
-            return new PackageInfo { PackageName = M.Package, VersionName = M.VersionName, ApplicationInfo = GetApplicationInfo(packageName, flags) };
+            return new PackageInfo { PackageName = M.Package, VersionName = M.VersionName };
         }
         internal ComponentName ResolveIntent(Intent intent) => AndroidHost.Current?.Resolve(intent);
     }

@@ -38,15 +38,13 @@ namespace AndroidX.AppCompat.App
             set { if (_toolbar != null) _toolbar.Title = value; else _title = value; }
         }
         public bool IsShowing { get; private set; } = true;
-        public bool HomeAsUp { get; private set; }
         public bool HasToolbar => _toolbar != null;
         internal AndroidX.AppCompat.Widget.Toolbar Toolbar => _toolbar;
         public void SetTitle(int resId) => Title = _activity.GetString(resId);
         public void SetTitle(string title) => Title = title;
-        public void SetDisplayHomeAsUpEnabled(bool display) => HomeAsUp = display;
+        public void SetDisplayHomeAsUpEnabled(bool display) { }
         public void SetDisplayShowHomeEnabled(bool display) { }
         public void SetHomeButtonEnabled(bool enabled) { }
-        public void SetIcon(int resId) { }
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable d) { }
         public void Show() => IsShowing = true;
         public void Hide() => IsShowing = false;

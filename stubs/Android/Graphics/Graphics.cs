@@ -58,7 +58,6 @@ namespace Android.Graphics
         public Color Color { get; set; }
         public Shader Shader { get; private set; }
         public Shader SetShader(Shader shader) => Shader = shader;
-        public float TextSize { get; set; }
         public bool AntiAlias { get; set; }
     }
 
@@ -83,8 +82,7 @@ namespace Android.Graphics
 
     public class Shader : Java.Lang.Object
     {
-        public Matrix LocalMatrix { get; private set; }
-        public void SetLocalMatrix(Matrix m) => LocalMatrix = m;
+        public void SetLocalMatrix(Matrix m) { }
         public enum TileMode { Clamp = 0, Repeat = 1, Mirror = 2 }
     }
 
@@ -97,10 +95,8 @@ namespace Android.Graphics
     public class Matrix : Java.Lang.Object
     {
         public float Rotation { get; private set; }
-        public float TranslateX { get; private set; }
-        public float TranslateY { get; private set; }
         public bool PostRotate(float degrees) { Rotation = (Rotation + degrees) % 360; return true; }
-        public void SetTranslate(float dx, float dy) { TranslateX = dx; TranslateY = dy; }
+        public void SetTranslate(float dx, float dy) { }
     }
 
     public class PorterDuff : Java.Lang.Object
@@ -116,8 +112,7 @@ namespace Android.Graphics
         public int Width { get; }
         public int Height { get; }
         public string Source { get; set; }
-        public bool IsRecycled { get; private set; }
-        public void Recycle() => IsRecycled = true;
+        public void Recycle() { }
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
             if (Data != null) stream.Write(Data, 0, Data.Length);
@@ -191,8 +186,7 @@ namespace Android.Graphics.Drawables
     {
         public string ResourceName { get; set; }
         public int Alpha { get; set; } = 255;
-        public Color? ColorFilter { get; private set; }
-        public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = color;
+        public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
         public override string ToString() => ResourceName ?? GetType().Name;
     }
 

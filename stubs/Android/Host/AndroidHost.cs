@@ -62,8 +62,6 @@ namespace Android.Host
         public Application Application { get; private set; }
         /// <summary>How long each command waits for the app to settle.</summary>
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
-        /// <summary>False when the last command's wait ran out before the app was idle.</summary>
-        public bool LastIdle { get; private set; }
         public string LastToast { get; set; }
         /// <summary>Intents no activity of the app takes (browser, dialer, store...), in order.</summary>
         public List<Intent> ExternalIntents { get; } = new List<Intent>();
@@ -444,13 +442,6 @@ namespace Android.Host
             foreach (var r in targets) MainLoop.Instance.Enqueue(() => r.OnReceive(context ?? Application, intent));
         }
 
-        /// <summary>Turns connectivity on or off and tells the app's receivers.</summary>
-        public void SetConnected(bool connected)
-        {
-            Device.Connected = connected;
-            Run(() => SendBroadcast(Application, new Intent(Android.Net.ConnectivityManager.ConnectivityAction)));
-        }
-
         // ---- Commands ----
 
         /// <summary>Runs an action on the main thread, then waits until the app is idle.</summary>
@@ -466,7 +457,7 @@ namespace Android.Host
         void Input(Action action) => Run(() => { CurrentActivity?.OnUserInteraction(); action(); });
 
         /// <summary>Waits until the app is idle (or the limit passes); false on timeout.</summary>
-        public bool RunUntilIdle(TimeSpan limit) => LastIdle = MainLoop.Instance.RunUntilIdle(limit);
+        public bool RunUntilIdle(TimeSpan limit) => MainLoop.Instance.RunUntilIdle(limit);
         void Settle() => RunUntilIdle(Timeout);
 
         /// <summary>The view with this Resource.Id name: in the open dialog first, then the current activity (visible ones first).</summary>

@@ -34,7 +34,6 @@ namespace Android.Host
             _thread.Start();
         }
 
-        public Thread Thread => _thread;
         public bool IsMainThread => Thread.CurrentThread == _thread;
         long Now => _clock.ElapsedMilliseconds;
 

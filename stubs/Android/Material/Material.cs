@@ -17,8 +17,7 @@ namespace Google.Android.Material.TextField
         public TextInputLayout(Context context, IAttributeSet attrs) : base(context, attrs) { Orientation = Orientation.Vertical; }
         protected TextInputLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
         public string Hint { get; set; }
-        public bool ErrorEnabled { get; set; }
-        public string Error { get => _error; set { _error = string.IsNullOrEmpty(value) ? null : value; if (_error != null) ErrorEnabled = true; } }
+        public string Error { get => _error; set => _error = string.IsNullOrEmpty(value) ? null : value; }
         public EditText EditText { get { for (int i = 0; i < ChildCount; i++) if (GetChildAt(i) is EditText e) return e; return null; } }
         // Android moves a child EditText's hint up to the layout.
         public override void OnViewAdded(View child)
@@ -55,7 +54,6 @@ namespace Google.Android.Material.Navigation
         public View InflateHeaderView(int res) { var v = LayoutInflater.From(Context).Inflate(res, this, false); _headers.Add(v); AddView(v); return v; }
         public void InflateMenu(int res) => new MenuInflater(Context).Inflate(res, _menu);
         public void SetCheckedItem(int id) => _menu.FindItem(id)?.SetChecked(true);
-        public IMenuItem CheckedItem { get { for (int i = 0; i < _menu.Size(); i++) if (_menu.GetItem(i).IsChecked) return _menu.GetItem(i); return null; } }
 
         public bool SelectItem(int id)
         {

@@ -13,14 +13,12 @@ namespace Android.Media
         public interface IOnPreparedListener : Android.Runtime.IJavaObject, IDisposable { void OnPrepared(MediaPlayer mp); }
 
         public bool IsPlaying { get; private set; }
-        public int Duration => 0;
-        public int CurrentPosition { get; private set; }
         public void Start() => IsPlaying = true;
         public void Pause() => IsPlaying = false;
         public void Stop() => IsPlaying = false;
         public void Release() => IsPlaying = false;
-        public void Reset() { IsPlaying = false; CurrentPosition = 0; }
-        public void SeekTo(int msec) => CurrentPosition = msec;
+        public void Reset() => IsPlaying = false;
+        public void SeekTo(int msec) { }
     }
 
     public class ExifInterface : Java.Lang.Object

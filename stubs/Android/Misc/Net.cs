@@ -18,18 +18,6 @@ namespace Android.Net
         public string Scheme => _uri?.Scheme ?? (_text.Contains(':') ? _text.Substring(0, _text.IndexOf(':')) : null);
         public string Host => _uri != null && !string.IsNullOrEmpty(_uri.Host) ? _uri.Host : null;
         public string Path => _uri != null ? System.Uri.UnescapeDataString(_uri.AbsolutePath) : _text;
-        public string Query => _uri != null && _uri.Query.Length > 1 ? _uri.Query.Substring(1) : null;
-        IEnumerable<KeyValuePair<string, string>> Pairs()
-        {
-            if (Query == null) yield break;
-            foreach (var part in Query.Split('&'))
-            {
-                var i = part.IndexOf('=');
-                var k = System.Uri.UnescapeDataString(i < 0 ? part : part.Substring(0, i));
-                var v = i < 0 ? "" : System.Uri.UnescapeDataString(part.Substring(i + 1).Replace('+', ' '));
-                yield return new KeyValuePair<string, string>(k, v);
-            }
-        }
         public override string ToString() => _text;
         public override bool Equals(object obj) => obj is Uri u && u._text == _text;
         public override int GetHashCode() => _text.GetHashCode();
@@ -58,13 +46,12 @@ namespace Android.Net.Wifi
     public class ScanResult : Java.Lang.Object
     {
         public string Ssid { get; set; }
-        public int Level { get; set; }
     }
 
     public class WifiManager : Java.Lang.Object
     {
         public const string ScanResultsAvailableAction = "android.net.wifi.SCAN_RESULTS";
-        public IList<ScanResult> ScanResults => Android.Host.Device.WifiNetworks.Select(s => new ScanResult { Ssid = s, Level = -50 }).ToList();
+        public IList<ScanResult> ScanResults => Android.Host.Device.WifiNetworks.Select(s => new ScanResult { Ssid = s }).ToList();
         public bool StartScan()
         {
             AndroidHost.Current?.SendBroadcast(Android.App.Application.Context, new Android.Content.Intent(ScanResultsAvailableAction));

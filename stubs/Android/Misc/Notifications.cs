@@ -8,8 +8,6 @@ namespace Android.App
     {
         public string Title { get; internal set; }
         public string Text { get; internal set; }
-        public PendingIntent ContentIntent { get; internal set; }
-        public bool Ongoing { get; internal set; }
         public override string ToString() => Title + ": " + Text;
     }
 
@@ -26,11 +24,7 @@ namespace Android.App
 
     public class PendingIntent : Java.Lang.Object
     {
-        PendingIntent(Context context, Intent intent) { Context = context; Intent = intent; }
-        public Context Context { get; }
-        public Intent Intent { get; }
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent);
-        public void Send() => Context.StartActivity(Intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
     }
 }
 
@@ -48,8 +42,8 @@ namespace AndroidX.Core.App
             public Builder(Context context, string channelId) { }
             public Builder SetContentTitle(string title) { _n.Title = title; return this; }
             public Builder SetContentText(string text) { _n.Text = text; return this; }
-            public Builder SetContentIntent(PendingIntent intent) { _n.ContentIntent = intent; return this; }
-            public Builder SetOngoing(bool ongoing) { _n.Ongoing = ongoing; return this; }
+            public Builder SetContentIntent(PendingIntent intent) => this;
+            public Builder SetOngoing(bool ongoing) => this;
             public Builder SetAutoCancel(bool autoCancel) => this;
             public Builder SetSmallIcon(int icon) => this;
             public Builder SetLights(int argb, int onMs, int offMs) => this;

@@ -24,7 +24,6 @@ namespace Android.OS
 
         public void PutString(string key, string value) => Set(key, value);
         public void PutInt(string key, int value) => Set(key, value);
-        public void PutLong(string key, long value) => Set(key, value);
         public void PutBoolean(string key, bool value) => Set(key, value);
 
         public string GetString(string key) => Read<string>(key, null);
@@ -32,7 +31,6 @@ namespace Android.OS
         public int GetInt(string key, int defaultValue = 0) => Read(key, defaultValue);
         public long GetLong(string key, long defaultValue = 0) => Get(key) is int i ? i : Read(key, defaultValue);
         public bool GetBoolean(string key, bool defaultValue = false) => Read(key, defaultValue);
-        public double GetDouble(string key, double defaultValue = 0) => Read(key, defaultValue);
         public string[] GetStringArray(string key) => Read<string[]>(key, null);
         public Java.Lang.Object GetParcelable(string key) => Java.Lang.Object.FromValue(Get(key));
     }

@@ -9,7 +9,6 @@ namespace Android.OS
         static readonly Looper _main = new Looper();
         Looper() { }
         public static Looper MainLooper => _main;
-        public System.Threading.Thread Thread => MainLoop.Instance.Thread;
     }
 
     public class Handler : Java.Lang.Object

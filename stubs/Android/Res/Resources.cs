@@ -20,13 +20,11 @@ namespace Android.Content.Res
         public static Resources Instance { get; } = new Resources();
         readonly Dictionary<(string, string), XElement> _values = new();
 
-        internal string Dir { get; private set; }
         public DisplayMetrics DisplayMetrics { get; } = new DisplayMetrics();
         public Configuration Configuration { get; } = new Configuration();
 
         internal void Load(string resourcesDir)
         {
-            Dir = resourcesDir;
             _values.Clear();
             if (!Directory.Exists(resourcesDir)) return;
             // plain values/ wins over qualified folders (values-v21, values-es ...)
@@ -171,32 +169,13 @@ namespace Android.Util
     }
 
     // The attributes of one layout element, as handed to a view's (Context, IAttributeSet) constructor.
-    public interface IAttributeSet : Android.Runtime.IJavaObject, IDisposable
-    {
-        int AttributeCount { get; }
-        string GetAttributeName(int index);
-        string GetAttributeValue(int index);
-        string GetAttributeValue(string namespaceUri, string name);
-        bool GetAttributeBooleanValue(string namespaceUri, string name, bool defaultValue);
-        int GetAttributeIntValue(string namespaceUri, string name, int defaultValue);
-        int GetAttributeResourceValue(string namespaceUri, string name, int defaultValue);
-    }
+    public interface IAttributeSet : Android.Runtime.IJavaObject, IDisposable { }
 
     public class XmlAttributeSet : Java.Lang.Object, IAttributeSet
     {
         readonly List<XAttribute> _attrs;
-        public XmlAttributeSet(XElement element) { Element = element; _attrs = element.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList(); }
-        public XElement Element { get; }
-        public int AttributeCount => _attrs.Count;
-        public string GetAttributeName(int index) => _attrs[index].Name.LocalName;
-        public string GetAttributeValue(int index) => _attrs[index].Value;
-        public string GetAttributeValue(string ns, string name) =>
-            (ns == null ? _attrs.FirstOrDefault(a => a.Name.LocalName == name && a.Name.Namespace == XNamespace.None)
-                : _attrs.FirstOrDefault(a => a.Name.LocalName == name && a.Name.NamespaceName == ns))?.Value;
+        public XmlAttributeSet(XElement element) { _attrs = element.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList(); }
         // By local name in any namespace (android:, app:, none).
         public string Get(string name) => _attrs.FirstOrDefault(a => a.Name.LocalName == name)?.Value;
-        public bool GetAttributeBooleanValue(string ns, string name, bool def) => GetAttributeValue(ns, name) is string v ? v == "true" : def;
-        public int GetAttributeIntValue(string ns, string name, int def) => int.TryParse(GetAttributeValue(ns, name), out var v) ? v : def;
-        public int GetAttributeResourceValue(string ns, string name, int def) => GetAttributeValue(ns, name) is string v && ResourceTable.Resolve(v) is var id && id != 0 ? id : def;
     }
 }

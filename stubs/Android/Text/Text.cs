@@ -15,7 +15,6 @@ namespace Android.Text
     public interface IEditable : ICharSequence
     {
         int Length();
-        char CharAt(int index);
         IEditable Append(string text);
         IEditable Insert(int where, string text);
         IEditable Replace(int start, int end, string text);
@@ -25,17 +24,14 @@ namespace Android.Text
 
     public class TextChangedEventArgs : EventArgs
     {
-        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after) { Text = text; Start = start; BeforeCount = before; AfterCount = after; }
+        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after) { Text = text; Start = start; }
         public IEnumerable<char> Text { get; }
         public int Start { get; }
-        public int BeforeCount { get; }
-        public int AfterCount { get; }
     }
 
     public class AfterTextChangedEventArgs : EventArgs
     {
-        public AfterTextChangedEventArgs(IEditable editable) { Editable = editable; }
-        public IEditable Editable { get; }
+        public AfterTextChangedEventArgs(IEditable editable) { }
     }
 
     // A character sequence; Editable writes its changes back to its owner (a TextView).
@@ -45,7 +41,6 @@ namespace Android.Text
         public SpannableString(string text) { Value = text ?? ""; }
         public SpannableString(ICharSequence text) : this(text?.ToString()) { }
         public int Length() => Value.Length;
-        public char CharAt(int index) => Value[index];
         public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) { }
         public override string ToString() => Value;
     }

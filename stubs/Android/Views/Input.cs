@@ -10,12 +10,8 @@ namespace Android.Views
     public class MotionEvent : Java.Lang.Object
     {
         public MotionEventActions Action { get; private set; }
-        public float X { get; private set; }
-        public float Y { get; private set; }
-        public long EventTime { get; private set; }
-        public long DownTime { get; private set; }
         public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) =>
-            new MotionEvent { Action = action, X = x, Y = y, DownTime = downTime, EventTime = eventTime };
+            new MotionEvent { Action = action };
         public void Recycle() { }
     }
 
@@ -36,7 +32,6 @@ namespace Android.Views
         public GestureDetector(Context context, IOnGestureListener listener) { _listener = listener; }
         public GestureDetector(IOnGestureListener listener) { _listener = listener; }
         public event EventHandler<DoubleTapEventArgs> DoubleTap;
-        public event EventHandler<SingleTapUpEventArgs> SingleTapUp;
         public bool OnTouchEvent(MotionEvent e)
         {
             if (e.Action == MotionEventActions.Down) return _listener?.OnDown(e) ?? true;
@@ -51,7 +46,6 @@ namespace Android.Views
                 DoubleTap?.Invoke(this, a);
                 return true;
             }
-            SingleTapUp?.Invoke(this, new SingleTapUpEventArgs(true, e));
             return _listener?.OnSingleTapUp(e) ?? false;
         }
 
@@ -68,7 +62,6 @@ namespace Android.Views
             public virtual bool OnDoubleTap(MotionEvent e) => false;
         }
         public class DoubleTapEventArgs : EventArgs { public DoubleTapEventArgs(bool handled, MotionEvent e) { Handled = handled; Event = e; } public bool Handled { get; set; } public MotionEvent Event { get; } }
-        public class SingleTapUpEventArgs : EventArgs { public SingleTapUpEventArgs(bool handled, MotionEvent e) { Handled = handled; Event = e; } public bool Handled { get; set; } public MotionEvent Event { get; } }
     }
 
     [Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024, Secure = 8192, DrawsSystemBarBackgrounds = int.MinValue, TranslucentStatus = 67108864, DimBehind = 2, NotTouchModal = 32 }
@@ -81,12 +74,11 @@ namespace Android.Views
         public Context Context { get; }
         public View DecorView { get; set; }
         public WindowManagerFlags Flags { get; private set; }
-        public SoftInput SoftInputMode { get; private set; }
         public WindowManagerLayoutParams Attributes { get; set; } = new WindowManagerLayoutParams();
         public View CurrentFocus => DecorView?.FindFocus();
         public void AddFlags(WindowManagerFlags f) => Flags |= f;
         public void SetFlags(WindowManagerFlags f, WindowManagerFlags mask) => Flags = (Flags & ~mask) | (f & mask);
-        public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
+        public void SetSoftInputMode(SoftInput mode) { }
         public void SetBackgroundDrawable(Drawable d) { }
         public T FindViewById<T>(int id) where T : View => DecorView?.FindViewById<T>(id);
     }
@@ -96,7 +88,6 @@ namespace Android.Views
         public WindowManagerLayoutParams() : base(MatchParent, MatchParent) { }
         public float HorizontalMargin { get; set; }
         public GravityFlags Gravity { get; set; }
-        public WindowManagerFlags Flags { get; set; }
     }
 }
 

@@ -160,10 +160,8 @@ namespace Android.Views
                 if (a.Get("text") is string text) tv.Text = Str(text);
                 if (a.Get("hint") is string hint) tv.Hint = Str(hint);
                 if (a.Get("inputType") is string it) tv.InputType = InputType(it);
-                if (a.Get("singleLine") == "true" || a.Get("maxLines") == "1") tv.SetSingleLine(true);
             }
             if (view is CompoundButton cb && a.Get("checked") == "true") cb.Checked = true;
-            if (view is Switch sw) { if (a.Get("textOn") is string on) sw.TextOn = Str(on); if (a.Get("textOff") is string off) sw.TextOff = Str(off); }
             if (view is LinearLayout ll && a.Get("orientation") == "vertical") ll.Orientation = Orientation.Vertical;
             if (view is ImageView iv && a.Get("src") is string src && ResourceTable.Resolve(src) is int srcId && srcId != 0) iv.SetImageResource(srcId);
             if (view is Spinner sp && a.Get("entries") is string entries && ResourceTable.Resolve(entries) is int arr && arr != 0)

@@ -12,8 +12,6 @@ using Android.Widget;
 
 namespace Android.Views
 {
-    public enum ShowAsAction { Never = 0, IfRoom = 1, Always = 2, WithText = 4, CollapseActionView = 8 }
-
     public interface IMenuItem : IJavaObject, IDisposable
     {
         int ItemId { get; }
@@ -34,7 +32,6 @@ namespace Android.Views
         IMenuItem SetChecked(bool isChecked);
         IMenuItem SetIcon(int iconRes);
         IMenuItem SetIcon(Drawable icon);
-        void SetShowAsAction(ShowAsAction action);
     }
 
     public interface IMenu : IJavaObject, IDisposable
@@ -63,7 +60,6 @@ namespace Android.Views
         public bool IsCheckable { get; private set; }
         public bool IsChecked { get; private set; }
         public Drawable Icon { get; private set; }
-        public ShowAsAction ShowAsAction { get; private set; }
         public IMenuItem SetTitle(string title) { Title = title; return this; }
         public IMenuItem SetTitle(int titleRes) => SetTitle(Android.Content.Res.Resources.Instance.GetString(titleRes));
         public IMenuItem SetTitle(Java.Lang.ICharSequence title) => SetTitle(title?.ToString());
@@ -77,7 +73,6 @@ namespace Android.Views
         }
         public IMenuItem SetIcon(int iconRes) { Icon = Android.Content.Res.Resources.Instance.GetDrawable(iconRes); return this; }
         public IMenuItem SetIcon(Drawable icon) { Icon = icon; return this; }
-        public void SetShowAsAction(ShowAsAction action) => ShowAsAction = action;
         public override string ToString() => Title;
     }
 
@@ -145,8 +140,6 @@ namespace Android.Views
                 if (A(e, "visible") == "false") item.SetVisible(false);
                 if (A(e, "enabled") == "false") item.SetEnabled(false);
                 if (A(e, "icon") is string icon && ResourceTable.Resolve(icon) is int iconId && iconId != 0) item.SetIcon(iconId);
-                var show = A(e, "showAsAction");
-                if (show != null) item.SetShowAsAction(show.Contains("always") ? ShowAsAction.Always : show.Contains("ifRoom") ? ShowAsAction.IfRoom : ShowAsAction.Never);
             }
         }
     }

@@ -57,7 +57,6 @@ namespace Android.Views
         public virtual bool Selected { get => _selected; set => _selected = value; }
         public bool KeepScreenOn { get; set; }
         public float Alpha { get; set; } = 1f;
-        public int ScrollY { get; set; }
         public string ContentDescription { get; set; }
 
         ViewGroup.LayoutParams _layoutParams;
@@ -267,11 +266,7 @@ namespace Android.Views
         {
             public MarginLayoutParams(int width, int height) : base(width, height) { }
             public MarginLayoutParams(LayoutParams source) : base(source) { }
-            public int LeftMargin { get; set; }
-            public int TopMargin { get; set; }
-            public int RightMargin { get; set; }
-            public int BottomMargin { get; set; }
-            public void SetMargins(int l, int t, int r, int b) { LeftMargin = l; TopMargin = t; RightMargin = r; BottomMargin = b; }
+            public void SetMargins(int l, int t, int r, int b) { }
         }
     }
 
@@ -293,7 +288,6 @@ namespace Android.Views
     // A context with its own theme around another (dialogs built on it belong to the wrapped activity).
     public class ContextThemeWrapper : Android.Content.ContextWrapper
     {
-        public ContextThemeWrapper(Android.Content.Context baseContext, int themeResId) : base(baseContext) { ThemeResId = themeResId; }
-        public int ThemeResId { get; }
+        public ContextThemeWrapper(Android.Content.Context baseContext, int themeResId) : base(baseContext) { }
     }
 }

@@ -115,7 +115,6 @@ namespace Android.Widget
         public event EventHandler<ItemClickEventArgs> ItemClick;
         public event EventHandler<ItemLongClickEventArgs> ItemLongClick;
         public event EventHandler<ItemSelectedEventArgs> ItemSelected;
-        public event EventHandler<NothingSelectedEventArgs> NothingSelected;
         public IOnItemClickListener OnItemClickListener { get; set; }
         public IOnItemLongClickListener OnItemLongClickListener { get; set; }
 
@@ -132,7 +131,6 @@ namespace Android.Widget
         }
         protected abstract void DataChanged();
         public virtual int Count => _adapter?.Count ?? 0;
-        public View EmptyView { get; set; }
         public virtual int FirstVisiblePosition => 0;
         public virtual Java.Lang.Object GetItemAtPosition(int position) => position >= 0 && position < Count ? _adapter.GetItem(position) : null;
         public virtual long GetItemIdAtPosition(int position) => position >= 0 && position < Count ? _adapter.GetItemId(position) : InvalidRowId;
@@ -141,7 +139,6 @@ namespace Android.Widget
         public Java.Lang.Object SelectedItem => GetItemAtPosition(SelectedItemPosition);
         public long SelectedItemId => GetItemIdAtPosition(SelectedItemPosition);
         public abstract void SetSelection(int position);
-        protected void UpdateEmptyView() { if (EmptyView != null) EmptyView.Visibility = (_adapter?.Count ?? 0) == 0 ? ViewStates.Visible : ViewStates.Gone; }
 
         public virtual bool PerformItemClick(View view, int position, long id)
         {
@@ -166,10 +163,6 @@ namespace Android.Widget
                 long id = _adapter.GetItemId(position);
                 ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, v, position, id));
             }
-            else
-            {
-                NothingSelected?.Invoke(this, new NothingSelectedEventArgs(this));
-            }
         }
 
         public interface IOnItemClickListener { void OnItemClick(AdapterView parent, View view, int position, long id); }
@@ -191,11 +184,6 @@ namespace Android.Widget
         {
             public ItemLongClickEventArgs(bool handled, AdapterView parent, View view, int position, long id) : base(parent, view, position, id) { Handled = handled; }
             public bool Handled { get; set; }
-        }
-        public class NothingSelectedEventArgs : EventArgs
-        {
-            public NothingSelectedEventArgs(AdapterView parent) { Parent = parent; }
-            public AdapterView Parent { get; }
         }
     }
 
@@ -249,7 +237,6 @@ namespace Android.Widget
             int n = adapter?.Count ?? 0;
             for (int i = 0; i < n; i++) AddView(adapter.GetView(i, i < old.Count ? old[i] : null, this));
             foreach (var f in _footers) AddView(f);
-            UpdateEmptyView();
         }
 
         // Positions count the header views first, then the rows, then the footers, as on Android.
@@ -311,7 +298,6 @@ namespace Android.Widget
             var old = GetChildAt(0);
             View v = _selected >= 0 ? Adapter.GetView(_selected, old, this) : null;
             if (v != old) { RemoveAllViews(); if (v != null) AddView(v); }
-            UpdateEmptyView();
             if (_selected != _reported && !_pending) { _pending = true; Post(Report); }
         }
         void Report()

@@ -43,7 +43,6 @@ namespace Android.Widget
             public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
         }
     }
-    public enum LayoutRules { LeftOf = 0, RightOf = 1, Above = 2, Below = 3, AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12, CenterInParent = 13, CenterHorizontal = 14, CenterVertical = 15 }
 
     public class FrameLayout : ViewGroup
     {
@@ -66,8 +65,8 @@ namespace Android.Widget
         public ScrollView(Context context) : base(context) { }
         public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected ScrollView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public void ScrollTo(int x, int y) => ScrollY = y;
-        public bool FullScroll(FocusSearchDirection direction) { ScrollY = direction == FocusSearchDirection.Up ? 0 : int.MaxValue; return true; }
+        public void ScrollTo(int x, int y) { }
+        public bool FullScroll(FocusSearchDirection direction) => true;
     }
 
     public class ImageView : View
@@ -78,18 +77,14 @@ namespace Android.Widget
         protected ImageView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Drawable Drawable { get; private set; }
-        public Color? ColorFilter { get; private set; }
-        public ScaleType ScaleType { get; private set; }
         public void SetImageDrawable(Drawable d) => Drawable = d;
         public void SetImageResource(int resId) => Drawable = resId == 0 ? null : Resources.GetDrawable(resId);
         public void SetImageBitmap(Bitmap bm) => Drawable = bm == null ? null : new BitmapDrawable(bm);
         public void SetImageURI(Android.Net.Uri uri) => Drawable = uri == null ? null : new BitmapDrawable(BitmapFactory.DecodeFile(uri.Path) ?? new Bitmap(null, 0, 0) { Source = uri.ToString() });
-        public void SetColorFilter(Color color) => ColorFilter = color;
-        public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = color;
+        public void SetColorFilter(Color color) { }
+        public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
         internal override string DumpState() => Drawable != null ? "image=" + Drawable : null;
     }
-
-    public enum ScaleType { Matrix = 0, FitXy = 1, FitStart = 2, FitCenter = 3, FitEnd = 4, Center = 5, CenterCrop = 6, CenterInside = 7 }
 
     public class ImageButton : ImageView
     {
@@ -104,7 +99,6 @@ namespace Android.Widget
         public ProgressBar(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public ProgressBar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
         protected ProgressBar(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public bool Indeterminate { get; set; } = true;
         public int Max { get; set; } = 100;
         public int Progress { get; set; }
     }

@@ -37,11 +37,11 @@ namespace Android.Widget
             {
                 var v = value ?? "";
                 var old = _text;
-                if (_watchers == null && BeforeTextChanged == null && TextChanged == null && AfterTextChanged == null) { _text = v; OnTextSet(); return; }
+                if (_watchers == null && BeforeTextChanged == null && TextChanged == null && AfterTextChanged == null) { _text = v; return; }
                 var oldSeq = new SpannableString(old);
                 foreach (var w in Watchers()) w.BeforeTextChanged(oldSeq, 0, old.Length, v.Length);
                 BeforeTextChanged?.Invoke(this, new TextChangedEventArgs(old, 0, old.Length, v.Length));
-                _text = v; OnTextSet();
+                _text = v;
                 var seq = new SpannableString(v);
                 foreach (var w in Watchers()) w.OnTextChanged(seq, 0, old.Length, v.Length);
                 OnTextChanged(seq, 0, old.Length, v.Length);
@@ -53,7 +53,6 @@ namespace Android.Widget
         }
         ITextWatcher[] Watchers() => _watchers?.ToArray() ?? Array.Empty<ITextWatcher>();
         protected virtual void OnTextChanged(Java.Lang.ICharSequence text, int start, int lengthBefore, int lengthAfter) { }
-        internal virtual void OnTextSet() { }
         public IEditable EditableText => new Editable(_text, s => Text = s);
         public int Length() => _text.Length;
         public void SetText(int resId) => Text = Resources.GetString(resId);
@@ -65,20 +64,15 @@ namespace Android.Widget
         public string Error { get => _error; set => _error = string.IsNullOrEmpty(value) ? null : value; }
         public void SetError(string error, Drawable icon) => Error = error;
 
-        public Color CurrentTextColor { get; private set; } = Color.Black;
-        public void SetTextColor(Color color) => CurrentTextColor = color;
-        public float TextSize { get; set; } = 14f;
-        public void SetTextSize(ComplexUnitType unit, float size) => TextSize = TypedValue.ApplyDimension(unit, size, Resources.DisplayMetrics);
-        public Typeface Typeface { get; set; }
-        public void SetTypeface(Typeface tf, TypefaceStyle style) => Typeface = Typeface.Create(tf, style);
+        public void SetTextColor(Color color) { }
+        public void SetTextSize(ComplexUnitType unit, float size) { }
+        public void SetTypeface(Typeface tf, TypefaceStyle style) { }
         public Paint Paint => _paint ??= new Paint();
         public PaintFlags PaintFlags { get => Paint.Flags; set => Paint.Flags = value; }
         public GravityFlags Gravity { get; set; }
         public InputTypes InputType { get; set; }
-        public int MaxLines { get; private set; } = int.MaxValue;
-        public void SetSingleLine(bool single) => MaxLines = single ? 1 : int.MaxValue;
+        public void SetSingleLine(bool single) { }
         public void SetSingleLine() => SetSingleLine(true);
-        public bool Editable => this is EditText;
 
         // The IME action key (Done/Next/Go ...) as the keyboard sends it.
         public bool OnEditorAction(ImeAction action)
@@ -107,15 +101,11 @@ namespace Android.Widget
         public EditText(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs) { }
         protected EditText(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { Focusable = FocusableInTouchMode = true; }
 
-        public int SelectionStart { get; private set; }
-        public int SelectionEnd { get; private set; }
         public void SetSelection(int index) => SetSelection(index, index);
         public void SetSelection(int start, int stop)
         {
             if (start < 0 || stop > Length()) throw new ArgumentOutOfRangeException(nameof(start), $"setSpan ({start} ... {stop}) ends beyond length {Length()}");
-            SelectionStart = start; SelectionEnd = stop;
         }
-        internal override void OnTextSet() { SelectionStart = SelectionEnd = Length(); }
     }
 
     public class Button : TextView
@@ -189,8 +179,6 @@ namespace Android.Widget
         public Switch(Context context) : base(context) { }
         public Switch(Context context, IAttributeSet attrs) : base(context, attrs) { }
         protected Switch(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public string TextOn { get; set; }
-        public string TextOff { get; set; }
     }
 
     // Radio buttons inside check each other off; CheckedChange carries the checked button's id (-1 for none).

@@ -19,8 +19,6 @@ namespace Android.Widget
         public Android.Net.Uri VideoUri { get; private set; }
         public MediaController MediaController { get; private set; }
         public bool IsPlaying => _player?.IsPlaying ?? false;
-        public int CurrentPosition => _player?.CurrentPosition ?? 0;
-        public int Duration => _player?.Duration ?? -1;
         public void SetOnPreparedListener(MediaPlayer.IOnPreparedListener l) => _prepared = l;
         public void SetOnErrorListener(MediaPlayer.IOnErrorListener l) => _error = l;
         public void SetMediaController(MediaController controller) => MediaController = controller;

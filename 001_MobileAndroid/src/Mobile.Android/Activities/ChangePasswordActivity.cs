@@ -18,14 +18,12 @@ namespace Mobile.Android
         private EditText _txtCurrentPassword;
         private EditText _txtNewPassword;
         private EditText _txtConfirmPassword;
-        private bool _changeRequired;
 
         protected override void OnCreate(Bundle bundle)
         {
             try
             {
                 base.OnCreate(bundle);
-                _changeRequired = Intent.GetBooleanExtra(ApplicationSession.EXTRA_PASSWORD_CHANGE_REQUIRED, false);
 
                 SetContentViewWithToolbar(Resource.Layout.activity_change_password, Resource.Id.cpToolbar, Resource.String.change_password_title);
 
