@@ -310,8 +310,9 @@ namespace Server
                 var check = _store.Arr("EligibilityChecks").OfType<JsonObject>().LastOrDefault(c => Json.S(c, "FirstName") == Json.S(info, "FirstName") && Json.S(c, "LastName") == Json.S(info, "LastName"))
                     ?? throw new ApiError("elig_notfound", "Please check your eligibility first.");
                 // A patient on file with no account (one a visit was scheduled for) who matches the checked person becomes the account's own.
-                var known = _store.Arr("Patients").OfType<JsonObject>().FirstOrDefault(p => !Owned(Json.S(p, "PatientIdEncrypted")) && Json.S(p, "FirstName") == Json.S(check, "FirstName")
-                    && Json.S(p, "LastName") == Json.S(check, "LastName") && DateTime.TryParse(Json.S(check, "DateOfBirth"), out var dob) && DateTime.Parse(Json.S(p, "DateOfBirth")).Date == dob.Date);
+                bool born = DateTime.TryParse(Json.S(check, "DateOfBirth"), out var dob);
+                var known = _store.Arr("Patients").OfType<JsonObject>().FirstOrDefault(p => born && !Owned(Json.S(p, "PatientIdEncrypted")) && Json.S(p, "FirstName") == Json.S(check, "FirstName")
+                    && Json.S(p, "LastName") == Json.S(check, "LastName") && DateTime.TryParse(Json.S(p, "DateOfBirth"), out var b) && b.Date == dob.Date);
                 NewUser(Json.S(e, "UserName"), Json.S(e, "Password"), Json.S(e, "EmailAddress"), Json.S(info, "FirstName"), Json.S(info, "LastName"), Json.S(check, "DateOfBirth"), null, known);
                 return null;
             });
