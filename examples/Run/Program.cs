@@ -36,6 +36,7 @@ while ((line = Console.ReadLine()) != null)
             case "select": host.Select(Arg(1), int.Parse(Arg(2))); break;
             case "item": host.Item(Arg(1), int.Parse(Arg(2))); break;
             case "longpress": host.LongPress(Arg(1), p.Length > 2 ? int.Parse(p[2]) : -1); break;
+            case "pull": host.Pull(Arg(1)); break;
             case "menu": host.Menu(Arg(1)); break;
             case "dialog": host.Dialog(line.Trim().Substring(6).Trim()); break;
             case "back": host.Back(); break;
@@ -45,7 +46,7 @@ while ((line = Console.ReadLine()) != null)
             case "link": host.OpenLink(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(kv => kv.Split('=', 2)).ToDictionary(kv => kv[0], kv => (object)(kv.Length > 1 ? kv[1] : ""))); break;
             case "show": break;
             case "quit": return;
-            default: Console.WriteLine("commands: type <id> <text>, enter <id>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, longpress <id> [pos], menu <id>, dialog <button or item>, back, link <key=value ...>, card <number> <mm/yyyy>, join <video id>, leave <video id>, show, quit"); continue;
+            default: Console.WriteLine("commands: type <id> <text>, enter <id>, click <id>, check <id>, select <id> <pos>, item <id> <pos>, longpress <id> [pos], pull <id>, menu <id>, dialog <button or item>, back, link <key=value ...>, card <number> <mm/yyyy>, join <video id>, leave <video id>, show, quit"); continue;
         }
     }
     catch (Exception e) { Console.WriteLine("! " + e.Message); }

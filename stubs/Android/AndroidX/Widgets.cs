@@ -180,6 +180,8 @@ namespace AndroidX.SwipeRefreshLayout.Widget
         public SwipeRefreshLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public bool Refreshing { get; set; }
         public event EventHandler Refresh;
+        // The user's pull: shows the spinner and asks the listener to refresh.
+        internal void Pull() { Refreshing = true; Refresh?.Invoke(this, EventArgs.Empty); }
         public void SetColorSchemeResources(params int[] colorResIds) { }
         internal override string DumpState() => Refreshing ? "refreshing" : null;
     }

@@ -609,6 +609,13 @@ namespace Android.Host
             });
         }
 
+        /// <summary>Pulls a SwipeRefreshLayout down, as the user's swipe to refresh.</summary>
+        public void Pull(string idName)
+        {
+            var v = Usable(idName) as AndroidX.SwipeRefreshLayout.Widget.SwipeRefreshLayout ?? throw new InvalidOperationException("'" + idName + "' can't be pulled");
+            Input(v.Pull);
+        }
+
         /// <summary>Picks an options-menu item by its Resource.Id name ("home" is the action bar's up button),
         /// else an item of a NavigationView (drawer) menu on the screen.</summary>
         public void Menu(string idName)
