@@ -144,6 +144,7 @@ namespace Mobile.Android
                         Orientation = LinearLayoutManager.Vertical
                     });
 
+                    _rvPatientOptions.RemoveItemDecoration(_decoratorPatientOptions);
                     _rvPatientOptions.AddItemDecoration(_decoratorPatientOptions);
 
                     _profileListAdapter.SetItems(optionList);

@@ -33,6 +33,7 @@ namespace AndroidX.RecyclerView.Widget
             RequestLayoutPass();
         }
         public void AddItemDecoration(ItemDecoration d) { }
+        public void RemoveItemDecoration(ItemDecoration d) { }
         public ViewHolder FindViewHolderForAdapterPosition(int position) => position >= 0 && position < _holders.Count ? _holders[position] : null;
 
         internal override void OnLayoutPass() => Rebind();
