@@ -1578,7 +1578,7 @@ namespace Mobile.Android
 				Task.Factory.StartNew(async () => 
 					{
 						var tvEstimatedWaitTime = FindViewById<TextView>(Resource.Id.home_estimated_wait_time_text);
-						tvEstimatedWaitTime.Visibility = ViewStates.Gone;
+						RunOnUiThread(() => tvEstimatedWaitTime.Visibility = ViewStates.Gone);
 
 						GetAverageWaitTimeResponse resp = await Visit.GetAverageWaitTime();
 
