@@ -424,7 +424,7 @@ namespace Mobile.Android
                     {
                         GeoLocatedPharmacy p = new GeoLocatedPharmacy();
                         p.Pharmacy = _discharge.Pharmacy;
-                        p.GeoLocation = new GeoLocation { Latitude = float.Parse(_discharge.Pharmacy.Latitude), Longitude = float.Parse(_discharge.Pharmacy.Longitude) };
+                        p.GeoLocation = new GeoLocation { Latitude = float.Parse(_discharge.Pharmacy.Latitude, System.Globalization.CultureInfo.InvariantCulture), Longitude = float.Parse(_discharge.Pharmacy.Longitude, System.Globalization.CultureInfo.InvariantCulture) };
 
                         Intent intent = new Intent(ApplicationContext, typeof(DischargePharmacyActivity));
                         intent.PutExtra(Mobile.Android.ApplicationSession.EXTRA_GEOLOCATED_PHARMACY, JsonConvert.SerializeObject(p));
