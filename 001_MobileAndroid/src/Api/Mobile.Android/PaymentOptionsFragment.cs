@@ -121,7 +121,7 @@ namespace Mobile.Android
             Button btnContinue = view2.FindViewById<Button>(Resource.Id.btnSelectDifferentPayment);
             btnContinue.Click += new EventHandler(UseDifferentPaymentOptionHandler);
 
-            list.AddFooterView(listviewFooter);
+            list.AddFooterView(listviewFooter, null, false);
 
             // Handle the selection of the listview rows
             list.ItemClick += (object sender, AdapterView.ItemClickEventArgs e) =>
