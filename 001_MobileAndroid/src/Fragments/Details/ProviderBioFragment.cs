@@ -60,7 +60,7 @@ namespace Mobile.Android
 			base.OnResume();
 
 
-			if (_doctor == null)
+			if (_doctor == null && _provider == null)
 			{
 				LoadDoctorOnCall();
 			}
