@@ -77,8 +77,8 @@ namespace Mobile.Android
             }
             else
 			{
-                string careAuthTitle = null;
-                string careAuthText = null;
+                string careAuthTitle = Localize.TitleCareAuthorization.t(this);
+                string careAuthText = Localize.TextCareAuthorization.t(this);
                 if (User.Instance._careAuthorization != null)
                 {
                     careAuthTitle = User.Instance._careAuthorization.Label != null ? User.Instance._careAuthorization.Label : Localize.TitleCareAuthorization.t(this);
