@@ -19,6 +19,11 @@ namespace Mobile.Tests
             Assert.Contains("Select an option for Dana Demo", Screen);
             Host.Item("rvPatientOptions", 0);
             Assert.Contains("txt_street_1 EditText \"100 Market St\"", Screen);
+            Host.Type("txt_height", "6");
+            Host.Back();
+            Assert.Contains("You have unsaved changes.", Screen);
+            Host.Dialog("Cancel");
+            Host.Item("rvPatientOptions", 0);
 
             Host.Type("txt_zip", "12");
             Host.Click("btn_save");

@@ -413,9 +413,9 @@ namespace Mobile.Android
                 height += Convert.ToInt32(_txtHeightInches.Text);
             }
 
-            if (_patientContact != null)
+            if (_contactInfoToSave != null)
             {
-                _patientContact.StatedHeight = (height == 0 ? null : height);
+                _contactInfoToSave.StatedHeight = (height == 0 ? null : height);
             }
         }
 
@@ -424,9 +424,9 @@ namespace Mobile.Android
             var weight = _txtWeight.Text;
             if (!string.IsNullOrWhiteSpace(weight))
             {
-                if (_patientContact != null)
+                if (_contactInfoToSave != null)
                 {
-                    _patientContact.StatedWeight = Convert.ToInt32(weight);
+                    _contactInfoToSave.StatedWeight = Convert.ToInt32(weight);
                 }
             }
         }
@@ -1198,7 +1198,7 @@ namespace Mobile.Android
         {
             try
             {
-                var validationContainer = UIHelper.ValidateHeight(_patientContact.StatedHeight.ToString(), _txtHeight.Text, _txtHeightInches.Text);
+                var validationContainer = UIHelper.ValidateHeight(Height.ToString(), _txtHeight.Text, _txtHeightInches.Text);
                 return _heightUtil.DisplayValidation(validationContainer);
             }
             catch (Exception ex)
