@@ -95,7 +95,7 @@ namespace Mobile.Android
 						return !String.IsNullOrWhiteSpace(_visit.PatientVisit.VisitNotes);
 					}
 					Boolean notesMissing = String.IsNullOrWhiteSpace(_visit.PatientVisit.VisitNotes);
-					return notesMissing;
+					return !notesMissing;
 				case 3:						// Pharmacy page
 					return _visit.CurrentPharmacy != null;
 				case 4:						// Payment page
