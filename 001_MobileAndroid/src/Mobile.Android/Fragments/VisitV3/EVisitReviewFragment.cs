@@ -198,7 +198,7 @@ namespace Mobile.Android
             {
                 consentStatement.Text = _visit.ServiceLineVisitConsentText;
             }
-            else if (!string.IsNullOrEmpty(_visit.CurrentServiceLine.VisitConsentText))
+            else if (_visit.CurrentServiceLine != null && !string.IsNullOrEmpty(_visit.CurrentServiceLine.VisitConsentText))
             {
                 consentStatement.Text = _visit.CurrentServiceLine.VisitConsentText;
             }
