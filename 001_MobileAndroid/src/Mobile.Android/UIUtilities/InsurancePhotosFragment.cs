@@ -195,9 +195,17 @@ namespace Mobile.Android
             {
                 var photoView = GetPhotoViewForSide(_cardSideToAddImage.Value);
 
-                using (new UIUtilities.ProgressView(Activity, "Processing image"))
+                try
                 {
-                    await photoView.SetImageUri(uri);
+                    using (new UIUtilities.ProgressView(Activity, "Processing image"))
+                    {
+                        await photoView.SetImageUri(uri);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error(ex, "Set insurance image failed");
+                    return;
                 }
 
                 _cardSideToAddImage = null;
