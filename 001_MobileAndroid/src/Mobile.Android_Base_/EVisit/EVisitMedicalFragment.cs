@@ -696,10 +696,13 @@ namespace Mobile.Android
             _txtBreastfeedingError = _view.FindViewById<TextView>(Resource.Id.txtBreastfeedingError);
 
             _spnPregnancy.Adapter = new PregnancyAdapter(Activity, _pregnancyAnswers);
+            if (_pregnancyAnswers != null)
+                _spnPregnancy.SetSelection(Math.Max(0, _pregnancyAnswers.FindIndex(x => x.PregnancyAnswerId == (_visit.PregnancyInfo?.AreYouPregnant ?? 0))));
             _spnPregnancy.ItemSelected -= (sender, e) => { OnPregnancyAnswerSelected(sender, e); };
             _spnPregnancy.ItemSelected += (sender, e) => { OnPregnancyAnswerSelected(sender, e); };
 
             _spnBreastfeeding.Adapter = new BreastfeedingAdapter(Activity, _breastfeedingAnswers);
+            _spnBreastfeeding.SetSelection(_visit.PregnancyInfo?.AreYouBreastfeeding == true ? 1 : (_visit.PregnancyInfo?.AreYouBreastfeeding == false ? 2 : 0));
             _spnBreastfeeding.ItemSelected -= (sender, e) => { OnBreastfeedingAnswerSelected(sender, e); };
             _spnBreastfeeding.ItemSelected += (sender, e) => { OnBreastfeedingAnswerSelected(sender, e); };
 
@@ -742,7 +745,10 @@ namespace Mobile.Android
         {
             _txtPregnancyError.Visibility = ViewStates.Gone;
             PregnancyAnswer selectedAnswer = _pregnancyAnswers[e.Position];
-            _visit.PregnancyInfo.AreYouPregnant = selectedAnswer.PregnancyAnswerId == 0 ? (int?)null : selectedAnswer.PregnancyAnswerId;
+            int? answer = selectedAnswer.PregnancyAnswerId == 0 ? (int?)null : selectedAnswer.PregnancyAnswerId;
+            if (answer == _visit.PregnancyInfo.AreYouPregnant)
+                return;
+            _visit.PregnancyInfo.AreYouPregnant = answer;
 
             ResetPregnancyQuestions();
         }
@@ -930,8 +936,9 @@ namespace Mobile.Android
                 {
                     if (ReasonIsOther())
                     {
-                        _visit.CurrentReason = new VisitReason() { Reason = _txtReasonOther.Text };
                         reasonOtherResponse = await Visit.UpdateReason(_visit.PatientVisit.PatientVisitIdEncrypted, _txtReasonOther.Text);                        
+                        if (reasonOtherResponse.Successful)
+                            _visit.CurrentReason = new VisitReason() { Reason = _txtReasonOther.Text };
                     }
 
                     if (reasonOtherResponse.Successful)
