@@ -251,7 +251,8 @@ namespace Mobile.Android
                             {
                                 InsuranceInformation insur = _insuranceInformation.Find(p => p.EmployerAccountId.Equals(_employerAccountId));
 
-                                if (insur.SubscriberId != null)
+                                _subscriberId = null;
+                                if (insur?.SubscriberId != null)
                                 {
                                     _subscriberId = insur.SubscriberId;
                                 }
