@@ -68,6 +68,7 @@ namespace Mobile.Android
 
             if (!string.IsNullOrWhiteSpace(item.ProfilePictureUrl))
             {
+                pictureProgress.Visibility = ViewStates.Visible;
                 ImageService.Instance.LoadUrl(item.ProfilePictureUrl)
                 .Success(() => {
                     _context.RunOnUiThread(() => pictureProgress.Visibility = ViewStates.Invisible);
@@ -78,6 +79,7 @@ namespace Mobile.Android
             }
             else
             {
+                profilePicture.SetImageDrawable(null);
                 pictureProgress.Visibility = ViewStates.Invisible;
             }
 
