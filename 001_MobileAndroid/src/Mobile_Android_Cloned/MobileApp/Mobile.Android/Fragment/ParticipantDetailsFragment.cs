@@ -28,6 +28,10 @@ namespace Mobile.Android
         private EditText _txtMemberEmail;
         private Button _btnSendInvite;
 
+        public ParticipantDetailsFragment()
+        {
+        }
+
         public ParticipantDetailsFragment(string visitIdEncrypted, VisitParticipant participant = null, bool managingParticipants = false)
         {
             _visitIdEncrypted = visitIdEncrypted;
