@@ -87,10 +87,12 @@ namespace Mobile.Android.Adapters
             {
                 viewHolder._rlImage.SetBackgroundColor(_context, Resource.Color.grey_button_theme);
                 viewHolder._buttonAddPhoto.Visibility = ViewStates.Visible;
-                
+                viewHolder._imgPhoto.Visibility = ViewStates.Invisible;
+                viewHolder._imageFileName = this._photoFileNames[position].ImageFileName;
             }
             else
             {
+                viewHolder._buttonAddPhoto.Visibility = ViewStates.Invisible;
                 viewHolder._imgPhoto.LayoutParameters.Width = _imageParams;
                 viewHolder._imgPhoto.LayoutParameters.Height = _imageParams;
                 var fileName = this._photoFileNames[position].ImageFileName;
