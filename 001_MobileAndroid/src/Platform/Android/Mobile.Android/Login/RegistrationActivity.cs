@@ -463,7 +463,7 @@ namespace Mobile.Android
 			switch (_accessReasonSelectedId)
 			{
 				case Resource.Id.rbAccessReasonEmployerOrInsurance:
-					if (_registrationStart.Accounts != null && _registrationStart.Accounts.Count > 0)
+					if (_registrationStart?.Accounts != null && _registrationStart.Accounts.Count > 0)
 					{
 						if (_registrationStart.Accounts.Count == 1)
 						{
@@ -835,6 +835,10 @@ namespace Mobile.Android
                     _registrationStart = registrationStartResponse.RegistrationStart;
 
                     SetupFields();
+					if (_accessReasonSelectedId == Resource.Id.rbAccessReasonEmployerOrInsurance)
+					{
+						UpdateRelationshipViews();
+					}
 					return;
 				}
 
