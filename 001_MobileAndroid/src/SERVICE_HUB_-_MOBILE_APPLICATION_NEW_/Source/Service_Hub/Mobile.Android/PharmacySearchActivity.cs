@@ -216,11 +216,21 @@ namespace Mobile.Android
                     OnSearchComplete(response, pharmacy);
                 }
                 else {
+                    if (_locationProgressView != null)
+                    {
+                        _locationProgressView.Dispose();
+                        _locationProgressView = null;
+                    }
                     MessageAlert.ShowAlertOk(this, Resource.String.GPSSignalMessage, Resource.String.TimeoutProgressViewTitle);
                 }
             }
             catch (Exception ex)
             {
+                if (_locationProgressView != null)
+                {
+                    _locationProgressView.Dispose();
+                    _locationProgressView = null;
+                }
                 Logger.Instance.Error(ex, "On search click failed");
             }
         }
