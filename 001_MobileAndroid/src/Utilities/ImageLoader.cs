@@ -76,7 +76,10 @@ namespace Mobile.Android.UIUtilities
                 var bitmap = Bitmap.CreateScaledBitmap(original, (int)newWidth, (int)newHeight, false);
 
                 var correctedBitmap = RotateImageIfRequired(bitmap, path);
-                original.Recycle();
+                if (!original.Equals(correctedBitmap))
+                {
+                    original.Recycle();
+                }
 
                 return correctedBitmap;
             }
