@@ -155,6 +155,10 @@ namespace Mobile.Android
                         Patient patient = JsonConvert.DeserializeObject<Patient>(dependent);
                         if (patient != null)
                         {
+                            if (_dependents == null)
+                            {
+                                _dependents = User.Instance._unregisteredPatients = new List<Patient>();
+                            }
                             if (ContainsDependent(patient))
                             {
                                 MessageAlert.ShowAlertOk(this, Resource.String.dependents_duplicate_title, Resource.String.dependents_duplicate);
