@@ -216,7 +216,7 @@ namespace Mobile.Android
         }
         private bool ValidateInputFields()
         {
-            bool isInputValid = false;
+            bool isInputValid = true;
             foreach (var item in _demographicQuestions)
             {
                 DemographicAnswer ans;
