@@ -186,10 +186,22 @@ namespace Mobile.BLL.Common.BusinessObjects
             {
                 ThreadPool.QueueUserWorkItem(async state =>
                 {
-                    var response = await Mobile.BLL.Common.BusinessObjects.PatientDetails.VerifyCoreServices();
-                    if (response.Successful && response.DorvoraCoreServices.HasCoreServices)
+                    try
                     {
-                        LoginWithToken(context, response.DorvoraCoreServices.EncryptedRSAString, OnCompletion);
+                        var response = await Mobile.BLL.Common.BusinessObjects.PatientDetails.VerifyCoreServices();
+                        if (response.Successful && response.DorvoraCoreServices.HasCoreServices)
+                        {
+                            LoginWithToken(context, response.DorvoraCoreServices.EncryptedRSAString, OnCompletion);
+                        }
+                        else
+                        {
+                            OnCompletion?.Invoke(false, -1, "Core services verification failed.");
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Instance.Error(ex, "Exception verifying core services.");
+                        OnCompletion?.Invoke(false, -1, "Exception verifying core services.");
                     }
                 });
             }
