@@ -577,7 +577,8 @@ namespace Mobile.BLL.Common.BusinessObjects
             vcRelationship = new ValidationContainer();
 
             if (string.IsNullOrEmpty(fname) || string.IsNullOrEmpty(lname) || 
-                string.IsNullOrEmpty(dob) || string.IsNullOrEmpty(relationship))
+                string.IsNullOrEmpty(dob) || string.IsNullOrEmpty(relationship) ||
+                ValidatePrimaryDOB(dob).HasErrors())
             {
                 hasError = true;
                 
@@ -645,6 +646,11 @@ namespace Mobile.BLL.Common.BusinessObjects
             if (!result.HasErrors())
             {
                 result.Merge(CommonFieldValidator.StringIsDate(date, "validation_datePriorToToday_invalid"));
+
+                if (!result.HasErrors() && DateTime.Parse(date).Date >= DateTime.Now.Date)
+                {
+                    result.Add(ValidationMessageType.Error, "validation_datePriorToToday_invalid");
+                }
             }
             return result;
         }
