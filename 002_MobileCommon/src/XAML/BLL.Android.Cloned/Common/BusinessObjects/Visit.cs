@@ -820,7 +820,7 @@ namespace Mobile.BLL.Common.BusinessObjects
         UpdateDoctorInfo(response.Doctor);
         VideoProvider = response.VideoProvider;
 
-        return await GetVisitParticipants(visitIdEncrypted);
+        await GetVisitParticipants(visitIdEncrypted);
       }
 
       return response;
