@@ -675,7 +675,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
         public static async System.Threading.Tasks.Task<BearerTokenResponse> GetBearerTokenRequest(string mfaCode = null)
         {
-            var response = await new LoginService().RequestBearerToken(User.Instance.UserName, User.Instance.Password, null, null);
+            var response = await new LoginService().RequestBearerToken(User.Instance.UserName, User.Instance.Password, mfaCode, null);
             if (response.Successful)
             {
                 ServiceConfiguration.BearerAuthToken = response.AccessToken;
