@@ -89,6 +89,7 @@ namespace Mobile.Android
             {
                 _answers.SetAdapter(_adapter);
                 _answers.SetLayoutManager(new LinearLayoutManager(Activity) { Orientation = LinearLayoutManager.Vertical });
+                _answers.RemoveItemDecoration(_decoratorAnswers);
                 _answers.AddItemDecoration(_decoratorAnswers);
                 _adapter.SetItems(_demographicAnswers);
                 _adapter.NotifyDataSetChanged();
