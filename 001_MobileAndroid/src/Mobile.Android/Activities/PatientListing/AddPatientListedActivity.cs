@@ -114,7 +114,7 @@ namespace Mobile.Android
 					}
 					else
 					{
-						MessageAlert.ShowAlertOKForErrorCode(this, 2131820708, response.Messages);
+						MessageAlert.ShowAlertOKForErrorCode(this, Resource.String.alert_app_system_error_title, response.Messages);
 					}
 				});
 			});
@@ -152,7 +152,7 @@ namespace Mobile.Android
 			}
 			else
 			{
-				MessageAlert.ShowAlertOKForErrorCode(this, 2131820708, addDependentResponse.Messages);
+				MessageAlert.ShowAlertOKForErrorCode(this, Resource.String.alert_app_system_error_title, addDependentResponse.Messages);
 			}
 		}
 

@@ -259,7 +259,7 @@ namespace Mobile.Android
 
 				if (!response.Successful)
                 {
-                    MessageAlert.ShowAlertOKForErrorCode(this, 2131820708, response.Messages);
+                    MessageAlert.ShowAlertOKForErrorCode(this, Resource.String.alert_app_system_error_title, response.Messages);
 					return;
                 }
 
@@ -384,7 +384,7 @@ namespace Mobile.Android
 				}
 				else
 				{
-					MessageAlert.ShowAlertOKForErrorCode(this, 2131820708, _pcpResponse.Messages);
+					MessageAlert.ShowAlertOKForErrorCode(this, Resource.String.alert_app_system_error_title, _pcpResponse.Messages);
 				}
 			}
 			catch (Exception e)
