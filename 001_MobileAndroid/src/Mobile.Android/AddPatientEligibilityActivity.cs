@@ -452,7 +452,7 @@ namespace Mobile.Android
 		private CreateRegistrationEligibility ValidateFields()
 		{
 			bool isValid = true;
-			var patient = new CreateRegistrationEligibility ();
+			var eligibility = new CreateRegistrationEligibility ();
             if (_eligibilityTypeId == ELIGIBILITY_TYPE_NOT_SELECTED)
             {
                 SetEligibilityNotSelectedError(true);
@@ -461,9 +461,9 @@ namespace Mobile.Android
             else
             {
 				RadioButton eligibilitySelection = FindViewById<RadioButton>(_eligibilityTypeId);
-                patient.TypeCode = (string)eligibilitySelection.Tag;
+                eligibility.TypeCode = (string)eligibilitySelection.Tag;
                 // get account info
-                switch (patient.TypeCode)
+                switch (eligibility.TypeCode)
                 {
                     case "listed":
 						var accounts = PatientRegistration.Instance._regOptions.Accounts;
@@ -476,9 +476,9 @@ namespace Mobile.Android
 								if (selected.IsSubscriberIdRequired)
 								{
 									SetFieldError(_txtSubscriberId, PatientRegistration.Instance.ValidateSubscriberId(_txtSubscriberId.Text.Trim()), ref isValid);
-									patient.SubscriberId = _txtSubscriberId.Text.Trim();
+									eligibility.SubscriberId = _txtSubscriberId.Text.Trim();
 								}
-								patient.AccountId = selected.Id;
+								eligibility.AccountId = selected.Id;
 								break;
 							}
 
@@ -494,14 +494,14 @@ namespace Mobile.Android
 							if (s.IsSubscriberIdRequired)
 							{
 								SetFieldError(_txtSubscriberId, PatientRegistration.Instance.ValidateSubscriberId(_txtSubscriberId.Text.Trim()), ref isValid);
-								patient.SubscriberId = _txtSubscriberId.Text.Trim();
+								eligibility.SubscriberId = _txtSubscriberId.Text.Trim();
 							}
-							patient.AccountId = s.Id;
+							eligibility.AccountId = s.Id;
 						}
                         break;
                     case "unlisted":
 						SetFieldError(_txtCode, PatientRegistration.Instance.ValidateAccountCode(_txtCode.Text.Trim()), ref isValid);
-						patient.RegistrationCode = _txtCode.Text.Trim();
+						eligibility.RegistrationCode = _txtCode.Text.Trim();
 						break;
 					case "unlisteddependent":
                         SetFieldError(_fmFirstName, PatientRegistration.Instance.ValidateFirstName(_fmFirstName.Text.Trim()), ref isValid);
@@ -530,7 +530,7 @@ namespace Mobile.Android
                         }
                         if (isValid)
 						{
-							patient.FamilyMemberDemographics = new CreateRegistrationDemographics
+							eligibility.FamilyMemberDemographics = new CreateRegistrationDemographics
 							{
 								FirstName = _fmFirstName.Text.Trim(),
                                 LastName = _fmLastName.Text.Trim(),
@@ -550,7 +550,7 @@ namespace Mobile.Android
 
             if (!isValid)
 				return null;
-			return patient;
+			return eligibility;
 		}
 
 		void SetFieldError(TextView field, string error, ref bool valid)

@@ -47,7 +47,7 @@ namespace Mobile.Android
         }
 
         #region Override
-        protected override int FragmentNumber { get { return Resource.Layout.FragmentEVisitPayment; } }
+        protected override int LayoutId { get { return Resource.Layout.FragmentEVisitPayment; } }
         public override string FragmentName { get { return "Payment Info"; } }
 
         #endregion

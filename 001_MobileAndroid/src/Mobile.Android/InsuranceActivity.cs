@@ -179,12 +179,12 @@ namespace Mobile.Android
             }
         }
 
-        public void OnCloseInsuranceFromVisitWizard(bool rteInsuranceSubscriberId)
+        public void OnCloseInsuranceFromVisitWizard(bool rteInsuranceSubscriberIdHasValue)
         {
             try
             {
                 Intent resultIntent = new Intent();
-                resultIntent.PutExtra(ApplicationSession.EXTRA_UPDATED_MEDICAL_INFO, rteInsuranceSubscriberId);
+                resultIntent.PutExtra(ApplicationSession.EXTRA_UPDATED_MEDICAL_INFO, rteInsuranceSubscriberIdHasValue);
                 SetResult(Result.Ok, resultIntent);
                 Finish();
             }

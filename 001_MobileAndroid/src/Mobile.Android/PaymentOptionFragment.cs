@@ -167,9 +167,9 @@ namespace Mobile.Android {
                         int expirationMonthIndex = scanResult.ExpiryMonth;
                         _spnExpirationMonth.SetSelection(expirationMonthIndex);
 
-                        int expirationYear = Visit.FindYearIndex(scanResult.ExpiryYear.ToString());
+                        int expirationYearIndex = Visit.FindYearIndex(scanResult.ExpiryYear.ToString());
 
-                        _spnExpirationYear.SetSelection(expirationYear);
+                        _spnExpirationYear.SetSelection(expirationYearIndex);
                     }
                     catch (Exception ex) {
                         Logger.Instance.Error(ex, "Error initializing expiration date");
@@ -314,9 +314,9 @@ namespace Mobile.Android {
                         int expirationMonthIndex = PaymentOption.ExpirationDateMonth;
                         _spnExpirationMonth.SetSelection(expirationMonthIndex);
 
-                        int expirationYear = Visit.FindYearIndex(PaymentOption.ExpirationDateYear.ToString());
+                        int expirationYearIndex = Visit.FindYearIndex(PaymentOption.ExpirationDateYear.ToString());
 
-                        _spnExpirationYear.SetSelection(expirationYear);
+                        _spnExpirationYear.SetSelection(expirationYearIndex);
                     }
                     catch (Exception ex) {
                         Logger.Instance.Error(ex, "Error initializing expiration date");

@@ -114,12 +114,12 @@ namespace Mobile.Android
 
             // When we add this it adds a trailing view inside the list view so the fact that we have clicks
             // on this layout will be captured when other rows are selected.
-            View view2 = inflater.Inflate(Resource.Layout.fragment_payment_options_footer, null, false);
-            LinearLayout listviewFooter = view2.FindViewById<LinearLayout>(Resource.Id.lytPaymentOptionsFragmentFooter);
+            View footerView = inflater.Inflate(Resource.Layout.fragment_payment_options_footer, null, false);
+            LinearLayout listviewFooter = footerView.FindViewById<LinearLayout>(Resource.Id.lytPaymentOptionsFragmentFooter);
 
             // Wire up the separate button layout with an event handler
-            Button btnContinue = view2.FindViewById<Button>(Resource.Id.btnSelectDifferentPayment);
-            btnContinue.Click += new EventHandler(UseDifferentPaymentOptionHandler);
+            Button btnSelectDifferentPayment = footerView.FindViewById<Button>(Resource.Id.btnSelectDifferentPayment);
+            btnSelectDifferentPayment.Click += new EventHandler(UseDifferentPaymentOptionHandler);
 
             list.AddFooterView(listviewFooter, null, false);
 

@@ -215,10 +215,10 @@ namespace Mobile.Android
         {
             try
             {
-                Intent medicalInfoIntent = new Intent(this, typeof(PcpActivity));
-                medicalInfoIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, patient.PatientIdEncrypted);
-                medicalInfoIntent.PutExtra(ApplicationSession.EXTRA_IS_CHILD, !patient.Is17);
-                StartActivity(medicalInfoIntent);
+                Intent pcpIntent = new Intent(this, typeof(PcpActivity));
+                pcpIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, patient.PatientIdEncrypted);
+                pcpIntent.PutExtra(ApplicationSession.EXTRA_IS_CHILD, !patient.Is17);
+                StartActivity(pcpIntent);
             }
             catch (Exception ex)
             {
@@ -230,9 +230,9 @@ namespace Mobile.Android
         {
             try
             {
-                Intent medicalInfoIntent = new Intent(this, typeof(InsuranceActivity));
-                medicalInfoIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, patient.PatientIdEncrypted);
-                StartActivity(medicalInfoIntent);
+                Intent insuranceIntent = new Intent(this, typeof(InsuranceActivity));
+                insuranceIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, patient.PatientIdEncrypted);
+                StartActivity(insuranceIntent);
             }
             catch (Exception ex)
             {

@@ -248,8 +248,8 @@ namespace Mobile.Android
 				using (new ProgressView(this, GetString(Resource.String.VisitConfirmingCaption), GetString(Resource.String.wait_title)))
 				{
                     var prefs = new UserPreferences();
-                    var verdorId = new GoogleCloudMessage().GetDeviceRegistrationId();
-                    resp = await Visit.ConfirmVisit(visit.PatientVisitIdEncrypted, verdorId, VideoManager.VideoPlatformVersion, VideoManager.Instance.CheckCameraAccess(this), VideoManager.Instance.CheckMicrophoneAccess(this), true);
+                    var deviceRegistrationId = new GoogleCloudMessage().GetDeviceRegistrationId();
+                    resp = await Visit.ConfirmVisit(visit.PatientVisitIdEncrypted, deviceRegistrationId, VideoManager.VideoPlatformVersion, VideoManager.Instance.CheckCameraAccess(this), VideoManager.Instance.CheckMicrophoneAccess(this), true);
 				}
 				if (resp.Successful)
 				{

@@ -23,7 +23,7 @@ namespace Mobile.Android
 
 		public abstract string FragmentName { get; }
 
-		protected abstract int FragmentNumber { get; }
+		protected abstract int LayoutId { get; }
 
 		protected Visit _visit
 		{
@@ -53,7 +53,7 @@ namespace Mobile.Android
 
 		public override global::Android.Views.View OnCreateView(global::Android.Views.LayoutInflater inflater, global::Android.Views.ViewGroup container, global::Android.OS.Bundle savedInstanceState)
 		{
-			_view = inflater.Inflate(FragmentNumber, container, false);
+			_view = inflater.Inflate(LayoutId, container, false);
 
 			Setup();
 

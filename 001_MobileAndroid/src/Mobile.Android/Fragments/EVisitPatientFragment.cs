@@ -467,7 +467,7 @@ namespace Mobile.Android
             }
         }
 
-        protected override int FragmentNumber { get => Resource.Layout.fragment_evisit_patient; }
+        protected override int LayoutId { get => Resource.Layout.fragment_evisit_patient; }
 
         public override string FragmentName => "Patient Info";
 

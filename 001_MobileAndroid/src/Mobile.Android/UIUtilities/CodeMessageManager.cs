@@ -30,15 +30,15 @@ namespace Mobile.Android.UIUtilities
             {
                 if (!string.IsNullOrEmpty(resourceIDName))
                 {
-                    string mCode = global::Android.App.Application.Context.GetString(global::Android.App.Application.Context.Resources.GetIdentifier(resourceIDName, "string", global::Android.App.Application.Context.PackageName));
+                    string displayText = global::Android.App.Application.Context.GetString(global::Android.App.Application.Context.Resources.GetIdentifier(resourceIDName, "string", global::Android.App.Application.Context.PackageName));
 
                     if (_replaceParams.Count > 0)
                     {
-                        return string.Format(mCode, _replaceParams.ToArray());
+                        return string.Format(displayText, _replaceParams.ToArray());
                     }
                     else
                     {
-                        return mCode;
+                        return displayText;
                     }
                 }
             }

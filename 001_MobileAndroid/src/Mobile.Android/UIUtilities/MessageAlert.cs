@@ -39,23 +39,23 @@ namespace Mobile.Android.UIUtilities
 
         public static Alert ShowAlertOKForErrorCode(Activity activity, string resTitle, List<ResponseMessage> messages, Action onOK)
         {
-            string message = Localize.ErrorUnknown;
+            string errorCode = Localize.ErrorUnknown;
 
             if (messages != null && messages.Count > 0)
             {
-                message = messages[0].Code;
+                errorCode = messages[0].Code;
 
-                string code = string.Empty;
+                string alertMessage = string.Empty;
                 try
                 {
-                    code = GetStringResourceByName(activity, message);
+                    alertMessage = GetStringResourceByName(activity, errorCode);
                 }
                 catch (Exception e)
                 {
                     Logger.Instance.Error(e, "Code not found.");
                 }
 
-                if (string.IsNullOrWhiteSpace(code) && messages[0].Messages != null && messages[0].Messages.Count > 0)
+                if (string.IsNullOrWhiteSpace(alertMessage) && messages[0].Messages != null && messages[0].Messages.Count > 0)
                 {
                     var sb = new StringBuilder();
                     foreach (var msg in messages[0].Messages)
@@ -63,10 +63,10 @@ namespace Mobile.Android.UIUtilities
                         sb.AppendLine(msg);
                     }
 
-                    code = sb.ToString();
+                    alertMessage = sb.ToString();
                 }
 
-                var alert = new Alert(activity, resTitle, code);
+                var alert = new Alert(activity, resTitle, alertMessage);
 
                 if (onOK != null)
                 {

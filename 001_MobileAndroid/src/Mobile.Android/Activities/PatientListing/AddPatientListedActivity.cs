@@ -141,10 +141,10 @@ namespace Mobile.Android
 					Intent tempIntent = new Intent(this, typeof(DependentsActivity));
 					tempIntent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
 
-					var tem = User.Instance.Patients.Find(p => p.ContactId == patientToActivate.ContactId);
-					if(tem != null)
+					var activatedPatient = User.Instance.Patients.Find(p => p.ContactId == patientToActivate.ContactId);
+					if(activatedPatient != null)
                     {
-						tempIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, tem.PatientIdEncrypted);
+						tempIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, activatedPatient.PatientIdEncrypted);
 					}
 					
 					StartActivity(tempIntent);

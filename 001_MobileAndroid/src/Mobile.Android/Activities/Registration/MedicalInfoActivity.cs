@@ -281,14 +281,14 @@ namespace Mobile.Android
 
                 AddOtherMedicalCondition(GetString(Resource.String.titleAddMedicalConditionNotListed), (otherText) =>
                 {
-                    MedicalCondition tempModicalCondition = new MedicalCondition()
+                    MedicalCondition tempMedicalCondition = new MedicalCondition()
                     {
                         MedicalConditionId = -1,
                         PatientMedicalConditionId = -1,
                         Description = otherText
                     };
 
-                    _patientDetails.PatientMedicalConditions.Add(tempModicalCondition);
+                    _patientDetails.PatientMedicalConditions.Add(tempMedicalCondition);
                     _medicalConditionsAdapter.NotifyDataSetChanged();
                 });
             }

@@ -154,29 +154,29 @@ namespace Mobile.Android
             try
             {
                 //Email
-                var layout1 = FindViewById<TextView>(Resource.Id.til_registration_email);
+                var emailTitle = FindViewById<TextView>(Resource.Id.til_registration_email);
                 _txtEmail = FindViewById<EditText>(Resource.Id.edt_registration_email);
-                var error1 = FindViewById<TextView>(Resource.Id.vs_registration_email);
-                _txtEmailUtil = new EditTextUtil(_txtEmail, layout1, error1);
+                var emailError = FindViewById<TextView>(Resource.Id.vs_registration_email);
+                _txtEmailUtil = new EditTextUtil(_txtEmail, emailTitle, emailError);
 
                 //Username
-                var layout2 = FindViewById<TextView>(Resource.Id.til_registration_username);
+                var userNameTitle = FindViewById<TextView>(Resource.Id.til_registration_username);
                 _txtUserName = FindViewById<EditText>(Resource.Id.edt_registration_username);
-                var error2 = FindViewById<TextView>(Resource.Id.vs_registration_username);
-                _txtUserNameUtil = new EditTextUtil(_txtUserName, layout2, error2);
+                var userNameError = FindViewById<TextView>(Resource.Id.vs_registration_username);
+                _txtUserNameUtil = new EditTextUtil(_txtUserName, userNameTitle, userNameError);
 
                 //Password
-                var layout5 = FindViewById<TextView>(Resource.Id.til_registration_password);
+                var passwordTitle = FindViewById<TextView>(Resource.Id.til_registration_password);
                 _txtPassword = FindViewById<EditText>(Resource.Id.edt_registration_password);
-                var error5 = FindViewById<TextView>(Resource.Id.vs_registration_password);
-                _txtPasswordUtil = new EditTextUtil(_txtPassword, layout5, error5);
+                var passwordError = FindViewById<TextView>(Resource.Id.vs_registration_password);
+                _txtPasswordUtil = new EditTextUtil(_txtPassword, passwordTitle, passwordError);
                 _txtPassword.TextChanged += OnPasswordTextChanged;
 
                 //Confirm password
-                var layout6 = FindViewById<TextView>(Resource.Id.til_registration_password_confirm);
+                var passwordConfirmTitle = FindViewById<TextView>(Resource.Id.til_registration_password_confirm);
                 _txtPasswordConfirm = FindViewById<EditText>(Resource.Id.edt_registration_password_confirm);
-                var error6 = FindViewById<TextView>(Resource.Id.vs_registration_password_confirm);
-                _txtPasswordConfirmUtil = new EditTextUtil(_txtPasswordConfirm, layout6, error6);
+                var passwordConfirmError = FindViewById<TextView>(Resource.Id.vs_registration_password_confirm);
+                _txtPasswordConfirmUtil = new EditTextUtil(_txtPasswordConfirm, passwordConfirmTitle, passwordConfirmError);
 
                 var btnViewPoliciesAndProcedures = FindViewById<Button>(Resource.Id.btn_registration_view_policies_and_procedures);
                 btnViewPoliciesAndProcedures.Click += OnViewPoliciesAndProceduresClicked;

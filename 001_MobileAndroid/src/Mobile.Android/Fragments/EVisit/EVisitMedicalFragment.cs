@@ -31,7 +31,7 @@ namespace Mobile.Android
     {
         private PatientDetails _patientDetails { get { return _visit.CurrentPatientDetails; } set { _visit.CurrentPatientDetails = value; } }
 
-        protected override int FragmentNumber { get { return Resource.Layout.fragment_evisit_medical; } }
+        protected override int LayoutId { get { return Resource.Layout.fragment_evisit_medical; } }
 
         public override string FragmentName { get { return "Medical Info"; } }
 
@@ -929,10 +929,10 @@ namespace Mobile.Android
                 bool hasConditions = (conditions.Count > 0);
 
                 ServiceResponse response = null;
-                string message = Resources.GetString(Resource.String.progress_dialog_header_default);
-                string header = Resources.GetString(Resource.String.progress_dialog_message_default);
+                string header = Resources.GetString(Resource.String.progress_dialog_header_default);
+                string message = Resources.GetString(Resource.String.progress_dialog_message_default);
                 var reasonOtherResponse = new ServiceResponse { Successful = true };
-                using (new ProgressView(Activity, message, header))
+                using (new ProgressView(Activity, header, message))
                 {
                     if (ReasonIsOther())
                     {

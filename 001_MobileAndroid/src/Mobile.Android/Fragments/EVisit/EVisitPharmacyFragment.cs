@@ -52,7 +52,7 @@ namespace Mobile.Android
 			}
 		}
 
-		protected override int FragmentNumber => Resource.Layout.FragmentEVisitPharmacy;
+		protected override int LayoutId => Resource.Layout.FragmentEVisitPharmacy;
 
 		public override string FragmentName => "Pharmacy Info";
 

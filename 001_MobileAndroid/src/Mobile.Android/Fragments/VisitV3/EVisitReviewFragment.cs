@@ -84,7 +84,7 @@ namespace Mobile.Android
             }
         }
 
-        protected override int FragmentNumber =>  Activity is VisitReviewActivity ? Resource.Layout.fragment_mp_visit_review : Resource.Layout.fragment_e_visit_review;
+        protected override int LayoutId =>  Activity is VisitReviewActivity ? Resource.Layout.fragment_mp_visit_review : Resource.Layout.fragment_e_visit_review;
 
         public override string FragmentName => "Summary Info";
 
@@ -443,10 +443,10 @@ namespace Mobile.Android
             }
             else
             {
-                ResponseMessage ResponseMessageCode = response.Messages.Find(x => string.Equals(x.Code, "Visit_NoLongerHasAccess", StringComparison.OrdinalIgnoreCase));
-                if (ResponseMessageCode != null && ResponseMessageCode.IsError)
+                ResponseMessage noAccessMessage = response.Messages.Find(x => string.Equals(x.Code, "Visit_NoLongerHasAccess", StringComparison.OrdinalIgnoreCase));
+                if (noAccessMessage != null && noAccessMessage.IsError)
                 {
-                    MessageAlert.ShowAlertOk(Activity, Localize.AlertTitleUnableToConnectToVisit.t(Activity), ResponseMessageCode.Messages[0].t(Activity), null);
+                    MessageAlert.ShowAlertOk(Activity, Localize.AlertTitleUnableToConnectToVisit.t(Activity), noAccessMessage.Messages[0].t(Activity), null);
                 }
                 else
                 {

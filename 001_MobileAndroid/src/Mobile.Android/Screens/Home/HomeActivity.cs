@@ -633,9 +633,9 @@ namespace Mobile.Android
 						orgNameMessage.Visibility = ViewStates.Visible;				
 					} else {
 						Task.Factory.StartNew(() => {
-							var orgLogoPath = ImageUtil.GetImageBitmapFromUrl(user.OrganizationLogoPath);
+							var orgLogoBitmap = ImageUtil.GetImageBitmapFromUrl(user.OrganizationLogoPath);
 							RunOnUiThread (() => {
-								orgLogo.SetImageBitmap (orgLogoPath);
+								orgLogo.SetImageBitmap (orgLogoBitmap);
 								orgLogo.Visibility = ViewStates.Visible;
 								orgNameMessage.Visibility = ViewStates.Gone;
 

@@ -176,24 +176,24 @@ namespace Mobile.BLL.Common.BusinessObjects
         {
             try
             {
-                AppVersionResponse playSoreVersion = await new LoginService().GetCurrentAppVersion(GetPlatform());
+                AppVersionResponse playStoreVersion = await new LoginService().GetCurrentAppVersion(GetPlatform());
                 bool newVersionAvailable = false;
 
-                if (playSoreVersion != null && !string.IsNullOrEmpty(playSoreVersion.Version))
+                if (playStoreVersion != null && !string.IsNullOrEmpty(playStoreVersion.Version))
                 {
-                    var v = Version.Parse(playSoreVersion.Version.Replace("V", "").Replace("v", ""));
+                    var v = Version.Parse(playStoreVersion.Version.Replace("V", "").Replace("v", ""));
                     Logger.Instance.Info("playstore version: {0}", v);
                     User.Instance.AvailableAppVersion = v;
-                    User.Instance.AppDownloadUrl = playSoreVersion.AppUrl;
-                    User.Instance.GoogleAnalyticsId = playSoreVersion.GoogleAnalyticsId;
-                    User.Instance.IdpList = playSoreVersion.IdentityProviders;
-                    User.Instance.ClientPhoneSupport = playSoreVersion.ClientPhoneSupport;
-                    User.Instance.ForceSsoLogin = playSoreVersion.ForceSsoLogin;
+                    User.Instance.AppDownloadUrl = playStoreVersion.AppUrl;
+                    User.Instance.GoogleAnalyticsId = playStoreVersion.GoogleAnalyticsId;
+                    User.Instance.IdpList = playStoreVersion.IdentityProviders;
+                    User.Instance.ClientPhoneSupport = playStoreVersion.ClientPhoneSupport;
+                    User.Instance.ForceSsoLogin = playStoreVersion.ForceSsoLogin;
 
                     // Minimum supported app version added. If not returned do not force upgrade.
-                    if (!string.IsNullOrEmpty(playSoreVersion.MinimumSupportedVersion))
+                    if (!string.IsNullOrEmpty(playStoreVersion.MinimumSupportedVersion))
                     {
-                        var mv = Version.Parse(playSoreVersion.MinimumSupportedVersion.Replace("V", "").Replace("v", ""));
+                        var mv = Version.Parse(playStoreVersion.MinimumSupportedVersion.Replace("V", "").Replace("v", ""));
                         Logger.Instance.Info("minimum supported version: {0}", mv);
                         User.Instance.MinimumSupportedVersion = mv;
                     }

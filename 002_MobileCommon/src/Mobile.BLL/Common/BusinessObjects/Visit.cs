@@ -930,14 +930,14 @@ namespace Mobile.BLL.Common.BusinessObjects
         User user = User.Instance;
         var service = new EventService(user.UserName, user.Password);
 
-        string patientId = null;
+        string patientVisitIdEncrypted = null;
         if (PatientVisit != null)
         {
-          patientId = PatientVisit.PatientVisitIdEncrypted;
+          patientVisitIdEncrypted = PatientVisit.PatientVisitIdEncrypted;
         }
 
-        var response = await service.LogVideoSessionTraceMessage(patientId, message, loggingToken);
-        Logger.Instance.Info("Logged video session trace message to server for patientVisitIdEncrypted {0}", patientId);
+        var response = await service.LogVideoSessionTraceMessage(patientVisitIdEncrypted, message, loggingToken);
+        Logger.Instance.Info("Logged video session trace message to server for patientVisitIdEncrypted {0}", patientVisitIdEncrypted);
 
         if (!response.Successful)
         {
@@ -1084,7 +1084,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
       if (!string.IsNullOrWhiteSpace(heightInInches))
       {
-        container.Merge(CommonFieldValidator.StringIsInteger(heightInInches, 0, INCHES_IN_FOOT, "validation_patient_height_in_inches"));
+        container.Merge(CommonFieldValidator.StringIsInteger(heightInInches, 0, MAX_HEIGHT_IN_INCHES, "validation_patient_height_in_inches"));
       }
 
       return container;
@@ -1137,11 +1137,11 @@ namespace Mobile.BLL.Common.BusinessObjects
     /// <summary>
     /// Validates Participant Email
     /// </summary>
-    /// <param name="name">the email to validate.</param>
+    /// <param name="email">the email to validate.</param>
     /// <returns>the validation container</returns>
-    public static ValidationContainer ValidateParticipantEmail(string name)
+    public static ValidationContainer ValidateParticipantEmail(string email)
     {
-      return CommonFieldValidator.StringRequired(name, "validation_participant_email_empty");
+      return CommonFieldValidator.StringRequired(email, "validation_participant_email_empty");
     }
 
     #endregion
@@ -1530,7 +1530,7 @@ namespace Mobile.BLL.Common.BusinessObjects
     const int MIN_HEIGHT_AND_WEIGHT = 1;
     const int MAX_WEIGHT = 999;
     const int MAX_HEIGHT_IN_FEET = 10;
-    const int INCHES_IN_FOOT = 11;
-    const int MAX_TOTAL_HEIGHT_IN_INCHES = (MAX_HEIGHT_IN_FEET * 12) + INCHES_IN_FOOT;
+    const int MAX_HEIGHT_IN_INCHES = 11;
+    const int MAX_TOTAL_HEIGHT_IN_INCHES = (MAX_HEIGHT_IN_FEET * 12) + MAX_HEIGHT_IN_INCHES;
   }
 }
