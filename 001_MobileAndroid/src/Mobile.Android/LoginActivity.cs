@@ -899,8 +899,8 @@ namespace Mobile.Android
                     Logger.Instance.Warn("LoginActivity::OnLoginComplete - Login Failed");
                     ServiceConfiguration.BearerAuthToken = null;
 
-                    Alert alert = new Alert(this, ((Context) this).Resources.GetString(Resource.String.login_errortitle),
-                        ((Context) this).Resources.GetString(Resource.String.login_invalidlogin));
+                    Alert alert = new Alert(this, Resources.GetString(Resource.String.login_errortitle),
+                        Resources.GetString(Resource.String.login_invalidlogin));
                     if (response is object && !response.Successful && (response.Messages is object) &&
                         response.Messages.Count > 0)
                     {

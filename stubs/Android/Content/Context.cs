@@ -17,7 +17,7 @@ namespace Android.Content
         protected Context(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
 
         public virtual Resources Resources => Resources.Instance;
-        public virtual Context ApplicationContext => (Context)Android.App.Application.Context ?? this;
+        public virtual Context ApplicationContext => Android.App.Application.Context ?? this;
         public virtual string PackageName => AndroidHost.Current?.PackageName ?? "app";
         public virtual PackageManager PackageManager => PackageManager.Instance;
         public virtual Java.IO.File FilesDir => Dir("files");

@@ -940,7 +940,7 @@ namespace Mobile.Android
 			{
 				if (string.IsNullOrWhiteSpace(_selectedInsurance.InsuranceId)) // spinner value pos 0: means not selected
 				{
-					TextView errorText = (TextView)_spinnerSelectInsurance.FindViewById<TextView>(global::Android.Resource.Id.Text1);
+					TextView errorText = _spinnerSelectInsurance.FindViewById<TextView>(global::Android.Resource.Id.Text1);
 					errorText.Error = GetString(Resource.String.error_title_no_insurance_selected);
 					valid = false;
 				}

@@ -86,7 +86,7 @@ namespace Mobile.Android.CutomUI
             {
                 if (OnAddParticipant != null)
                 {
-                    OnAddParticipant((VisitItemList)this, (long) addParticipantButton.Tag);
+                    OnAddParticipant(this, (long) addParticipantButton.Tag);
                 }
             };
 
@@ -108,7 +108,7 @@ namespace Mobile.Android.CutomUI
             {
                 if (OnConfirm != null)
                 {
-                    OnConfirm((VisitItemList)this, (long)btnConfirm.Tag);
+                    OnConfirm(this, (long)btnConfirm.Tag);
                 }
             };
             var btnCancel = view.FindViewById<Button>(Resource.Id.btn_visit_cancel);
@@ -118,7 +118,7 @@ namespace Mobile.Android.CutomUI
             {
                 if (OnCancel != null)
                 {
-                    OnCancel((VisitItemList)this, (long)btnCancel.Tag);
+                    OnCancel(this, (long)btnCancel.Tag);
                 }
             };
             var btnReschedule = view.FindViewById<Button>(Resource.Id.btn_visit_reschedule);
@@ -128,7 +128,7 @@ namespace Mobile.Android.CutomUI
             {
                 if (OnReschedule != null)
                 {
-                    OnReschedule((VisitItemList)this, (long)btnReschedule.Tag);
+                    OnReschedule(this, (long)btnReschedule.Tag);
                 }
             };
 
@@ -158,7 +158,7 @@ namespace Mobile.Android.CutomUI
             {
                 if (OnSurvey != null)
                 {
-                    OnSurvey((VisitItemList)this, (long)btnSurvey.Tag);
+                    OnSurvey(this, (long)btnSurvey.Tag);
                 }
             };
 

@@ -110,7 +110,7 @@ namespace Mobile.Android
         {
             try
             {
-                ReferenceDocument rd = _discharge.ReferenceMaterials[(int)e.Position];
+                ReferenceDocument rd = _discharge.ReferenceMaterials[e.Position];
                 if( rd != null)
                 {
                     Intent intent = new Intent(ApplicationContext, typeof(ResourceMaterialActivity));

@@ -1084,8 +1084,7 @@ namespace Mobile.Android
         {
             var pv = new ProgressView(this, Resources.GetString(Resource.String.progress_updating_title), Resources.GetString(Resource.String.progress_checkStatusMessage));
             PatientDetails pd = new PatientDetails();
-            ServiceResponse updateContactResponse = await pd.UpdateContactInfo(_contactInfoToSave, _isNewPatient);
-            ServiceResponse sr = updateContactResponse;
+            ServiceResponse sr = await pd.UpdateContactInfo(_contactInfoToSave, _isNewPatient);
 
             RunOnUiThread(() =>
             {

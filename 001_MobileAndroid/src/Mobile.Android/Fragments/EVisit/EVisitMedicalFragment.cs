@@ -775,7 +775,7 @@ namespace Mobile.Android
 
                 if (_visit.CurrentServiceLine.ShowPregnancyQuestions && _visit.PregnancyInfo.AreYouPregnant != null)
                 {
-                    bool isPositive = (bool)(_visit.PregnancyInfo.AreYouPregnant == PREGNANCY_POSITIVE_ANSWER_ID);
+                    bool isPositive = _visit.PregnancyInfo.AreYouPregnant == PREGNANCY_POSITIVE_ANSWER_ID;
                     _llDueDateContainer.Visibility = isPositive ? ViewStates.Visible : ViewStates.Gone;
                     _llMenstrualPeriodContainer.Visibility = isPositive ? ViewStates.Gone : ViewStates.Visible;
 

@@ -147,7 +147,7 @@ namespace Mobile.Android
                     validationSucceeded = false;
                 }
 
-                validationContainer = CommonFieldValidator.StringRequired(((MedicationFrequencyListAdapter)_spnEnterFrequencyDetail.Adapter)[(int)_spnEnterFrequencyDetail.SelectedItemPosition].Name, "validation_med_detail_frequency_empty");
+                validationContainer = CommonFieldValidator.StringRequired(((MedicationFrequencyListAdapter)_spnEnterFrequencyDetail.Adapter)[_spnEnterFrequencyDetail.SelectedItemPosition].Name, "validation_med_detail_frequency_empty");
 
                 if (!_tvFrequencyUtil.DisplayValidation(validationContainer))
                 {
@@ -170,7 +170,7 @@ namespace Mobile.Android
                 
 				if (ValidateFields())
 				{
-                    MedicationFrequency frequency = ((MedicationFrequencyListAdapter)_spnEnterFrequencyDetail.Adapter)[(int)_spnEnterFrequencyDetail.SelectedItemPosition];
+                    MedicationFrequency frequency = ((MedicationFrequencyListAdapter)_spnEnterFrequencyDetail.Adapter)[_spnEnterFrequencyDetail.SelectedItemPosition];
 
 					this._medication.Description = _txtEnterMedicationName.Text;
                     this._medication.Dosage = _txtEnterDosageDetail.Text;

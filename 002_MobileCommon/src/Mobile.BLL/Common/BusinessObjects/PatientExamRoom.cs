@@ -1361,13 +1361,11 @@ namespace Mobile.BLL.Common.BusinessObjects
             ServiceResponse response = null;
             if (this.IsParticipant)
             {
-                ValidateParticipantTokenResponse vRes = await _visit.ValidateVisitParticipantToken(_visit.ParticipantToken);
-                response = vRes;
+                response = await _visit.ValidateVisitParticipantToken(_visit.ParticipantToken);
             }
             else
             {
-                VisitParticipantsGetResponse vpRes = await _visit.GetVisitParticipants(_patientVisitIdEncrypted);
-                response = vpRes;
+                response = await _visit.GetVisitParticipants(_patientVisitIdEncrypted);
             }
 
             if (!response.Successful)

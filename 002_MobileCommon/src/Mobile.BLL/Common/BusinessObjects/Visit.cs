@@ -794,7 +794,7 @@ namespace Mobile.BLL.Common.BusinessObjects
       var service = new PatientVisitService(user.UserName, user.Password);
       var phoneNoFormat = CommonFieldValidator.ParsePhoneNumber(phoneNumber);
 
-      var response = (ServiceResponse)await service.UpdatePhoneNumber(patientVisitIdEncrypted, phoneNoFormat);
+      var response = await service.UpdatePhoneNumber(patientVisitIdEncrypted, phoneNoFormat);
 
       if (response.Successful && PatientVisit != null)
       {
@@ -1432,7 +1432,7 @@ namespace Mobile.BLL.Common.BusinessObjects
       if (CurrentServiceLine != null) { request.ServiceLineId = CurrentServiceLine.Id; }
       if (CurrentPatient != null) { request.PatientId = CurrentPatient.PatientIdEncrypted; }
       if (CurrentProvider != null) { request.ProviderId = CurrentProvider.ProviderIdEncrypted; }
-      if (CurrentState != null) { request.StateId = (int)CurrentState.Id; }
+      if (CurrentState != null) { request.StateId = CurrentState.Id; }
       request.Copay = CurrentVisitFee;
       if (CurrentCouponCode != null) { request.CouponCode = CurrentCouponCode; }
       request.PatientVisitFee = CurrentVisitFee;
