@@ -38,7 +38,7 @@ namespace Mobile.Android
 
         public EVisitPaymentFragment() { }
 
-        public int Number { get { return 4; } }
+        public int Number { get { return (int)EVisitSteps.Payment; } }
         public bool Added { get; set; }
 
         public void OnClick(View v)

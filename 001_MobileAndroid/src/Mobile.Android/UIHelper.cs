@@ -355,7 +355,7 @@ namespace Mobile.Android
                     }
                     else
                     {
-                        visit.PatientVisit.VisitStatus = 2;
+                        visit.PatientVisit.VisitStatus = PatientVisit.VISIT_STATUS_WAITING_ROOM;
                         UIHelper.LaunchExamRoomActivity(activity, visit);
                     }
                 }

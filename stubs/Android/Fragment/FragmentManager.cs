@@ -59,7 +59,7 @@ namespace AndroidX.Fragment.App
             f.Manager = this; f.ContainerId = containerId; f.Id = containerId; f.IsRemoving = false;
             if (tag != null) f.Tag = tag;
             _added.Add(f);
-            f.MoveTo(Math.Max(TargetLevel, f.IsInLayout ? Fragment.LvViewCreated : 0));
+            f.MoveTo(Math.Max(TargetLevel, f.IsInLayout ? Fragment.LvViewCreated : Fragment.LvInitial));
         }
 
         internal void RemoveFragment(Fragment f)

@@ -65,7 +65,7 @@ namespace Mobile.Android
         private string _selectedPatientProfilePictureUrl;
         private bool _selectedPatientProfileUpdated = false;
 
-        public int Number { get => 1; }
+        public int Number { get => (int)EVisitSteps.Patient; }
         public bool Added { get; set; }
 
         private LinearLayout _llLocationContainer;

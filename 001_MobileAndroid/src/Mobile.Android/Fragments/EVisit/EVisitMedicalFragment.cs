@@ -35,7 +35,7 @@ namespace Mobile.Android
 
         public override string FragmentName { get { return "Medical Info"; } }
 
-        public int Number { get { return 2; } }
+        public int Number { get { return (int)EVisitSteps.Medical; } }
 
         public bool Added { get; set; }
 
@@ -671,7 +671,7 @@ namespace Mobile.Android
             if (_visit.PregnancyAnswers != null)
             {
                 _pregnancyAnswers = new List<PregnancyAnswer>();
-                _pregnancyAnswers.Add(new PregnancyAnswer() { PregnancyAnswerId = 0, PregnancyAnswerText = string.Empty });
+                _pregnancyAnswers.Add(new PregnancyAnswer() { PregnancyAnswerId = PREGNANCY_SPINNER_CLEAR_ITEM_ID, PregnancyAnswerText = string.Empty });
                 _pregnancyAnswers.AddRange(_visit.PregnancyAnswers);
             }
 
@@ -697,7 +697,7 @@ namespace Mobile.Android
 
             _spnPregnancy.Adapter = new PregnancyAdapter(Activity, _pregnancyAnswers);
             if (_pregnancyAnswers != null)
-                _spnPregnancy.SetSelection(Math.Max(0, _pregnancyAnswers.FindIndex(x => x.PregnancyAnswerId == (_visit.PregnancyInfo?.AreYouPregnant ?? 0))));
+                _spnPregnancy.SetSelection(Math.Max(0, _pregnancyAnswers.FindIndex(x => x.PregnancyAnswerId == (_visit.PregnancyInfo?.AreYouPregnant ?? PREGNANCY_SPINNER_CLEAR_ITEM_ID))));
             _spnPregnancy.ItemSelected -= (sender, e) => { OnPregnancyAnswerSelected(sender, e); };
             _spnPregnancy.ItemSelected += (sender, e) => { OnPregnancyAnswerSelected(sender, e); };
 
@@ -745,7 +745,7 @@ namespace Mobile.Android
         {
             _txtPregnancyError.Visibility = ViewStates.Gone;
             PregnancyAnswer selectedAnswer = _pregnancyAnswers[e.Position];
-            int? answer = selectedAnswer.PregnancyAnswerId == 0 ? (int?)null : selectedAnswer.PregnancyAnswerId;
+            int? answer = selectedAnswer.PregnancyAnswerId == PREGNANCY_SPINNER_CLEAR_ITEM_ID ? (int?)null : selectedAnswer.PregnancyAnswerId;
             if (answer == _visit.PregnancyInfo.AreYouPregnant)
                 return;
             _visit.PregnancyInfo.AreYouPregnant = answer;

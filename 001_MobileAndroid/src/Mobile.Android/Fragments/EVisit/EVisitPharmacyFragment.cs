@@ -38,7 +38,7 @@ namespace Mobile.Android
 		private readonly int REQUEST_CODE_PHARMACY_SEARCH = 1;
 		private bool _initialPermissionGranted;
 
-		public int Number => 3;
+		public int Number => (int)EVisitSteps.Pharmacy;
 
 		public bool Added { get; set; }
 

@@ -47,10 +47,10 @@ namespace Mobile.Android
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             var view = base.OnCreateView(inflater, container, savedInstanceState);
-            ConfigureChangeButton(view, Resource.Id.btnChangePatient, 1);
-            ConfigureChangeButton(view, Resource.Id.btnChangeProvider, 2);
+            ConfigureChangeButton(view, Resource.Id.btnChangePatient, (int)EVisitSteps.Patient);
+            ConfigureChangeButton(view, Resource.Id.btnChangeProvider, (int)EVisitSteps.Medical);
             ConfigureChangeButton(view, Resource.Id.btnChangeInsurance, 3);
-            ConfigureChangeButton(view, Resource.Id.btnChangeBilling, 4);
+            ConfigureChangeButton(view, Resource.Id.btnChangeBilling, (int)EVisitSteps.Payment);
 
             btnStartVisit = view.FindViewById<Button>(Resource.Id.start_visit_button);
             btnStartVisit.Click += HandleStartButtonPressed;
@@ -71,7 +71,7 @@ namespace Mobile.Android
             }
         }
 
-        public int Number => 5;
+        public int Number => (int)EVisitSteps.Review;
 
         public bool Added { get; set; }
 

@@ -705,7 +705,7 @@ namespace Mobile.BLL.Common.BusinessObjects
 
                 if (!result.HasErrors())
                 {
-                    if (DateTime.Parse(date) > DateTime.Now.AddYears(-18))
+                    if (DateTime.Parse(date) > DateTime.Now.AddYears(-PatientRegistration.ADULT_AGE))
                     {
                         result.Add(ValidationMessageType.Error, "validation_reg_dob_invalid");
                     }
