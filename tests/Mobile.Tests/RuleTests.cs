@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Mobile.Tests
 {
-    // The field rules, card and visit decisions the jobs rest on; each row: input -> the first error key (null: valid).
+    // The field rules, card and visit decisions the app's screens rest on; each row: input -> the first error key (null: valid).
     public class RuleTests
     {
         static string FirstError(ValidationContainer vc) => vc.GetErrorMessages().FirstOrDefault()?.Message;

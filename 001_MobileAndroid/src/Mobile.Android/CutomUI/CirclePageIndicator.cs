@@ -8,7 +8,7 @@ using AndroidX.ViewPager.Widget;
 
 namespace Mobile.Android.CutomUI
 {
-    // A row of dots under a ViewPager, one per page, the current page's dot filled (the PageIndicator of the first commit).
+    // A row of dots under a ViewPager, one per page, the current page's dot filled.
     public class CirclePageIndicator : View, PageIndicator
     {
         private const float Radius = 4f;

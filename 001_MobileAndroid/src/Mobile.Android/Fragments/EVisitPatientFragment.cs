@@ -858,7 +858,7 @@ namespace Mobile.Android
 
         private void SelectPatient(Patient patient)
         {
-            //AT-1420 - eVisit appt should fail if the requesting user of the eVisit app tries to select either the dependent, child, or spouse. 
+            // eVisit appt should fail if the requesting user of the eVisit app tries to select either the dependent, child, or spouse. 
             //Show alert, takes them back to select patient screen.
             string pronoun;
             if (patient.Gender == "M")
@@ -878,7 +878,6 @@ namespace Mobile.Android
                 return;
             }
 
-            //AT-1421
             var cerTitle = Localize.AlertTitleDependentIneligible.t(Activity);
             var cerMessage = Localize.TextDependentIneligible.t(Activity);
             cerMessage = string.Format(cerMessage, patient.FirstName, patient.LastName);
@@ -1007,7 +1006,7 @@ namespace Mobile.Android
                     _visit.CurrentState = _visit.StateById(_visit.UserPatient.StateId.Value);
                 }
             }
-            //AT-1788:Visit state relocation
+            // Visit state relocation: a state that is no longer supported must be chosen again
             if (_visit.CurrentState != null && _visit.CurrentState.IsSupportedState == false)
             {
                 _visit.CurrentState = null;
@@ -1990,7 +1989,7 @@ namespace Mobile.Android
                 }
             }
 
-            //AT-1899 - When overflow flag is on, display this popup legal message.
+            // When overflow flag is on, display this popup legal message.
             if (_visit.CurrentServiceLine.WillOverflow && _visit.CurrentState.DisplayOverflowProviderWarning
                 && _visit.CurrentState.OverflowProviderWarningMessage != null)
             {
