@@ -101,6 +101,9 @@ namespace Mobile.Tests
             Host.Click("btnSaveAndContinue");
             Host.Click("btnSaveAndContinue");
             Assert.Contains("txt_card_number TextView \"Visa **** 1111\"", Screen);
+            Host.Click("btnChangeInsurance");
+            Assert.Contains("evToolbar Toolbar title=\"Payment\"", Screen);
+            Host.Click("btnSaveAndContinue");
             Host.Check("chk_consent_to_treatment");
             Host.Click("start_visit_button");
             Assert.Contains("Your payment was declined. Please use another card.", Screen);

@@ -49,7 +49,7 @@ namespace Mobile.Android
             var view = base.OnCreateView(inflater, container, savedInstanceState);
             ConfigureChangeButton(view, Resource.Id.btnChangePatient, (int)EVisitSteps.Patient);
             ConfigureChangeButton(view, Resource.Id.btnChangeProvider, (int)EVisitSteps.Medical);
-            ConfigureChangeButton(view, Resource.Id.btnChangeInsurance, 3);
+            ConfigureChangeButton(view, Resource.Id.btnChangeInsurance, (int)EVisitSteps.Payment);
             ConfigureChangeButton(view, Resource.Id.btnChangeBilling, (int)EVisitSteps.Payment);
 
             btnStartVisit = view.FindViewById<Button>(Resource.Id.start_visit_button);
