@@ -208,30 +208,27 @@ namespace Mobile.Android
                     list.Add(_locationManager.CurrentLatitude);
                     list.Add(_locationManager.CurrentLongitude);
                     ServiceResponse response = await pharmacy.Search(_currentSearchSelection, PHARMACY_FILTER_BY_TYPE.Retail, this._spnRadius.SelectedItem.ToString(), list, this._visitStateAbbreviation);
-                    if (_locationProgressView != null)
-                    {
-                        _locationProgressView.Dispose();
-                        _locationProgressView = null;
-                    }
+                    CloseLocationProgressView();
                     OnSearchComplete(response, pharmacy);
                 }
                 else {
-                    if (_locationProgressView != null)
-                    {
-                        _locationProgressView.Dispose();
-                        _locationProgressView = null;
-                    }
+                    CloseLocationProgressView();
                     MessageAlert.ShowAlertOk(this, Resource.String.GPSSignalMessage, Resource.String.TimeoutProgressViewTitle);
                 }
             }
             catch (Exception ex)
             {
-                if (_locationProgressView != null)
-                {
-                    _locationProgressView.Dispose();
-                    _locationProgressView = null;
-                }
+                CloseLocationProgressView();
                 Logger.Instance.Error(ex, "On search click failed");
+            }
+        }
+
+        private void CloseLocationProgressView()
+        {
+            if (_locationProgressView != null)
+            {
+                _locationProgressView.Dispose();
+                _locationProgressView = null;
             }
         }
 
