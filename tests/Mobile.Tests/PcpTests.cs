@@ -19,6 +19,7 @@ namespace Mobile.Tests
         [Fact]
         public void Search_And_Pick_A_Physician_Then_None_Then_Enter_One_By_Hand()
         {
+            global::Server.App.Current.Find("Patients", "PatientIdEncrypted", "P101")["DateOfBirth"] = System.DateTime.Today.AddYears(-17).ToString("s");
             ToPcp();
             Assert.Contains("txtPcp TextView \"Grace Hopper MD", Screen);
             Host.Click("btnChangePCP");
@@ -52,6 +53,13 @@ namespace Mobile.Tests
             Host.Click("btnSavePCP");
             Assert.Equal(("Curie", true), ((string)Patient()["PrimaryPhysician"]["LastName"], (bool)Patient()["HasPrimaryCarePhysician"]));
             Assert.Null(Patient()["PrimaryPhysician"]["IsUploadedFromFile"]);
+
+            // Sam is seventeen today: still a child on the physician screen, as on the option that opens it.
+            Host.Back();
+            Host.Back();
+            Host.Item("dependentsList", 1);
+            Host.Item("rvPatientOptions", 2);
+            Assert.Contains("title=\"Child's Primary Care Physician\"", Screen);
         }
     }
 }

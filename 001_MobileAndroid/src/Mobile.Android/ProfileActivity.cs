@@ -217,7 +217,7 @@ namespace Mobile.Android
             {
                 Intent pcpIntent = new Intent(this, typeof(PcpActivity));
                 pcpIntent.PutExtra(ApplicationSession.EXTRA_PATIENT_ID_ENCRYPTED, patient.PatientIdEncrypted);
-                pcpIntent.PutExtra(ApplicationSession.EXTRA_IS_CHILD, !patient.Is17);
+                pcpIntent.PutExtra(ApplicationSession.EXTRA_IS_CHILD, !patient.Is18);
                 StartActivity(pcpIntent);
             }
             catch (Exception ex)
