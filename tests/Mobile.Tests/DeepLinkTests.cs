@@ -50,7 +50,13 @@ namespace Mobile.Tests
             Assert.Equal("HomeActivity", Activity);
             Assert.Contains("Welcome, Dana", Screen);
 
+            // The code comes back with the state of the app's own request (Sign in with MyChart), and only then signs in.
             Launch(Link("epicdirectlaunch", "code=EPIC-CODE-1"));
+            Assert.NotEqual("HomeActivity", Activity);
+            Launch();
+            Host.Click("Button");
+            string state = Host.LastExternal.Data.ToString().Split("state=")[1];
+            Launch(Link("epicdirectlaunch", "code=EPIC-CODE-1", "state=" + state));
             Assert.Equal("HomeActivity", Activity);
             Assert.True(Mobile.BLL.Common.BusinessObjects.User.Instance.UsingIDPAuthorization);
         }

@@ -16,6 +16,7 @@ namespace Mobile.Android
         public const string EXTRA_EDIT_ALLERGY = "EXTRA_EDIT_ALLERGY";
         public const string EXTRA_EDIT_MEDICATION = "EXTRA_EDIT_MEDICATION";
         public const string EXTRA_EPIC_AUTHORIZATION_CODE = "EXTRA_EPIC_AUTHORIZATION_CODE";
+        public const string SHARED_PREF_KEY_EPIC_LOGIN_STATE = "SHARED_PREF_KEY_EPIC_LOGIN_STATE";
         public const string EXTRA_EPIC_FHIR_BASE_URL = "EXTRA_EPIC_FHIR_BASE_URL";
         public const string EXTRA_EPIC_LAUNCH_TOKEN = "EXTRA_EPIC_LAUNCH_TOKEN";
         public const string EXTRA_FORCE_ADD_PATIENT = "EXTRA_FORCE_ADD_PATIENT";

@@ -131,8 +131,12 @@ namespace Mobile.Android
                         }
                         break;
                     case "epicdirectlaunch":
-                        if (referringParams.TryGetValue("code", out val))
+                        // Only the answer to this app's own login request (LoginActivity.EpicLogin) is taken, once.
+                        object state;
+                        if (referringParams.TryGetValue("code", out val) && referringParams.TryGetValue("state", out state)
+                            && state.ToString() == sharedPreferences.GetString(ApplicationSession.SHARED_PREF_KEY_EPIC_LOGIN_STATE, null))
                         {
+                            sharedPreferences.Edit().Remove(ApplicationSession.SHARED_PREF_KEY_EPIC_LOGIN_STATE).Apply();
                             var authorizationCode = val.ToString();
                             HandleDirectLoginSsoEpic(authorizationCode);
                         }

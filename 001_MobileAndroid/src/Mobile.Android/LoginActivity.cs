@@ -8,6 +8,7 @@ using Android.Content;
 using Android.Graphics;
 using Android.Net;
 using Android.OS;
+using Android.Preferences;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
@@ -1022,7 +1023,10 @@ namespace Mobile.Android
                     progress.Stop();
                     if (response.Successful)
                     {
-                        string url = response.AuthorizeUrl + $"?response_type=code&redirect_uri={WebUtility.UrlEncode(idp.RedirectUri)}&client_id={idp.ClientId}&state=abc123";
+                        // The state is new for each request and kept until the link back (BranchActivity) returns it.
+                        string state = Guid.NewGuid().ToString("N");
+                        PreferenceManager.GetDefaultSharedPreferences(ApplicationContext).Edit().PutString(ApplicationSession.SHARED_PREF_KEY_EPIC_LOGIN_STATE, state).Apply();
+                        string url = response.AuthorizeUrl + $"?response_type=code&redirect_uri={WebUtility.UrlEncode(idp.RedirectUri)}&client_id={idp.ClientId}&state={state}";
                         var browser = new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(url));
                         StartActivity(browser);
                     }
